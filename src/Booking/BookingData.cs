@@ -1,0 +1,4 @@
+public class BookingData
+{
+    public string locator { get; set; }
+}

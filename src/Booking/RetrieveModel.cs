@@ -1,0 +1,5 @@
+public class RetrieveModel
+{
+    public BookingData bookingData { get; set; }
+    public RetrieveOptions retrieveOptions { get; set; }
+}

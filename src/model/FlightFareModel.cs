@@ -1,0 +1,4 @@
+public class FlightFareModel
+{
+    public string fareId { get; set; }
+}

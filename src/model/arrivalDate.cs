@@ -1,0 +1,6 @@
+public class arrivalDate
+{
+    public int year;
+    public int month;
+    public int day;
+}

@@ -1,0 +1,5 @@
+public class departure
+{
+    public string iata;
+    public string geoObjectType;
+}

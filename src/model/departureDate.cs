@@ -1,0 +1,6 @@
+public class departureDate
+{
+    public int year;
+    public int month;
+    public int day;
+}

@@ -1,0 +1,5 @@
+public class destination
+{
+    public string iata;
+    public string geoObjectType;
+}

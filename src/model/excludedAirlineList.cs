@@ -1,0 +1,5 @@
+public class excludedAirlineList
+{
+    public string icao;
+    public string iata;
+}

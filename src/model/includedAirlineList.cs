@@ -1,0 +1,5 @@
+public class includedAirlineList
+{
+    public string icao;
+    public string iata;
+}

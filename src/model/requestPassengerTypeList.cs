@@ -1,0 +1,5 @@
+public class requestPassengerTypeList
+{
+    public string passengerTypeCode;
+    public int count;
+}
