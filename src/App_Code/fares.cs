@@ -5,7 +5,6 @@ using System.Configuration;
 using System.Data;
 using System.Data.OleDb;
 using System.Text;
-using Common.Utility;
 using System.IO;
 using System.Xml.Linq;
 using System.Linq;
@@ -14,7 +13,6 @@ using System.Web;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.Xml;
-using Formatter.TP;
 
 
 namespace zenvoTo

@@ -65,3 +65,51 @@ public class Application
     public BillingInformation billingInformation { get; set; }
     public BookingOptions bookingOptions { get; set; }
 }
+
+public class PassengerList
+{
+    public string title { get; set; }
+    public string firstName { get; set; }
+    public string lastName { get; set; }
+    public string passengerTypeCode { get; set; }
+    public string gender { get; set; }
+    public DateOfBirth dateOfBirth { get; set; }
+    public OperationalContactData operationalContactData { get; set; }
+    public TravelDocument travelDocument { get; set; }
+}
+
+public class DateOfBirth
+{
+    public int day { get; set; }
+    public int month { get; set; }
+    public int year { get; set; }
+}
+
+public class Expiration
+{
+    public int day { get; set; }
+    public int month { get; set; }
+    public int year { get; set; }
+}
+
+public class TravelDocument
+{
+    public string number { get; set; }
+    public Nationality nationality { get; set; }
+    public IssuingCountry issuingCountry { get; set; }
+    public Expiration expiration { get; set; }
+    public string type { get; set; }
+    public DateOfBirth dateOfBirth { get; set; }
+}
+
+public class BillingInformation
+{
+    public string phoneNumber { get; set; }
+    public string email { get; set; }
+    public string country { get; set; }
+    public string city { get; set; }
+    public string street { get; set; }
+    public string zipCode { get; set; }
+    public string lastName { get; set; }
+    public string firstName { get; set; }
+}

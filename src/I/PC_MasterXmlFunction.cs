@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using Core.Common;
 using zenvoTo.BrasaBex;
+using APP;
 using System.Globalization;
 
 public class PC_MasterXmlFunction

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using zenvoTo.BrasaBex;
+using APP;
 
 /// <summary>
 /// Summary description for PC_MasterXmlFunctionJetRadar
@@ -69,7 +70,7 @@ public class PC_MasterXmlFunctionJetRadar
     string indexIdStr;
     int rowCount;
     DataSet dsMasterAirDetails = new DataSet();
-    zenvoTo.Core.Common.Encrypt encrypt = new zenvoTo.Core.Common.Encrypt();
+    Core.Common.Encrypt encrypt = new Core.Common.Encrypt();
     string xmlNameSuffix = "";
     Markup_Function markup_function = new Markup_Function();
     CheckOffline_OnlineFare offlineToOnline = new CheckOffline_OnlineFare();

@@ -164,8 +164,8 @@ namespace zenvoTo
                                     journeyType = "R";
                                     ReturnDate = DateTime.Parse(hashSearchDetails["retDate"].ToString()).ToString("yyyy-MM-dd");
                                 }
-                                Sabre_BFM_MasterXmlFunction ss_MasterXmlFunction = new Sabre_BFM_MasterXmlFunction();
-                                sabreFlightBookingRes = ss_MasterXmlFunction.getSabre_BFM_MasterXmlFunction(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                Sabre_MasterXmlFunction ss_MasterXmlFunction = new Sabre_MasterXmlFunction();
+                                sabreFlightBookingRes = ss_MasterXmlFunction.getSabreMasterXmlFunction(userHit, "SB", DepartCode, ArrivalCode, DepartDate, ReturnDate, AdtCount, ChdCount, Infcount, CabinCode, journeyType, xmlPath, marketingMedia);
                             }
                             else if (apiTypeStr == "VB")
                             {

@@ -13,9 +13,7 @@ using System.Web.Configuration;
 using System.Web.Security;
 using System.Data.SqlClient;
 using System.Xml.Linq;
-using travelPort_Kl;
 using Travelport.UniversalApi.Connection.CSharp;
-using Core.Common.Helper;
 
 public class TP_MasterXmlFunction
 {
@@ -192,7 +190,7 @@ public class TP_MasterXmlFunction
             {
                 for (int i = 0; i <= 1; i++)
                 {
-                    TravelCompress.SearchLowFareSearch(DepartDate, ReturnDate, DepartCode, ArrivalCode, cabinClassStr, AdtCount, ChdCount, Infcount, journeyType, xmlPath, DepartType: DepartType, ReturnType: ReturnType, offlineAirline: airline, offlineAirlineCode: airlineOffline, xmlSuffix: xmlNameSuffix, accountNo: accountNo);
+                    TravelCompress.SearchLowFareSearch(DepartDate, ReturnDate, DepartCode, ArrivalCode, cabinClassStr, AdtCount, ChdCount, Infcount, journeyType, xmlPath, DepartType: DepartType, ReturnType: ReturnType, DBOfferPermittedAirlineList: airline, prohibitedAirlineCodeList: airlineOffline, xmlNameSuffix: xmlNameSuffix, accountNo: accountNo);
                     XmlDocument xDoc = new XmlDocument();
                     xDoc.Load(xmlPath + "/01_1P_LowFareSearchReq_" + journeyType + "W_Rq" + xmlNameSuffix + ".xml");
                     XmlDocument abc = tpConnection.SendRequest(xDoc);

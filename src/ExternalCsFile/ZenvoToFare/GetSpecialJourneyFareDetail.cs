@@ -8,8 +8,6 @@ using System.Data.SqlClient;
 using System.Data;
 using System.Diagnostics;
 using Travelport.UniversalApi.Connection.CSharp;
-using Travelport.UniversalApi.Common.Diagnostics;
-using Travelport.UniversalApi.Common.CSharp;
 using System.Collections;
 using Core.Common;
 

@@ -10,15 +10,12 @@ using System.Web;
 using System.Xml;
 using System.Xml.XPath;
 
-using modeldb = Core.Model;
-using MASTER_TP;
 
 using System.Data.OleDb;
 using System.Data;
 
 using System.Text.RegularExpressions;
 
-using commonModel = Core.Model;
 using System.Globalization;
 using Travelport.UniversalApi.Connection.CSharp;
 

@@ -9,8 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
-using sabre;
-using Travelport_Klm;
 using System.Configuration;
 using System.Globalization;
 using System.Net;

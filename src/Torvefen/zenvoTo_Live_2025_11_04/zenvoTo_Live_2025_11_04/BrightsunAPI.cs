@@ -6,8 +6,6 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Web;
 using System.Xml.Serialization;
-using static travelPort_Kl.Form1;
-using sabre.OTA;
 using Newtonsoft.Json;
 
 public class BrightsunAPI

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Web;
 using System.IO;
-using Travelport.UniversalApi.Air;
 using Travelport.UniversalApi.Connection.CSharp;
 using System.Xml;
 
@@ -235,7 +234,7 @@ public class CheckOffline_OnlineFare
                             XmlDocument xmlDoc = new XmlDocument();
                             xmlDoc.Load(xmlPath + "/01_1P_LowFareSearchReq_RW_Rq.xml");
 
-                            XmlElement rootElement = tpConnection.SendRequest(xmlDoc);
+                            XmlDocument rootElement = tpConnection.SendRequest(xmlDoc);
                             if (!Equals(rootElement, null))
                             {
                                 if (!rootElement.InnerXml.Contains("ErrorInfo"))

@@ -8,12 +8,8 @@ using System.Configuration;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
-using MelriTec.BookingManager.BL;
 using System.Linq;
 using System.Data.SqlClient;
-using MelriTec.FLT.BL;
-using travelPort_Kl.LowFareService73;
-using travelPort_Kl.AirService50;
 
 public class TravelPortCompressResult
 {

@@ -6,9 +6,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Xsl;
-using MelriTec.BookingManager;
-using MelriTec.Cache;
-using MelriTec.FlightAPI.BL;
 
 public class Vibe_DecompressResult
 {

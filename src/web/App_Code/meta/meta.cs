@@ -209,8 +209,8 @@ namespace zenvoTo
                                     ReturnDate = DateTime.Parse(hashSearchDetails["retDate"].ToString()).ToString("yyyy-MM-dd");
                                 }
 
-                                Sabre_BFM_MasterXmlFunction objSabre_BFM_Master = new Sabre_BFM_MasterXmlFunction();
-                                sabreFlightBookingRes = objSabre_BFM_Master.getSabre_BFM_MasterXmlFunction(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                Sabre_MasterXmlFunction objSabre_BFM_Master = new Sabre_MasterXmlFunction();
+                                sabreFlightBookingRes = objSabre_BFM_Master.getSabreMasterXmlFunction(userHit, "SB", DepartCode, ArrivalCode, DepartDate, ReturnDate, AdtCount, ChdCount, Infcount, CabinCode, journeyType, xmlPath, marketingMedia);
                             }
                             ConcatXmlString();
 
@@ -251,11 +251,11 @@ namespace zenvoTo
                         {
                             if (format.Equals("json", StringComparison.OrdinalIgnoreCase))
                             {
-                                System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.Format = System.ServiceModel.Web.WebMessageFormat.Json;
+                                SetResponseFormat(System.ServiceModel.Web.WebMessageFormat.Json);
                             }
                             else
                             {
-                                System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.Format = System.ServiceModel.Web.WebMessageFormat.Xml;
+                                SetResponseFormat(System.ServiceModel.Web.WebMessageFormat.Xml);
                             }
                         }
                     }
@@ -266,6 +266,22 @@ namespace zenvoTo
                 }
             }
             return flightBookingFinalRes;
+        }
+
+        /// <summary>
+        /// Sets the response format. Mono's OutgoingWebResponseContext has no Format: there the choice goes to the host as a message property.
+        /// </summary>
+        private void SetResponseFormat(System.ServiceModel.Web.WebMessageFormat format)
+        {
+            System.Reflection.PropertyInfo formatProperty = typeof(System.ServiceModel.Web.OutgoingWebResponseContext).GetProperty("Format");
+            if (formatProperty != null)
+            {
+                formatProperty.SetValue(System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse, format, null);
+            }
+            else
+            {
+                System.ServiceModel.OperationContext.Current.OutgoingMessageProperties["WebMessageFormat"] = format;
+            }
         }
 
         private string createUserHitFolder(string accountNo)
