@@ -5,4 +5,6 @@ set -e
 cd "$(dirname "$0")/.."
 scripts/build.sh
 scripts/db.sh
-exec mono site/bin/ZenvoToHost.exe site 8090
+mono stubs/suppliers/bin/Debug/net48/Suppliers.exe 8091 &
+trap 'kill $! 2>/dev/null' EXIT INT TERM
+mono site/bin/ZenvoToHost.exe site 8090

@@ -16,18 +16,22 @@ namespace zenvoTo.Tests
     public class Host : IDisposable
     {
         public static readonly string Root = FindRoot();
-        readonly Process host;
+        readonly Process suppliers, host;
 
         public Host()
         {
+            suppliers = StartIfClosed(8091, "mono", "stubs/suppliers/bin/Debug/net48/Suppliers.exe 8091");
             host = StartIfClosed(8090, "mono", "site/bin/ZenvoToHost.exe site 8090");
         }
 
         public void Dispose()
         {
-            if (host != null && !host.HasExited)
+            foreach (Process process in new[] { host, suppliers })
             {
-                host.Kill();
+                if (process != null && !process.HasExited)
+                {
+                    process.Kill();
+                }
             }
         }
 
