@@ -27,9 +27,9 @@ CREATE TABLE SiteApi (
   Id INT AUTO_INCREMENT PRIMARY KEY, SaAccountNo VARCHAR(50), APIStatus VARCHAR(10), APIType VARCHAR(20), APIName VARCHAR(20), APIUserID VARCHAR(50),
   OriginalIpcc VARCHAR(20), APIUserName VARCHAR(50), APIPass VARCHAR(50), APIUrl VARCHAR(200), APICode VARCHAR(20));
 
--- markup rules: "0" in DepartCode, ArrivalCode, CabinClass, AirlineCode, Country and PaxType matches anything
+-- markup rules: "0" in jType, DepartCode, ArrivalCode, CabinClass, AirlineCode, Country and PaxType matches anything
 CREATE TABLE MarkupDetails (
-  Id INT AUTO_INCREMENT PRIMARY KEY, Sa_AccountNo VARCHAR(50), jType CHAR(1), TravelDateFrom DATE, TravelDateTo DATE,
+  Id INT AUTO_INCREMENT PRIMARY KEY, Sa_AccountNo VARCHAR(50), jType CHAR(1) DEFAULT '0', TravelDateFrom DATE, TravelDateTo DATE,
   DepartCode VARCHAR(5) DEFAULT '0', ArrivalCode VARCHAR(5) DEFAULT '0', CabinClass VARCHAR(5) DEFAULT '0', AirlineCode VARCHAR(5) DEFAULT '0', Country VARCHAR(5) DEFAULT '0',
   bookingCode VARCHAR(30) DEFAULT '', ReturnBookingClass VARCHAR(30) DEFAULT '', PaxType VARCHAR(5) DEFAULT '0', markupType CHAR(1) DEFAULT 'F', Markup DECIMAL(18,2),
   StartingPrice DECIMAL(18,2) DEFAULT 0, EndingPrice DECIMAL(18,2) DEFAULT 0,
@@ -105,7 +105,7 @@ BEGIN
     m.markupType, m.Markup, m.StartingPrice, m.EndingPrice, m.DepartDurationCondition, m.DepartDurationInHours, m.ReturnDurationCondition, m.ReturnDurationInHours,
     m.DepartStopOverCondition, m.DepartStopOverCount, m.ReturnStopOverCondition, m.ReturnStopOverCount, m.PaxCondition, m.PaxCount, m.ReturnTravelDateFrom, m.ReturnTravelDateTo
   FROM MarkupDetails m
-  WHERE m.Sa_AccountNo = Sa_AccountNo AND (m.jType = jType OR (jType IS NULL AND m.jType IN ('O', 'R')))
+  WHERE m.Sa_AccountNo = Sa_AccountNo AND m.jType IN ('0', IFNULL(jType, m.jType))
     AND DATE(TravelDateFrom) BETWEEN m.TravelDateFrom AND m.TravelDateTo
     AND m.DepartCode IN ('0', DepartCode) AND m.CabinClass IN ('0', CabinClass) AND m.Country IN ('0', DestinationCountry);
 END //
@@ -203,7 +203,7 @@ DELIMITER ;
 
 -- seed data
 INSERT INTO Airline VALUES ('BA', 'British Airways'), ('VS', 'Virgin Atlantic'), ('AA', 'American Airlines'), ('EK', 'Emirates'), ('AF', 'Air France'),
-  ('AI', 'Air India'), ('SQ', 'Singapore Airlines'), ('KL', 'KLM'), ('LH', 'Lufthansa'), ('IB', 'Iberia');
+  ('AI', 'Air India'), ('SQ', 'Singapore Airlines'), ('KL', 'KLM'), ('LH', 'Lufthansa'), ('IB', 'Iberia'), ('CX', 'Cathay Pacific');
 
 INSERT INTO Site (SaAccountNo, SiteId, SiteUrl, CompanyName, SeAppDomain, Admin_EmailId, ContactNo, sePaymentHandlerGateway, gdsUrl, termUrl) VALUES
   ('ZT1001', 1, 'www.zenvoto.example', 'zenvoTo JetCost', 'http://127.0.0.1:8090', 'admin@zenvoto.example', '+44 20 0000 0001', 'http://127.0.0.1:8090/pay', '', ''),
@@ -217,3 +217,24 @@ INSERT INTO SiteApi (SaAccountNo, APIStatus, APIType, APIName, APIUserID, Origin
   SELECT SaAccountNo, 'Test', 'Flight', '1P', 'Universal API/uAPI0000000001', 'P7000001', 'Universal API/uAPI0000000001', 'tp-secret', '', '1P' FROM Site;
 
 INSERT INTO MarkupManage (markupAmount, isMarkupOn) VALUES (0.00, 0);
+
+-- per passenger markup on every route: adult 12.50, child 6.00, infant 2.00
+INSERT INTO MarkupDetails (Sa_AccountNo, TravelDateFrom, TravelDateTo, PaxType, markupType, Markup)
+  SELECT SaAccountNo, '2020-01-01', '2099-12-31', p.PaxType, 'F', p.Markup FROM Site
+  CROSS JOIN (SELECT 'adt' AS PaxType, 12.50 AS Markup UNION ALL SELECT 'chd', 6.00 UNION ALL SELECT 'inf', 2.00) p;
+
+-- an offline Emirates fare London - Dubai, cheaper than the online one; one-way it is also offered as a database offer
+INSERT INTO OfflineFare (AccountNo, jType, Depart, Destination, DateFrom, DateTo, CabinClassCode, AirlineCode, AdtFare, ChdFare, InfFare,
+  d_airline_0, d_flightNumber_0, d_origin_0, d_destination_0, d_departTime_0, d_arrivalTime_0, d_equipment_0, d_dayCount_0)
+  SELECT SaAccountNo, 'O', 'LHR', 'DXB', '2020-01-01', '2099-12-31', 'Y', 'EK', 450.00, 340.00, 45.00, 'EK', '2', 'LHR', 'DXB', '14:15', '01:05', '388', '1' FROM Site;
+INSERT INTO OfflineFare (AccountNo, jType, Depart, Destination, DateFrom, DateTo, CabinClassCode, AirlineCode, AdtFare, ChdFare, InfFare)
+  SELECT SaAccountNo, 'R', 'LHR', 'DXB', '2020-01-01', '2099-12-31', 'Y', 'EK', 880.00, 660.00, 88.00 FROM Site;
+
+-- a special one-way journey London - New York on Virgin Atlantic, priced from a round trip returning after 7 days
+INSERT INTO OfflineFare (AccountNo, jType, Depart, Destination, DateFrom, DateTo, CabinClassCode, AirlineCode, BookingClass, AdtFare, ChdFare, InfFare)
+  SELECT SaAccountNo, 'Z', 'LHR', 'JFK', '2020-01-01', '2099-12-31', 'Y', 'VS', 'Q', 260.00, 200.00, 26.00 FROM Site;
+INSERT INTO SpecialJourney (AccountNo, Origin, Destination, OutboundCabinCode, InboundCabinCode, AirlineCode, SpecialReturnDays)
+  SELECT SaAccountNo, 'LHR', 'JFK', 'Y', 'Y', 'VS', 7 FROM Site;
+
+-- American Airlines flights operated by British Airways are code shares that are not sold
+INSERT INTO AirlineCodeShare (Sa_AccountNo, airlineCode, airlineCode_codeShare) SELECT SaAccountNo, 'AA', 'BA' FROM Site;

@@ -102,7 +102,7 @@ public class TP_MasterXmlFunctionJetRadar
     private decimal adtTotFare;
     private decimal chdTotFare;
     private decimal infTotFare;
-    private string tpUri = "https://emea.universal-api.travelport.com/B2BGateway/connect/uAPI/AirService";
+    private string tpUri = ConfigurationManager.AppSettings["tpUrl"];
     private string gdsProvider = "1P";
     private string targetBranch = "YOUR_TARGET_BRANCH";
     private CheckOffline_OnlineFare offlineToOnline = new CheckOffline_OnlineFare();
@@ -212,7 +212,7 @@ public class TP_MasterXmlFunctionJetRadar
                     {
                         xdtravelDocSearch.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         XmlDocument document = new XmlDocument();
-                        document.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_Res" + xmlNameSuffix + ".xml");
+                        document.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         XmlNode node = document.SelectSingleNode("//faultstring");
                         flightBookingRes = node.InnerText;
                         if (reqCount != 0)
@@ -1368,7 +1368,7 @@ public class TP_MasterXmlFunctionJetRadar
         {
             currencyCode = currency;
         }
-        cabinCode = cabinCode;
+        this.cabinCode = cabinCode;
         if (string.IsNullOrEmpty(landingWebsiteId))
         {
             landingWebsiteId = "websiteId=" + accountNo;
@@ -1390,6 +1390,10 @@ public class TP_MasterXmlFunctionJetRadar
                         if (drFound.Any())
                         {
                             dtOnline = drFound.CopyToDataTable();
+                        }
+                        else
+                        {
+                            dtOnline = new DataTable();
                         }
 
                         if (dtOnline.Rows.Count > 0)
@@ -1547,7 +1551,7 @@ public class TP_MasterXmlFunctionJetRadar
                                 }
                                 indexIdStr = "na_" + int.Parse(momondoNAFareIndexId).ToString();
                                 string momondoNAAirlineCode = dtOnline.Rows[i]["Airline Code"].ToString();
-                                createJetRadarMasterXml(momondDepStr, momondRetStr, momondoNAMarkupAmt.ToString(), momondoNAAirlineCode, indexIdStr, marketingMediaTPMasterXml, arrivalCode);
+                                createJetRadarMasterXml(momondDepStr, momondRetStr, momondoNAMarkupAmt.ToString(), momondoNAAirlineCode, indexIdStr, marketingMediaTPMasterXml, ArrivalCode);
 
                             }
                         }

@@ -399,13 +399,6 @@ public class Markup_Function
 
                                 }
 
-                                if (string.IsNullOrEmpty(AdtPaxType)){
-                                    AdtPaxType = "adt";
-                                }else
-                                {
-                                    AdtPaxType = AdtPaxType;
-                                }
-
                                 if (chdCount != 0)
                                 {
                                     if (string.IsNullOrEmpty(AdtPaxType))
@@ -417,6 +410,13 @@ public class Markup_Function
                                         AdtPaxType1 = AdtPaxType;
                                     }
 
+                                }
+
+                                if (string.IsNullOrEmpty(AdtPaxType)){
+                                    AdtPaxType = "adt";
+                                }else
+                                {
+                                    AdtPaxType = AdtPaxType;
                                 }
                                 dtMarkupDetails = dtMarkupDetails.AsEnumerable().Where(r => string.IsNullOrEmpty(r["ReturnBookingClass"].ToString()) || r["ReturnBookingClass"].ToString().Trim() == "").CopyToDataTable();
 

@@ -665,10 +665,10 @@ namespace zenvoTo
                     paxWriter.WriteString(hashSearchDetails["adults"].ToString());
                     paxWriter.WriteEndElement();
                     paxWriter.WriteStartElement("ChdCount");
-                    paxWriter.WriteString(hashSearchDetails["children"].ToString() == "0" ? "" : hashSearchDetails["children"].ToString());
+                    paxWriter.WriteString(ChdCount == "0" ? "" : ChdCount);
                     paxWriter.WriteEndElement();
                     paxWriter.WriteStartElement("InfCount");
-                    paxWriter.WriteString(hashSearchDetails["Infants"].ToString() == "0" ? "" : hashSearchDetails["Infants"].ToString());
+                    paxWriter.WriteString(Infcount == "0" ? "" : Infcount);
                     paxWriter.WriteEndElement();
                     paxWriter.WriteEndElement();
                     paxWriter.WriteEndDocument();

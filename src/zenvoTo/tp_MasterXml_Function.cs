@@ -205,7 +205,7 @@ public class TP_MasterXmlFunction
                     {
                         abc.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         XmlDocument xmlDoc = new XmlDocument();
-                        xmlDoc.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_Res" + xmlNameSuffix + ".xml");
+                        xmlDoc.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         XmlNode faultErrorNode = xmlDoc.SelectSingleNode("//faultstring");
                         flightBookingRes = faultErrorNode.InnerText;
                         if (i == 0)
@@ -699,8 +699,8 @@ public class TP_MasterXmlFunction
 
                         if (dtReturnFlight.Rows.Count > 0)
                         {
-                            xtw.WriteStartElement("ReturnAirlineName"); xtw.WriteString(dtReturnFlight.Rows[0]["Carrier"].ToString()); xtw.WriteEndElement();
-                            xtw.WriteStartElement("ReturnAirlineCode"); xtw.WriteString(commonFunction.GetAirlineCode(dtReturnFlight_Segment.Rows[0]["Carrier"].ToString())); xtw.WriteEndElement();
+                            xtw.WriteStartElement("ReturnAirlineName"); xtw.WriteString(commonFunction.GetAirlineCode(dtReturnFlight_Segment.Rows[0]["Carrier"].ToString())); xtw.WriteEndElement();
+                            xtw.WriteStartElement("ReturnAirlineCode"); xtw.WriteString(dtReturnFlight.Rows[0]["Carrier"].ToString()); xtw.WriteEndElement();
                             xtw.WriteStartElement("ReturnStopCount"); xtw.WriteString((dtReturnFlight_Segment.Rows.Count - 1).ToString()); xtw.WriteEndElement();
                             xtw.WriteStartElement("ReturnDepCityCode"); xtw.WriteString(dtReturnFlight_Segment.Rows[0]["Origin"].ToString()); xtw.WriteEndElement();
                             xtw.WriteStartElement("ReturnArrCityCode"); xtw.WriteString(dtReturnFlight_Segment.Rows[dtReturnFlight_Segment.Rows.Count - 1]["Destination"].ToString()); xtw.WriteEndElement();
@@ -1284,6 +1284,10 @@ public class TP_MasterXmlFunction
                     {
                         dt = query.CopyToDataTable();
                     }
+                    else
+                    {
+                        dt = new DataTable();
+                    }
                     if (dt.Rows.Count > 0)
                     {
                         for (int i = 0; i < dt.Rows.Count; i++)
@@ -1394,7 +1398,7 @@ public class TP_MasterXmlFunction
             momondoFinalMaster = momondoMasterXmlStr;
             if (dts.Rows.Count > 0)
             {
-                getMasterOffline_ItineraryXML(dts, DepartDate, returndate, adtcount.ToString(), chdcount.ToString(), infCount.ToString(), xmlpath);
+                getMasterOffline_ItineraryXML(dts, DepartDate, returndate, adtcount.ToString(), chdcount.ToString(), infcount.ToString(), xmlpath);
             }
 
         }

@@ -24,7 +24,7 @@ namespace Suppliers
                 DateTime.Parse((string)leg.Element(Air + "SearchDepTime").Attribute("PreferredTime")), permitted, prohibited).Take(4).ToList()).ToList();
             if (legs.Any(options => options.Count == 0))
             {
-                return new Reply(500, "text/xml", new XElement(Soap + "Envelope", new XElement(Soap + "Body", new XElement(Soap + "Fault",
+                return new Reply(500, "text/xml", new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "SOAP", Soap), new XElement(Soap + "Body", new XElement(Soap + "Fault",
                     new XElement("faultcode", "Server.Business"), new XElement("faultstring", "NO AVAILABILITY FOR THIS REQUEST")))).ToString());
             }
             List<List<Option>> solutions = new List<List<Option>> { new List<Option>() };
@@ -32,7 +32,7 @@ namespace Suppliers
             {
                 solutions = solutions.SelectMany(solution => options.Select(option => solution.Concat(new[] { option }).ToList())).Take(20).ToList();
             }
-            Dictionary<Segment, string> keys = new Dictionary<Segment, string>();
+            Dictionary<Tuple<Option, Segment>, string> keys = new Dictionary<Tuple<Option, Segment>, string>();
             XElement segmentList = new XElement(Air + "AirSegmentList"), detailsList = new XElement(Air + "FlightDetailsList"), fareList = new XElement(Air + "FareInfoList");
             XElement response = new XElement(Air + "LowFareSearchRsp", new XAttribute("CurrencyType", currency), detailsList, segmentList, fareList);
             for (int s = 0; s < solutions.Count; s++)
@@ -43,14 +43,17 @@ namespace Suppliers
                 for (int leg = 0; leg < solution.Count; leg++)
                 {
                     XElement journey = new XElement(Air + "Journey");
-                    foreach (Segment segment in solution[leg].Segments)
+                    Option option = solution[leg];
+                    foreach (Segment segment in option.Segments)
                     {
-                        if (!keys.ContainsKey(segment))
+                        Tuple<Option, Segment> optionSegment = Tuple.Create(option, segment);
+                        if (!keys.ContainsKey(optionSegment))
                         {
                             string key = "S" + keys.Count;
-                            keys[segment] = key;
+                            keys[optionSegment] = key;
                             detailsList.Add(new XElement(Air + "FlightDetails", new XAttribute("Key", "FD" + key), new XAttribute("Origin", segment.From), new XAttribute("Destination", segment.To),
-                                new XAttribute("DepartureTime", Time(segment.Departure)), new XAttribute("ArrivalTime", Time(segment.Arrival)), new XAttribute("FlightTime", segment.Minutes), new XAttribute("Equipment", segment.Equipment)));
+                                new XAttribute("DepartureTime", Time(segment.Departure)), new XAttribute("ArrivalTime", Time(segment.Arrival)), new XAttribute("FlightTime", segment.Minutes),
+                                new XAttribute("TravelTime", (int)(option.Segments.Last().Arrival - option.Segments[0].Departure).TotalMinutes), new XAttribute("Equipment", segment.Equipment)));
                             XElement airSegment = new XElement(Air + "AirSegment", new XAttribute("Key", key), new XAttribute("Group", leg), new XAttribute("Carrier", segment.Carrier),
                                 new XAttribute("FlightNumber", segment.Number), new XAttribute("Origin", segment.From), new XAttribute("Destination", segment.To),
                                 new XAttribute("DepartureTime", Time(segment.Departure)), new XAttribute("ArrivalTime", Time(segment.Arrival)), new XAttribute("FlightTime", segment.Minutes),
@@ -59,7 +62,7 @@ namespace Suppliers
                             airSegment.Add(new XElement(Air + "CodeshareInfo", new XAttribute("OperatingCarrier", segment.Operator)), new XElement(Air + "FlightDetailsRef", new XAttribute("Key", "FD" + key)));
                             segmentList.Add(airSegment);
                         }
-                        journey.Add(new XElement(Air + "AirSegmentRef", new XAttribute("Key", keys[segment])));
+                        journey.Add(new XElement(Air + "AirSegmentRef", new XAttribute("Key", keys[optionSegment])));
                     }
                     pricing.Add(journey);
                 }
@@ -77,9 +80,9 @@ namespace Suppliers
                         new XAttribute("PassengerTypeCode", paxCodes[pax]), new XElement(Air + "FareRuleKey", new XAttribute("FareInfoRef", fareKey), new XAttribute("ProviderCode", "1P"), "RK" + fareKey)));
                     XElement paxPricing = new XElement(Air + "AirPricingInfo", new XAttribute("Key", "A" + s + paxCodes[pax]), new XAttribute("BasePrice", currency + Schedule.Money(paxBase)),
                         new XAttribute("Taxes", currency + Schedule.Money(paxTax)), new XAttribute("TotalPrice", currency + Schedule.Money(paxBase + paxTax)), new XElement(Air + "FareInfoRef", new XAttribute("Key", fareKey)));
-                    foreach (Segment segment in solution.SelectMany(o => o.Segments))
+                    foreach (Tuple<Option, Segment> optionSegment in solution.SelectMany(o => o.Segments.Select(segment => Tuple.Create(o, segment))))
                     {
-                        paxPricing.Add(new XElement(Air + "BookingInfo", new XAttribute("BookingCode", segment.BookingClass), new XAttribute("FareInfoRef", fareKey), new XAttribute("SegmentRef", keys[segment])));
+                        paxPricing.Add(new XElement(Air + "BookingInfo", new XAttribute("BookingCode", optionSegment.Item2.BookingClass), new XAttribute("FareInfoRef", fareKey), new XAttribute("SegmentRef", keys[optionSegment])));
                     }
                     paxPricing.Add(new XElement(Air + "PassengerType", new XAttribute("Code", paxCodes[pax])));
                     pricing.Add(paxPricing);
@@ -87,7 +90,7 @@ namespace Suppliers
                 pricing.Add(new XAttribute("TotalPrice", currency + Schedule.Money(totalBase + totalTax)), new XAttribute("BasePrice", currency + Schedule.Money(totalBase)), new XAttribute("Taxes", currency + Schedule.Money(totalTax)));
                 response.Add(pricing);
             }
-            return new Reply(200, "text/xml", new XElement(Soap + "Envelope", new XElement(Soap + "Body", response)).ToString());
+            return new Reply(200, "text/xml", new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "SOAP", Soap), new XElement(Soap + "Body", response)).ToString());
         }
 
         static List<string> Carriers(XElement search, string list)

@@ -216,7 +216,7 @@ namespace zenvoTo
                 {
                     cabinClassStr = "First";
                 }
-                else if (CabinCode == "F")
+                else if (CabinCode == "P")
                 {
                     cabinClassStr = "PremiumEconomy";
                 }

@@ -19,7 +19,7 @@ public class GetSpecialJourneyFare
     string jTypeStr = "Z";
     DataTable dtofflineDBfare = new DataTable();
     Connection tpConnection = new Connection();
-    string tpUri = "https://emea.universal-api.travelport.com/B2BGateway/connect/uAPI/AirService";
+    string tpUri = ConfigurationManager.AppSettings["tpUrl"];
     string gdsProvider = "1P";
     string targetBranch = "YOUR_TARGET_BRANCH";
     ExceptionHandler exceptionHandler = new ExceptionHandler();
@@ -137,7 +137,7 @@ public class GetSpecialJourneyFare
             }
 
             cabinClassStr = cabinCode;
-            this.cabinClassCode = string.IsNullOrEmpty(cabinClassCode) ? cabinCode : cabinClassCode;
+            cabinClassCode = string.IsNullOrEmpty(cabinClassCode) ? cabinCode : cabinClassCode;
             userHitStr = userHit;
             landingUrl = ConfigurationManager.AppSettings["landingUrl"].ToString();
             landingWebsiteId = "websiteId=" + AccountNo;
@@ -848,11 +848,11 @@ public class GetSpecialJourneyFare
                             {
                                 if (Provider == "JR")
                                 {
-                                    createJetRadarMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, markupAmt, airlineCode, indexId, marketingMediaTPMasterXml, arrivalCode);
+                                    createJetRadarMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, markupAmt, airlineCode, indexId, marketingMediaTPMasterXml, ArrivalCode);
                                 }
                                 else
                                 {
-                                    createMomondoMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, markupAmt, airlineCode, indexId, marketingMediaTPMasterXml, arrivalCode);
+                                    createMomondoMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, markupAmt, airlineCode, indexId, marketingMediaTPMasterXml, ArrivalCode);
                                 }
                             }
                         }

@@ -97,7 +97,7 @@ public class TP_MasterXmlFunctionMulti
     string xmlNameSuffix = "";
     Markup_Function markup_function = new Markup_Function();
 
-    string tpUri = "https://emea.universal-api.travelport.com/B2BGateway/connect/uAPI/AirService";
+    string tpUri = ConfigurationManager.AppSettings["tpUrl"];
     string gdsProvider = "1P";
     string targetBranch = "TARGET_BRANCH_PLACEHOLDER";
     CheckOffline_OnlineFare offlineToOnline = new CheckOffline_OnlineFare();
@@ -209,7 +209,7 @@ public class TP_MasterXmlFunctionMulti
                         {
                             responseDoc.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                             XmlDocument doc = new XmlDocument();
-                            doc.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_Res" + xmlNameSuffix + ".xml");
+                            doc.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                             XmlNode nd = doc.SelectSingleNode("//faultstring");
                             flightBookingRes = nd.InnerText;
 
@@ -356,7 +356,7 @@ public class TP_MasterXmlFunctionMulti
                     {
                         string conn1 = "", conn2 = "0";
                         CheckOffline_OnlineFare offlineToOnline = new CheckOffline_OnlineFare();
-                        isOnlineFare = offlineToOnline.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode, airlineCode, int.Parse(stopCount.ToString()), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, conn1, int.Parse(conn2.ToString()), accountNo, xmlPath);
+                        isOnlineFare = offlineToOnline.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode, airlineCode, int.Parse(stopCount.ToString()), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, conn1, int.Parse(conn2.ToString()), accountNo, xmlPath: xmlPath);
                     }
 
                     dtNewFareRuleKeyInfo = dtNewFareRuleKeyInfo.DefaultView.ToTable(true, "FareRuleKey_Text", "FareInfoRef", "FareType");
@@ -840,7 +840,7 @@ public class TP_MasterXmlFunctionMulti
                     string momondoRetSegmentStr = "";
 
                     xw.WriteStartElement("DepartDuration");
-                    xw.WriteString("0h 0m");
+                    xw.WriteString((depTravelTime / 60) + "h " + (depTravelTime % 60) + "m");
                     xw.WriteEndElement();
 
                     xw.WriteComment("Misc Details");
@@ -1203,6 +1203,7 @@ public class TP_MasterXmlFunctionMulti
                         + "<isCharter>false</isCharter>"
                         + "<commission>0</commission>"
                     + momondoDepSegmentStr
+                    + (momondoRetSegmentStr != "" ? "<segment>" + momondoRetSegmentStr + "</segment>" : "")
                     + "</variant>";
         }
         else
@@ -1216,6 +1217,7 @@ public class TP_MasterXmlFunctionMulti
                         + "<isCharter>false</isCharter>"
                         + "<commission>0</commission>"
                     + momondoDepSegmentStr
+                    + (momondoRetSegmentStr != "" ? "<segment>" + momondoRetSegmentStr + "</segment>" : "")
                     + "</variant>";
         }
     }
@@ -1475,7 +1477,7 @@ public class TP_MasterXmlFunctionMulti
                                 }
                                 indexIdStr = "na_" + int.Parse(indexId).ToString();
                                 string airlineCode1 = dtAirlines.Rows[i]["Airline Code"].ToString();
-                                createJetRadarMasterXml(orgFltLeg, retFltLeg, markup.ToString(), airlineCode1, indexIdStr, marketingMediaTPMasterXml, arrivalCode);
+                                createJetRadarMasterXml("<segment>" + orgFltLeg + "</segment>", retFltLeg, markup.ToString(), airlineCode1, indexIdStr, marketingMediaTPMasterXml, arrivalCode);
                             }
                         }
                     }

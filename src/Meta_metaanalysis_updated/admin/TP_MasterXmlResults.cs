@@ -112,7 +112,7 @@ public class TP_MasterXmlFunctionMeta
     Encrypt encrypt = new Encrypt();
     string xmlNameSuffix = "";
     Markup_Function markup_function = new Markup_Function();
-    private string tpUri = "https://emea.universal-api.travelport.com/B2BGateway/connect/uAPI/AirService";
+    private string tpUri = ConfigurationManager.AppSettings["tpUrl"];
 
     private string gdsProvider = "1P";
     private string targetBranch = "YOUR_TARGET_BRANCH";
@@ -281,7 +281,7 @@ public class TP_MasterXmlFunctionMeta
                     {
                         resDoc.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         XmlDocument resAirDoc = new XmlDocument();
-                        resAirDoc.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_Res" + xmlNameSuffix + ".xml");
+                        resAirDoc.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         XmlNode faultCodeResNode = resAirDoc.SelectSingleNode("//faultstring");
                         flightBookingRes = faultCodeResNode.InnerText;
                         if (i == 0)
@@ -1463,6 +1463,7 @@ public class TP_MasterXmlFunctionMeta
                 xmlWriter.Close();
             }
             HttpContext.Current.Session.Abandon();
+            momondoFinalMaster = "<Success></Success>";
             return true;
         }
         catch (Exception exce)
@@ -1662,7 +1663,7 @@ public class TP_MasterXmlFunctionMeta
                                 {
                                     for (int ij = 0; ij < dtAirlineCodeShare.Rows.Count; ij++)
                                     {
-                                        if (dtAirlineCodeShare.Rows[ij]["airlineCode"].ToString().Equals(dtDepartFlight.Rows[k]["Carrier"].ToString()) && dtAirlineCodeShare.Rows[ij]["airlineCode"].ToString().Contains(dtBookingCodeInfo.Rows[i]["OperatingCarrier"].ToString()))
+                                        if (dtAirlineCodeShare.Rows[ij]["airlineCode"].ToString().Equals(dtDepartFlight.Rows[k]["Carrier"].ToString()) && dtAirlineCodeShare.Rows[ij]["airlineCode_codeShare"].ToString().Contains(dtBookingCodeInfo.Rows[i]["OperatingCarrier"].ToString()))
                                         {
                                             if (dtBookingCodeInfo.Rows[i]["AirSegment_Id"].ToString() != dtDepartFlight.Rows[k]["AirSegment_Id"].ToString() || dtBookingCodeInfo.Rows[i]["OperatingCarrier"].ToString() == dtDepartFlight.Rows[k]["Carrier"].ToString())
                                             {
@@ -1707,7 +1708,7 @@ public class TP_MasterXmlFunctionMeta
                                 {
                                     for (int ij = 0; ij < dtAirlineCodeShare.Rows.Count; ij++)
                                     {
-                                        if (dtAirlineCodeShare.Rows[ij]["airlineCode"].ToString().Equals(dtReturnFlight.Rows[k]["Carrier"].ToString()) && dtAirlineCodeShare.Rows[ij]["airlineCode"].ToString().Contains(dtBookingCodeInfo.Rows[i]["OperatingCarrier"].ToString()))
+                                        if (dtAirlineCodeShare.Rows[ij]["airlineCode"].ToString().Equals(dtReturnFlight.Rows[k]["Carrier"].ToString()) && dtAirlineCodeShare.Rows[ij]["airlineCode_codeShare"].ToString().Contains(dtBookingCodeInfo.Rows[i]["OperatingCarrier"].ToString()))
                                         {
                                             if (dtBookingCodeInfo.Rows[i]["AirSegment_Id"].ToString() != dtReturnFlight.Rows[k]["AirSegment_Id"].ToString() || dtBookingCodeInfo.Rows[i]["OperatingCarrier"].ToString() == dtReturnFlight.Rows[k]["Carrier"].ToString())
                                             {
@@ -2239,7 +2240,7 @@ public class TP_MasterXmlFunctionMeta
             if (dtofflineDBfare_Itinerary.Rows[k]["jType"].ToString().Equals("R"))
             {
                 int jj = 0;
-                DateTime returnDate = Convert.ToDateTime(adTotrDepDate);
+                DateTime returnDate = Convert.ToDateTime(returndate);
                 if (dtofflineDBfare_Itinerary.Rows[k]["a_dayCount_0"].ToString() != "")
                 {
                     jj = int.Parse(dtofflineDBfare_Itinerary.Rows[k]["a_dayCount_0"].ToString());

@@ -829,7 +829,7 @@ namespace zenvoTo
                     }
                     else
                     {
-                        external.jType = "R";
+                        external.jType = "O";
                     }
 
                     external.websiteId = ConfigurationManager.AppSettings["jetRadarAccountNo"].ToString();

@@ -28,7 +28,7 @@ public class CheckOffline_OnlineFare
     bool isOnlineFare = true;
     DataTable dtofflineDBfareSepcial = new DataTable();
     private Travelport.UniversalApi.Connection.CSharp.Connection tpConnection = new Travelport.UniversalApi.Connection.CSharp.Connection();
-    string tpUri = "https://emea.universal-api.travelport.com/B2BGateway/connect/uAPI/AirService";
+    string tpUri = System.Configuration.ConfigurationManager.AppSettings["tpUrl"];
     string gdsProvider = "1P";
     string targetBranch = "YOUR_TARGET_BRANCH";
     DataSet dataset = new DataSet();

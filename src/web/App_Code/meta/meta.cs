@@ -499,10 +499,10 @@ namespace zenvoTo
                     xw1.WriteString(hashSearchDetails["adults"].ToString());
                     xw1.WriteEndElement();
                     xw1.WriteStartElement("ChdCount");
-                    xw1.WriteString(hashSearchDetails["children"].ToString() == "0" ? "" : hashSearchDetails["children"].ToString());
+                    xw1.WriteString(ChdCount == "0" ? "" : ChdCount);
                     xw1.WriteEndElement();
                     xw1.WriteStartElement("InfCount");
-                    xw1.WriteString(hashSearchDetails["Infants"].ToString() == "0" ? "" : hashSearchDetails["Infants"].ToString());
+                    xw1.WriteString(Infcount == "0" ? "" : Infcount);
                     xw1.WriteEndElement();
                     xw1.WriteEndElement();
                     xw1.WriteEndDocument();
@@ -520,7 +520,7 @@ namespace zenvoTo
                     {
                         StringBuilder specialResXML = new StringBuilder();
                         specialResXML.Append(flightBookingFinalRes);
-                        foreach (XElement specialFareDeal in XDocument.Parse(specialFareStr).Root.Elements())
+                        foreach (XElement specialFareDeal in XDocument.Parse("<FlightResult>" + specialFareStr + "</FlightResult>").Root.Elements())
                         {
                             specialResXML.Append(specialFareDeal);
                         }

@@ -325,13 +325,14 @@ namespace zenvoTo {
                     else {
                         string CountryCodeDep = this.MarkupHelper.GetCountryCode(this.DepartCode);
                         string CountryCodeArr = this.MarkupHelper.GetCountryCode(this.ArrivalCode);
-                        if (routeListdoc.Descendants("Record").Where<XElement>(((System.Func<XElement, bool>)(xItinerary => ((xItinerary.Element("Origin").Value.ToUpper() == CountryCodeDep.ToUpper()) 
+                        System.Collections.Generic.IEnumerable<XElement> resultCountry = routeListdoc.Descendants("Record").Where<XElement>(((System.Func<XElement, bool>)(xItinerary => ((xItinerary.Element("Origin").Value.ToUpper() == CountryCodeDep.ToUpper()) 
                                         || (xItinerary.Element("Origin").Value.ToUpper() == this.DepartCode.ToUpper())) 
                                         && ((xItinerary.Element("Destination").Value.ToUpper() == CountryCodeArr.ToUpper()) 
-                                        || (xItinerary.Element("Destination").Value.ToUpper() == this.ArrivalCode.ToUpper()))))).Any()) {
+                                        || (xItinerary.Element("Destination").Value.ToUpper() == this.ArrivalCode.ToUpper())))));
+                        if (resultCountry.Any()) {
                             isAllow = true;
                             try {
-                                this.apiTypeStr = ((result.FirstOrDefault() == null) ? "1P" : result.FirstOrDefault().Element("GDS").Value.ToUpper());
+                                this.apiTypeStr = ((resultCountry.FirstOrDefault() == null) ? "1P" : resultCountry.FirstOrDefault().Element("GDS").Value.ToUpper());
                             }
                             catch {
                                 this.apiTypeStr = "1P";
