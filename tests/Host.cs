@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -88,6 +92,34 @@ namespace zenvoTo.Tests
             return XElement.Parse(Get(service + ".svc/air/" + searchStr)).Value;
         }
 
+        /// <summary>The offers of a partner answer (momondo flight or jetradar variant elements): price, flights ("BA31 LHR-HKG") and the landing page's indexId.</summary>
+        public static List<Offer> Offers(string answer)
+        {
+            return XElement.Parse("<answer>" + answer + "</answer>").Descendants().Where(e => e.Name == "variant" || (e.Name == "flight" && e.Element("price") != null))
+                .Select(e => new Offer
+                {
+                    Price = decimal.Parse(e.Element("price").Value),
+                    Flights = e.Descendants().Where(l => l.Name == "leg" || l.Name == "flight").Select(l => (string)(l.Element("operatingAirline") ?? l.Element("operatingCarrier")) + (string)(l.Element("flightNumber") ?? l.Element("number"))
+                        + " " + (string)(l.Element("origin") ?? l.Element("departure")) + "-" + (string)(l.Element("destination") ?? l.Element("arrival"))).ToList(),
+                    Index = Landing((string)e.Element("url"))["indexId"]
+                }).ToList();
+        }
+
+        /// <summary>The query string inside a landing-page URL, decrypted with the site's encryptKey.</summary>
+        public static Dictionary<string, string> Landing(string url)
+        {
+            string key = XElement.Load(Path.Combine(Root, "site/Web.config")).Descendants("add").Single(a => (string)a.Attribute("key") == "encryptKey").Attribute("value").Value;
+            string data = url.Substring(url.IndexOf("?q=") + 3).Replace('-', '+').Replace('_', '/');
+            byte[] bytes = Convert.FromBase64String(data.PadRight(data.Length + (4 - data.Length % 4) % 4, '='));
+            using (Aes aes = Aes.Create())
+            {
+                aes.Key = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(key));
+                aes.IV = bytes.Take(16).ToArray();
+                string query = Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(bytes, 16, bytes.Length - 16));
+                return query.Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
+            }
+        }
+
         public static string Day(int daysFromToday)
         {
             return DateTime.Today.AddDays(daysFromToday).ToString("yyyy-MM-dd");
@@ -100,6 +132,18 @@ namespace zenvoTo.Tests
                 connection.Open();
                 return new MySqlCommand(sql, connection).ExecuteScalar();
             }
+        }
+    }
+
+    public class Offer
+    {
+        public decimal Price;
+        public List<string> Flights;
+        public string Index;
+
+        public override string ToString()
+        {
+            return Price + " " + string.Join(" ", Flights) + " " + Index;
         }
     }
 
