@@ -49,6 +49,21 @@ namespace zenvoTo.Tests
             return folder;
         }
 
+        /// <summary>Starts a second host on a copy of the site whose setting has another value.</summary>
+        public static Process StartSiteWith(int port, string setting, string value)
+        {
+            string site = Path.Combine(Path.GetTempPath(), "zenvoTo-site-" + port);
+            if (Directory.Exists(site))
+            {
+                Directory.Delete(site, true);
+            }
+            Process.Start(new ProcessStartInfo("cp", "-r site " + site) { WorkingDirectory = Root, UseShellExecute = false }).WaitForExit();
+            XElement config = XElement.Load(Path.Combine(site, "Web.config"));
+            config.Descendants("add").Single(a => (string)a.Attribute("key") == setting).SetAttributeValue("value", value);
+            config.Save(Path.Combine(site, "Web.config"));
+            return StartIfClosed(port, "mono", "site/bin/ZenvoToHost.exe " + site + " " + port);
+        }
+
         static Process StartIfClosed(int port, string program, string arguments)
         {
             if (IsListening(port))
@@ -78,11 +93,11 @@ namespace zenvoTo.Tests
             }
         }
 
-        public static string Get(string pathAndQuery)
+        public static string Get(string pathAndQuery, int port = 8090)
         {
             using (WebClient client = new WebClient())
             {
-                return client.DownloadString("http://127.0.0.1:8090/" + pathAndQuery);
+                return client.DownloadString("http://127.0.0.1:" + port + "/" + pathAndQuery);
             }
         }
 

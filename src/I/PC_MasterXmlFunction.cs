@@ -126,7 +126,7 @@ public class PC_MasterXmlFunction
                     File.WriteAllText((xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml"), response.ToString());
 
                     XmlDocument temp_xml = new XmlDocument();
-                    temp_xml.Load(xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_Res"+ xmlNameSuffix  + ".xml");         
+                    temp_xml.Load(xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_res"+ xmlNameSuffix  + ".xml");         
                     XmlNode errorXmlMessage = temp_xml.SelectSingleNode("//Message");                   
                    
                     flightBookingRes =  errorXmlMessage.InnerText;
@@ -655,7 +655,7 @@ public class PC_MasterXmlFunction
                     }              
 
                     Xtr.WriteStartElement("DepartDuration");
-                    Xtr.WriteString(depJourTime.TotalHours.ToString() + "h " + depJourTime.Minutes.ToString() + "m");
+                    Xtr.WriteString(Math.Floor(depJourTime.TotalHours).ToString() + "h " + depJourTime.Minutes.ToString() + "m");
                     Xtr.WriteEndElement();
 
                     #endregion
@@ -753,7 +753,7 @@ public class PC_MasterXmlFunction
                     if (dtReturnFlight.Rows.Count > 0)
                     {
                         Xtr.WriteStartElement("ReturnDuration");
-                        Xtr.WriteString(retTime.TotalHours.ToString() + "h " + retTime.Minutes.ToString() + "m");
+                        Xtr.WriteString(Math.Floor(retTime.TotalHours).ToString() + "h " + retTime.Minutes.ToString() + "m");
                         Xtr.WriteEndElement();
                     }
 

@@ -184,7 +184,7 @@ public class PC_MasterXmlFunctionJetRadar
             {
                 System.IO.File.WriteAllText(xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml", res);
                 System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-                doc.Load(xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_Res" + xmlNameSuffix + ".xml");
+                doc.Load(xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                 System.Xml.XmlNode node = doc.SelectSingleNode("//Message");
                 flightBookingRes = node.InnerText;
             }
@@ -730,7 +730,7 @@ public class PC_MasterXmlFunctionJetRadar
                     }
 
                     xWriter.WriteStartElement("DepartDuration");
-                    xWriter.WriteString(DepSpan1.TotalHours.ToString() + "h " + DepSpan1.Minutes.ToString() + "m");
+                    xWriter.WriteString(Math.Floor(DepSpan1.TotalHours).ToString() + "h " + DepSpan1.Minutes.ToString() + "m");
                     xWriter.WriteEndElement();
 
                     string momondoRetSegmentStr = "";
@@ -823,7 +823,7 @@ public class PC_MasterXmlFunctionJetRadar
                     if (dtReturnFlight.Rows.Count > 0)
                     {
                         xWriter.WriteStartElement("ReturnDuration");
-                        xWriter.WriteString(RetSpan1.TotalHours.ToString() + "h " + RetSpan1.Minutes.ToString() + "m");
+                        xWriter.WriteString(Math.Floor(RetSpan1.TotalHours).ToString() + "h " + RetSpan1.Minutes.ToString() + "m");
                         xWriter.WriteEndElement();
                     }
                     int totSegCount = dtReturnFlight.Rows.Count;

@@ -14,6 +14,7 @@ namespace Suppliers
         static readonly Dictionary<string, Func<string, HttpListenerRequest, Reply>> handlers = new Dictionary<string, Func<string, HttpListenerRequest, Reply>>
         {
             { "/tp/", Travelport.Handle },
+            { "/pc/", Pc.Handle },
         };
 
         public static void Main(string[] args)
