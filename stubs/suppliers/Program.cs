@@ -15,6 +15,7 @@ namespace Suppliers
         {
             { "/tp/", Travelport.Handle },
             { "/pc/", Pc.Handle },
+            { "/sabre", Sabre.Handle },
         };
 
         public static void Main(string[] args)

@@ -226,7 +226,7 @@ public class Sabre_MasterXmlFunction
                                 xml.WriteString(adtTaxFee);
                                 xml.WriteEndElement();
                                 xml.WriteStartElement("AdtMiscFees");
-                                xml.WriteString(dsAdtPricingInfo.Tables["Commission"].Rows[0]["Amount"].ToString());
+                                xml.WriteString(adtMarkup.ToString());
                                 xml.WriteEndElement();
                                 totalAmount = adtMarkup * Convert.ToInt16(adt);
                             }
@@ -245,7 +245,7 @@ public class Sabre_MasterXmlFunction
                                     xml.WriteString(chdTaxFee);
                                     xml.WriteEndElement();
                                     xml.WriteStartElement("ChdMiscFees");
-                                    xml.WriteString(dsChdPricingInfo.Tables["Commission"].Rows[0]["Amount"].ToString());
+                                    xml.WriteString(chdMarkup.ToString());
                                     xml.WriteEndElement();
                                     totalAmount = totalAmount + (chdMarkup * Convert.ToInt16(chd));
                                 }
@@ -276,7 +276,7 @@ public class Sabre_MasterXmlFunction
                                     xml.WriteString(infTaxFee);
                                     xml.WriteEndElement();
                                     xml.WriteStartElement("InfMiscFees");
-                                    xml.WriteString(dsInfPricingInfo.Tables["Commission"].Rows[0]["Amount"].ToString());
+                                    xml.WriteString(infMarkup.ToString());
                                     xml.WriteEndElement();
                                     totalAmount = totalAmount + (infMarkup * Convert.ToInt16(inf));
                                 }
@@ -292,7 +292,7 @@ public class Sabre_MasterXmlFunction
                                 xml.WriteStartElement("InfMiscFees");
                                 xml.WriteEndElement();
                             }
-                            momondoTotAmt = (decimal.Parse(totalAmt) + (totalMarkup)).ToString();
+                            momondoTotAmt = (decimal.Parse(totalAmt) + (totalAmount)).ToString();
                             string TotAmount = (decimal.Parse(totalAmt) + (totalAmount)).ToString();
                             xml.WriteStartElement("TotAmount");
                             xml.WriteString(TotAmount);
@@ -390,6 +390,9 @@ public class Sabre_MasterXmlFunction
                         {
                             if (!Object.Equals(dsDepartItinerary, null))
                             {
+                                xml.WriteStartElement("AirlineCode");
+                                xml.WriteString(dsDepartItinerary.Tables["OperatingAirline"].Rows[0]["Code"].ToString());
+                                xml.WriteEndElement();
                                 xml.WriteStartElement("DepartAirlineCode");
                                 xml.WriteString(dsDepartItinerary.Tables["OperatingAirline"].Rows[0]["Code"].ToString());
                                 xml.WriteEndElement();
@@ -457,6 +460,9 @@ public class Sabre_MasterXmlFunction
                                     }
                                     xml.WriteStartElement("TravelTime");
                                     xml.WriteString(dsDepartItinerary.Tables["FlightSegment"].Rows[departpaxrow]["ElapsedTime"].ToString());
+                                    xml.WriteEndElement();
+                                    xml.WriteStartElement("Equipment");
+                                    xml.WriteString(dsDepartItinerary.Tables["Equipment"].Rows[departpaxrow]["AirEquipType"].ToString());
                                     xml.WriteEndElement();
                                     if (dsDepartItinerary.Tables["FlightSegment"].Columns.Contains("ResBookDesigCode"))
                                     {
@@ -577,6 +583,9 @@ public class Sabre_MasterXmlFunction
                                         }
                                         xml.WriteStartElement("TravelTime");
                                         xml.WriteString(dsReturnItinerary.Tables["FlightSegment"].Rows[returnpaxrow]["ElapsedTime"].ToString());
+                                        xml.WriteEndElement();
+                                        xml.WriteStartElement("Equipment");
+                                        xml.WriteString(dsReturnItinerary.Tables["Equipment"].Rows[returnpaxrow]["AirEquipType"].ToString());
                                         xml.WriteEndElement();
                                         if (dsReturnItinerary.Tables["FlightSegment"].Columns.Contains("ResBookDesigCode"))
                                         {
