@@ -72,6 +72,10 @@ CREATE TABLE PermittedCountry (Id INT AUTO_INCREMENT PRIMARY KEY, AccountNo VARC
 
 DELIMITER //
 
+-- the one-letter cabin (J, Y, F, P) of a cabin given either way (BIZ, ECO, FST, FLX as the services pass it)
+CREATE FUNCTION CabinCode(cabin VARCHAR(5)) RETURNS CHAR(1) DETERMINISTIC
+  RETURN CASE cabin WHEN 'BIZ' THEN 'J' WHEN 'ECO' THEN 'Y' WHEN 'FST' THEN 'F' WHEN 'FLX' THEN 'P' ELSE cabin END //
+
 CREATE PROCEDURE Manage_ExternalClicks_MetaService(IN mode CHAR(2), IN Id INT, IN Origin VARCHAR(5), IN Destination VARCHAR(5), IN DepartDate DATETIME,
   IN ReturnDate DATETIME, IN Adt INT, IN Chd INT, IN Inf INT, IN jType CHAR(1), IN CabinClass VARCHAR(20), IN websiteId VARCHAR(50),
   IN User_IPadress VARCHAR(50), IN UserHit VARCHAR(50))
@@ -146,7 +150,7 @@ BEGIN
   SELECT o.jType, o.AirlineCode AS `Airline Code`, o.ViaPoint, o.BookingClass, o.RetBookingClass, o.AdtFare, o.ChdFare, o.InfFare, o.PaxCondition, o.PaxCount,
     o.FareDays, o.FareDaysCondition, o.Return_TravelDateFrom, o.Return_TravelDateTo, o.AdtFare * AdtCount + o.ChdFare * ChdCount + o.InfFare * InfCount AS TotalPrice
   FROM OfflineFare o
-  WHERE o.AccountNo = AccountNo AND o.Depart = Depart AND o.Destination = Destination AND o.CabinClassCode = CabinClassCode
+  WHERE o.AccountNo = AccountNo AND o.Depart = Depart AND o.Destination = Destination AND o.CabinClassCode = CabinCode(CabinClassCode)
     AND DATE(DateFrom) BETWEEN o.DateFrom AND o.DateTo AND (o.jType = IFNULL(jType, 'O') OR o.jType = 'Z');
 END //
 
@@ -154,7 +158,7 @@ CREATE PROCEDURE GetOfflineDbFareAirlineList(IN Depart VARCHAR(5), IN Destinatio
   IN ChdCount INT, IN InfCount INT, IN AccountNo VARCHAR(50), IN jType CHAR(1), IN Type CHAR(1))
 BEGIN
   SELECT DISTINCT o.AirlineCode AS `Airline Code` FROM OfflineFare o
-  WHERE o.AccountNo = AccountNo AND o.Depart = Depart AND o.Destination = Destination AND o.CabinClassCode = CabinClassCode
+  WHERE o.AccountNo = AccountNo AND o.Depart = Depart AND o.Destination = Destination AND o.CabinClassCode = CabinCode(CabinClassCode)
     AND DATE(DateFrom) BETWEEN o.DateFrom AND o.DateTo;
 END //
 
@@ -167,7 +171,7 @@ BEGIN
     o.a_airline_0, o.a_flightNumber_0, o.a_origin_0, o.a_destination_0, o.a_departTime_0, o.a_arrivalTime_0, o.a_equipment_0, o.a_dayCount_0,
     o.a_airline_1, o.a_flightNumber_1, o.a_origin_1, o.a_destination_1, o.a_departTime_1, o.a_arrivalTime_1, o.a_equipment_1, o.a_dayCount_1
   FROM OfflineFare o
-  WHERE o.AccountNo = AccountNo AND o.Depart = Depart AND o.Destination = Destination AND o.CabinClassCode = CabinClassCode
+  WHERE o.AccountNo = AccountNo AND o.Depart = Depart AND o.Destination = Destination AND o.CabinClassCode = CabinCode(CabinClassCode)
     AND DATE(DateFrom) BETWEEN o.DateFrom AND o.DateTo AND o.jType = IFNULL(jType, 'O') AND o.d_airline_0 <> '';
 END //
 
@@ -238,3 +242,7 @@ INSERT INTO SpecialJourney (AccountNo, Origin, Destination, OutboundCabinCode, I
 
 -- American Airlines flights operated by British Airways are code shares that are not sold
 INSERT INTO AirlineCodeShare (Sa_AccountNo, airlineCode, airlineCode_codeShare) SELECT SaAccountNo, 'AA', 'BA' FROM Site;
+
+-- an offline KLM fare Amsterdam - Madrid, cheaper than the online one
+INSERT INTO OfflineFare (AccountNo, jType, Depart, Destination, DateFrom, DateTo, CabinClassCode, AirlineCode, AdtFare, ChdFare, InfFare)
+  SELECT SaAccountNo, 'O', 'AMS', 'MAD', '2020-01-01', '2099-12-31', 'Y', 'KL', 150.00, 110.00, 15.00 FROM Site;

@@ -135,6 +135,12 @@ namespace zenvoTo.Tests
             }
         }
 
+        /// <summary>The folder of an account's latest search.</summary>
+        public static string LatestSearch(string account)
+        {
+            return new DirectoryInfo(Path.Combine(Root, "site/xmlfiles", account)).GetDirectories().OrderBy(d => d.CreationTimeUtc).Last().FullName;
+        }
+
         public static string Day(int daysFromToday)
         {
             return DateTime.Today.AddDays(daysFromToday).ToString("yyyy-MM-dd");

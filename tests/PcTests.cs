@@ -48,7 +48,7 @@ namespace zenvoTo.Tests
             string search = "jetRadar.svc/api/search?from=LHR&to=CDG&date1=" + Host.Day(43);
             Assert.Equal(89.00m + 45.00m + 12.50m, Af1081(Host.Get(search + "&adults=1&children=0&infants=0&cabin=Y" + PartnerLogin)).Price);
             Assert.Equal(new[] { "AF1081 LHR-CDG", "AF1680 CDG-LHR" }, Af1081(Host.Get(search + "&date2=" + Host.Day(50) + "&adults=1&children=0&infants=0&cabin=Y" + PartnerLogin)).Flights);
-            string master = System.IO.File.ReadAllText(System.IO.Path.Combine(Host.Root, "site/xmlfiles/ZT1005", (string)Host.Scalar("SELECT UserHit FROM ExternalClicks ORDER BY Id DESC LIMIT 1"), "MasterAirDetails.xml"));
+            string master = System.IO.File.ReadAllText(System.IO.Path.Combine(Host.LatestSearch("ZT1005"), "MasterAirDetails.xml"));
             Assert.Contains("<DepartDuration>1h 15m</DepartDuration>", master);
             Assert.Contains("<ReturnDuration>1h 20m</ReturnDuration>", master);
         }

@@ -16,6 +16,7 @@ namespace Suppliers
             { "/tp/", Travelport.Handle },
             { "/pc/", Pc.Handle },
             { "/sabre", Sabre.Handle },
+            { "/vibe/", Vibe.Handle },
         };
 
         public static void Main(string[] args)

@@ -5,7 +5,7 @@ using System.Xml;
 
 /// <summary>
 /// Writes a supplier's itineraries as MasterAirDetailsPre_XX.xml, the MasterDetails/ItineraryDetails layout that CommonFilter reads.
-/// Fares are per passenger; the file holds them multiplied by the passenger counts, as the Vibe and Mystifly files do.
+/// Fares are per passenger; TotAmount is the price of all passengers.
 /// </summary>
 public static class MasterAirDetailsPre
 {
@@ -49,8 +49,8 @@ public static class MasterAirDetailsPre
                 for (int pax = 0; pax < 3; pax++)
                 {
                     bool hasPax = counts[pax] > 0;
-                    decimal baseFare = itinerary.BaseFare[pax] * counts[pax], tax = itinerary.Tax[pax] * counts[pax];
-                    totalAmount += baseFare + tax;
+                    decimal baseFare = itinerary.BaseFare[pax], tax = itinerary.Tax[pax];
+                    totalAmount += (baseFare + tax) * counts[pax];
                     writer.WriteElementString(paxTypes[pax] + "Count", hasPax ? counts[pax].ToString() : "");
                     writer.WriteElementString(paxTypes[pax] + "BaseFare", hasPax ? baseFare.ToString() : "");
                     writer.WriteElementString("Row" + paxTypes[pax] + "BaseFare", hasPax ? baseFare.ToString() : "");

@@ -109,7 +109,7 @@ public class Vibe_MasterXmlFunction
         {
             XmlDocument XmlDo = new XmlDocument();
             XmlDo.LoadXml(XMLResultres);
-            XmlDo.Save(xmlPath + "/01_VB_LowFareSearchReq_" + journeyType + "W_Res.xml");
+            XmlDo.Save(xmlPath + "/01_VB_LowFareSearchReq_" + journeyType + "W_res.xml");
 
             if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMediaMasterXml, accountNo))
             {
@@ -171,9 +171,9 @@ public class Vibe_MasterXmlFunction
                     xmlMaster.WriteStartElement("AdtCount");
                     xmlMaster.WriteString(Adt);
                     xmlMaster.WriteEndElement();
-                    basefare = decimal.Parse(dtPrice.Rows[0]["BasePrice"].ToString()) * int.Parse(Adt);
-                    taxfare = decimal.Parse(dtPrice.Rows[0]["Tax"].ToString()) * int.Parse(Adt);
-                    totfare = basefare + taxfare;
+                    basefare = decimal.Parse(dtPrice.Rows[0]["BasePrice"].ToString());
+                    taxfare = decimal.Parse(dtPrice.Rows[0]["Tax"].ToString());
+                    totfare = (basefare + taxfare) * int.Parse(Adt);
                     xmlMaster.WriteStartElement("AdtBaseFare");
                     xmlMaster.WriteString(basefare.ToString());
                     xmlMaster.WriteEndElement();
@@ -190,9 +190,9 @@ public class Vibe_MasterXmlFunction
                         basefare = 0;
                         taxfare = 0;
                         DataTable dtchd = dtPrice.AsEnumerable().Where(x => x.Field<string>("Type") == "Child").CopyToDataTable();
-                        basefare = decimal.Parse(dtchd.Rows[0]["BasePrice"].ToString()) * int.Parse(Chd);
-                        taxfare = decimal.Parse(dtchd.Rows[0]["Tax"].ToString()) * int.Parse(Chd);
-                        totfare = totfare + basefare + taxfare;
+                        basefare = decimal.Parse(dtchd.Rows[0]["BasePrice"].ToString());
+                        taxfare = decimal.Parse(dtchd.Rows[0]["Tax"].ToString());
+                        totfare = totfare + (basefare + taxfare) * int.Parse(Chd);
 
                         xmlMaster.WriteStartElement("ChdCount");
                         xmlMaster.WriteString(Chd);
@@ -228,9 +228,9 @@ public class Vibe_MasterXmlFunction
                         DataTable dtInf = dtPrice.AsEnumerable().Where(x => x.Field<string>("Type") == "Infant").CopyToDataTable();
                         basefare = 0;
                         taxfare = 0;
-                        basefare = decimal.Parse(dtInf.Rows[0]["BasePrice"].ToString()) * int.Parse(Inf);
-                        taxfare = decimal.Parse(dtInf.Rows[0]["Tax"].ToString()) * int.Parse(Inf);
-                        totfare = totfare + basefare + taxfare;
+                        basefare = decimal.Parse(dtInf.Rows[0]["BasePrice"].ToString());
+                        taxfare = decimal.Parse(dtInf.Rows[0]["Tax"].ToString());
+                        totfare = totfare + (basefare + taxfare) * int.Parse(Inf);
                         xmlMaster.WriteStartElement("InfBaseFare");
                         xmlMaster.WriteString(basefare.ToString());
                         xmlMaster.WriteEndElement();
@@ -291,7 +291,7 @@ public class Vibe_MasterXmlFunction
                     xmlMaster.WriteString(dtDepartFlight.Rows[0]["DepartureAirportCode"].ToString());
                     xmlMaster.WriteEndElement();
                     xmlMaster.WriteStartElement("DepartArrCityCode");
-                    xmlMaster.WriteString(dtDepartFlight.Rows[dtDepartFlight.Rows.Count - 1]["DestinationAirportName"].ToString());
+                    xmlMaster.WriteString(dtDepartFlight.Rows[dtDepartFlight.Rows.Count - 1]["DestinationAirportCode"].ToString());
                     xmlMaster.WriteEndElement();
                     xmlMaster.WriteStartElement("DepartDepDate");
                     xmlMaster.WriteString(dtDepartFlight.Rows[0]["DepartureTime"].ToString());
@@ -312,6 +312,7 @@ public class Vibe_MasterXmlFunction
                     layOverDepart = dtDepartFlight.Rows.Count;
                     string departlayoverimage = "";
                     depLayOverTime = 0;
+                    depLayOverMinutes = 0;
                     for (int p = 0; p < dtDepartFlight.Rows.Count; p++)
                     {
                         xmlMaster.WriteStartElement("DepartPaxRow");
@@ -480,9 +481,9 @@ public class Vibe_MasterXmlFunction
                     {
                         hours = final.Hours;
                     }
-                    int departhours = hours + depLayOverTime;
+                    int departhours = hours;
                     minutes = final.Minutes;
-                    depLayOverMinutes = minutes + depLayOverMinutes;
+                    depLayOverMinutes = minutes;
 
                     string flattypedurationSec;
 
@@ -506,6 +507,7 @@ public class Vibe_MasterXmlFunction
                     layOverDepart = dtReturnFlight.Rows.Count;
                     departlayoverimage = "";
                     depLayOverTime = 0;
+                    depLayOverMinutes = 0;
 
 
                     if (jType == "R")
@@ -685,9 +687,9 @@ public class Vibe_MasterXmlFunction
                         {
                             hours = retfinal.Hours;
                         }
-                        departhours = hours + depLayOverTime;
+                        departhours = hours;
                         minutes = retfinal.Minutes;
-                        depLayOverMinutes = minutes + depLayOverMinutes;
+                        depLayOverMinutes = minutes;
 
                         if (depLayOverMinutes >= 60)
                         {

@@ -110,7 +110,7 @@ public class CommonFilter
                         {
                             if (ConfigurationManager.AppSettings["isSameJourneyAirline"] != null && ConfigurationManager.AppSettings["isSameJourneyAirline"].ToString() == "1")
                             {
-                                if (SameJourneyAirline != dtReturnFlight.Rows[dcount]["DepartAirlineCode"].ToString())
+                                if (SameJourneyAirline != dtReturnFlight.Rows[dcount]["ReturnAirlineCode"].ToString())
                                 {
                                     isFareVisible = false;
                                 }

@@ -76,7 +76,7 @@ public class Vibe_DecompressResult
         string output = null;
         try
         {
-            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create("https://api.fareprovider.example/api/v13/" + api);
+            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["vbUrl"] + api);
             request.Accept = "application/xml";
             request.Headers.Add("requestXml", requestXML);
 
@@ -98,7 +98,7 @@ public class Vibe_DecompressResult
     public string postXMLData(string destinationUrl, string requestXml)
     {
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.fareprovider.example/api/v13/" + destinationUrl);
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["vbUrl"] + destinationUrl);
         var credentials = Convert.ToBase64String(Encoding.ASCII.GetBytes("API_USER:API_PASSWORD"));
         request.Headers.Add("Authorization", "Basic " + credentials);
         request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
