@@ -167,7 +167,7 @@ public class Mystifly_MasterXmlFunction
 
             XmlDocument xdoc = new XmlDocument();
             xdoc.LoadXml(result);
-            xdoc.Save(xmlPath + @"/01_MY_LowFareSearchReq_" + journeyType + "W_Res.xml");
+            xdoc.Save(xmlPath + @"/01_MY_LowFareSearchReq_" + journeyType + "W_res.xml");
             if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMediaMasterXml, accountNo))
             {
 
@@ -179,6 +179,10 @@ public class Mystifly_MasterXmlFunction
                 flightBookingRes = "<faultError>Server error!!</faultError>";
 
             }
+        }
+        else
+        {
+            flightBookingRes = "<faultError>No flights found!!</faultError>";
         }
 
 
@@ -224,9 +228,9 @@ public class Mystifly_MasterXmlFunction
                     Results_TW.WriteStartElement("AdtCount");
                     Results_TW.WriteString(Adt);
                     Results_TW.WriteEndElement();
-                    adtBaseFare = decimal.Parse(dtPrice.Rows[0]["BaseFare"].ToString()) * int.Parse(Adt);
-                    adtTax = (decimal.Parse(dtPrice.Rows[0]["TotalFare"].ToString()) * int.Parse(Adt)) - adtBaseFare;                  
-                    adtRowTotAmt = adtBaseFare + adtTax;
+                    adtBaseFare = decimal.Parse(dtPrice.Rows[0]["BaseFare"].ToString());
+                    adtTax = decimal.Parse(dtPrice.Rows[0]["TotalFare"].ToString()) - adtBaseFare;                  
+                    adtRowTotAmt = (adtBaseFare + adtTax) * int.Parse(Adt);
 
                     Results_TW.WriteStartElement("AdtBaseFare");
                     Results_TW.WriteString(adtBaseFare.ToString());
@@ -249,9 +253,9 @@ public class Mystifly_MasterXmlFunction
                         adtBaseFare = 0; adtTax = 0;
                         /* CHILD PRICE CALCULATION */
                         DataTable chdPrice = (from x in dtPrice.AsEnumerable() where x.Field<string>("PaxType") == "CHD" select x).CopyToDataTable();
-                        chdBaseFare = decimal.Parse(chdPrice.Rows[0]["BaseFare"].ToString()) * int.Parse(Chd);
-                        chdTax = (decimal.Parse(chdPrice.Rows[0]["TotalFare"].ToString()) * int.Parse(Chd)) - chdBaseFare;
-                        chdRowTotAmt = chdBaseFare + chdTax;
+                        chdBaseFare = decimal.Parse(chdPrice.Rows[0]["BaseFare"].ToString());
+                        chdTax = decimal.Parse(chdPrice.Rows[0]["TotalFare"].ToString()) - chdBaseFare;
+                        chdRowTotAmt = (chdBaseFare + chdTax) * int.Parse(Chd);
                         adtRowTotAmt = adtRowTotAmt + chdRowTotAmt;
 
 
@@ -296,9 +300,9 @@ public class Mystifly_MasterXmlFunction
 
                         decimal infRowTotAmt = 0, infBaseFare = 0, infTax = 0;
                         DataTable infPrice = (from x in dtPrice.AsEnumerable() where x.Field<string>("PaxType") == "INF" select x).CopyToDataTable();
-                        infBaseFare = decimal.Parse(infPrice.Rows[0]["BaseFare"].ToString()) * int.Parse(Inf);
-                        infTax = (decimal.Parse(infPrice.Rows[0]["TotalFare"].ToString()) * int.Parse(Inf)) - infBaseFare;
-                        infRowTotAmt = infBaseFare + infTax;
+                        infBaseFare = decimal.Parse(infPrice.Rows[0]["BaseFare"].ToString());
+                        infTax = decimal.Parse(infPrice.Rows[0]["TotalFare"].ToString()) - infBaseFare;
+                        infRowTotAmt = (infBaseFare + infTax) * int.Parse(Inf);
                         adtRowTotAmt = adtRowTotAmt + infRowTotAmt;
 
                         Results_TW.WriteStartElement("InfBaseFare");

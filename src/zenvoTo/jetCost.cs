@@ -193,6 +193,11 @@ namespace zenvoTo
 
                                 Mystifly_MasterXmlFunction myxy_MasterXmlFunction = new Mystifly_MasterXmlFunction();
                                 string mystiflyJourneyType = myxy_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                if (!mystiflyJourneyType.Contains("faultError"))
+                                {
+                                    CommonFilter commonFilter = new CommonFilter();
+                                    commonFilter.GetCommonFilter(DepartCode, ArrivalCode, DepartDate, ReturnDate, CabinCode, AdtCount, ChdCount, Infcount, apiTypeStr, xmlPath, userHit, accountNo);
+                                }
                             }
                             else if (apiTypeStr == "BR")
                             {
@@ -272,7 +277,7 @@ namespace zenvoTo
                             ConcatXmlString();
                             /******************************To convert xml to the provider format**********/
                             if (apiTypeStr == "VB"
-                                || apiTypeStr == "BR")
+                                || apiTypeStr == "BR" || apiTypeStr == "CB" || apiTypeStr == "MY")
                             {
                                 zenvoTo.function.metaProvider.MetaFormatter metaFormatter = new zenvoTo.function.metaProvider.MetaFormatter();
                                 string providerType = "jc";
@@ -744,6 +749,18 @@ namespace zenvoTo
             {
                 XmlDocument doc1 = new XmlDocument();
                 doc1.Load(xmlPath + "/MasterAirDetails_BR.xml");
+                temp = temp + doc1.FirstChild.NextSibling.InnerXml;
+            }
+            if (File.Exists(xmlPath + "/MasterAirDetails_CB.xml"))
+            {
+                XmlDocument doc1 = new XmlDocument();
+                doc1.Load(xmlPath + "/MasterAirDetails_CB.xml");
+                temp = temp + doc1.FirstChild.NextSibling.InnerXml;
+            }
+            if (File.Exists(xmlPath + "/MasterAirDetails_MY.xml"))
+            {
+                XmlDocument doc1 = new XmlDocument();
+                doc1.Load(xmlPath + "/MasterAirDetails_MY.xml");
                 temp = temp + doc1.FirstChild.NextSibling.InnerXml;
             }
             XmlDocument doc11 = new XmlDocument();

@@ -17,6 +17,7 @@ namespace Suppliers
             { "/pc/", Pc.Handle },
             { "/sabre", Sabre.Handle },
             { "/vibe/", Vibe.Handle },
+            { "/mystifly/", Mystifly.Handle },
         };
 
         public static void Main(string[] args)

@@ -45,7 +45,7 @@ public class MystiflyAPICall
                 }
                 else
                 {
-                    RQ.OriginDestinationInformations.Add(new OriginDestinationInformation { DepartureDateTime = DepDt, OriginLocationCode = Arrival, DestinationLocationCode = DepartCode });
+                    RQ.OriginDestinationInformations.Add(new OriginDestinationInformation { DepartureDateTime = DepDt, OriginLocationCode = DepartCode, DestinationLocationCode = Arrival });
                 }
                 TravelPreferences Preferences = new TravelPreferences { MaxStopsQuantity = "All", CabinPreference = CabinClass };
                 if (jType == "R")
@@ -98,7 +98,7 @@ public class MystiflyAPICall
         string result = string.Empty;
         try
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://restapidemo.myfarebox.com/api/" + actionType);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["myUrl"] + actionType);
             request.ContentType = "application/json-patch+json";
             request.Method = "POST";
             if (!string.IsNullOrEmpty(sessionToken))
