@@ -207,7 +207,7 @@ DELIMITER ;
 
 -- seed data
 INSERT INTO Airline VALUES ('BA', 'British Airways'), ('VS', 'Virgin Atlantic'), ('AA', 'American Airlines'), ('EK', 'Emirates'), ('AF', 'Air France'),
-  ('AI', 'Air India'), ('SQ', 'Singapore Airlines'), ('KL', 'KLM'), ('LH', 'Lufthansa'), ('IB', 'Iberia'), ('CX', 'Cathay Pacific');
+  ('AI', 'Air India'), ('SQ', 'Singapore Airlines'), ('KL', 'KLM'), ('LH', 'Lufthansa'), ('IB', 'Iberia'), ('CX', 'Cathay Pacific'), ('UA', 'United Airlines');
 
 INSERT INTO Site (SaAccountNo, SiteId, SiteUrl, CompanyName, SeAppDomain, Admin_EmailId, ContactNo, sePaymentHandlerGateway, gdsUrl, termUrl) VALUES
   ('ZT1001', 1, 'www.zenvoto.example', 'zenvoTo JetCost', 'http://127.0.0.1:8090', 'admin@zenvoto.example', '+44 20 0000 0001', 'http://127.0.0.1:8090/pay', '', ''),
@@ -240,8 +240,9 @@ INSERT INTO OfflineFare (AccountNo, jType, Depart, Destination, DateFrom, DateTo
 INSERT INTO SpecialJourney (AccountNo, Origin, Destination, OutboundCabinCode, InboundCabinCode, AirlineCode, SpecialReturnDays)
   SELECT SaAccountNo, 'LHR', 'JFK', 'Y', 'Y', 'VS', 7 FROM Site;
 
--- American Airlines flights operated by British Airways are code shares that are not sold
+-- American Airlines flights operated by British Airways and United flights operated by Lufthansa are code shares that are not sold
 INSERT INTO AirlineCodeShare (Sa_AccountNo, airlineCode, airlineCode_codeShare) SELECT SaAccountNo, 'AA', 'BA' FROM Site;
+INSERT INTO AirlineCodeShare (Sa_AccountNo, airlineCode, airlineCode_codeShare) SELECT SaAccountNo, 'UA', 'LH' FROM Site;
 
 -- an offline KLM fare Amsterdam - Madrid, cheaper than the online one
 INSERT INTO OfflineFare (AccountNo, jType, Depart, Destination, DateFrom, DateTo, CabinClassCode, AirlineCode, AdtFare, ChdFare, InfFare)

@@ -18,6 +18,7 @@ namespace Suppliers
             { "/sabre", Sabre.Handle },
             { "/vibe/", Vibe.Handle },
             { "/mystifly/", Mystifly.Handle },
+            { "/brightsun/", Brightsun.Handle },
         };
 
         public static void Main(string[] args)

@@ -86,7 +86,7 @@ public class BrightsunAPI
         string strResult = string.Empty;
         try
         {
-            HttpWebRequest webRequest = WebRequest.Create("https://api.brightsun.co.uk/api/" + actionType) as HttpWebRequest;
+            HttpWebRequest webRequest = WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["brUrl"] + actionType) as HttpWebRequest;
             webRequest.ContentType = "application/json-patch+json";
             webRequest.Method = "POST";
             if (!string.IsNullOrEmpty(sessionToken))
