@@ -19,7 +19,7 @@ namespace zenvoTo.Tests
         public void JetCostAnswersOneWayAndReturnAndDropsCodeShares()
         {
             var oneWay = Host.Offers(Host.Air("jetCost", "origin=LHR&destination=FRA&depDate=" + Host.Day(90) + "&adults=1&Class=ECO"));
-            Assert.Equal(99.00m + 52.00m + 12.50m, Lh901(Host.Air("jetCost", "origin=LHR&destination=FRA&depDate=" + Host.Day(90) + "&adults=1&Class=ECO")).Price);
+            Assert.Equal(99.00m + 52.00m + 12.50m, oneWay.First(o => o.Flights[0] == "LH901 LHR-FRA").Price);
             Assert.DoesNotContain(oneWay, o => o.Flights[0] == "UA9431 LHR-FRA");
             Offer roundTrip = Lh901(Host.Air("jetCost", "origin=LHR&destination=FRA&depDate=" + Host.Day(90) + "&retDate=" + Host.Day(97) + "&adults=3&Class=ECO"));
             Assert.Equal(new[] { "LH901 LHR-FRA", "LH920 FRA-LHR" }, roundTrip.Flights);

@@ -261,7 +261,7 @@ public class CabinetAPI
         {
             try
             {
-                var webRequest = (HttpWebRequest)WebRequest.Create("https://apihub-uat.aerticket-it.de/api/v1/" + actionType);
+                var webRequest = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["cbUrl"] + actionType);
                 webRequest.ContentType = "application/json";
                 webRequest.Accept = "application/json";
                 webRequest.Method = "POST";

@@ -19,6 +19,7 @@ namespace Suppliers
             { "/vibe/", Vibe.Handle },
             { "/mystifly/", Mystifly.Handle },
             { "/brightsun/", Brightsun.Handle },
+            { "/aerticket/", Cabinet.Handle },
         };
 
         public static void Main(string[] args)
