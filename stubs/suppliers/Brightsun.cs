@@ -24,11 +24,7 @@ namespace Suppliers
             {
                 return new Reply(200, "application/json", new JObject { ["status"] = "NoResult", ["message"] = "No flights found" }.ToString(Formatting.None));
             }
-            IEnumerable<List<Option>> itineraries = legs[0].Select(option => new List<Option> { option });
-            if (legs.Count > 1)
-            {
-                itineraries = itineraries.SelectMany(outbound => legs[1].Select(inbound => new List<Option> { outbound[0], inbound }));
-            }
+            List<List<Option>> itineraries = Schedule.Itineraries(legs);
             string[] paxTypes = { "ADT", "CHD", "INF" };
             JArray results = new JArray();
             foreach (List<Option> itinerary in itineraries)

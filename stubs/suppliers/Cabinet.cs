@@ -24,11 +24,7 @@ namespace Suppliers
             }
             else
             {
-                IEnumerable<List<Option>> itineraries = legs[0].Select(option => new List<Option> { option });
-                if (legs.Count > 1)
-                {
-                    itineraries = itineraries.SelectMany(outbound => legs[1].Select(inbound => new List<Option> { outbound[0], inbound }));
-                }
+                List<List<Option>> itineraries = Schedule.Itineraries(legs);
                 JArray fares = new JArray(itineraries.Select((itinerary, number) => new JObject
                 {
                     ["fareId"] = "CB" + number,

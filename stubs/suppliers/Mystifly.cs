@@ -33,11 +33,7 @@ namespace Suppliers
             {
                 return Json(200, new JObject { ["Success"] = false, ["Data"] = new JObject { ["Errors"] = new JArray(new JObject { ["Code"] = "ERSER021", ["Message"] = "No flights available for the requested journey" }) } });
             }
-            IEnumerable<List<Option>> itineraries = legs[0].Select(option => new List<Option> { option });
-            if (legs.Count > 1)
-            {
-                itineraries = itineraries.SelectMany(outbound => legs[1].Select(inbound => new List<Option> { outbound[0], inbound }));
-            }
+            List<List<Option>> itineraries = Schedule.Itineraries(legs);
             JArray priced = new JArray(), segments = new JArray(), fares = new JArray();
             foreach (List<Option> itinerary in itineraries)
             {

@@ -26,11 +26,7 @@ namespace Suppliers
             else
             {
                 result = new XElement("AirSearchResult");
-                IEnumerable<List<Option>> itineraries = legs[0].Select(option => new List<Option> { option });
-                if (legs.Count > 1)
-                {
-                    itineraries = itineraries.SelectMany(outbound => legs[1].Select(inbound => new List<Option> { outbound[0], inbound }));
-                }
+                List<List<Option>> itineraries = Schedule.Itineraries(legs);
                 foreach (List<Option> itinerary in itineraries)
                 {
                     Func<int, decimal> paxBase = pax => itinerary.Sum(o => o.Base(pax)), paxTax = pax => itinerary.Sum(o => o.Tax(pax));

@@ -32,11 +32,7 @@ namespace Suppliers
                 return Envelope(null, new XElement(Ota + "OTA_AirLowFareSearchRS", new XElement(Stl + "ApplicationResults", new XAttribute("status", "NotProcessed"),
                     new XElement(Stl + "Error", new XAttribute("type", "Application"), new XElement(Stl + "SystemSpecificResults", new XElement(Stl + "Message", "NO COMBINABLE FARES FOR CLASS USED"))))));
             }
-            IEnumerable<List<Option>> itineraries = legs[0].Select(option => new List<Option> { option });
-            if (legs.Count > 1)
-            {
-                itineraries = itineraries.SelectMany(outbound => legs[1].Select(inbound => new List<Option> { outbound[0], inbound }));
-            }
+            List<List<Option>> itineraries = Schedule.Itineraries(legs);
             XElement priced = new XElement(Ota + "PricedItineraries");
             foreach (List<Option> itinerary in itineraries)
             {

@@ -62,6 +62,17 @@ namespace Suppliers
                 .OrderBy(o => o.Base(Adt) + o.Tax(Adt)).ToList();
         }
 
+        /// <summary>Every combination of one option per leg: each outbound option, or each outbound and return pair, and so on.</summary>
+        public static List<List<Option>> Itineraries(List<List<Option>> legs)
+        {
+            List<List<Option>> itineraries = new List<List<Option>> { new List<Option>() };
+            foreach (List<Option> options in legs)
+            {
+                itineraries = itineraries.SelectMany(itinerary => options.Select(option => itinerary.Concat(new[] { option }).ToList())).ToList();
+            }
+            return itineraries;
+        }
+
         static IEnumerable<Segment> Departures(string from, DateTime date)
         {
             foreach (XElement flight in flights.Where(f => (string)f.Attribute("From") == from))

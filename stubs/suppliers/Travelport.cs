@@ -27,13 +27,8 @@ namespace Suppliers
                 return new Reply(500, "text/xml", new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "SOAP", Soap), new XElement(Soap + "Body", new XElement(Soap + "Fault",
                     new XElement("faultcode", "Server.Business"), new XElement("faultstring", "NO AVAILABILITY FOR THIS REQUEST")))).ToString());
             }
-            List<List<Option>> solutions = new List<List<Option>> { new List<Option>() };
-            foreach (List<Option> options in legs)
-            {
-                solutions = solutions.SelectMany(solution => options.Select(option => solution.Concat(new[] { option }).ToList())).ToList();
-            }
             int maxSolutions = (int?)search.Descendants(Air + "AirSearchModifiers").Select(m => m.Attribute("MaxSolutions")).FirstOrDefault() ?? 50;
-            solutions = solutions.OrderBy(solution => solution.Sum(o => o.Base(Schedule.Adt) + o.Tax(Schedule.Adt))).Take(maxSolutions).ToList();
+            List<List<Option>> solutions = Schedule.Itineraries(legs).OrderBy(solution => solution.Sum(o => o.Base(Schedule.Adt) + o.Tax(Schedule.Adt))).Take(maxSolutions).ToList();
             Dictionary<Tuple<Option, Segment>, string> keys = new Dictionary<Tuple<Option, Segment>, string>();
             XElement segmentList = new XElement(Air + "AirSegmentList"), detailsList = new XElement(Air + "FlightDetailsList"), fareList = new XElement(Air + "FareInfoList");
             XElement response = new XElement(Air + "LowFareSearchRsp", new XAttribute("CurrencyType", currency), detailsList, segmentList, fareList);

@@ -19,11 +19,7 @@ namespace Suppliers
             XElement response = new XElement("FlightSearchRsp");
             if (legs.All(options => options.Count > 0))
             {
-                IEnumerable<List<Option>> itineraries = legs[0].Select(option => new List<Option> { option });
-                if (legs.Count > 1)
-                {
-                    itineraries = itineraries.SelectMany(outbound => legs[1].Select(inbound => new List<Option> { outbound[0], inbound }));
-                }
+                List<List<Option>> itineraries = Schedule.Itineraries(legs);
                 int number = 0;
                 foreach (List<Option> itinerary in itineraries)
                 {
