@@ -33,6 +33,8 @@ public static class MasterAirDetailsPre
     public static void Write(string fileName, string apiType, List<Itinerary> itineraries, int adtCount, int chdCount, int infCount)
     {
         CommonFunction commonFunction = new CommonFunction();
+        Dictionary<string, string> airlines = new Dictionary<string, string>(), airports = new Dictionary<string, string>();
+        Func<string, string> airlineName = code => Cached(airlines, code, commonFunction.GetAirlineCode), airportName = code => Cached(airports, code, commonFunction.GetAirportName);
         int[] counts = { adtCount, chdCount, infCount };
         string[] paxTypes = { "Adt", "Chd", "Inf" };
         using (XmlTextWriter writer = new XmlTextWriter(fileName, null))
@@ -64,10 +66,10 @@ public static class MasterAirDetailsPre
                 writer.WriteElementString("AdtPaxType", itinerary.AdtPaxType);
                 writer.WriteElementString("AirlineCode", itinerary.Depart[0].Carrier);
                 writer.WriteElementString("DepartAirlineCode", itinerary.Depart[0].Carrier);
-                WriteLegs(writer, commonFunction, "Depart", "DepStopDurationColor", itinerary.Depart);
+                WriteLegs(writer, airlineName, airportName, "Depart", "DepStopDurationColor", itinerary.Depart);
                 if (itinerary.Return.Count > 0)
                 {
-                    WriteLegs(writer, commonFunction, "Return", "RetStopDurationColor", itinerary.Return);
+                    WriteLegs(writer, airlineName, airportName, "Return", "RetStopDurationColor", itinerary.Return);
                 }
                 writer.WriteComment("Misc Details");
                 writer.WriteStartElement("MiscDetails");
@@ -87,7 +89,7 @@ public static class MasterAirDetailsPre
                 writer.WriteElementString("FareType", "");
                 writer.WriteElementString("FareBasis", "");
                 writer.WriteEndElement();
-                writer.WriteElementString("DepartAirlineName", commonFunction.GetAirlineCode(itinerary.Depart[0].Carrier));
+                writer.WriteElementString("DepartAirlineName", airlineName(itinerary.Depart[0].Carrier));
                 writer.WriteElementString("DepartStopCount", (itinerary.Depart.Count - 1).ToString());
                 writer.WriteElementString("DepartDepCityCode", itinerary.Depart[0].Origin);
                 writer.WriteElementString("DepartArrCityCode", itinerary.Depart.Last().Destination);
@@ -102,7 +104,19 @@ public static class MasterAirDetailsPre
         }
     }
 
-    private static void WriteLegs(XmlTextWriter writer, CommonFunction commonFunction, string leg, string stopColorElement, List<Segment> segments)
+    /// <summary>A name looked up once per search: each lookup reads the database or a data file.</summary>
+    private static string Cached(Dictionary<string, string> cache, string code, Func<string, string> lookup)
+    {
+        string name;
+        if (!cache.TryGetValue(code, out name))
+        {
+            name = lookup(code);
+            cache[code] = name;
+        }
+        return name;
+    }
+
+    private static void WriteLegs(XmlTextWriter writer, Func<string, string> airlineName, Func<string, string> airportName, string leg, string stopColorElement, List<Segment> segments)
     {
         int travelMinutes = 0, layoverMinutes = 0;
         for (int j = 0; j < segments.Count; j++)
@@ -111,13 +125,13 @@ public static class MasterAirDetailsPre
             writer.WriteStartElement(leg + "PaxRow");
             writer.WriteAttributeString("Id", j.ToString());
             writer.WriteElementString(leg + "AirlineCode", segment.Carrier);
-            writer.WriteElementString(leg + "AirlineName", commonFunction.GetAirlineCode(segment.Carrier));
-            writer.WriteElementString(leg + "DepCityName", commonFunction.GetAirportName(segment.Origin));
+            writer.WriteElementString(leg + "AirlineName", airlineName(segment.Carrier));
+            writer.WriteElementString(leg + "DepCityName", airportName(segment.Origin));
             writer.WriteElementString(leg + "DepCityCode", segment.Origin);
             writer.WriteElementString(leg + "DepTime", segment.Departure.ToString("HH:mm"));
             writer.WriteElementString(leg + "DepDate", segment.Departure.ToString("ddd, dd MMM yyyy"));
             writer.WriteElementString(leg + "DepFlightno", segment.FlightNumber);
-            writer.WriteElementString(leg + "ArrCityName", commonFunction.GetAirportName(segment.Destination));
+            writer.WriteElementString(leg + "ArrCityName", airportName(segment.Destination));
             writer.WriteElementString(leg + "ArrCityCode", segment.Destination);
             writer.WriteElementString(leg + "ArrTime", segment.Arrival.ToString("HH:mm"));
             writer.WriteElementString(leg + "ArrDate", segment.Arrival.ToString("ddd, dd MMM yyyy"));
