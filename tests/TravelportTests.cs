@@ -127,6 +127,8 @@ namespace zenvoTo.Tests
             string response = Path.Combine(folder, "01_1P_LowFareSearchReq_OW_res.xml");
             File.WriteAllText(response, File.ReadAllText(response).Replace("TotalPrice=\"GBP3040.00\"", "TotalPrice=\"GBP2000.00\""));
             Assert.Equal(2000.00m + 4 * 12.50m, Ba31(Host.Air("fares", search)).Price);
+            string filtered = "origin=AMS&destination=MAD&depDate=" + Host.Day(44) + "&adults=1&Class=ECO";
+            Assert.Equal(Host.Offers(Host.Air("fares", filtered)).Select(o => o.ToString()), Host.Offers(Host.Air("fares", filtered)).Select(o => o.ToString()));
         }
     }
 }

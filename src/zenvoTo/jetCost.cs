@@ -87,6 +87,7 @@ namespace zenvoTo
                         if (checkRouteListXml())
                         {
                             xmlPath = createUserHitFolder(accountNo);
+                            userhitinsert(searchStr, userHit);
                             WriteSiteConfigXml();
                             string[] airApiStr = ConfigurationManager.AppSettings["airApi"].Split(',');
 
@@ -859,7 +860,7 @@ namespace zenvoTo
                     }
                     else
                     {
-                        exClick.jType = "R";
+                        exClick.jType = "O";
                     }
                     exClick.websiteId = ConfigurationManager.AppSettings["jetCostAccountNo"].ToString();
                     exClick.User_IPadress = GetIP();

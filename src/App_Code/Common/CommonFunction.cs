@@ -45,13 +45,13 @@ public class CommonFunction
     }
 
     /// <summary>
-    /// Copies the files of an earlier identical search into the new search's folder.
+    /// Copies the supplier requests and answers (01_*) of an earlier identical search into the new search's folder.
     /// </summary>
     public static void CopyXmlToNewUserHit(string oldUserHit, string websiteId, string newUserHit)
     {
         string accountFolder = ConfigurationManager.AppSettings["path"] + "xmlfiles/" + websiteId + "/";
         Directory.CreateDirectory(accountFolder + newUserHit);
-        foreach (string file in Directory.GetFiles(accountFolder + oldUserHit))
+        foreach (string file in Directory.GetFiles(accountFolder + oldUserHit, "01_*"))
         {
             string target = accountFolder + newUserHit + "/" + Path.GetFileName(file);
             if (!File.Exists(target))

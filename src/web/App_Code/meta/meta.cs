@@ -130,6 +130,7 @@ namespace zenvoTo
                         if (checkRouteListXml())
                         {
                             xmlPath = createUserHitFolder(accountNo);
+                            userhitinsert(searchStr, userHit);
                             string[] AirApi = ConfigurationManager.AppSettings["airApi"].Split(',');
 
                             if (apiTypeStr == "1P")

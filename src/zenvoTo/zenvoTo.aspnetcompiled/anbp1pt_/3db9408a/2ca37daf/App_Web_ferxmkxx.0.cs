@@ -105,6 +105,7 @@ namespace zenvoTo {
                             this.CabinCode = this.hashSearchDetails["Class"].ToString().ToUpper();
                             if (this.checkRouteListXml()) {
                                 this.xmlPath = this.createUserHitFolder(this.accountNo);
+                                this.userhitinsert(searchStr, this.userHit);
                                 if ((this.apiTypeStr == "1P")) {
                                     if (searchStr.Contains("retDate")) {
                                         this.journeyType = "R";
