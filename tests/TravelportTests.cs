@@ -60,6 +60,8 @@ namespace zenvoTo.Tests
             }
             XElement master = XElement.Parse(Host.Air("meta", search + "OpenApi"));
             Assert.Contains(master.Elements("ItineraryDetails"), i => (string)i.Element("TotAmount") == "772.50" && (string)i.Element("DepartAirlineCode") == "BA");
+            var roundTrips = Host.Offers(Host.Air("meta", "origin=LHR&destination=JFK&depDate=" + Host.Day(45) + "&retDate=" + Host.Day(52) + "&adults=2&children=1&Class=ECO&sup=jc"));
+            Assert.Contains(roundTrips, o => o.Flights.SequenceEqual(new[] { "BA117 LHR-JFK", "BA112 JFK-LHR" }) && o.Price == 2 * (320.00m + 95.50m + 310.00m + 102.30m + 12.50m) + 240.00m + 80.00m + 232.00m + 86.00m + 6.00m);
         }
 
         [Fact]

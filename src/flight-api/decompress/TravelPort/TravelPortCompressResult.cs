@@ -210,7 +210,7 @@ public class TravelPortCompressResult
         {
 
         }
-        if (airlineCode != "0" && airlineCode != null)
+        if (airlineCode != "0" && !string.IsNullOrEmpty(airlineCode))
         {
             bool existsAirline = false;
             if (airlineBlockList.Length > 0)
