@@ -14,7 +14,7 @@ namespace zenvoTo.Tests
         }
 
         [Fact]
-        public void FaresRefusesADepartureTomorrowAndFaresAndJetCostRecordAllowedSearches()
+        public void FaresRefusesADepartureTomorrowAndFaresJetCostAndDCheckRecordAllowedSearchesWithTheCallersAddress()
         {
             string searches = "SELECT COUNT(*) FROM ExternalClicks WHERE websiteId = 'ZT1002' AND Origin = 'MAN' AND Adt = 3";
             long before = (long)Host.Scalar(searches);
@@ -25,10 +25,14 @@ namespace zenvoTo.Tests
             Assert.Equal(before, (long)Host.Scalar(searches));
             Host.Air("fares", "origin=MAN&destination=JFK&depDate=" + Host.Day(20) + "&adults=3&Class=ECO");
             Assert.Equal(before + 1, (long)Host.Scalar(searches));
-            string jetCostSearches = "SELECT COUNT(*) FROM ExternalClicks WHERE websiteId = 'ZT1001' AND Origin = 'MAN' AND Destination = 'JFK' AND DepartDate = '" + Host.Day(21) + "' AND ReturnDate IS NULL AND Adt = 2 AND Chd = 1 AND Inf = 0 AND jType = 'O'";
+            string jetCostSearches = "SELECT COUNT(*) FROM ExternalClicks WHERE websiteId = 'ZT1001' AND Origin = 'MAN' AND Destination = 'JFK' AND DepartDate = '" + Host.Day(21) + "' AND ReturnDate IS NULL AND Adt = 2 AND Chd = 1 AND Inf = 0 AND jType = 'O' AND User_IPadress = '127.0.0.1'";
             before = (long)Host.Scalar(jetCostSearches);
             Host.Air("jetCost", "origin=MAN&destination=JFK&depDate=" + Host.Day(21) + "&adults=2&children=1&Class=ECO");
             Assert.Equal(before + 1, (long)Host.Scalar(jetCostSearches));
+            string dCheckSearches = "SELECT COUNT(*) FROM ExternalClicks WHERE Origin = 'MAN' AND DepartDate = '" + Host.Day(22) + "' AND Adt = 3 AND User_IPadress = '127.0.0.1'";
+            before = (long)Host.Scalar(dCheckSearches);
+            Host.Air("dCheck", "origin=MAN&destination=JFK&depDate=" + Host.Day(22) + "&adults=3&Class=ECO");
+            Assert.Equal(before + 1, (long)Host.Scalar(dCheckSearches));
         }
 
         [Fact]

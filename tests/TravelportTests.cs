@@ -69,6 +69,7 @@ namespace zenvoTo.Tests
         {
             string search = "jetRadar.svc/api/search?from=LHR&to=HKG&date1=" + Host.Day(33);
             Assert.Equal(772.50m, Ba31(Host.Get(search + "&adults=1&children=0&infants=0&cabin=Y" + PartnerLogin)).Price);
+            Assert.Equal(772.50m, Ba31(Host.Get(search + "&adults=1&cabin=Y" + PartnerLogin)).Price);
             Offer roundTrip = Ba31(Host.Get(search + "&date2=" + Host.Day(40) + "&adults=1&children=0&infants=0&cabin=Y" + PartnerLogin));
             Assert.Equal(new[] { "BA31 LHR-HKG", "BA32 HKG-LHR" }, roundTrip.Flights);
         }
@@ -79,7 +80,7 @@ namespace zenvoTo.Tests
             string legs = "from=LHR&to=JFK&date1=" + Host.Day(34) + "&from2=JFK&to2=LHR&date2=" + Host.Day(38);
             Offer twoLegs = Host.Offers(Host.Get("MultiCity.svc/api/search?" + legs + "&adults=1&children=0&infants=0&cabin=Y" + PartnerLogin)).First(o => o.Flights.SequenceEqual(new[] { "BA117 LHR-JFK", "BA112 JFK-LHR" }));
             Assert.Equal(320.00m + 95.50m + 310.00m + 102.30m + 12.50m, twoLegs.Price);
-            Offer handedOver = Host.Offers(Host.Get("jetRadar.svc/api/search?" + legs + "&adults=2&children=0&infants=0&cabin=Y" + PartnerLogin)).First(o => o.Flights.SequenceEqual(twoLegs.Flights));
+            Offer handedOver = Host.Offers(Host.Get("jetRadar.svc/api/search?" + legs + "&adults=2&cabin=Y" + PartnerLogin)).First(o => o.Flights.SequenceEqual(twoLegs.Flights));
             Assert.Equal(2 * twoLegs.Price, handedOver.Price);
             string threeLegSearch = "from=LHR&to=JFK&date1=" + Host.Day(34) + "&from2=JFK&to2=LHR&date2=" + Host.Day(39) + "&from3=LHR&to3=DXB&date3=" + Host.Day(42);
             Offer threeLegs = Host.Offers(Host.Get("MultiCity.svc/api/search?" + threeLegSearch + "&adults=1&children=0&infants=0&cabin=Y" + PartnerLogin))

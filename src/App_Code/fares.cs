@@ -845,7 +845,7 @@ namespace zenvoTo
             string ip = "";
             try
             {
-                ip = Convert.ToString(System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList[1]);
+                ip = HttpContext.Current.Request.UserHostAddress;
             }
             catch (Exception ex)
             {

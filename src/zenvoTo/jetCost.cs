@@ -323,6 +323,10 @@ namespace zenvoTo
             string unitString = DateTime.Now.DayOfYear.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Millisecond.ToString();
             userHit = HttpContext.Current.Session.SessionID.ToString() + unitString.ToString();
             xmlPath = ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/" + accountNo + "/" + userHit;
+            if (!Path.GetFullPath(xmlPath).StartsWith(Path.GetFullPath(ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/"), StringComparison.OrdinalIgnoreCase))
+            {
+                throw new ArgumentException("Account number is not a folder name: " + accountNo);
+            }
             if (!Directory.Exists(ConfigurationManager.AppSettings["path"].ToString() + xmlPath))
             {
                 Directory.CreateDirectory(xmlPath);
@@ -891,7 +895,7 @@ namespace zenvoTo
             string ip = "";
             try
             {
-                ip = Convert.ToString(System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList[1]);
+                ip = HttpContext.Current.Request.UserHostAddress;
             }
             catch (Exception e)
             {

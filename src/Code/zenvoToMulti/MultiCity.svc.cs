@@ -84,7 +84,7 @@ namespace zenvoTo
                         ArrivalCode = hashSearchDetails["to"].ToString();
                         DepartDate = (DateTime.Parse(hashSearchDetails["date1"].ToString())).ToString("yyyy-MM-dd");
                         AdtCount = hashSearchDetails["adults"].ToString();
-                        if (searchStr.Contains("children"))
+                        if (!string.IsNullOrEmpty(Convert.ToString(hashSearchDetails["children"])))
                         {
                             ChdCount = hashSearchDetails["children"].ToString();
                         }
@@ -92,7 +92,7 @@ namespace zenvoTo
                         {
                             ChdCount = "0";
                         }
-                        if (searchStr.Contains("infants"))
+                        if (!string.IsNullOrEmpty(Convert.ToString(hashSearchDetails["infants"])))
                         {
                             Infcount = hashSearchDetails["infants"].ToString();
                         }
@@ -464,7 +464,7 @@ namespace zenvoTo
                     externalClick.Destination = hashExternalDetails["to"].ToString();
                     externalClick.DepartDate = DateTime.Parse(hashExternalDetails["date1"].ToString());
                     externalClick.Adt = int.Parse(hashExternalDetails["adults"].ToString());
-                    if (searchStr.Contains("children"))
+                    if (!string.IsNullOrEmpty(Convert.ToString(hashExternalDetails["children"])))
                     {
                         externalClick.Chd = int.Parse(hashExternalDetails["children"].ToString());
                     }
@@ -472,7 +472,7 @@ namespace zenvoTo
                     {
                         externalClick.Chd = 0;
                     }
-                    if (searchStr.Contains("infants"))
+                    if (!string.IsNullOrEmpty(Convert.ToString(hashExternalDetails["infants"])))
                     {
                         externalClick.Inf = int.Parse(hashExternalDetails["infants"].ToString());
                     }
@@ -519,7 +519,7 @@ namespace zenvoTo
             string IP = "";
             try
             {
-                IP = Convert.ToString(System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList[1]);
+                IP = System.Web.HttpContext.Current.Request.UserHostAddress;
             }
             catch (Exception)
             {

@@ -83,7 +83,7 @@ namespace zenvoTo
                             DepartDate = DateTime.Parse(hashSearchDetails["date1"].ToString()).ToString("yyyy-MM-dd");
 
                             AdtCount = hashSearchDetails["adults"].ToString();
-                            if (searchStr.Contains("children"))
+                            if (!string.IsNullOrEmpty(Convert.ToString(hashSearchDetails["children"])))
                             {
                                 ChdCount = hashSearchDetails["children"].ToString();
                             }
@@ -91,7 +91,7 @@ namespace zenvoTo
                             {
                                 ChdCount = "0";
                             }
-                            if (searchStr.Contains("infants"))
+                            if (!string.IsNullOrEmpty(Convert.ToString(hashSearchDetails["infants"])))
                             {
                                 Infcount = hashSearchDetails["infants"].ToString();
                             }
@@ -803,7 +803,7 @@ namespace zenvoTo
                     external.Destination = hashExternalDetails["to"].ToString();
                     external.DepartDate = DateTime.Parse(hashExternalDetails["date1"].ToString());
                     external.Adt = int.Parse(hashExternalDetails["adults"].ToString());
-                    if (searchStr.Contains("children"))
+                    if (!string.IsNullOrEmpty(Convert.ToString(hashExternalDetails["children"])))
                     {
                         external.Chd = int.Parse(hashExternalDetails["children"].ToString());
                     }
@@ -811,7 +811,7 @@ namespace zenvoTo
                     {
                         external.Chd = 0;
                     }
-                    if (searchStr.Contains("infants"))
+                    if (!string.IsNullOrEmpty(Convert.ToString(hashExternalDetails["infants"])))
                     {
                         external.Inf = int.Parse(hashExternalDetails["infants"].ToString());
                     }
@@ -861,7 +861,7 @@ namespace zenvoTo
             try
             {
 
-                VisitorsIPAddr = System.Convert.ToString(Dns.GetHostEntry(Dns.GetHostName()).AddressList[1]);
+                VisitorsIPAddr = HttpContext.Current.Request.UserHostAddress;
             }
             catch (Exception ex)
             {

@@ -36,6 +36,7 @@ public class CommonFilter
 
     public void GetCommonFilter(string departCode, string arrivalCode, string departDt, string returnDt, string cabinCode, string Adt, string Chd, string Inf, string apiType, string xmlPath, string userHit, string accountNo)
     {
+        XmlTextWriter objXmlWriterCb = null;
         try
         {
             countryStr = markup_function.getCountryName(arrivalCode);
@@ -69,7 +70,7 @@ public class CommonFilter
 
                 dtAirlineCodeShare = markuphelper.GetAirlineCodeShare(accountNo, departCode, arrivalCode);
 
-                XmlTextWriter objXmlWriterCb = new XmlTextWriter(xmlPath + "/MasterAirDetails_" + apiType + ".xml", null);
+                objXmlWriterCb = new XmlTextWriter(xmlPath + "/MasterAirDetails_" + apiType + ".xml", null);
                 objXmlWriterCb.Formatting = System.Xml.Formatting.Indented;
                 objXmlWriterCb.WriteStartDocument();
                 objXmlWriterCb.WriteStartElement("MasterDetails");
@@ -642,6 +643,10 @@ public class CommonFilter
         catch (Exception ex)
         {
             exception.WriteAPIError(ex.StackTrace);
+            if (objXmlWriterCb != null)
+            {
+                objXmlWriterCb.Close();
+            }
         }
 
     }

@@ -17,6 +17,7 @@ namespace zenvoTo.function.metaProvider
         private string xmlPath;        
         private string finalStr = "";
         DataSet dsMasterXml = new DataSet();
+        ExceptionHandler exceptionHandler = new ExceptionHandler();
         DataTable dtItineraryDetails = new DataTable();
         Encrypt encrypt = new Encrypt();
         private string cabinClassStr;
@@ -64,10 +65,15 @@ namespace zenvoTo.function.metaProvider
                 {
                     return finalStr;
                 }
+                // no master file, or one without itineraries, means the supplier offered nothing: the answer is empty
+                if (!File.Exists(masterXmlFile))
+                {
+                    return finalStr;
+                }
 
                 this.dsMasterXml.ReadXml(masterXmlFile);
 
-                if (!Object.Equals(this.dsMasterXml, null))
+                if (!Object.Equals(this.dsMasterXml, null) && this.dsMasterXml.Tables.Contains("ItineraryDetails"))
                 {
                     dtItineraryDetails = dsMasterXml.Tables["ItineraryDetails"];
 
@@ -187,7 +193,10 @@ namespace zenvoTo.function.metaProvider
                 }
             }
             catch (Exception ex)
-            { }
+            {
+                exceptionHandler.WriteApplicationError(ex.StackTrace);
+                finalStr = (provider == "wego" || provider == "json") ? "{\"faultError\":\"Server error!!\"}" : "<faultError>Server error!!</faultError>";
+            }
             return finalStr;
         }
 

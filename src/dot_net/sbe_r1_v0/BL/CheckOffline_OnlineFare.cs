@@ -244,8 +244,12 @@ public class CheckOffline_OnlineFare
                             }
 
                         }
-                        dataset = new DataSet();
-                        dataset.ReadXml(xmlPath + "/01_1P_LowFareSearchReq_RW_Res_" + airlineCodes + ".xml");
+                        dataset = null;
+                        if (File.Exists(xmlPath + "/01_1P_LowFareSearchReq_RW_Res_" + airlineCodes + ".xml"))
+                        {
+                            dataset = new DataSet();
+                            dataset.ReadXml(xmlPath + "/01_1P_LowFareSearchReq_RW_Res_" + airlineCodes + ".xml");
+                        }
                         if (!Equals(dataset, null))
                         {
                             dtGDSReturnData = new DataTable();
@@ -386,7 +390,7 @@ public class CheckOffline_OnlineFare
                                 chdFare = decimal.Parse(offlineFareSelect["ChdFare"].ToString());
                                 infFare = decimal.Parse(offlineFareSelect["InfFare"].ToString());
                                 var dtRowFilter = results.FirstOrDefault();
-                                if (decimal.Parse(dtRowFilter["totAmount"].ToString()) < (adtfare + chdFare + infFare))
+                                if (decimal.Parse(dtRowFilter["totAmount"].ToString()) < (adtfare * int.Parse(adt) + chdFare * int.Parse(chd) + infFare * int.Parse(inf)))
                                 {
 
                                     adtfare = decimal.Parse(dtRowFilter["AdtFare"].ToString());

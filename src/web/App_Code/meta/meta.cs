@@ -292,6 +292,10 @@ namespace zenvoTo
             string randomNo = DateTime.Now.DayOfYear.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Millisecond.ToString();
             userHit = HttpContext.Current.Session.SessionID.ToString() + randomNo.ToString();
             xmlPath = ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/" + accountNo + "/" + userHit;
+            if (!Path.GetFullPath(xmlPath).StartsWith(Path.GetFullPath(ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/"), StringComparison.OrdinalIgnoreCase))
+            {
+                throw new ArgumentException("Account number is not a folder name: " + accountNo);
+            }
             if (!(System.IO.Directory.Exists(ConfigurationManager.AppSettings["path"].ToString() + xmlPath)))
             {
                 System.IO.Directory.CreateDirectory(xmlPath);
@@ -693,7 +697,7 @@ namespace zenvoTo
             string clientIPAddress = "";
             try
             {
-                clientIPAddress = Convert.ToString(Dns.GetHostEntry(Dns.GetHostName()).AddressList[1]);
+                clientIPAddress = HttpContext.Current.Request.UserHostAddress;
             }
             catch (Exception ex)
             {
@@ -829,9 +833,8 @@ namespace zenvoTo
                                     xw1.WriteStartElement("APICode");
                                     xw1.WriteString(sitedt.Rows[getVal]["APICode"].ToString());
                                     xw1.WriteEndElement();
-
+                                    xw1.WriteEndElement();
                                 }
-                                xw1.WriteEndElement();
                             }
                             xw1.WriteStartElement("sePaymentHandlerGateway");
                             xw1.WriteString(sitedt.Rows[0]["sePaymentHandlerGateway"].ToString() + "/");

@@ -549,7 +549,7 @@ namespace zenvoTo {
         private string GetIP() {
             string strIP = "";
             try {
-                strIP = Convert.ToString(System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList[1]);
+                strIP = HttpContext.Current.Request.UserHostAddress;
             }
             catch (Exception) {
                 strIP = "";
