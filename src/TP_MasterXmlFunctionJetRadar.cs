@@ -281,6 +281,7 @@ public class TP_MasterXmlFunctionJetRadar
     }
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        XmlTextWriter xw = null;
         try
         {
             dataset = new DataSet();
@@ -317,7 +318,7 @@ public class TP_MasterXmlFunctionJetRadar
                     dtPricingSolutionClone.ImportRow(dr);
                 }
                 dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
-                XmlTextWriter xw = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                xw = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 xw.Formatting = System.Xml.Formatting.Indented;
                 xw.WriteStartDocument();
                 xw.WriteStartElement("MasterDetails");
@@ -411,18 +412,18 @@ public class TP_MasterXmlFunctionJetRadar
                     {
                         double depHr = (double)depTravelTime / 60;
                         depHours = decimal.Parse(Math.Truncate(depHr).ToString());
-                        depMints = Math.Floor((decimal.Parse(depHr.ToString()) - depHours) * 60);
+                        depMints = Math.Round((decimal.Parse(depHr.ToString()) - depHours) * 60);
                     }
                     depTravelTime = 0;
                     if (retTravelTime > 0)
                     {
                         double retHr = (double)retTravelTime / 60;
                         retHours = decimal.Parse(Math.Truncate(retHr).ToString());
-                        retMints = Math.Floor((decimal.Parse(retHr.ToString()) - retHours) * 60);
+                        retMints = Math.Round((decimal.Parse(retHr.ToString()) - retHours) * 60);
                     }
                     retTravelTime = 0;
-                    hrsMints = Convert.ToDecimal(depHours.ToString() + "." + depMints.ToString());
-                    finalTime = Convert.ToDecimal(retHours.ToString() + "." + retMints.ToString());
+                    hrsMints = Convert.ToDecimal(depHours.ToString() + "." + depMints.ToString("00"));
+                    finalTime = Convert.ToDecimal(retHours.ToString() + "." + retMints.ToString("00"));
                     int depSegCount = dtDepartFlight.Rows.Count - 1;
                     int retSegCount = dtReturnFlight.Rows.Count - 1;
                     decimal momondoDepSegmentAmt = 0;
@@ -753,7 +754,7 @@ public class TP_MasterXmlFunctionJetRadar
                     {
                         double hr = (double)depTravelTime / 60;
                         decimal hours = Math.Truncate(decimal.Parse(hr.ToString()));
-                        decimal mints = Math.Floor((decimal.Parse(hr.ToString()) - hours) * 60);
+                        decimal mints = Math.Round((decimal.Parse(hr.ToString()) - hours) * 60);
                         xw.WriteStartElement("DepartDuration");
                         xw.WriteString(hours.ToString() + "h " + mints.ToString() + "m");
                         xw.WriteEndElement();
@@ -848,7 +849,7 @@ public class TP_MasterXmlFunctionJetRadar
                         {
                             double hr = (double)retTravelTime / 60;
                             decimal hours = Math.Truncate(decimal.Parse(hr.ToString()));
-                            decimal mints = Math.Floor((decimal.Parse(hr.ToString()) - hours) * 60);
+                            decimal mints = Math.Round((decimal.Parse(hr.ToString()) - hours) * 60);
                             xw.WriteStartElement("ReturnDuration");
                             xw.WriteString(hours.ToString() + "h " + mints.ToString() + "m");
                             xw.WriteEndElement();
@@ -1007,6 +1008,10 @@ public class TP_MasterXmlFunctionJetRadar
         }
         catch (Exception ex)
         {
+            if (xw != null)
+            {
+                xw.Close();
+            }
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
             momondoFinalMaster = "";
             return false;

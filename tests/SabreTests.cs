@@ -19,6 +19,7 @@ namespace zenvoTo.Tests
         public void JetCostAnswersOneWayAndReturnByPassengers()
         {
             Assert.Equal(380.00m + 110.00m + 12.50m, Ai130(Host.Air("jetCost", "origin=LHR&destination=BOM&depDate=" + Host.Day(50) + "&adults=1&Class=ECO")).Price);
+            Assert.Contains("<FareCalculation>LHR AI BOM END</FareCalculation>", File.ReadAllText(Path.Combine(Host.LatestSearch("ZT1001"), "MasterAirDetails_SB.xml")));
             Offer roundTrip = Ai130(Host.Air("jetCost", "origin=LHR&destination=BOM&depDate=" + Host.Day(50) + "&retDate=" + Host.Day(57) + "&adults=2&Class=ECO"));
             Assert.Equal(new[] { "AI130 LHR-BOM", "AI131 BOM-LHR" }, roundTrip.Flights);
             Assert.Equal(2 * (380.00m + 110.00m + 370.00m + 108.00m + 12.50m), roundTrip.Price);

@@ -72,6 +72,8 @@ namespace zenvoTo.Tests
             Assert.Equal(772.50m, Ba31(Host.Get(search + "&adults=1&cabin=Y" + PartnerLogin)).Price);
             Offer roundTrip = Ba31(Host.Get(search + "&date2=" + Host.Day(40) + "&adults=1&children=0&infants=0&cabin=Y" + PartnerLogin));
             Assert.Equal(new[] { "BA31 LHR-HKG", "BA32 HKG-LHR" }, roundTrip.Flights);
+            Host.Get("jetRadar.svc/api/search?from=LHR&to=HKG&date1=" + Host.Day(46) + "&adults=1&children=0&infants=0&cabin=Y&partner=jetradar&password=jr-secret&currency=EUR");
+            Assert.Contains("TotalPrice=\"EUR", File.ReadAllText(Path.Combine(Host.LatestSearch("ZT1005"), "01_1P_LowFareSearchReq_OW_res.xml")));
         }
 
         [Fact]

@@ -176,10 +176,10 @@ public class PC_MasterXmlFunction
     /*call traveport master response*/
     bool getMasterAirDetails(string Adt, string Chd, string Inf,string jType,string xmlPath,out string momondoFinalMaster,string marketingMediaMasterXmlGet,string accountNo)
     {
+        XmlTextWriter Xtr = null;
         try
         {
             dataset = new DataSet();
-            XmlTextWriter Xtr;
             momondoFinalMaster = "";
             dataset.ReadXml(xmlPath + "/01_PC_LowFareSearchReq_" + jType + "W_res" + xmlNameSuffix + ".xml");
             if (!object.Equals(dataset, null))
@@ -209,7 +209,10 @@ public class PC_MasterXmlFunction
                     decimal fareType = 0;
 
                     string Itinerary_Id = dataset.Tables["Itinerary"].Rows[j]["Itinerary_Id"].ToString();
-                    BindFlightDetails(Itinerary_Id);
+                    if (!BindFlightDetails(Itinerary_Id))
+                    {
+                        continue;
+                    }
 
                     Int32 numberOfStops = dtDepartFlight.Rows.Count - 1;
                     string marketingCarrier = dtDepartFlight.Rows[0]["AirV"].ToString();
@@ -306,8 +309,8 @@ public class PC_MasterXmlFunction
                     retHour = Math.Floor(decimal.Parse(retTime.TotalHours.ToString()));
                     retMin = Math.Floor(decimal.Parse(retTime.Minutes.ToString()));
                     retTravelTime = 0;
-                    decimal depJourneyTime = Convert.ToDecimal(depHour.ToString() + "." + depMin.ToString());
-                    decimal retJourneyTime = Convert.ToDecimal(retHour.ToString() + "." + retMin.ToString());
+                    decimal depJourneyTime = Convert.ToDecimal(depHour.ToString() + "." + depMin.ToString("00"));
+                    decimal retJourneyTime = Convert.ToDecimal(retHour.ToString() + "." + retMin.ToString("00"));
 
                     string cabinClass = null;
                     int depJourney = dtDepartFlight.Rows.Count - 1;
@@ -902,6 +905,10 @@ public class PC_MasterXmlFunction
         }
         catch (Exception ex)
         {
+            if (Xtr != null)
+            {
+                Xtr.Close();
+            }
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
             momondoFinalMaster = "";
             return false;
@@ -911,7 +918,7 @@ public class PC_MasterXmlFunction
 
 
     #region xml binding functions
-    private void BindFlightDetails(string AirPriceSolId)
+    private bool BindFlightDetails(string AirPriceSolId)
     {
         try
         {
@@ -977,11 +984,12 @@ public class PC_MasterXmlFunction
             this.dtNewFareRuleKeyInfo = dataset.Tables["FareBasiCode"].AsEnumerable()
              .Where(r => r.Field<int>("FareBasisCodes_Id") == airPriceSolId)
              .CopyToDataTable();
-
+            return true;
         }
         catch (Exception ex)
         {
             exceptionHandler.WriteApplicationError(ex.StackTrace);
+            return false;
         }
     }
 
@@ -1100,6 +1108,10 @@ public class PC_MasterXmlFunction
                         if (LeastFaredAirlineVal.Any())
                         {
                             dt = LeastFaredAirlineVal.CopyToDataTable();
+                        }
+                        else
+                        {
+                            dt = new DataTable();
                         }
 
                         if (dt.Rows.Count > 0)

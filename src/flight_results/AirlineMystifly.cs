@@ -512,7 +512,7 @@ public class Mystifly_MasterXmlFunction
                         {
                             double i_ = depLayOverMinutes / 60.0;
                             decimal i__ = decimal.Parse(Math.Truncate(i_).ToString());
-                            minute_ = Math.Round(Math.Floor((decimal.Parse(i_.ToString()) - i__) * 60), 2).ToString();
+                            minute_ = Math.Round((decimal.Parse(i_.ToString()) - i__) * 60).ToString();
                             depLayOverTime = int.Parse(i__.ToString()) + depLayOverTime;
                         }
                         else
@@ -560,7 +560,7 @@ public class Mystifly_MasterXmlFunction
                     {
                         double d_ = depTravelTime / 60.0;
                         decimal d__ = decimal.Parse(Math.Truncate(d_).ToString());
-                        decimal min_ = Math.Floor((decimal.Parse(d_.ToString()) - d__) * 60);
+                        decimal min_ = Math.Round((decimal.Parse(d_.ToString()) - d__) * 60);
                         Results_TW.WriteStartElement("DepartDuration");
                         Results_TW.WriteString(d__.ToString() + "h " + min_.ToString() + "m");
                         Results_TW.WriteEndElement();
@@ -723,7 +723,7 @@ public class Mystifly_MasterXmlFunction
                             {
                                 double i_ = depLayOverMinutes / 60.0;
                                 decimal i__ = decimal.Parse(Math.Truncate(i_).ToString());
-                                minute_ = Math.Round(Math.Floor((decimal.Parse(i_.ToString()) - i__) * 60), 2).ToString();
+                                minute_ = Math.Round((decimal.Parse(i_.ToString()) - i__) * 60).ToString();
                                 depLayOverTime = int.Parse(i__.ToString()) + depLayOverTime;
                             }
                             else
@@ -771,7 +771,7 @@ public class Mystifly_MasterXmlFunction
                         {
                             double d_ = depTravelTime / 60.0;
                             decimal d__ = decimal.Parse(Math.Truncate(d_).ToString());
-                            decimal min_ = Math.Floor((decimal.Parse(d_.ToString()) - d__) * 60);
+                            decimal min_ = Math.Round((decimal.Parse(d_.ToString()) - d__) * 60);
                             Results_TW.WriteStartElement("ReturnDuration");
                             Results_TW.WriteString(d__.ToString() + "h " + min_.ToString() + "m");
                             Results_TW.WriteEndElement();

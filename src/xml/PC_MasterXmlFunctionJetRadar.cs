@@ -239,6 +239,7 @@ public class PC_MasterXmlFunctionJetRadar
     /// <returns></returns>
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        System.Xml.XmlTextWriter xWriter = null;
         try
         {
             dataset = new DataSet();
@@ -250,7 +251,7 @@ public class PC_MasterXmlFunctionJetRadar
                 dtItinerary = dataset.Tables["Itinerary"];
                 dtSector = dataset.Tables["Sector"];
 
-                System.Xml.XmlTextWriter xWriter = new System.Xml.XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                xWriter = new System.Xml.XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 xWriter.Formatting = System.Xml.Formatting.Indented;
                 xWriter.WriteStartDocument();
                 xWriter.WriteStartElement("MasterDetails");
@@ -277,7 +278,10 @@ public class PC_MasterXmlFunctionJetRadar
                     decimal finalMarkupTotConverted = 0;
 
                     string itineraryId = dataset.Tables["Itinerary"].Rows[itrCnt]["Itinerary_Id"].ToString();
-                    BindFlightDetails(itineraryId);
+                    if (!BindFlightDetails(itineraryId))
+                    {
+                        continue;
+                    }
 
                     string flightCnt = (dtDepartFlight.Rows.Count - 1).ToString();
                     string airlineCode = dtDepartFlight.Rows[0]["AirV"].ToString();
@@ -376,9 +380,9 @@ public class PC_MasterXmlFunctionJetRadar
                     retTravelTime = 0;
 
                     //total time for departure
-                    depTravelTimeStr = Convert.ToDecimal(hrs.ToString() + "." + mins.ToString());
+                    depTravelTimeStr = Convert.ToDecimal(hrs.ToString() + "." + mins.ToString("00"));
                     //total time for return
-                    retTravelTimeStr = Convert.ToDecimal(hrsRet1.ToString() + "." + minsRet1.ToString());
+                    retTravelTimeStr = Convert.ToDecimal(hrsRet1.ToString() + "." + minsRet1.ToString("00"));
 
                     string classRetCodeUp = null;
 
@@ -965,6 +969,10 @@ public class PC_MasterXmlFunctionJetRadar
         }
         catch (Exception exLoop)
         {
+            if (xWriter != null)
+            {
+                xWriter.Close();
+            }
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + exLoop.StackTrace);
             momondoFinalMaster = "";
             return false;
@@ -975,7 +983,7 @@ public class PC_MasterXmlFunctionJetRadar
     /// It filters data from dataset usng query on base of itineraryId(AirPriceSolId/itineraryId)
     /// </summary>
     /// <param name="AirPriceSolId">string AirPriceSolId</param>
-    private void BindFlightDetails(string AirPriceSolId)
+    private bool BindFlightDetails(string AirPriceSolId)
     {
         int airPriceSolId;
         try
@@ -1003,10 +1011,12 @@ public class PC_MasterXmlFunctionJetRadar
                 dtRetArriveSector = dataset.Tables["Arrival"].AsEnumerable().Where(dep => dtReturnFlight.AsEnumerable().Any(f => f.Field<int?>("Sector_Id") == dep.Field<int?>("Sector_Id"))).CopyToDataTable();
             }
             dtNewFareRuleKeyInfo = dataset.Tables["FareBasiCode"].AsEnumerable().Where(r => r.Field<int>("FareBasisCodes_Id") == airPriceSolId).CopyToDataTable();
+            return true;
         }
         catch (Exception ex)
         {
             exceptionHandler.WriteApplicationError(ex.StackTrace);
+            return false;
         }
     }
 
@@ -1032,7 +1042,7 @@ public class PC_MasterXmlFunctionJetRadar
 
         if (marketingMediaXmlfunc.ToString() == "IM")
         {
-            momondoMasterXmlStr = momondoMasterXmlStr + "<variant><img>" + System.Configuration.ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><url>" + landingUrlStr + "</url><seats></seats><isCharter>false</isCharter><commission>0</commission><segment>" + momondoDepSegmentStr + "</segment></variant>";
+            momondoMasterXmlStr = momondoMasterXmlStr + "<variant><img>" + System.Configuration.ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><url>" + landingUrlStr + "</url><seats></seats><isCharter>false</isCharter><commission>0</commission><segment>" + momondoDepSegmentStr + "</segment>";
         }
         else
         {

@@ -275,6 +275,7 @@ public class TP_MasterXmlFunction
     /** getMasterAirDetails Function for get Masterxml Flight Details **/
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet,string accountNo)
     {
+        XmlTextWriter xtw = null;
         try
         {
             dataset = new DataSet();
@@ -320,7 +321,7 @@ public class TP_MasterXmlFunction
 
                 dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
 
-                XmlTextWriter xtw = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                xtw = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 xtw.Formatting = System.Xml.Formatting.Indented;
                 xtw.WriteStartDocument();
                 xtw.WriteStartElement("MasterDetails");
@@ -412,18 +413,18 @@ public class TP_MasterXmlFunction
                         {
                             double depTravelTimeTemp = (int.Parse(depTravelTime.ToString()) / double.Parse("60"));
                             depTravelHr = decimal.Parse(Math.Truncate(depTravelTimeTemp).ToString());
-                            depTravelMin = Math.Floor((decimal.Parse(depTravelTimeTemp.ToString()) - depTravelHr) * decimal.Parse("60"));
+                            depTravelMin = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - depTravelHr) * decimal.Parse("60"));
                         }
                         depTravelTime = 0;
                         if (retTravelTime > 0)
                         {
                             double depTravelTimeTemp = (int.Parse(retTravelTime.ToString()) / double.Parse("60"));
                             returnTravelHr = decimal.Parse(Math.Truncate(depTravelTimeTemp).ToString());
-                            returnTravelMin = Math.Floor((decimal.Parse(depTravelTimeTemp.ToString()) - returnTravelHr) * decimal.Parse("60"));
+                            returnTravelMin = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - returnTravelHr) * decimal.Parse("60"));
                         }
                         retTravelTime = 0;
-                        depTravelTimeStr = Convert.ToDecimal(depTravelHr.ToString() + "." + depTravelMin.ToString());
-                        retTravelTimeStr = Convert.ToDecimal(returnTravelHr.ToString() + "." + returnTravelMin.ToString());
+                        depTravelTimeStr = Convert.ToDecimal(depTravelHr.ToString() + "." + depTravelMin.ToString("00"));
+                        retTravelTimeStr = Convert.ToDecimal(returnTravelHr.ToString() + "." + returnTravelMin.ToString("00"));
                         int depConnCount = (dtDepartFlight.Rows.Count - 1), rtnConnCount = (dtReturnFlight.Rows.Count - 1);
 
                         totalMarkup = markup_function.getTotalMarkupWithMarkupType(departCode, arrivalCode, airLineCode, cabinCode, adtCount, chdCount, infCount, departDt, returnDt, depTravelTimeStr, retTravelTimeStr, ref adtMarkup, ref chdMarkup, ref infMarkup, websiteId, dtNewFareRuleKeyInfo.Rows[0]["fareType"].ToString(), countryStr, adtTotFare, chdTotFare, infTotFare, depConnCount, rtnConnCount, departBookingCode, returnBookingCode);
@@ -641,7 +642,7 @@ public class TP_MasterXmlFunction
                         {
                             double depTravelTimeTemp = (int.Parse(depTravelTime.ToString()) / double.Parse("60"));
                             decimal hr = decimal.Parse(Math.Truncate(depTravelTimeTemp).ToString());
-                            decimal min = Math.Floor((decimal.Parse(depTravelTimeTemp.ToString()) - hr) * decimal.Parse("60"));
+                            decimal min = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - hr) * decimal.Parse("60"));
                             xtw.WriteStartElement("DepartDuration"); xtw.WriteString(hr.ToString() + "h " + min.ToString() + "m"); xtw.WriteEndElement();
                         }
                         else
@@ -711,7 +712,7 @@ public class TP_MasterXmlFunction
                             {
                                 double retTravelTimeTemp = (int.Parse(retTravelTime.ToString()) / double.Parse("60"));
                                 decimal retHr = decimal.Parse(Math.Truncate(retTravelTimeTemp).ToString());
-                                decimal retMin = Math.Floor((decimal.Parse(retTravelTimeTemp.ToString()) - retHr) * decimal.Parse("60"));
+                                decimal retMin = Math.Round((decimal.Parse(retTravelTimeTemp.ToString()) - retHr) * decimal.Parse("60"));
                                 xtw.WriteStartElement("ReturnDuration"); xtw.WriteString(retHr.ToString() + "h " + retMin.ToString() + "m"); xtw.WriteEndElement();
                             }
                             else
@@ -801,6 +802,10 @@ public class TP_MasterXmlFunction
         }
         catch (Exception ex)
         {
+            if (xtw != null)
+            {
+                xtw.Close();
+            }
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
             momondoFinalMaster = "";
             return false;

@@ -110,6 +110,7 @@ public class GetSpecialJourneyFare
                                               string adtcount, string chdcount, string infcount, string marketingMediaTPMasterXml,
                                               string journeyType, string xmlpath, string AccountNo, string userHit, string Provider = null)
     {
+        XmlTextWriter textWritter = null;
         try
         {
             totalPax = int.Parse(adtcount) + int.Parse(chdcount);
@@ -272,7 +273,7 @@ public class GetSpecialJourneyFare
                     }
                     dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
 
-                    XmlTextWriter textWritter = new XmlTextWriter(xmlpath + "/MasterAirDetails_TP" + jTypeStr + ".xml", null);
+                    textWritter = new XmlTextWriter(xmlpath + "/MasterAirDetails_TP" + jTypeStr + ".xml", null);
                     textWritter.Formatting = Formatting.Indented;
                     textWritter.WriteStartDocument();
                     textWritter.WriteStartElement("MasterDetails");
@@ -332,10 +333,10 @@ public class GetSpecialJourneyFare
                             double dt = ((double)depTravelTime / 60);
 
                             depFinalHour = decimal.Parse(Math.Truncate(dt).ToString());
-                            returnFinalMinute = (Math.Floor((decimal.Parse(dt.ToString()) - depFinalHour) * 60));
+                            returnFinalMinute = (Math.Round((decimal.Parse(dt.ToString()) - depFinalHour) * 60));
                         }
                         depTravelTime = 0;
-                        depHour = Convert.ToDecimal(depFinalHour.ToString() + "." + returnFinalMinute.ToString());
+                        depHour = Convert.ToDecimal(depFinalHour.ToString() + "." + returnFinalMinute.ToString("00"));
 
                         int departStopOverCount = dtDepartFlight.Rows.Count - 1;
                         int returnStopOverCount = dtReturnFlight.Rows.Count - 1;
@@ -756,7 +757,7 @@ public class GetSpecialJourneyFare
                             {
                                 double dt = ((double)depTravelTime / 60);
                                 depTotalHour = decimal.Parse(Math.Truncate(dt).ToString());
-                                depMinute = Math.Floor((decimal.Parse(dt.ToString()) - depTotalHour) * 60);
+                                depMinute = Math.Round((decimal.Parse(dt.ToString()) - depTotalHour) * 60);
                                 textWritter.WriteStartElement("DepartDuration");
                                 textWritter.WriteString(depTotalHour.ToString() + "h " + depMinute.ToString() + "m");
                                 textWritter.WriteEndElement();
@@ -867,6 +868,10 @@ public class GetSpecialJourneyFare
         }
         catch (Exception ex)
         {
+            if (textWritter != null)
+            {
+                textWritter.Close();
+            }
             exceptionHandler.WriteApplicationError(ex.StackTrace);
         }
         return momondoFinalMaster;

@@ -281,6 +281,7 @@ public class TP_MasterXmlFunctionMulti
 
     private Boolean getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        XmlTextWriter xw = null;
         try
         {
             dataset = new DataSet();
@@ -319,7 +320,7 @@ public class TP_MasterXmlFunctionMulti
                     dtPricingSolutionClone.ImportRow(dr);
                 }
                 dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
-                XmlTextWriter xw = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                xw = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 xw.Formatting = Formatting.Indented;
                 xw.WriteStartDocument();
                 xw.WriteStartElement("MasterDetails");
@@ -405,7 +406,7 @@ public class TP_MasterXmlFunctionMulti
                     {
                         double noOfDays = depTravelTime / 60.0;
                         depHours = decimal.Parse(Math.Truncate(noOfDays).ToString());
-                        depMinit = Math.Floor((decimal.Parse(noOfDays.ToString()) - depHours) * 60);
+                        depMinit = Math.Round((decimal.Parse(noOfDays.ToString()) - depHours) * 60);
                     }
                     depTravelTime = 0;
                     string bookingCodeRet = null;
@@ -427,12 +428,12 @@ public class TP_MasterXmlFunctionMulti
                     {
                         double noOfDays = retTravelTime / 60.0;
                         retHours = decimal.Parse(Math.Truncate(noOfDays).ToString());
-                        retMinit = Math.Floor((decimal.Parse(noOfDays.ToString()) - retHours) * 60);
+                        retMinit = Math.Round((decimal.Parse(noOfDays.ToString()) - retHours) * 60);
                     }
                     retTravelTime = 0;
 
-                    depTime = System.Convert.ToDecimal(depHours.ToString() + "." + depMinit.ToString());
-                    retTime = System.Convert.ToDecimal(retHours.ToString() + "." + retMinit.ToString());
+                    depTime = System.Convert.ToDecimal(depHours.ToString() + "." + depMinit.ToString("00"));
+                    retTime = System.Convert.ToDecimal(retHours.ToString() + "." + retMinit.ToString("00"));
                     int depCount = dtDepartFlight.Rows.Count - 1;
                     int retCount = dtReturnFlight.Rows.Count - 1;
 
@@ -940,6 +941,10 @@ public class TP_MasterXmlFunctionMulti
         }
         catch (Exception e)
         {
+            if (xw != null)
+            {
+                xw.Close();
+            }
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + e.StackTrace);
             momondoFinalMaster = "";
             return false;
@@ -1257,7 +1262,7 @@ public class TP_MasterXmlFunctionMulti
         {
             currencyCode = currency;
         }
-        cabinCode = cabinCode;
+        this.cabinCode = cabinCode;
         if (string.IsNullOrEmpty(landingWebsiteId))
         {
             landingWebsiteId = "websiteId=" + accountNo;

@@ -418,7 +418,7 @@ public class Vibe_MasterXmlFunction
                         {
                             double valDurationSec = depLayOverMinutes / 60d;
                             decimal dayDurationSec = decimal.Parse((Math.Truncate(valDurationSec)).ToString());
-                            flatTypeDurationSec = Math.Round(Math.Floor((decimal.Parse(valDurationSec.ToString()) - dayDurationSec) * 60), 2).ToString();
+                            flatTypeDurationSec = Math.Round((decimal.Parse(valDurationSec.ToString()) - dayDurationSec) * 60).ToString();
                             depLayOverTime = (int)dayDurationSec + depLayOverTime;
                         }
                         else
@@ -491,7 +491,7 @@ public class Vibe_MasterXmlFunction
                     {
                         double valdurationSec = depLayOverMinutes / 60d;
                         decimal daydurationSec = decimal.Parse((Math.Truncate(valdurationSec)).ToString());
-                        flattypedurationSec = Math.Round(Math.Floor((decimal.Parse(valdurationSec.ToString()) - daydurationSec) * 60), 2).ToString();
+                        flattypedurationSec = Math.Round((decimal.Parse(valdurationSec.ToString()) - daydurationSec) * 60).ToString();
                         departhours = (int)daydurationSec + depLayOverTime;
                     }
                     else
@@ -619,7 +619,7 @@ public class Vibe_MasterXmlFunction
                             {
                                 double valDurationSec = depLayOverMinutes / 60d;
                                 decimal dayDurationSec = decimal.Parse((Math.Truncate(valDurationSec)).ToString());
-                                flatTypeDurationSec = Math.Round(Math.Floor((decimal.Parse(valDurationSec.ToString()) - dayDurationSec) * 60), 2).ToString();
+                                flatTypeDurationSec = Math.Round((decimal.Parse(valDurationSec.ToString()) - dayDurationSec) * 60).ToString();
                                 depLayOverTime = (int)dayDurationSec + depLayOverTime;
                             }
                             else
@@ -695,7 +695,7 @@ public class Vibe_MasterXmlFunction
                         {
                             double valdurationSec = depLayOverMinutes / 60d;
                             decimal daydurationSec = decimal.Parse((Math.Truncate(valdurationSec)).ToString());
-                            flattypedurationSec = Math.Round(Math.Floor((decimal.Parse(valdurationSec.ToString()) - daydurationSec) * 60), 2).ToString();
+                            flattypedurationSec = Math.Round((decimal.Parse(valdurationSec.ToString()) - daydurationSec) * 60).ToString();
                             departhours = (int)daydurationSec + depLayOverTime;
                         }
                         else

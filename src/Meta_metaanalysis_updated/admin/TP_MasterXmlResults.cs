@@ -357,6 +357,7 @@ public class TP_MasterXmlFunctionMeta
 
     bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        XmlTextWriter xmlWriter = null;
         try
         {
             dataset = new DataSet();
@@ -400,7 +401,7 @@ public class TP_MasterXmlFunctionMeta
                     dtPricingSolutionClone.ImportRow(dr);
                 }
                 dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
-                XmlTextWriter xmlWriter = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                xmlWriter = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 xmlWriter.Formatting = Formatting.Indented;
                 xmlWriter.WriteStartDocument();
                 xmlWriter.WriteStartElement("MasterDetails");
@@ -515,7 +516,7 @@ public class TP_MasterXmlFunctionMeta
                         {
                             double days = depTravelTime / 60d;
                             depHours = decimal.Parse(Math.Truncate(days).ToString());
-                            minutes1 = Math.Floor((decimal.Parse(days.ToString()) - depHours) * decimal.Parse("60"));
+                            minutes1 = Math.Round((decimal.Parse(days.ToString()) - depHours) * decimal.Parse("60"));
 
                         }
                         depTravelTime = 0;
@@ -523,11 +524,11 @@ public class TP_MasterXmlFunctionMeta
                         {
                             double days = retTravelTime / 60d;
                             hours2 = decimal.Parse(Math.Truncate(days).ToString());
-                            minutes2 = Math.Floor((decimal.Parse(days.ToString()) - hours2) * decimal.Parse("60"));
+                            minutes2 = Math.Round((decimal.Parse(days.ToString()) - hours2) * decimal.Parse("60"));
                         }
                         retTravelTime = 0;
-                        fa = Convert.ToDecimal(depHours.ToString() + "." + minutes1.ToString());
-                        fb = Convert.ToDecimal(hours2.ToString() + "." + minutes2.ToString());
+                        fa = Convert.ToDecimal(depHours.ToString() + "." + minutes1.ToString("00"));
+                        fb = Convert.ToDecimal(hours2.ToString() + "." + minutes2.ToString("00"));
                         int departFlights = dtDepartFlight.Rows.Count - 1;
                         int retFlights = dtReturnFlight.Rows.Count - 1;
                         totalMarkup = markup_function.getTotalMarkupWithMarkupType(departCode, arrivalCode, airLineCodeStr,
@@ -996,7 +997,7 @@ public class TP_MasterXmlFunctionMeta
                             {
                                 double days = depLayOverMinutes / 60d;
                                 decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                                xminutes = Math.Round(Math.Floor((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60")), 2).ToString();
+                                xminutes = Math.Round((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60")).ToString();
                                 depLayOverTime = int.Parse(hours1.ToString()) + depLayOverTime;
                             }
                             else
@@ -1053,7 +1054,7 @@ public class TP_MasterXmlFunctionMeta
                         {
                             double days = depTravelTime / 60d;
                             decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                            decimal minutes = Math.Floor((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60"));
+                            decimal minutes = Math.Round((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60"));
                             xmlWriter.WriteStartElement("DepartDuration");
                             xmlWriter.WriteString(hours1.ToString() + "h " + minutes.ToString() + "m");
                             xmlWriter.WriteEndElement();
@@ -1211,7 +1212,7 @@ public class TP_MasterXmlFunctionMeta
                             {
                                 double days = retLayOverMinutes / 60d;
                                 decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                                xminutes = int.Parse(Math.Round(Math.Floor((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60")), 2).ToString());
+                                xminutes = int.Parse(Math.Round((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60")).ToString());
                                 retLayOverTime = int.Parse(hours1.ToString()) + retLayOverTime;
                             }
                             else
@@ -1297,7 +1298,7 @@ public class TP_MasterXmlFunctionMeta
                             {
                                 double days = retTravelTime / 60d;
                                 decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                                decimal minutes = Math.Floor((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60"));
+                                decimal minutes = Math.Round((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60"));
                                 xmlWriter.WriteStartElement("ReturnDuration");
                                 xmlWriter.WriteString(hours1.ToString() + "h " + minutes.ToString() + "m");
                                 xmlWriter.WriteEndElement();
@@ -1468,6 +1469,10 @@ public class TP_MasterXmlFunctionMeta
         }
         catch (Exception exce)
         {
+            if (xmlWriter != null)
+            {
+                xmlWriter.Close();
+            }
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + exce.StackTrace);
             momondoFinalMaster = "";
             return false;

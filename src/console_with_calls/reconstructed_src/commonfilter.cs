@@ -203,8 +203,8 @@ public class CommonFilter
                             infTotFare = decimal.Parse(dtItineraryDetails.Rows[0]["InfBaseFare"].ToString()) + decimal.Parse(dtItineraryDetails.Rows[0]["InfTaxFees"].ToString());
                         }
                         retTravelTime = 0;
-                        departTime = Convert.ToDecimal(dDuration.ToString() + "." + dMin.ToString());
-                        returnTime = Convert.ToDecimal(rDuration.ToString() + "." + rMin.ToString());
+                        departTime = Convert.ToDecimal(dDuration.ToString() + "." + dMin.ToString("00"));
+                        returnTime = Convert.ToDecimal(rDuration.ToString() + "." + rMin.ToString("00"));
                         int OrigDepartSector = dtDepartFlight.Rows.Count - 1;
                         int OrigArrivalSector = dtReturnFlight.Rows.Count - 1;
 

@@ -112,7 +112,7 @@ public class Sabre_MasterXmlFunction
                             string marketingMediaMaster = marketingMediaMasterXml;
                             if (getMasterXml(airLowFareSearch, adt, chd, inf, jType, cabinCode, xmlPath, out momondoFinalMaster, marketingMediaMaster))
                             {
-                                if (momondoFinalMaster!="")
+                                if (!string.IsNullOrEmpty(momondoFinalMaster))
                                 {
                                     flightBookingRes = momondoFinalMaster;
                                 }
@@ -156,12 +156,13 @@ public class Sabre_MasterXmlFunction
     bool getMasterXml(string airLowFareStr, string adt, string chd, string inf, string jType, string cabinCode, string xmlPath, out string momondoFinalMaster, string marketingMediaSBXmlFuction)
     {
 
+        XmlTextWriter xml = null;
         try
         {
             momondoFinalMaster = "";
             rowCount = 0;
             XmlNodeList airLowFareNodeList = sabreDecompressResult.GetResponseDocument(airLowFareStr).DocumentElement.ChildNodes[1].ChildNodes;
-            XmlTextWriter xml = new XmlTextWriter(xmlPath + "/MasterAirDetails_" + searchStrType + ".xml", null);
+            xml = new XmlTextWriter(xmlPath + "/MasterAirDetails_" + searchStrType + ".xml", null);
             xml.Formatting = Formatting.Indented;
             xml.WriteStartDocument();
             xml.WriteStartElement("MasterDetails");
@@ -485,7 +486,7 @@ public class Sabre_MasterXmlFunction
                                     {
                                         double fhour = Convert.ToDouble(departmentMin) / 60;
                                         decimal totalhour = decimal.Parse(Math.Truncate(fhour).ToString());
-                                        decimal totalmin = Math.Floor((decimal.Parse(fhour.ToString()) - totalhour) * 60);
+                                        decimal totalmin = Math.Round((decimal.Parse(fhour.ToString()) - totalhour) * 60);
                                         xml.WriteStartElement("DepartDuration");
                                         xml.WriteString(totalhour.ToString() + "h " + totalmin.ToString() + "m");
                                         xml.WriteEndElement();
@@ -608,7 +609,7 @@ public class Sabre_MasterXmlFunction
                                         {
                                             double whour = Convert.ToDouble(retMin) / 60;
                                             decimal totalhour = decimal.Parse(Math.Truncate(whour).ToString());
-                                            decimal totalmin = Math.Floor((decimal.Parse(whour.ToString()) - totalhour) * 60);
+                                            decimal totalmin = Math.Round((decimal.Parse(whour.ToString()) - totalhour) * 60);
                                             xml.WriteStartElement("ReturnDuration");
                                             xml.WriteString(totalhour.ToString() + "h " + totalmin.ToString() + "m");
                                             xml.WriteEndElement();
@@ -984,61 +985,61 @@ public class Sabre_MasterXmlFunction
                                     xml.WriteEndElement();
                                 }
                             }
-                            xml.WriteComment("PricingInfo Details");
-                            if (!Object.Equals(dsAdtPricingInfo, null))
+                        }
+                        xml.WriteComment("PricingInfo Details");
+                        if (!Object.Equals(dsAdtPricingInfo, null))
+                        {
+                            for (int faerBasisAdtRow = 0; faerBasisAdtRow < dsAdtPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; faerBasisAdtRow++)
                             {
-                                for (int faerBasisAdtRow = 0; faerBasisAdtRow < dsAdtPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; faerBasisAdtRow++)
-                                {
-                                    xml.WriteStartElement("AdtPriceInfo");
-                                    xml.WriteAttributeString("Id", (faerBasisAdtRow).ToString());
-                                    xml.WriteStartElement("FareBasis");
-                                    xml.WriteString(dsAdtPricingInfo.Tables["FareBasis"].Rows[faerBasisAdtRow]["Code"].ToString());
-                                    xml.WriteEndElement();
-                                    xml.WriteStartElement("GlobalInd");
-                                    xml.WriteString(dsAdtPricingInfo.Tables["FareBasis"].Rows[faerBasisAdtRow]["GlobalInd"].ToString());
-                                    xml.WriteEndElement();
-                                    xml.WriteStartElement("FareCalculation");
-                                    xml.WriteString(dsAdtPricingInfo.Tables["FareCalculation"].Rows[0]["Text"].ToString());
-                                    xml.WriteEndElement();
-                                    xml.WriteEndElement();
-                                }
+                                xml.WriteStartElement("AdtPriceInfo");
+                                xml.WriteAttributeString("Id", (faerBasisAdtRow).ToString());
+                                xml.WriteStartElement("FareBasis");
+                                xml.WriteString(dsAdtPricingInfo.Tables["FareBasis"].Rows[faerBasisAdtRow]["Code"].ToString());
+                                xml.WriteEndElement();
+                                xml.WriteStartElement("GlobalInd");
+                                xml.WriteString(dsAdtPricingInfo.Tables["FareBasis"].Rows[faerBasisAdtRow]["GlobalInd"].ToString());
+                                xml.WriteEndElement();
+                                xml.WriteStartElement("FareCalculation");
+                                xml.WriteString(dsAdtPricingInfo.Tables["FareCalculation"].Rows[0]["Text"].ToString());
+                                xml.WriteEndElement();
+                                xml.WriteEndElement();
                             }
-                            if (chd != "0" && !Object.Equals(dsChdPricingInfo, null))
+                        }
+                        if (chd != "0" && !Object.Equals(dsChdPricingInfo, null))
+                        {
+                            for (int faerBasisChdRow = 0; faerBasisChdRow < dsChdPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; faerBasisChdRow++)
                             {
-                                for (int faerBasisChdRow = 0; faerBasisChdRow < dsChdPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; faerBasisChdRow++)
-                                {
-                                    xml.WriteStartElement("ChdPriceInfo");
-                                    xml.WriteAttributeString("Id", (faerBasisChdRow).ToString());
-                                    xml.WriteStartElement("FareBasis");
-                                    xml.WriteString(dsChdPricingInfo.Tables["FareBasis"].Rows[faerBasisChdRow]["Code"].ToString());
-                                    xml.WriteEndElement();
-                                    xml.WriteStartElement("GlobalInd");
-                                    xml.WriteString(dsChdPricingInfo.Tables["FareBasis"].Rows[faerBasisChdRow]["GlobalInd"].ToString());
-                                    xml.WriteEndElement();
-                                    xml.WriteStartElement("FareCalculation");
-                                    xml.WriteString(dsChdPricingInfo.Tables["FareCalculation"].Rows[0]["Text"].ToString());
-                                    xml.WriteEndElement();
-                                    xml.WriteEndElement();
-                                }
+                                xml.WriteStartElement("ChdPriceInfo");
+                                xml.WriteAttributeString("Id", (faerBasisChdRow).ToString());
+                                xml.WriteStartElement("FareBasis");
+                                xml.WriteString(dsChdPricingInfo.Tables["FareBasis"].Rows[faerBasisChdRow]["Code"].ToString());
+                                xml.WriteEndElement();
+                                xml.WriteStartElement("GlobalInd");
+                                xml.WriteString(dsChdPricingInfo.Tables["FareBasis"].Rows[faerBasisChdRow]["GlobalInd"].ToString());
+                                xml.WriteEndElement();
+                                xml.WriteStartElement("FareCalculation");
+                                xml.WriteString(dsChdPricingInfo.Tables["FareCalculation"].Rows[0]["Text"].ToString());
+                                xml.WriteEndElement();
+                                xml.WriteEndElement();
                             }
+                        }
 
-                            if (inf != "0" && !Object.Equals(dsInfPricingInfo, null))
+                        if (inf != "0" && !Object.Equals(dsInfPricingInfo, null))
+                        {
+                            for (int faerBasisInfRow = 0; faerBasisInfRow < dsInfPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; faerBasisInfRow++)
                             {
-                                for (int faerBasisInfRow = 0; faerBasisInfRow < dsInfPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; faerBasisInfRow++)
-                                {
-                                    xml.WriteStartElement("InfPriceInfo");
-                                    xml.WriteAttributeString("Id", (faerBasisInfRow).ToString());
-                                    xml.WriteStartElement("FareBasis");
-                                    xml.WriteString(dsInfPricingInfo.Tables["FareBasis"].Rows[faerBasisInfRow]["Code"].ToString());
-                                    xml.WriteEndElement();
-                                    xml.WriteStartElement("GlobalInd");
-                                    xml.WriteString(dsInfPricingInfo.Tables["FareBasis"].Rows[faerBasisInfRow]["GlobalInd"].ToString());
-                                    xml.WriteEndElement();
-                                    xml.WriteStartElement("FareCalculation");
-                                    xml.WriteString(dsInfPricingInfo.Tables["FareCalculation"].Rows[0]["Text"].ToString());
-                                    xml.WriteEndElement();
-                                    xml.WriteEndElement();
-                                }
+                                xml.WriteStartElement("InfPriceInfo");
+                                xml.WriteAttributeString("Id", (faerBasisInfRow).ToString());
+                                xml.WriteStartElement("FareBasis");
+                                xml.WriteString(dsInfPricingInfo.Tables["FareBasis"].Rows[faerBasisInfRow]["Code"].ToString());
+                                xml.WriteEndElement();
+                                xml.WriteStartElement("GlobalInd");
+                                xml.WriteString(dsInfPricingInfo.Tables["FareBasis"].Rows[faerBasisInfRow]["GlobalInd"].ToString());
+                                xml.WriteEndElement();
+                                xml.WriteStartElement("FareCalculation");
+                                xml.WriteString(dsInfPricingInfo.Tables["FareCalculation"].Rows[0]["Text"].ToString());
+                                xml.WriteEndElement();
+                                xml.WriteEndElement();
                             }
                         }
                         xml.WriteEndElement();
@@ -1064,6 +1065,10 @@ public class Sabre_MasterXmlFunction
         }
         catch (Exception err)
         {
+            if (xml != null)
+            {
+                xml.Close();
+            }
             exceptionHander.WriteApplicationError(err.Source);
             momondoFinalMaster = "";
             return false;

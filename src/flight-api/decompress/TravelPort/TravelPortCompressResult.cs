@@ -34,8 +34,8 @@ public class TravelPortCompressResult
         {
             groupId = commonFunction.GetWebSiteApiCredential("pcc", "Flight", accountNo).ToString();
             apiKey = commonFunction.GetWebSiteApiCredential("API", "Flight", accountNo);
-            markup.destination = DepartCode;
-            markup.origin = Arrival;
+            markup.origin = DepartCode;
+            markup.destination = Arrival;
             markup.AccountNo = accountNo;           
         }
 
@@ -324,7 +324,7 @@ public class TravelPortCompressResult
         writer.WriteComment("Add AirSearchModifiers");
         writer.WriteStartElement("AirPricingModifiers");
         writer.WriteAttributeString("FaresIndicator", "PublicAndPrivateFares");
-        writer.WriteAttributeString("CurrencyType", ConfigurationManager.AppSettings["currencyCode"].ToString());
+        writer.WriteAttributeString("CurrencyType", currency ?? ConfigurationManager.AppSettings["currencyCode"].ToString());
         if (apiKey == "1PR" || apiKey == "1GR")
         {
             string _accountCodeXML= "<AccountCodes> <AccountCode Code=\"HT\" ProviderCode=\"1G\" xmlns=\"http://www.travelport.com/schema/common_v50_0\" /> ";
