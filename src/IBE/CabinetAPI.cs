@@ -60,12 +60,16 @@ public class CabinetAPI
         {
             objModel.requestPassengerTypeList.Add(new requestPassengerTypeList { passengerTypeCode = "INF", count = Inf });
         }
+        if (yth > 0)
+        {
+            objModel.requestPassengerTypeList.Add(new requestPassengerTypeList { passengerTypeCode = "YTH", count = yth });
+        }
         objModel.searchOptions = new searchOptions();
         objModel.searchOptions.cabinClassList = new List<string>();
         objModel.searchOptions.cabinClassList.Add(CabinClass.ToUpper());
         objModel.searchOptions.maxFares = Int32.Parse("350");
         objModel.searchOptions.needBaggage = false;
-        objModel.searchOptions.maxNumberOfStops = 2;
+        objModel.searchOptions.maxNumberOfStops = IsDirectFlight ? 0 : 2;
         var closedUserGroupTypeList = new List<ClosedUserGroupTypeList>();
         ClosedUserGroupTypeList _ClosedUserGroupTypeList = new ClosedUserGroupTypeList();
         _ClosedUserGroupTypeList.code = "ALL";
@@ -170,7 +174,8 @@ public class CabinetAPI
                 {
                     _PassengerList.passengerTypeCode = "INF";
                 }
-                _PassengerList.gender = dsBooking.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerTitle"].ToString()  == "MR" ? "MALE" : "FEMALE" ;
+                string passengerTitle = dsBooking.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerTitle"].ToString().ToUpper();
+                _PassengerList.gender = passengerTitle == "MR" || passengerTitle == "MSTR" ? "MALE" : "FEMALE";
                 _PassengerList.dateOfBirth = new DateOfBirth();
                 if (!string.IsNullOrEmpty(dsBooking.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerDOB"].ToString()))
                 {
@@ -201,11 +206,14 @@ public class CabinetAPI
                         travelDocument.expiration.year = 2025;
                         travelDocument.type = "IDENTITY_CARD_I";
                         travelDocument.dateOfBirth = new DateOfBirth();
-                        DateTimeOffset chddocdate = DateTimeOffset.Parse(dsBooking.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerDOB"].ToString());
+                        if (!string.IsNullOrEmpty(dsBooking.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerDOB"].ToString()))
+                        {
+                            DateTimeOffset chddocdate = DateTimeOffset.Parse(dsBooking.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerDOB"].ToString());
 
-                        travelDocument.dateOfBirth.day = Int32.Parse(chddocdate.ToString("dd"));
-                        travelDocument.dateOfBirth.month = Int32.Parse(chddocdate.ToString("MM"));
-                        travelDocument.dateOfBirth.year = Int32.Parse(chddocdate.ToString("yyyy"));
+                            travelDocument.dateOfBirth.day = Int32.Parse(chddocdate.ToString("dd"));
+                            travelDocument.dateOfBirth.month = Int32.Parse(chddocdate.ToString("MM"));
+                            travelDocument.dateOfBirth.year = Int32.Parse(chddocdate.ToString("yyyy"));
+                        }
 
                         _PassengerList.travelDocument = travelDocument;
                     }
@@ -287,14 +295,17 @@ public class CabinetAPI
             }
             catch (WebException e)
             {
-                if (retry == 0)
+                if (retry == 0 && actionType != "create-booking")
                 {
                     retry = 1;
                     continue;
                 }
                 else
                 {
-                    string strjson = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                    if (e.Response != null)
+                    {
+                        string strjson = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                    }
                 }
             }
             break;

@@ -193,6 +193,7 @@ public class Mystifly_MasterXmlFunction
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
         momondoFinalMaster = "";
+        XmlTextWriter Results_TW = null;
         try
         {
             dataset = new DataSet();
@@ -209,7 +210,7 @@ public class Mystifly_MasterXmlFunction
                 // Allowing maximum "MaxSolutions" offers to be displayed.
                 int Count = int.Parse(ConfigurationManager.AppSettings["MaxSolutions"].ToString()) < dtResults.Rows.Count ? int.Parse(ConfigurationManager.AppSettings["MaxSolutions"].ToString()) : dtResults.Rows.Count;
 
-                XmlTextWriter Results_TW = new XmlTextWriter(xmlPath + @"/MasterAirDetailsPre_MY.xml", null);
+                Results_TW = new XmlTextWriter(xmlPath + @"/MasterAirDetailsPre_MY.xml", null);
                 Results_TW.Formatting = Formatting.Indented;
                 Results_TW.WriteStartDocument();
                 Results_TW.WriteStartElement("MasterDetails");
@@ -858,7 +859,13 @@ public class Mystifly_MasterXmlFunction
             }
         }
         catch (Exception ex)
-        { }
+        {
+            if (Results_TW != null)
+            {
+                Results_TW.Close();
+            }
+            return false;
+        }
         return true;
     }
 

@@ -127,6 +127,10 @@ public class Vibe_MasterXmlFunction
                 flightBookingRes = "<faultError>Server error!!</faultError>";
             }
         }
+        else
+        {
+            flightBookingRes = "<faultError>Server error!!</faultError>";
+        }
         return flightBookingRes;
 
     }
@@ -134,6 +138,7 @@ public class Vibe_MasterXmlFunction
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
         momondoFinalMaster = "";
+        XmlTextWriter xmlMaster = null;
         try
         {
             dataset = new DataSet();
@@ -152,7 +157,7 @@ public class Vibe_MasterXmlFunction
                 dtPassenger = dataset.Tables["Passenger"];
                 dtLeg = dataset.Tables["Leg"];
                 int count = int.Parse(ConfigurationManager.AppSettings["MaxSolutions"].ToString()) < dataset.Tables["Flight"].Rows.Count ? int.Parse(ConfigurationManager.AppSettings["MaxSolutions"].ToString()) : dataset.Tables["Flight"].Rows.Count;
-                XmlTextWriter xmlMaster = new XmlTextWriter(xmlPath + "/MasterAirDetailsPre_VB.xml", null);
+                xmlMaster = new XmlTextWriter(xmlPath + "/MasterAirDetailsPre_VB.xml", null);
                 xmlMaster.Formatting = Formatting.Indented;
                 xmlMaster.WriteStartDocument();
                 xmlMaster.WriteStartElement("MasterDetails");
@@ -758,6 +763,7 @@ public class Vibe_MasterXmlFunction
                 xmlMaster.WriteEndElement();
                 xmlMaster.WriteEndDocument();
                 xmlMaster.Close();
+                momondoFinalMaster = "<Success></Success>";
 
 
             }
@@ -766,7 +772,11 @@ public class Vibe_MasterXmlFunction
         }
         catch (Exception)
         {
-
+            if (xmlMaster != null)
+            {
+                xmlMaster.Close();
+            }
+            return false;
         }
         return true;
     }

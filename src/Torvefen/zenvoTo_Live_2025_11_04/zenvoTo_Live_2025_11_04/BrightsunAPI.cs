@@ -40,7 +40,7 @@ public class BrightsunAPI
             triptype = jType,
             DepartCode = DepartCode,
             ArrivalCode = Arrival,
-            AirlineCode = string.IsNullOrEmpty(offerPermittedAirlineListAsString) ? null : offerPermittedAirlineListAsString,
+            AirlineCode = string.IsNullOrEmpty(offerPermittedAirlineListAsString) ? AirlineCode : offerPermittedAirlineListAsString,
             DepartDate = DepDt,
             ReturnDate = RetDt,
             CabinClasss = CabinClass,

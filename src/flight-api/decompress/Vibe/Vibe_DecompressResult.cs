@@ -82,10 +82,12 @@ public class Vibe_DecompressResult
 
             var credentials = Convert.ToBase64String(Encoding.ASCII.GetBytes("API_USER:API_PASSWORD"));
             request.Headers.Add("Authorization", "Basic " + credentials);
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            if (response.StatusCode == HttpStatusCode.OK)
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
-                output = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                if (response.StatusCode == HttpStatusCode.OK)
+                {
+                    output = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                }
             }
         }
         catch (Exception ex)
@@ -125,8 +127,13 @@ public class Vibe_DecompressResult
         catch (WebException e)
         {
             WebResponse resp = e.Response;
-            Stream respStream = resp.GetResponseStream();
-            var reader = new StreamReader(respStream).ReadToEnd();
+            if (resp != null)
+            {
+                Stream respStream = resp.GetResponseStream();
+                var reader = new StreamReader(respStream).ReadToEnd();
+                resp.Close();
+                return reader;
+            }
         }
         return doc.OuterXml;
     }
