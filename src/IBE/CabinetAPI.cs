@@ -205,15 +205,7 @@ public class CabinetAPI
                         travelDocument.expiration.month = 12;
                         travelDocument.expiration.year = 2025;
                         travelDocument.type = "IDENTITY_CARD_I";
-                        travelDocument.dateOfBirth = new DateOfBirth();
-                        if (!string.IsNullOrEmpty(dsBooking.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerDOB"].ToString()))
-                        {
-                            DateTimeOffset chddocdate = DateTimeOffset.Parse(dsBooking.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerDOB"].ToString());
-
-                            travelDocument.dateOfBirth.day = Int32.Parse(chddocdate.ToString("dd"));
-                            travelDocument.dateOfBirth.month = Int32.Parse(chddocdate.ToString("MM"));
-                            travelDocument.dateOfBirth.year = Int32.Parse(chddocdate.ToString("yyyy"));
-                        }
+                        travelDocument.dateOfBirth = _PassengerList.dateOfBirth;
 
                         _PassengerList.travelDocument = travelDocument;
                     }
