@@ -165,8 +165,8 @@ namespace zenvoTo
                                     journeyType = "R";
                                     ReturnDate = DateTime.Parse(hashSearchDetails["retDate"].ToString()).ToString("yyyy-MM-dd");
                                 }
-                                Sabre_MasterXmlFunction ss_MasterXmlFunction = new Sabre_MasterXmlFunction();
-                                sabreFlightBookingRes = ss_MasterXmlFunction.getSabreMasterXmlFunction(userHit, "SB", DepartCode, ArrivalCode, DepartDate, ReturnDate, AdtCount, ChdCount, Infcount, CabinCode, journeyType, xmlPath, marketingMedia);
+                                Sabre_MasterXmlFunction sabre_MasterXmlFunction = new Sabre_MasterXmlFunction();
+                                sabreFlightBookingRes = sabre_MasterXmlFunction.getSabreMasterXmlFunction(userHit, "SB", DepartCode, ArrivalCode, DepartDate, ReturnDate, AdtCount, ChdCount, Infcount, CabinCode, journeyType, xmlPath, marketingMedia);
                             }
                             else if (apiTypeStr == "VB")
                             {
@@ -192,8 +192,8 @@ namespace zenvoTo
                                     ReturnDate = DateTime.Parse(hashSearchDetails["retDate"].ToString()).ToString("yyyy-MM-dd");
                                 }
 
-                                Mystifly_MasterXmlFunction myxy_MasterXmlFunction = new Mystifly_MasterXmlFunction();
-                                string mystiflyJourneyType = myxy_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                Mystifly_MasterXmlFunction mystifly_MasterXmlFunction = new Mystifly_MasterXmlFunction();
+                                string mystiflyJourneyType = mystifly_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
                                 if (!mystiflyJourneyType.Contains("faultError"))
                                 {
                                     CommonFilter commonFilter = new CommonFilter();
@@ -320,8 +320,8 @@ namespace zenvoTo
         private string createUserHitFolder(string accountNo)
         {
             userHit = "";
-            string unitString = DateTime.Now.DayOfYear.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Millisecond.ToString();
-            userHit = HttpContext.Current.Session.SessionID.ToString() + unitString.ToString();
+            string timeStamp = DateTime.Now.DayOfYear.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Millisecond.ToString();
+            userHit = HttpContext.Current.Session.SessionID + timeStamp;
             xmlPath = ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/" + accountNo + "/" + userHit;
             if (!Path.GetFullPath(xmlPath).StartsWith(Path.GetFullPath(ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/"), StringComparison.OrdinalIgnoreCase))
             {
@@ -351,7 +351,7 @@ namespace zenvoTo
             try
             {
                 string path = "";
-                path = "~/excelRouteList/" + accountNo.ToString();
+                path = "~/excelRouteList/" + accountNo;
                 string readerColumnNames = (Yes_No != 0) ? "Yes" : "No";
                 DirectoryInfo di = new DirectoryInfo(HttpContext.Current.Server.MapPath(path));
                 if (di.Exists)
@@ -459,7 +459,7 @@ namespace zenvoTo
         private bool checkRouteListXml()
         {
             bool checkDetails = false;
-            string filePath = "~/excelRouteList/" + accountNo.ToString() + "/RouteList.xml";
+            string filePath = "~/excelRouteList/" + accountNo + "/RouteList.xml";
             try
             {
 
@@ -927,15 +927,15 @@ namespace zenvoTo
             try
             {
                 string filePath = "~/SiteConfig/" + accountNo;
-                if (!File.Exists(HttpContext.Current.Server.MapPath(filePath.ToString() + "/siteConfig.xml")))
+                if (!File.Exists(HttpContext.Current.Server.MapPath(filePath + "/siteConfig.xml")))
                 {
                     if (!Directory.Exists(HttpContext.Current.Server.MapPath(filePath)))
                     {
                         Directory.CreateDirectory(HttpContext.Current.Server.MapPath(filePath));
                     }
-                    if (File.Exists(HttpContext.Current.Server.MapPath(filePath.ToString() + "/siteConfig.xml")))
+                    if (File.Exists(HttpContext.Current.Server.MapPath(filePath + "/siteConfig.xml")))
                     {
-                        File.Delete(HttpContext.Current.Server.MapPath(filePath.ToString() + "/siteConfig.xml"));
+                        File.Delete(HttpContext.Current.Server.MapPath(filePath + "/siteConfig.xml"));
                     }
 
                     DataTable dtAPIconfig = new DataTable();
@@ -943,7 +943,7 @@ namespace zenvoTo
                     dtAPIconfig = MarkupHelper.GetSiteDetails(markup);
                     if (!object.Equals(dtAPIconfig, null) && dtAPIconfig.Rows.Count > 0)
                     {
-                        XmlTextWriter paxWriter = new XmlTextWriter(HttpContext.Current.Server.MapPath(filePath.ToString() + "/siteConfig.xml"), null);
+                        XmlTextWriter paxWriter = new XmlTextWriter(HttpContext.Current.Server.MapPath(filePath + "/siteConfig.xml"), null);
                         paxWriter.WriteStartDocument();
                         paxWriter.WriteStartElement("websiteConfig");
                         paxWriter.WriteStartElement("SiteId");

@@ -35,7 +35,7 @@ namespace zenvoTo.function.metaProvider
                 userHitStr = userHit;
                 xmlPath = ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/" + accountNo + "/" + userHit;
                 landingUrl = ConfigurationManager.AppSettings["landingUrl"].ToString();
-                landingWebsiteId = "websiteId=" + accountNo.ToString();
+                landingWebsiteId = "websiteId=" + accountNo;
                 currencyCode = ConfigurationManager.AppSettings["currencyCode"].ToString();
                 if (cabinClass == "BIZ")
                 {
@@ -223,7 +223,7 @@ namespace zenvoTo.function.metaProvider
             encryptUrlStr = encrypt.Encrypt_QueryString(landingWebsiteId + "&userHit=" + userHitStr + "&indexId=" + indexId + "&cabinClass=" + cabinClassStr + "&desCode=" + arrivalCode);
 
             landingUrlStr = landingUrl + encryptUrlStr;
-            if (marketingMediaXmlfunc.ToString() == "IM")
+            if (marketingMediaXmlfunc == "IM")
             {
                 finalStr = finalStr + "<flight>" +
                           "<img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img>" +
@@ -261,7 +261,7 @@ namespace zenvoTo.function.metaProvider
             foreach (string str in allowedCards)
             {
                 string[] feeCard = str.Split('-');
-                string totAmtCharged = Math.Round(decimal.Parse(feeCard[1].ToString()) / 100 * decimal.Parse(momondoTotAmt.ToString()), 2).ToString();
+                string totAmtCharged = Math.Round(decimal.Parse(feeCard[1].ToString()) / 100 * decimal.Parse(momondoTotAmt), 2).ToString();
                 if (decimal.Parse(totAmtCharged) <= decimal.Parse(ConfigurationManager.AppSettings["cardMaxCharge"].ToString()))
                 {
                     feeStr = feeStr + "<fee>" + "<paymentName>" + feeCard[0].ToString() + "</paymentName>" + "<amount>" + totAmtCharged + "</amount>" + "</fee>";

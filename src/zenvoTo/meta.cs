@@ -289,8 +289,8 @@ namespace zenvoTo
         {
             userHit = "";
             //Creating Folder from Session ID.
-            string randomNo = DateTime.Now.DayOfYear.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Millisecond.ToString();
-            userHit = HttpContext.Current.Session.SessionID.ToString() + randomNo.ToString();
+            string timeStamp = DateTime.Now.DayOfYear.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Millisecond.ToString();
+            userHit = HttpContext.Current.Session.SessionID + timeStamp;
             xmlPath = ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/" + accountNo + "/" + userHit;
             if (!Path.GetFullPath(xmlPath).StartsWith(Path.GetFullPath(ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/"), StringComparison.OrdinalIgnoreCase))
             {
@@ -314,7 +314,7 @@ namespace zenvoTo
             try
             {
                 string path = "";
-                path = "~/excelRouteList/" + accountNo.ToString();
+                path = "~/excelRouteList/" + accountNo;
                 string HDR = routeChk != 0 ? "Yes" : "No";
                 DirectoryInfo dir = new DirectoryInfo(HttpContext.Current.Server.MapPath(path));
                 if (dir.Exists)
@@ -384,7 +384,7 @@ namespace zenvoTo
         {
             bool isRouteExists = false;
 
-            string path = "~/excelRouteList/" + accountNo.ToString() + "/RouteList.xml";
+            string path = "~/excelRouteList/" + accountNo + "/RouteList.xml";
             try
             {
                 XDocument document = new XDocument();
@@ -728,15 +728,15 @@ namespace zenvoTo
             try
             {
                 string path = "~/SiteConfig/" + accountNo;
-                if (!System.IO.File.Exists(HttpContext.Current.Server.MapPath(path.ToString() + "/siteConfig.xml")))
+                if (!System.IO.File.Exists(HttpContext.Current.Server.MapPath(path + "/siteConfig.xml")))
                 {
                     if (!Directory.Exists(HttpContext.Current.Server.MapPath(path)))
                     {
                         Directory.CreateDirectory(HttpContext.Current.Server.MapPath(path));
                     }
-                    if (System.IO.File.Exists(HttpContext.Current.Server.MapPath(path.ToString() + "/siteConfig.xml")))
+                    if (System.IO.File.Exists(HttpContext.Current.Server.MapPath(path + "/siteConfig.xml")))
                     {
-                        System.IO.File.Delete(HttpContext.Current.Server.MapPath(path.ToString() + "/siteConfig.xml"));
+                        System.IO.File.Delete(HttpContext.Current.Server.MapPath(path + "/siteConfig.xml"));
                     }
                     DataTable sitedt = new DataTable();
                     markup.Sa_AccountNo = accountNo;
@@ -746,7 +746,7 @@ namespace zenvoTo
                         if (sitedt.Rows.Count > 0)
                         {
 
-                            XmlTextWriter xw1 = new XmlTextWriter(HttpContext.Current.Server.MapPath(path.ToString() + "/siteConfig.xml"), null);
+                            XmlTextWriter xw1 = new XmlTextWriter(HttpContext.Current.Server.MapPath(path + "/siteConfig.xml"), null);
                             xw1.Formatting = Formatting.Indented;
                             xw1.WriteStartDocument();
                             xw1.WriteStartElement("websiteConfig");
@@ -773,21 +773,21 @@ namespace zenvoTo
                             xw1.WriteEndElement();
                             if (sitedt.Columns.Contains("APIStatus"))
                             {
-                                for (int getVal = 0; getVal < sitedt.Rows.Count; getVal++)
+                                for (int i = 0; i < sitedt.Rows.Count; i++)
                                 {
                                     xw1.WriteStartElement("GDS");
                                     xw1.WriteStartElement("status");
-                                    xw1.WriteString(sitedt.Rows[getVal]["APIStatus"].ToString());
+                                    xw1.WriteString(sitedt.Rows[i]["APIStatus"].ToString());
                                     xw1.WriteEndElement();
 
-                                    string apiType = sitedt.Rows[getVal]["APIType"].ToString();
+                                    string apiType = sitedt.Rows[i]["APIType"].ToString();
 
-                                    apiArrayList.Add(sitedt.Rows[getVal]["APIName"].ToString());
+                                    apiArrayList.Add(sitedt.Rows[i]["APIName"].ToString());
                                     xw1.WriteStartElement("Type");
-                                    xw1.WriteString(sitedt.Rows[getVal]["APIType"].ToString());
+                                    xw1.WriteString(sitedt.Rows[i]["APIType"].ToString());
                                     xw1.WriteEndElement();
                                     xw1.WriteStartElement("API");
-                                    xw1.WriteString(sitedt.Rows[getVal]["APIName"].ToString());
+                                    xw1.WriteString(sitedt.Rows[i]["APIName"].ToString());
                                     xw1.WriteEndElement();
 
                                     if (apiType == "payment")
@@ -795,31 +795,31 @@ namespace zenvoTo
                                         xw1.WriteComment("shaInPassPhrase");
                                     }
                                     xw1.WriteStartElement("userId");
-                                    xw1.WriteString(sitedt.Rows[getVal]["APIUserID"].ToString());
+                                    xw1.WriteString(sitedt.Rows[i]["APIUserID"].ToString());
                                     xw1.WriteEndElement();
                                     xw1.WriteComment("target branch");
                                     xw1.WriteStartElement("pcc");
-                                    xw1.WriteString(sitedt.Rows[getVal]["OriginalIpcc"].ToString());
+                                    xw1.WriteString(sitedt.Rows[i]["OriginalIpcc"].ToString());
                                     xw1.WriteEndElement();
                                     if (apiType == "payment")
                                     {
                                         xw1.WriteComment("PSPID");
                                     }
                                     xw1.WriteStartElement("partnerId");
-                                    xw1.WriteString(sitedt.Rows[getVal]["APIUserName"].ToString());
+                                    xw1.WriteString(sitedt.Rows[i]["APIUserName"].ToString());
                                     xw1.WriteEndElement();
                                     if (apiType == "payment")
                                     {
                                         xw1.WriteComment("shaOutPassPhrase");
                                     }
                                     xw1.WriteStartElement("password");
-                                    xw1.WriteString(sitedt.Rows[getVal]["APIPass"].ToString());
+                                    xw1.WriteString(sitedt.Rows[i]["APIPass"].ToString());
                                     xw1.WriteEndElement();
                                     xw1.WriteStartElement("URl");
-                                    xw1.WriteString(sitedt.Rows[getVal]["APIUrl"].ToString());
+                                    xw1.WriteString(sitedt.Rows[i]["APIUrl"].ToString());
                                     xw1.WriteEndElement();
                                     string test = "";
-                                    if (sitedt.Rows[getVal]["APIStatus"].ToString() == "Live")
+                                    if (sitedt.Rows[i]["APIStatus"].ToString() == "Live")
                                     {
                                         test = "false";
                                     }
@@ -831,7 +831,7 @@ namespace zenvoTo
                                     xw1.WriteString(test);
                                     xw1.WriteEndElement();
                                     xw1.WriteStartElement("APICode");
-                                    xw1.WriteString(sitedt.Rows[getVal]["APICode"].ToString());
+                                    xw1.WriteString(sitedt.Rows[i]["APICode"].ToString());
                                     xw1.WriteEndElement();
                                     xw1.WriteEndElement();
                                 }

@@ -166,20 +166,20 @@ namespace zenvoTo
                                     else if (apiTypeStr == "PC")
                                     {
                                         DepartDate = DateTime.Parse(hashSearchDetails["date1"].ToString()).ToString("dd/MM/yyyy");
-                                        PC_MasterXmlFunctionJetRadar PC_tp_MasterXmlFunction = new PC_MasterXmlFunctionJetRadar();
+                                        PC_MasterXmlFunctionJetRadar pc_MasterXmlFunction = new PC_MasterXmlFunctionJetRadar();
 
                                         if (searchStr.Contains("date2"))
                                         {
                                             journeyType = "R";
                                             ReturnDate = DateTime.Parse(hashSearchDetails["date2"].ToString()).ToString("dd/MM/yyyy");
 
-                                            pcFlightBookingRes = PC_tp_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo, true);
+                                            pcFlightBookingRes = pc_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo, true);
 
                                         }
                                         else
                                         {
                                             journeyType = "O";
-                                            pcFlightBookingRes = PC_tp_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo, true);
+                                            pcFlightBookingRes = pc_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo, true);
 
                                         }
 
@@ -314,8 +314,8 @@ namespace zenvoTo
         private string createUserHitFolder(string accountNo)
         {
             userHit = "";
-            string time = System.DateTime.Now.DayOfYear.ToString() + System.DateTime.Now.Hour.ToString() + System.DateTime.Now.Minute.ToString() + System.DateTime.Now.Millisecond.ToString();
-            userHit = (System.Web.HttpContext.Current.Session.SessionID.ToString() + time.ToString()).ToString();
+            string timeStamp = System.DateTime.Now.DayOfYear.ToString() + System.DateTime.Now.Hour.ToString() + System.DateTime.Now.Minute.ToString() + System.DateTime.Now.Millisecond.ToString();
+            userHit = System.Web.HttpContext.Current.Session.SessionID + timeStamp;
 
             xmlPath = ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/" + accountNo + "/" + userHit;
 
@@ -342,7 +342,7 @@ namespace zenvoTo
             {
                 string path = "";
 
-                path = "~/excelRouteList/" + accountNo.ToString();
+                path = "~/excelRouteList/" + accountNo;
                 string hdr = isProduction != 0 ? "Yes" : "No";
 
                 DirectoryInfo dicInfo = new DirectoryInfo(HttpContext.Current.Server.MapPath(path));
@@ -434,7 +434,7 @@ namespace zenvoTo
         private bool checkRouteListXml()
         {
             bool checkStatus = false;
-            string path = "~/excelRouteList/" + accountNo.ToString() + "/RouteList.xml";
+            string path = "~/excelRouteList/" + accountNo + "/RouteList.xml";
             try
             {
                 XDocument xmlFile = new XDocument();
@@ -588,22 +588,22 @@ namespace zenvoTo
                 HttpContext.Current.Session["airine"] = ht2;
 
 
-                string caibin = "";
+                string cabin = "";
                 if (CabinCode == "BIZ" || CabinCode == "J")
                 {
-                    caibin = "J";
+                    cabin = "J";
                 }
                 else if (CabinCode == "ECO" || CabinCode == "Y")
                 {
-                    caibin = "Y";
+                    cabin = "Y";
                 }
                 else if (CabinCode == "FST" || CabinCode == "F")
                 {
-                    caibin = "F";
+                    cabin = "F";
                 }
                 else if (CabinCode == "FLX" || CabinCode == "P")
                 {
-                    caibin = "P";
+                    cabin = "P";
                 }
                 System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
                 stringBuilder.Append(flightBookingFinalRes);
@@ -617,7 +617,7 @@ namespace zenvoTo
 
 
 
-                string res = tp_MasterXmlFunction.GetAirlineResponse(DepartCode, ArrivalCode, DepartDate, returnDate, caibin, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), marketingMedia, journeyType, userHit, currencyCode);
+                string res = tp_MasterXmlFunction.GetAirlineResponse(DepartCode, ArrivalCode, DepartDate, returnDate, cabin, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), marketingMedia, journeyType, userHit, currencyCode);
 
                 XDocument sbAirlineResponse = System.Xml.Linq.XDocument.Parse("<FlightResult>" + res + "</FlightResult>");
 
@@ -781,8 +781,8 @@ namespace zenvoTo
         {
             try
             {
-                ExternalClick external = new ExternalClick();
-                ExternalClickHelper externalclick = new ExternalClickHelper();
+                ExternalClick externalClick = new ExternalClick();
+                ExternalClickHelper externalClickHelper = new ExternalClickHelper();
                 if (searchStr.Contains("&amp;"))
                 {
                     searchStr = searchStr.Replace("&amp;", "&");
@@ -793,58 +793,58 @@ namespace zenvoTo
                 {
                     for (int incr = 0; incr < ExternalArr.Length; incr++)
                     {
-                        var ExtternalArr = ExternalArr[incr].Split('=');
+                        var keyValue = ExternalArr[incr].Split('=');
 
-                        hashExternalDetails.Add(ExtternalArr[0], ExtternalArr[1]);
+                        hashExternalDetails.Add(keyValue[0], keyValue[1]);
                     }
 
 
-                    external.Origin = hashExternalDetails["from"].ToString();
-                    external.Destination = hashExternalDetails["to"].ToString();
-                    external.DepartDate = DateTime.Parse(hashExternalDetails["date1"].ToString());
-                    external.Adt = int.Parse(hashExternalDetails["adults"].ToString());
+                    externalClick.Origin = hashExternalDetails["from"].ToString();
+                    externalClick.Destination = hashExternalDetails["to"].ToString();
+                    externalClick.DepartDate = DateTime.Parse(hashExternalDetails["date1"].ToString());
+                    externalClick.Adt = int.Parse(hashExternalDetails["adults"].ToString());
                     if (!string.IsNullOrEmpty(Convert.ToString(hashExternalDetails["children"])))
                     {
-                        external.Chd = int.Parse(hashExternalDetails["children"].ToString());
+                        externalClick.Chd = int.Parse(hashExternalDetails["children"].ToString());
                     }
                     else
                     {
-                        external.Chd = 0;
+                        externalClick.Chd = 0;
                     }
                     if (!string.IsNullOrEmpty(Convert.ToString(hashExternalDetails["infants"])))
                     {
-                        external.Inf = int.Parse(hashExternalDetails["infants"].ToString());
+                        externalClick.Inf = int.Parse(hashExternalDetails["infants"].ToString());
                     }
                     else
                     {
-                        external.Inf = 0;
+                        externalClick.Inf = 0;
                     }
 
-                    external.Class = hashExternalDetails["cabin"].ToString().ToUpper();
+                    externalClick.Class = hashExternalDetails["cabin"].ToString().ToUpper();
 
                     if (searchStr.Contains("date2"))
                     {
-                        external.ReturnDate = DateTime.Parse(hashExternalDetails["date2"].ToString());
-                        external.jType = "R";
+                        externalClick.ReturnDate = DateTime.Parse(hashExternalDetails["date2"].ToString());
+                        externalClick.jType = "R";
                     }
                     else
                     {
-                        external.jType = "O";
+                        externalClick.jType = "O";
                     }
 
-                    external.websiteId = ConfigurationManager.AppSettings["jetRadarAccountNo"].ToString();
-                    external.User_IPadress = GetIP();
-                    external.userhit = userHit;
+                    externalClick.websiteId = ConfigurationManager.AppSettings["jetRadarAccountNo"].ToString();
+                    externalClick.User_IPadress = GetIP();
+                    externalClick.userhit = userHit;
 
-                    external.mode = 'I';
-                    externalclick.ExternalClick_InsertDeleteSelect(external);
+                    externalClick.mode = 'I';
+                    externalClickHelper.ExternalClick_InsertDeleteSelect(externalClick);
 
                     if (ConfigurationManager.AppSettings["isCacheFare"].ToString() == "true")
                     {
-                        DataTable reposnse = externalclick.CacheGDS_InsertSelect(external);
-                        if (!object.Equals(reposnse, null) && reposnse.Rows.Count > 0)
+                        DataTable dtCache = externalClickHelper.CacheGDS_InsertSelect(externalClick);
+                        if (!object.Equals(dtCache, null) && dtCache.Rows.Count > 0)
                         {
-                            CommonFunction.CopyXmlToNewUserHit(reposnse.Rows[0]["userHit"].ToString(), external.websiteId, userHit);
+                            CommonFunction.CopyXmlToNewUserHit(dtCache.Rows[0]["userHit"].ToString(), externalClick.websiteId, userHit);
                         }
                     }
 

@@ -210,8 +210,8 @@ public class Markup_Function
         try
         {
             var countryname1 = from el in XElement.Load(ConfigurationManager.AppSettings["path"].ToString() + "xmlfiles/MasterDetailsXML/DestinationStr.xml").Elements("Destination")
-                               where (string)el.Element("code").Value == cityCode
-                               select (string)el.Element("DestinationStr").Value;
+                               where el.Element("code").Value == cityCode
+                               select el.Element("DestinationStr").Value;
 
             if (countryname1.Any())
             {

@@ -55,9 +55,9 @@ namespace zenvoTo
                     string[] searchDetails = searchStr.Split('&');
                     if (searchDetails.Length != 0)
                     {
-                        for (int iRval = 0; iRval < searchDetails.Length; iRval++) //adding the search details to hashtable
+                        for (int i = 0; i < searchDetails.Length; i++) //adding the search details to hashtable
                         {
-                            string[] keyValue = searchDetails[iRval].Split('=');
+                            string[] keyValue = searchDetails[i].Split('=');
                             hashSearchDetails.Add(keyValue[0], keyValue[1]);
                         }
                         DepartCode = hashSearchDetails["origin"].ToString();
@@ -304,8 +304,8 @@ namespace zenvoTo
         private string createUserHitFolder(string accountNo)
         {
             userHit = "";
-            string digit_1 = DateTime.Now.DayOfYear.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Millisecond.ToString();
-            userHit = HttpContext.Current.Session.SessionID.ToString() + digit_1.ToString();
+            string timeStamp = DateTime.Now.DayOfYear.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Millisecond.ToString();
+            userHit = HttpContext.Current.Session.SessionID + timeStamp;
             xmlPath = ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/" + accountNo + "/" + userHit;
             if (!Directory.Exists(ConfigurationManager.AppSettings["path"].ToString() + xmlPath))
             {
@@ -337,7 +337,7 @@ namespace zenvoTo
             try
             {
                 string directoryPath = "";
-                directoryPath = "~/excelRouteList/" + accountNo.ToString();
+                directoryPath = "~/excelRouteList/" + accountNo;
                 string HDR = RouteExist != 0 ? "Yes" : "No";
                 DirectoryInfo diFolder = new DirectoryInfo(HttpContext.Current.Server.MapPath(directoryPath));
                 if (diFolder.Exists)
@@ -425,7 +425,7 @@ namespace zenvoTo
         private bool checkRouteListXml()
         {
             bool checkRoute = false;
-            string filePath = "~/excelRouteList/" + accountNo.ToString() + "/RouteList.xml";
+            string filePath = "~/excelRouteList/" + accountNo + "/RouteList.xml";
             try
             {
 
@@ -611,8 +611,8 @@ namespace zenvoTo
                 }
                 string airlineresponse = tp_MasterXmlFunction.GetAirlineResponse(DepartCode, ArrivalCode, DepartDate, ReturnDate, class_Name, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), marketingMedia, journeyType, xmlPath, accountNo, userHit);
 
-                XDocument Airrs = XDocument.Parse("<FlightResult>" + airlineresponse + "</FlightResult>");
-                foreach (var element in Airrs.Root.Elements())
+                XDocument responseDoc = XDocument.Parse("<FlightResult>" + airlineresponse + "</FlightResult>");
+                foreach (var element in responseDoc.Root.Elements())
                 {
                     sw.Append(element);
                 }
@@ -662,8 +662,8 @@ namespace zenvoTo
                     {
                         StringBuilder sw = new StringBuilder();
                         sw.Append(flightBookingFinalRes);
-                        XDocument Airrs = XDocument.Parse("<FlightResult>" + SpecialJourneyFare + "</FlightResult>");
-                        foreach (var element in Airrs.Root.Elements())
+                        XDocument responseDoc = XDocument.Parse("<FlightResult>" + SpecialJourneyFare + "</FlightResult>");
+                        foreach (var element in responseDoc.Root.Elements())
                         {
                             sw.Append(element);
                         }
@@ -707,9 +707,9 @@ namespace zenvoTo
             }
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_VB.xml"))
             {
-                XmlDocument xdocResvtp = new XmlDocument();
-                xdocResvtp.Load(xmlPath + "/MasterAirDetails_VB.xml");
-                szResxml += xdocResvtp.FirstChild.NextSibling.InnerXml;
+                XmlDocument xdocResVb = new XmlDocument();
+                xdocResVb.Load(xmlPath + "/MasterAirDetails_VB.xml");
+                szResxml += xdocResVb.FirstChild.NextSibling.InnerXml;
             }
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_BR.xml"))
             {
@@ -794,9 +794,9 @@ namespace zenvoTo
                 string[] searchDetails = searchStr.Split('&');
                 if (searchDetails.Length != 0)
                 {
-                    for (int iRval = 0; iRval < searchDetails.Length; iRval++)
+                    for (int i = 0; i < searchDetails.Length; i++)
                     {
-                        string[] keyValue = searchDetails[iRval].Split('=');
+                        string[] keyValue = searchDetails[i].Split('=');
 
                         hashExternalDetails.Add(keyValue[0], keyValue[1]);
                     }

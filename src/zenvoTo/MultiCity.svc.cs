@@ -135,17 +135,17 @@ namespace zenvoTo
                                     else if (airline_Api[i] == "PC")
                                     {
                                         DepartDate = (DateTime.Parse(hashSearchDetails["date1"].ToString())).ToString("dd/MM/yyyy");
-                                        PC_MasterXmlFunctionJetRadar pk_MasterXmlFunction = new PC_MasterXmlFunctionJetRadar();
+                                        PC_MasterXmlFunctionJetRadar pc_MasterXmlFunction = new PC_MasterXmlFunctionJetRadar();
                                         if (searchStr.Contains("date2"))
                                         {
                                             journeyType = "R";
                                             ReturnDate = (DateTime.Parse(hashSearchDetails["date2"].ToString())).ToString("dd/MM/yyyy");
-                                            pcFlightBookingRes = pk_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), Int32.Parse(ChdCount), Int32.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo,true);
+                                            pcFlightBookingRes = pc_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), Int32.Parse(ChdCount), Int32.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo,true);
                                         }
                                         else
                                         {
                                             journeyType = "O";
-                                            pcFlightBookingRes = pk_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), Int32.Parse(ChdCount), Int32.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo, true);
+                                            pcFlightBookingRes = pc_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), Int32.Parse(ChdCount), Int32.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo, true);
                                         }
                                     }
                                 }
@@ -182,8 +182,8 @@ namespace zenvoTo
         private string createUserHitFolder(string accountNo)
         {
             userHit = "";
-            string uhit = System.DateTime.Now.DayOfYear.ToString() + System.DateTime.Now.Hour.ToString() + System.DateTime.Now.Minute.ToString() + System.DateTime.Now.Millisecond.ToString();
-            userHit = System.Web.HttpContext.Current.Session.SessionID.ToString() + uhit.ToString();
+            string timeStamp = System.DateTime.Now.DayOfYear.ToString() + System.DateTime.Now.Hour.ToString() + System.DateTime.Now.Minute.ToString() + System.DateTime.Now.Millisecond.ToString();
+            userHit = System.Web.HttpContext.Current.Session.SessionID + timeStamp;
             xmlPath = ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/" + accountNo + "/" + userHit;
 
             if (!System.IO.Directory.Exists(ConfigurationManager.AppSettings["path"].ToString() + xmlPath))

@@ -35,7 +35,7 @@ namespace zenvoTo.meta_ExternalClick
                 param[2] = dataBaseReservation.MakeInParameter("@Origin", SqlDbType.VarChar, 5, externalclick.Origin);
                 param[3] = dataBaseReservation.MakeInParameter("@Destination", SqlDbType.NChar, 5, externalclick.Destination);
                 param[4] = dataBaseReservation.MakeInParameter("@DepartDate", SqlDbType.DateTime, 50, externalclick.DepartDate);
-                if (externalclick.ReturnDate == DateTime.Parse("1/1/0001 12:00:00 AM"))
+                if (externalclick.ReturnDate == DateTime.MinValue)
                 {
                     param[5] = dataBaseReservation.MakeInParameter("@ReturnDate", SqlDbType.DateTime, 50, DBNull.Value);
                 }

@@ -79,11 +79,11 @@ namespace zenvoTo {
                     if (searchStr.Contains("&amp;")) {
                         searchStr = searchStr.Replace("&amp;", "&");
                     }
-                    string[] strArray = searchStr.Split('&');
-                    if (strArray.Length != 0) {
-                        for (int i = 0; (i < strArray.Length); i = (i + 1)) {
-                            string[] strArray2 = strArray[i].Split('=');
-                            this.hashSearchDetails.Add(strArray2[0], strArray2[1]);
+                    string[] searchDetails = searchStr.Split('&');
+                    if (searchDetails.Length != 0) {
+                        for (int i = 0; i < searchDetails.Length; i++) {
+                            string[] keyValue = searchDetails[i].Split('=');
+                            this.hashSearchDetails.Add(keyValue[0], keyValue[1]);
                         }
                         this.DepartCode = this.hashSearchDetails["origin"].ToString();
                         this.ArrivalCode = this.hashSearchDetails["destination"].ToString();
@@ -158,8 +158,8 @@ namespace zenvoTo {
                                     l = checkOnlineOffline.FindListOfAirlines(this.DepartCode, this.ArrivalCode, this.DepartDate, this.CabinCode, this.accountNo);
                                     Hashtable lstOnlineOfflineAir = new Hashtable();
                                     if ((object.Equals(l, null) == false)) {
-                                        for (int ii = 0; (ii < l.Count<string>()); ii = (ii + 1)) {
-                                            lstOnlineOfflineAir.Add(ii, l[ii]);
+                                        for (int i = 0; i < l.Count(); i++) {
+                                            lstOnlineOfflineAir.Add(i, l[i]);
                                         }
                                         HttpContext.Current.Session["airine"] = lstOnlineOfflineAir;
                                     }
@@ -184,8 +184,7 @@ namespace zenvoTo {
                             }
                         }
                         else {
-                            this.flightBookingFinalRes = "<MasterDetails><faultError>Server error!! Departure Date Not Allowed</faultError></M" +
-                                "asterDetails>";
+                            this.flightBookingFinalRes = "<MasterDetails><faultError>Server error!! Departure Date Not Allowed</faultError></MasterDetails>";
                         }
                     }
                 }
@@ -202,8 +201,8 @@ namespace zenvoTo {
         
         private string createUserHitFolder(string accountNo) {
             this.userHit = "";
-            string day = (DateTime.Now.DayOfYear.ToString() + (DateTime.Now.Hour.ToString() + (DateTime.Now.Minute.ToString() + DateTime.Now.Millisecond.ToString())));
-            this.userHit = (HttpContext.Current.Session.SessionID.ToString() + day);
+            string timeStamp = (DateTime.Now.DayOfYear.ToString() + (DateTime.Now.Hour.ToString() + (DateTime.Now.Minute.ToString() + DateTime.Now.Millisecond.ToString())));
+            this.userHit = (HttpContext.Current.Session.SessionID + timeStamp);
             this.xmlPath = (("" + (ConfigurationManager.AppSettings["path"].ToString() + "/xmlfiles/")) 
                         + (accountNo + ("/" 
                         + this.userHit)));
@@ -361,10 +360,10 @@ namespace zenvoTo {
                         && (string.IsNullOrEmpty(this.sabreFlightBookingRes) == false)))) {
                 string sbrXml = ("<FlightResult>" + (this.sabreFlightBookingRes + "</FlightResult>"));
                 string tpXml = ("<FlightResult>" + (this.flightBookingRes + "</FlightResult>"));
-                string tpZmlCorpXml = ("<FlightResult>" + (this.flightBookingRes2 + "</FlightResult>"));
+                string tpCorpXml = ("<FlightResult>" + (this.flightBookingRes2 + "</FlightResult>"));
                 XDocument doc2 = XDocument.Parse(tpXml);
                 XDocument doc1 = XDocument.Parse(sbrXml);
-                XDocument doc3 = XDocument.Parse(tpZmlCorpXml);
+                XDocument doc3 = XDocument.Parse(tpCorpXml);
                 StringBuilder output = new StringBuilder();
                 foreach (XElement xe in doc1.Root.Elements().Union(doc2.Root.Elements(), new MyComparer()).Union(doc3.Root.Elements(), new MyComparer())) {
                     output.Append(xe);
@@ -375,9 +374,9 @@ namespace zenvoTo {
                         && ((string.IsNullOrEmpty(this.flightBookingRes2) == false) 
                         && string.IsNullOrEmpty(this.sabreFlightBookingRes)))) {
                 string tpXml = ("<FlightResult>" + (this.flightBookingRes + "</FlightResult>"));
-                string tpZmlCorpXml = ("<FlightResult>" + (this.flightBookingRes2 + "</FlightResult>"));
+                string tpCorpXml = ("<FlightResult>" + (this.flightBookingRes2 + "</FlightResult>"));
                 XDocument doc2 = XDocument.Parse(tpXml);
-                XDocument doc3 = XDocument.Parse(tpZmlCorpXml);
+                XDocument doc3 = XDocument.Parse(tpCorpXml);
                 StringBuilder output = new StringBuilder();
                 foreach (XElement xe in doc3.Root.Elements().Union(doc2.Root.Elements(), new MyComparer())) {
                     output.Append(xe);
@@ -484,8 +483,8 @@ namespace zenvoTo {
                     XmlDocument tpCorpMasterRes = new XmlDocument();
                     tpCorpMasterRes.Load(tpCorpMasterFPath);
                     XDocument mcResponseDoc = XDocument.Parse(("<MasterDetails>" 
-                                    + (tpMasterResponse.DocumentElement.InnerXml.ToString() 
-                                    + (tpCorpMasterRes.DocumentElement.InnerXml.ToString() + "</MasterDetails>"))));
+                                    + (tpMasterResponse.DocumentElement.InnerXml 
+                                    + (tpCorpMasterRes.DocumentElement.InnerXml + "</MasterDetails>"))));
                     mcResponseDoc.Save(tpMasterFPath);
                 }
                 else {
@@ -500,46 +499,46 @@ namespace zenvoTo {
         
         public void userhitinsert(string searchStr, string userHit) {
             try {
-                zenvoTo.meta_ExternalClick.ExternalClick objDom = new zenvoTo.meta_ExternalClick.ExternalClick();
-                zenvoTo.meta_ExternalClick.ExternalClickHelper exDom = new zenvoTo.meta_ExternalClick.ExternalClickHelper();
+                zenvoTo.meta_ExternalClick.ExternalClick externalClick = new zenvoTo.meta_ExternalClick.ExternalClick();
+                zenvoTo.meta_ExternalClick.ExternalClickHelper externalClickHelper = new zenvoTo.meta_ExternalClick.ExternalClickHelper();
                 if (searchStr.Contains("&amp;")) {
                     searchStr = searchStr.Replace("&amp;", "&");
                 }
                 string[] parts = searchStr.Split('&');
                 if (parts.Length != 0) {
-                    for (int i = 0; (i < parts.Length); i = (i + 1)) {
-                        string[] parts1 = parts[i].Split('=');
-                        this.hashExternalDetails.Add(parts1[0], parts1[1]);
+                    for (int i = 0; i < parts.Length; i++) {
+                        string[] keyValue = parts[i].Split('=');
+                        this.hashExternalDetails.Add(keyValue[0], keyValue[1]);
                     }
-                    objDom.Origin = this.hashExternalDetails["origin"].ToString();
-                    objDom.Destination = this.hashExternalDetails["destination"].ToString();
-                    objDom.DepartDate = DateTime.Parse(this.hashExternalDetails["depDate"].ToString());
-                    objDom.Adt = int.Parse(this.hashExternalDetails["adults"].ToString());
+                    externalClick.Origin = this.hashExternalDetails["origin"].ToString();
+                    externalClick.Destination = this.hashExternalDetails["destination"].ToString();
+                    externalClick.DepartDate = DateTime.Parse(this.hashExternalDetails["depDate"].ToString());
+                    externalClick.Adt = int.Parse(this.hashExternalDetails["adults"].ToString());
                     if (searchStr.Contains("children")) {
-                        objDom.Chd = int.Parse(this.hashExternalDetails["children"].ToString());
+                        externalClick.Chd = int.Parse(this.hashExternalDetails["children"].ToString());
                     }
                     else {
-                        objDom.Chd = 0;
+                        externalClick.Chd = 0;
                     }
                     if (searchStr.Contains("Infants")) {
-                        objDom.Inf = int.Parse(this.hashExternalDetails["Infants"].ToString());
+                        externalClick.Inf = int.Parse(this.hashExternalDetails["Infants"].ToString());
                     }
                     else {
-                        objDom.Inf = 0;
+                        externalClick.Inf = 0;
                     }
-                    objDom.Class = this.hashExternalDetails["Class"].ToString().ToUpper();
+                    externalClick.Class = this.hashExternalDetails["Class"].ToString().ToUpper();
                     if (searchStr.Contains("retDate")) {
-                        objDom.ReturnDate = DateTime.Parse(this.hashExternalDetails["retDate"].ToString());
-                        objDom.jType = "R";
+                        externalClick.ReturnDate = DateTime.Parse(this.hashExternalDetails["retDate"].ToString());
+                        externalClick.jType = "R";
                     }
                     else {
-                        objDom.jType = "O";
+                        externalClick.jType = "O";
                     }
-                    objDom.websiteId = ConfigurationManager.AppSettings["jetCostAccountNo"].ToString();
-                    objDom.User_IPadress = this.GetIP();
-                    objDom.userhit = userHit;
-                    objDom.mode = 'I';
-                    exDom.ExternalClick_InsertDeleteSelect(objDom);
+                    externalClick.websiteId = ConfigurationManager.AppSettings["jetCostAccountNo"].ToString();
+                    externalClick.User_IPadress = this.GetIP();
+                    externalClick.userhit = userHit;
+                    externalClick.mode = 'I';
+                    externalClickHelper.ExternalClick_InsertDeleteSelect(externalClick);
                 }
             }
             catch (Exception) {

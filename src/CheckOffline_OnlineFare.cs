@@ -227,7 +227,7 @@ public class CheckOffline_OnlineFare
                             retDate = DateTime.Parse(departDt).AddDays(30).ToString("yyyy-MM-dd");
 
                             TravelPortCompressResult travelPortCompressResult = new TravelPortCompressResult();
-                            tpConnection.Uri = new Uri(tpUri.ToString());
+                            tpConnection.Uri = new Uri(tpUri);
 
 
                             travelPortCompressResult.SearchLowFareSearch(departDt, retDate, depCode, retCode, classofService, int.Parse(adt), int.Parse(chd), int.Parse(inf), "R", xmlPath, "", "");
@@ -308,22 +308,22 @@ public class CheckOffline_OnlineFare
                                 dtPricingSolutionClone.ImportRow(dr);
                             }
                             dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
-                            for (int abc = 0; abc < dtAirPricingSolution.Rows.Count; abc++)
+                            for (int i = 0; i < dtAirPricingSolution.Rows.Count; i++)
                             {
                                 decimal adtAmount = 0;
                                 decimal chdAmount = 0;
                                 decimal infAmount = 0;
-                                string fairSlnId = dtAirPricingSolution.Rows[abc]["AirPricingSolution_Id"].ToString();
-                                BindFlightDetails(fairSlnId);
-                                for (int fpd = 0; fpd < dtNewAirPrice.Rows.Count; fpd++)
+                                string fareSolutionId = dtAirPricingSolution.Rows[i]["AirPricingSolution_Id"].ToString();
+                                BindFlightDetails(fareSolutionId);
+                                for (int ap = 0; ap < dtNewAirPrice.Rows.Count; ap++)
                                 {
 
 
                                     try
                                     {
-                                        string passType = dtNewAirPrice.Rows[fpd]["PassengerType"].ToString();
-                                        decimal tempFare = decimal.Parse(dtNewAirPrice.Rows[fpd]["BasePrice"].ToString().Remove(0, 3).ToString());
-                                        decimal tempTax = decimal.Parse(dtNewAirPrice.Rows[fpd]["Taxes"].ToString().Remove(0, 3).ToString());
+                                        string passType = dtNewAirPrice.Rows[ap]["PassengerType"].ToString();
+                                        decimal tempFare = decimal.Parse(dtNewAirPrice.Rows[ap]["BasePrice"].ToString().Remove(0, 3));
+                                        decimal tempTax = decimal.Parse(dtNewAirPrice.Rows[ap]["Taxes"].ToString().Remove(0, 3));
                                         if (passType == "ADT")
                                         {
                                             adtAmount = tempFare + tempTax;
@@ -340,10 +340,10 @@ public class CheckOffline_OnlineFare
                                     catch (Exception ex) { }
                                 }
                                 DataRow dr = dtGDSReturnData.NewRow();
-                                dr["airPriceId"] = abc;
+                                dr["airPriceId"] = i;
                                 dr["depAirline"] = dtDepartFlight.Rows[0]["Carrier"].ToString();
                                 dr["retAirline"] = dtReturnFlight.Rows[0]["Carrier"].ToString();
-                                dr["totAmount"] = decimal.Parse(dtAirPricingSolution.Rows[abc]["TotalPrice"].ToString());
+                                dr["totAmount"] = decimal.Parse(dtAirPricingSolution.Rows[i]["TotalPrice"].ToString());
                                 dr["AdtFare"] = adtAmount;
                                 dr["ChdFare"] = chdAmount;
                                 dr["InfFare"] = infAmount;
@@ -369,10 +369,10 @@ public class CheckOffline_OnlineFare
                                         (myRow.Field<string>("FareDaysCondition").Trim() == ">" ? (myRow.Field<int>("FareDays") <= dayCount) :
                                         (myRow.Field<string>("FareDaysCondition").Trim() == "<" ? (myRow.Field<int>("FareDays") >= dayCount) : false))))
                                          select myRow;
-                    var resultsResults = dtFiltered_new.OrderBy(myRow => myRow.Field<decimal>("TotalPrice"));
-                    if (resultsResults.Any())
+                    var sortedResults = dtFiltered_new.OrderBy(myRow => myRow.Field<decimal>("TotalPrice"));
+                    if (sortedResults.Any())
                     {
-                        var dtRowFilter = resultsResults.FirstOrDefault();
+                        var dtRowFilter = sortedResults.FirstOrDefault();
                         adtfare = decimal.Parse(dtRowFilter["AdtFare"].ToString());
                         chdFare = decimal.Parse(dtRowFilter["ChdFare"].ToString());
                         infFare = decimal.Parse(dtRowFilter["InfFare"].ToString());
@@ -583,11 +583,11 @@ public class CheckOffline_OnlineFare
             dtNewJouney = dtJourney.Clone();
             if (!Equals(dtJourney, null))
             {
-                for (int jrn = 0; jrn <= dtJourney.Rows.Count - 1; jrn++)
+                for (int i = 0; i <= dtJourney.Rows.Count - 1; i++)
                 {
-                    if (dtJourney.Rows[jrn]["AirPricingSolution_Id"].ToString() == AirPriceSolId)
+                    if (dtJourney.Rows[i]["AirPricingSolution_Id"].ToString() == AirPriceSolId)
                     {
-                        dtNewJouney.ImportRow(dtJourney.Rows[jrn]);
+                        dtNewJouney.ImportRow(dtJourney.Rows[i]);
                     }
                 }
             }
@@ -597,11 +597,11 @@ public class CheckOffline_OnlineFare
             int airPriceCount = 0;
             if (!Equals(dtAirPriceInfo, null))
             {
-                for (int prc = 0; prc < dtAirPriceInfo.Rows.Count; prc++)
+                for (int i = 0; i < dtAirPriceInfo.Rows.Count; i++)
                 {
-                    if (dtAirPriceInfo.Rows[prc]["AirPricingSolution_Id"].ToString() == AirPriceSolId)
+                    if (dtAirPriceInfo.Rows[i]["AirPricingSolution_Id"].ToString() == AirPriceSolId)
                     {
-                        dtNewAirPrice.ImportRow(dtAirPriceInfo.Rows[prc]);
+                        dtNewAirPrice.ImportRow(dtAirPriceInfo.Rows[i]);
                         try
                         {
                             var Code = (from r in dtPassengerType.AsEnumerable()
@@ -618,11 +618,11 @@ public class CheckOffline_OnlineFare
             dtBookingInfoClone = dtBookingInfo.Clone();
             for (int newPrice = 0; newPrice < dtNewAirPrice.Rows.Count; newPrice++)
             {
-                for (int info = 0; info < dtBookingInfo.Rows.Count; info++)
+                for (int j = 0; j < dtBookingInfo.Rows.Count; j++)
                 {
-                    if (dtNewAirPrice.Rows[newPrice]["AirPricingInfo_Id"].ToString() == dtBookingInfo.Rows[info]["AirPricingInfo_Id"].ToString())
+                    if (dtNewAirPrice.Rows[newPrice]["AirPricingInfo_Id"].ToString() == dtBookingInfo.Rows[j]["AirPricingInfo_Id"].ToString())
                     {
-                        dtBookingInfoClone.ImportRow(dtBookingInfo.Rows[info]);
+                        dtBookingInfoClone.ImportRow(dtBookingInfo.Rows[j]);
                     }
                 }
             }
@@ -670,20 +670,20 @@ public class CheckOffline_OnlineFare
             dtDepartFlight = dtNewAirSeg.Clone();
             dtReturnFlight = dtNewAirSeg.Clone();
             int count = 0;
-            for (int qry = 0; qry < dtNewAirSeg.Rows.Count; )
+            for (int i = 0; i < dtNewAirSeg.Rows.Count; )
             {
                 if (dtNewAirSeg.Rows.Count > 0)
                 {
-                    if (dtNewAirSeg.Rows[qry]["Group"].ToString() == "0")
+                    if (dtNewAirSeg.Rows[i]["Group"].ToString() == "0")
                     {
-                        dtDepartFlight.ImportRow(dtNewAirSeg.Rows[qry]);
-                        dtNewAirSeg.Rows.RemoveAt(qry);
+                        dtDepartFlight.ImportRow(dtNewAirSeg.Rows[i]);
+                        dtNewAirSeg.Rows.RemoveAt(i);
                         dtNewAirSeg.AcceptChanges();
                     }
                     else
                     {
-                        dtReturnFlight.ImportRow(dtNewAirSeg.Rows[qry]);
-                        dtNewAirSeg.Rows.RemoveAt(qry);
+                        dtReturnFlight.ImportRow(dtNewAirSeg.Rows[i]);
+                        dtNewAirSeg.Rows.RemoveAt(i);
                         dtNewAirSeg.AcceptChanges();
                     }                   
                 }
@@ -700,15 +700,15 @@ public class CheckOffline_OnlineFare
 
             dtDepartFlight.Columns.Add("BookingCode");
             dtReturnFlight.Columns.Add("BookingCode");
-            for (int i1 = 0; i1 < dtDepartFlight.Rows.Count; i1++)
+            for (int i = 0; i < dtDepartFlight.Rows.Count; i++)
             {
                 if (isFareVisible)
                 {
-                    for (int i2 = 0; i2 < dtBookingInfoClone.Rows.Count; i2++)
+                    for (int j = 0; j < dtBookingInfoClone.Rows.Count; j++)
                     {
-                        if (dtDepartFlight.Rows[i1]["Key"].ToString() == dtBookingInfoClone.Rows[i2]["SegmentRef"].ToString())
+                        if (dtDepartFlight.Rows[i]["Key"].ToString() == dtBookingInfoClone.Rows[j]["SegmentRef"].ToString())
                         {
-                            dtDepartFlight.Rows[i1]["BookingCode"] = dtBookingInfoClone.Rows[i2]["BookingCode"].ToString();
+                            dtDepartFlight.Rows[i]["BookingCode"] = dtBookingInfoClone.Rows[j]["BookingCode"].ToString();
                             dtDepartFlight.AcceptChanges();
                         }
                     }
