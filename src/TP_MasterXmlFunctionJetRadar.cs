@@ -115,7 +115,7 @@ public class TP_MasterXmlFunctionJetRadar
         CultureInfo objCul = new CultureInfo("en-GB");
         System.Threading.Thread.CurrentThread.CurrentCulture = objCul;
         System.Threading.Thread.CurrentThread.CurrentUICulture = objCul;
-        tpConnection.Uri = new Uri(tpUri.ToString());
+        tpConnection.Uri = new Uri(tpUri);
     }
     public string GetMaster_tp(string DepartDate, string ReturnDate, string DepartCode,
         string ArrivalCode, string cabinClass, int AdtCount, int ChdCount,
@@ -124,7 +124,7 @@ public class TP_MasterXmlFunctionJetRadar
     {
         departCode = DepartCode;
         arrivalCode = ArrivalCode;
-        websiteId = accountNo.ToString();
+        websiteId = accountNo;
         departDt = DepartDate;
         adtCount = AdtCount;
         chdCount = ChdCount;
@@ -140,7 +140,7 @@ public class TP_MasterXmlFunctionJetRadar
         }
         cabinClassCode = cabinClass;
         landingUrl = ConfigurationManager.AppSettings["jetRadarlandingUrl"].ToString();
-        landingWebsiteId = "websiteId=" + accountNo.ToString();
+        landingWebsiteId = "websiteId=" + accountNo;
         userHitStr = userHit;
         currencyCode = currency;
         if (cabinClassCode == "BIZ" || cabinClassCode == "C" || cabinClassCode == "J")
@@ -226,8 +226,7 @@ public class TP_MasterXmlFunctionJetRadar
                         xdtravelDocSearch.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         try
                         {
-                            string marketingMedia_masterXmlGet = marketingMedia.ToString();
-                            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia_masterXmlGet, accountNo))
+                            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia, accountNo))
                             {
                                 if (momondoFinalMaster != "")
                                 {
@@ -255,8 +254,7 @@ public class TP_MasterXmlFunctionJetRadar
         }
         if (offloadRQExists == true)
         {
-            string marketingMedia_masterXmlGet = marketingMedia.ToString();
-            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia_masterXmlGet, accountNo))
+            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia, accountNo))
             {
                 if (momondoFinalMaster != "")
                 {
@@ -352,9 +350,9 @@ public class TP_MasterXmlFunctionJetRadar
                     retTravelTime = 0;
                     if (!object.ReferenceEquals(dtReturnFlight, null))
                     {
-                        for (int ij = 0; ij < dtReturnFlight.Rows.Count; ij++)
+                        for (int k = 0; k < dtReturnFlight.Rows.Count; k++)
                         {
-                            retTravelTime += int.Parse(dtReturnFlight.Rows[ij]["FlightTime"].ToString());
+                            retTravelTime += int.Parse(dtReturnFlight.Rows[k]["FlightTime"].ToString());
                         }
                         if (!object.ReferenceEquals(dtReturnFlight, null) && dtReturnFlight.Rows.Count > 0)
                         {
@@ -374,13 +372,13 @@ public class TP_MasterXmlFunctionJetRadar
                         isOnlineFare = Co.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode, airlineCodeStr, int.Parse(segCount), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, returnCarrier, int.Parse(returnSegCount), accountNo, null, null, returnDt, null);
                     }
                     dtNewFareRuleKeyInfo = dtNewFareRuleKeyInfo.DefaultView.ToTable(true, "FareRuleKey_Text", "FareInfoRef", "FareType");
-                    for (int j2 = 0; j2 < dtNewAirPrice.Rows.Count; j2++)
+                    for (int ap = 0; ap < dtNewAirPrice.Rows.Count; ap++)
                     {
                         try
                         {
-                            string paxTypeCode = dtNewAirPrice.Rows[j2]["PassengerType"].ToString();
-                            decimal basePrice = decimal.Parse(dtNewAirPrice.Rows[j2]["BasePrice"].ToString().Remove(0, 3).ToString());
-                            decimal taxPrice = decimal.Parse(dtNewAirPrice.Rows[j2]["Taxes"].ToString().Remove(0, 3).ToString());
+                            string paxTypeCode = dtNewAirPrice.Rows[ap]["PassengerType"].ToString();
+                            decimal basePrice = decimal.Parse(dtNewAirPrice.Rows[ap]["BasePrice"].ToString().Remove(0, 3));
+                            decimal taxPrice = decimal.Parse(dtNewAirPrice.Rows[ap]["Taxes"].ToString().Remove(0, 3));
                             if (paxTypeCode == "ADT")
                             {
                                 adtTotFare = basePrice + taxPrice;
@@ -404,9 +402,9 @@ public class TP_MasterXmlFunctionJetRadar
                     decimal retMints = 0;
                     decimal finalTime = 0;
                     depTravelTime = 0;
-                    for (int tp1 = 0; tp1 < dtDepartFlight_Segment.Rows.Count; tp1++)
+                    for (int k = 0; k < dtDepartFlight_Segment.Rows.Count; k++)
                     {
-                        depTravelTime += int.Parse(dtDepartFlight_Segment.Rows[tp1]["FlightTime"].ToString());
+                        depTravelTime += int.Parse(dtDepartFlight_Segment.Rows[k]["FlightTime"].ToString());
                     }
                     if (depTravelTime > 0)
                     {
@@ -482,13 +480,13 @@ public class TP_MasterXmlFunctionJetRadar
                         xw.WriteString(Adt);
                         xw.WriteEndElement();//Adtcount
                         xw.WriteStartElement("AdtBaseFare");
-                        xw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3).ToString());
+                        xw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3));
                         xw.WriteEndElement();
                         xw.WriteStartElement("RowAdtBaseFare");
-                        xw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3).ToString());
+                        xw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3));
                         xw.WriteEndElement();
                         xw.WriteStartElement("AdtTaxFees");
-                        xw.WriteString(dtNewAirPrice.Rows[0]["Taxes"].ToString().Remove(0, 3).ToString());
+                        xw.WriteString(dtNewAirPrice.Rows[0]["Taxes"].ToString().Remove(0, 3));
                         xw.WriteEndElement();
                         xw.WriteStartElement("AdtMiscFees");
                         xw.WriteString(adtMarkup.ToString());
@@ -500,13 +498,13 @@ public class TP_MasterXmlFunctionJetRadar
                             xw.WriteEndElement();
 
                             xw.WriteStartElement("ChdBaseFare");
-                            xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                            xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                             xw.WriteEndElement();
                             xw.WriteStartElement("RowChdBaseFare");
-                            xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                            xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                             xw.WriteEndElement();
                             xw.WriteStartElement("ChdTaxFees");
-                            xw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3).ToString());
+                            xw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3));
                             xw.WriteEndElement();
                             xw.WriteStartElement("ChdMiscFees");
                             xw.WriteString(chdMarkup.ToString());
@@ -533,25 +531,25 @@ public class TP_MasterXmlFunctionJetRadar
                             if (Chd != "0")
                             {
                                 xw.WriteStartElement("InfBaseFare");
-                                xw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                                 xw.WriteStartElement("RowInfBaseFare");
-                                xw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                                 xw.WriteStartElement("InfTaxFees");
-                                xw.WriteString(dtNewAirPrice.Rows[2]["Taxes"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[2]["Taxes"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                             }
                             else
                             {
                                 xw.WriteStartElement("InfBaseFare");
-                                xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                                 xw.WriteStartElement("RowInfBaseFare");
-                                xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                                 xw.WriteStartElement("InfTaxFees");
-                                xw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                             }
                             xw.WriteStartElement("InfMiscFees");
@@ -768,17 +766,17 @@ public class TP_MasterXmlFunctionJetRadar
 
                     string momondoRetSegmentStr = "";
                     retTravelTime = 0;
-                    for (int tp = 0; tp < dtReturnFlight.Rows.Count; tp++)
+                    for (int k = 0; k < dtReturnFlight.Rows.Count; k++)
                     {
                         xw.WriteStartElement("ReturnPaxRow");
-                        xw.WriteAttributeString("Id", tp.ToString());
+                        xw.WriteAttributeString("Id", k.ToString());
                         xw.WriteStartElement("ReturnAirlineCode");
-                        xw.WriteString(dtReturnFlight.Rows[tp]["Carrier"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Carrier"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("ReturnDepCityCode");
-                        xw.WriteString(dtReturnFlight.Rows[tp]["Origin"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Origin"].ToString());
                         xw.WriteEndElement();
-                        var DepDateTime = DateTimeOffset.Parse(dtReturnFlight.Rows[tp]["DepartureTime"].ToString());
+                        var DepDateTime = DateTimeOffset.Parse(dtReturnFlight.Rows[k]["DepartureTime"].ToString());
                         xw.WriteStartElement("ReturnDepTime");
                         xw.WriteString(DepDateTime.ToString("HH:mm"));
                         xw.WriteEndElement();
@@ -786,12 +784,12 @@ public class TP_MasterXmlFunctionJetRadar
                         xw.WriteString(DepDateTime.ToString("ddd, dd MMM yyyy"));
                         xw.WriteEndElement();
                         xw.WriteStartElement("ReturnDepFlightno");
-                        xw.WriteString(dtReturnFlight.Rows[tp]["FlightNumber"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["FlightNumber"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("ReturnArrCityCode");
-                        xw.WriteString(dtReturnFlight.Rows[tp]["Destination"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Destination"].ToString());
                         xw.WriteEndElement();
-                        var ArrDateTime = DateTimeOffset.Parse(dtReturnFlight.Rows[tp]["ArrivalTime"].ToString());
+                        var ArrDateTime = DateTimeOffset.Parse(dtReturnFlight.Rows[k]["ArrivalTime"].ToString());
                         xw.WriteStartElement("ReturnArrTime");
                         xw.WriteString(ArrDateTime.ToString("HH:mm"));
                         xw.WriteEndElement();
@@ -801,7 +799,7 @@ public class TP_MasterXmlFunctionJetRadar
                         if (dtReturnFlight.Columns.Contains("OriginTerminal"))
                         {
                             xw.WriteStartElement("OriginTerminal");
-                            xw.WriteString(dtReturnFlight.Rows[tp]["OriginTerminal"].ToString());
+                            xw.WriteString(dtReturnFlight.Rows[k]["OriginTerminal"].ToString());
                             xw.WriteEndElement();
                         }
                         else
@@ -813,7 +811,7 @@ public class TP_MasterXmlFunctionJetRadar
                         if (dtReturnFlight.Columns.Contains("DestinationTerminal"))
                         {
                             xw.WriteStartElement("DestinationTerminal");
-                            xw.WriteString(dtReturnFlight.Rows[tp]["DestinationTerminal"].ToString());
+                            xw.WriteString(dtReturnFlight.Rows[k]["DestinationTerminal"].ToString());
                             xw.WriteEndElement();
                         }
                         else
@@ -822,24 +820,24 @@ public class TP_MasterXmlFunctionJetRadar
                             xw.WriteEndElement();
                         }
                         xw.WriteStartElement("TravelTime");
-                        xw.WriteString(dtReturnFlight.Rows[tp]["FlightTime"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["FlightTime"].ToString());
                         xw.WriteEndElement();
 
                         xw.WriteStartElement("Equipment");
-                        xw.WriteString(dtReturnFlight.Rows[tp]["Equipment"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Equipment"].ToString());
                         xw.WriteEndElement();
 
                         xw.WriteEndElement();
 
-                        retTravelTime += int.Parse(dtReturnFlight.Rows[tp]["FlightTime"].ToString());
-                        momondoRetSegmentStr = momondoRetSegmentStr + "<flight><operatingCarrier>" + dtReturnFlight.Rows[tp]["Carrier"].ToString() +
-                            "</operatingCarrier><marketingCarrier>" + dtReturnFlight.Rows[tp]["Carrier"].ToString() +
-                            "</marketingCarrier><number>" + dtReturnFlight.Rows[tp]["FlightNumber"].ToString() +
-                            "</number><departure>" + dtReturnFlight.Rows[tp]["Origin"].ToString() +
+                        retTravelTime += int.Parse(dtReturnFlight.Rows[k]["FlightTime"].ToString());
+                        momondoRetSegmentStr = momondoRetSegmentStr + "<flight><operatingCarrier>" + dtReturnFlight.Rows[k]["Carrier"].ToString() +
+                            "</operatingCarrier><marketingCarrier>" + dtReturnFlight.Rows[k]["Carrier"].ToString() +
+                            "</marketingCarrier><number>" + dtReturnFlight.Rows[k]["FlightNumber"].ToString() +
+                            "</number><departure>" + dtReturnFlight.Rows[k]["Origin"].ToString() +
                             "</departure><departureDate>" + DepDateTime.ToString("yyyy-MM-dd") +
                             "</departureDate><departureTime>" + DepDateTime.ToString("HH:mm").Trim() + "</departureTime><arrival>" +
-                            dtReturnFlight.Rows[tp]["Destination"].ToString() + "</arrival><arrivalDate>" + ArrDateTime.ToString("yyyy-MM-dd") +
-                            "</arrivalDate><arrivalTime>" + ArrDateTime.ToString("HH:mm") + "</arrivalTime><equipment>" + dtReturnFlight.Rows[tp]["Equipment"].ToString() +
+                            dtReturnFlight.Rows[k]["Destination"].ToString() + "</arrival><arrivalDate>" + ArrDateTime.ToString("yyyy-MM-dd") +
+                            "</arrivalDate><arrivalTime>" + ArrDateTime.ToString("HH:mm") + "</arrivalTime><equipment>" + dtReturnFlight.Rows[k]["Equipment"].ToString() +
                             "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
 
                     }
@@ -863,123 +861,123 @@ public class TP_MasterXmlFunctionJetRadar
                     }
                     xw.WriteComment("Misc Details");
                     xw.WriteStartElement("MiscDetails");
-                    for (int j2 = 0; j2 < dtDepartFlight.Rows.Count; j2++)
+                    for (int k = 0; k < dtDepartFlight.Rows.Count; k++)
                     {
                         xw.WriteStartElement("DepartMiscDetails");
-                        xw.WriteAttributeString("Id", j2.ToString());
+                        xw.WriteAttributeString("Id", k.ToString());
                         xw.WriteStartElement("Key");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["Key"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["Key"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Group");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["Group"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["Group"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("DepartureTime");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["DepartureTime"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["DepartureTime"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("ArrivalTime");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["ArrivalTime"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["ArrivalTime"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("FlightTime");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["FlightTime"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["FlightTime"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Distance");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["Distance"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["Distance"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("ETicketability");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["ETicketability"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["ETicketability"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Equipment");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["Equipment"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["Equipment"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("ChangeOfPlane");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["ChangeOfPlane"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["ChangeOfPlane"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("ParticipantLevel");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["ParticipantLevel"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["ParticipantLevel"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("OptionalServicesIndicator");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["OptionalServicesIndicator"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["OptionalServicesIndicator"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("AvailabilitySource");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["AvailabilitySource"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["AvailabilitySource"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("BookingCounts");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["BookingCounts"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["BookingCounts"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("BookingCode");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["BookingCode"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["BookingCode"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Origin");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["Origin"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["Origin"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Destination");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["Destination"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["Destination"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Carrier");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["Carrier"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["Carrier"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("FlightNumber");
-                        xw.WriteString(dtDepartFlight.Rows[j2]["FlightNumber"].ToString());
+                        xw.WriteString(dtDepartFlight.Rows[k]["FlightNumber"].ToString());
                         xw.WriteEndElement();
                         xw.WriteEndElement();
                     }
-                    for (int j2 = 0; j2 < dtReturnFlight.Rows.Count; j2++)
+                    for (int k = 0; k < dtReturnFlight.Rows.Count; k++)
                     {
                         xw.WriteStartElement("ReturnMiscDetails");
-                        xw.WriteAttributeString("Id", j2.ToString());
+                        xw.WriteAttributeString("Id", k.ToString());
                         xw.WriteStartElement("Key");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["Key"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Key"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Group");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["Group"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Group"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("DepartureTime");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["DepartureTime"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["DepartureTime"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("ArrivalTime");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["ArrivalTime"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["ArrivalTime"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("FlightTime");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["FlightTime"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["FlightTime"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Distance");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["Distance"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Distance"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("ETicketability");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["ETicketability"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["ETicketability"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Equipment");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["Equipment"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Equipment"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("ChangeOfPlane");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["ChangeOfPlane"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["ChangeOfPlane"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("ParticipantLevel");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["ParticipantLevel"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["ParticipantLevel"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("OptionalServicesIndicator");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["OptionalServicesIndicator"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["OptionalServicesIndicator"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("AvailabilitySource");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["AvailabilitySource"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["AvailabilitySource"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("BookingCounts");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["BookingCounts"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["BookingCounts"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("BookingCode");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["BookingCode"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["BookingCode"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Origin");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["Origin"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Origin"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Destination");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["Destination"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Destination"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("Carrier");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["Carrier"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["Carrier"].ToString());
                         xw.WriteEndElement();
                         xw.WriteStartElement("FlightNumber");
-                        xw.WriteString(dtReturnFlight.Rows[j2]["FlightNumber"].ToString());
+                        xw.WriteString(dtReturnFlight.Rows[k]["FlightNumber"].ToString());
                         xw.WriteEndElement();
                         xw.WriteEndElement();
                     }
@@ -994,8 +992,7 @@ public class TP_MasterXmlFunctionJetRadar
                     xw.WriteEndElement();
                     xw.WriteEndElement();
                     xw.WriteEndElement();
-                    string marketingMedia_masterXmlGet = marketingMediaMasterXmlGet;
-                    createJetRadarMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMedia_masterXmlGet, arrivalCode);
+                    createJetRadarMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMediaMasterXmlGet, arrivalCode);
 
                 }
                 xw.WriteEndElement();
@@ -1305,7 +1302,7 @@ public class TP_MasterXmlFunctionJetRadar
         feeStr = getFeesString(momondoTotAmt);
         encryptUrlStr = encrypt.Encrypt_QueryString(landingWebsiteId + "&userHit=" + userHitStr + "&indexId=" + indexId + "&cabinClass=" + cabinCode + "&desCode=" + arrivalCode);
         landingUrlStr = landingUrl + encryptUrlStr;
-        if (marketingMediaXmlfunc.ToString() == "IM")
+        if (marketingMediaXmlfunc == "IM")
         {
             momondoMasterXmlStr = momondoMasterXmlStr + "<variant>" +
             "<img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img>" +
@@ -1343,15 +1340,15 @@ public class TP_MasterXmlFunctionJetRadar
         foreach (string creditCardMaxChare in creditCardMaxChareRule)
         {
             string[] cardDetails = creditCardMaxChare.Split('-');
-            string cardCharge = Math.Round(decimal.Parse(cardDetails[1].ToString()) / 100 * decimal.Parse(momondoTotAmt.ToString()), 2).ToString();
+            string cardCharge = Math.Round(decimal.Parse(cardDetails[1]) / 100 * decimal.Parse(momondoTotAmt), 2).ToString();
             if (decimal.Parse(cardCharge) <= decimal.Parse(ConfigurationManager.AppSettings["cardMaxCharge"].ToString()))
             {
-                feeStr = feeStr + "<fee><paymentName>" + cardDetails[0].ToString() + "</paymentName><amount>" +
+                feeStr = feeStr + "<fee><paymentName>" + cardDetails[0] + "</paymentName><amount>" +
                     cardCharge + "</amount></fee>";
             }
             else
             {
-                feeStr = feeStr + "<fee><paymentName>" + cardDetails[0].ToString() + "</paymentName><amount>" +
+                feeStr = feeStr + "<fee><paymentName>" + cardDetails[0] + "</paymentName><amount>" +
                     ConfigurationManager.AppSettings["cardMaxCharge"].ToString() + "</amount></fee>";
             }
 

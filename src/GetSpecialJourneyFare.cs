@@ -223,7 +223,7 @@ public class GetSpecialJourneyFare
                     }
 
                     TravelPortCompressResult tpCompressResult = new TravelPortCompressResult();
-                    tpConnection.Uri = new Uri(tpUri.ToString());
+                    tpConnection.Uri = new Uri(tpUri);
                     tpCompressResult.SearchLowFareSearch(DepartDate, arrivalDate, DepartCode, ArrivalCode, cabinCode,
                     int.Parse(adtcount), int.Parse(chdcount), int.Parse(infcount),
                     "R", xmlpath, "", "", airlineCodeList, null, "", null, true, AccountNo, null, retCabinCode, null);
@@ -277,7 +277,7 @@ public class GetSpecialJourneyFare
                     textWritter.Formatting = Formatting.Indented;
                     textWritter.WriteStartDocument();
                     textWritter.WriteStartElement("MasterDetails");
-                    for (int no = 0; no < dtAirPricingSolution.Rows.Count; no++)
+                    for (int i = 0; i < dtAirPricingSolution.Rows.Count; i++)
                     {
                         decimal adtTotalFare = 0, chdTotalFare = 0, infTotalFare = 0;
                         decimal adtBaseFare = 0, chdBaseFare = 0, infBaseFare = 0;
@@ -286,7 +286,7 @@ public class GetSpecialJourneyFare
                         string indexId = "";
                         decimal totalAmt = 0;
 
-                        string AirPriceSolId = dtAirPricingSolution.Rows[no]["AirPricingSolution_Id"].ToString();
+                        string AirPriceSolId = dtAirPricingSolution.Rows[i]["AirPricingSolution_Id"].ToString();
                         BindFlightDetails(AirPriceSolId);
 
                         string depAirlineCode = dtDepartFlight.Rows[0]["Carrier"].ToString();
@@ -294,13 +294,13 @@ public class GetSpecialJourneyFare
                         string validityDate = null;
 
                         dtNewFareRuleKeyInfo = dtNewFareRuleKeyInfo.DefaultView.ToTable(true, "FareRuleKey_Text", "FareInfoRef", "FareType", "FareBasis");
-                        for (int e = 0; e < dtNewAirPrice.Rows.Count; e++)
+                        for (int ap = 0; ap < dtNewAirPrice.Rows.Count; ap++)
                         {
                             try
                             {
-                                string passengerType = dtNewAirPrice.Rows[e]["PassengerType"].ToString();
-                                decimal basePrice = decimal.Parse(dtNewAirPrice.Rows[e]["BasePrice"].ToString().Remove(0, 3).ToString());
-                                decimal taxes = decimal.Parse(dtNewAirPrice.Rows[e]["Taxes"].ToString().Remove(0, 3).ToString());
+                                string passengerType = dtNewAirPrice.Rows[ap]["PassengerType"].ToString();
+                                decimal basePrice = decimal.Parse(dtNewAirPrice.Rows[ap]["BasePrice"].ToString().Remove(0, 3));
+                                decimal taxes = decimal.Parse(dtNewAirPrice.Rows[ap]["Taxes"].ToString().Remove(0, 3));
                                 if (passengerType == "ADT")
                                 {
                                     adtTotalFare = basePrice + taxes;
@@ -323,9 +323,9 @@ public class GetSpecialJourneyFare
                         decimal depTotalHour;
                         depTravelTime = 0;
 
-                        for (int d = 0; d < dtDepartFlight.Rows.Count; d++)
+                        for (int k = 0; k < dtDepartFlight.Rows.Count; k++)
                         {
-                            depTravelTime = depTravelTime + int.Parse(dtDepartFlight.Rows[d]["FlightTime"].ToString());
+                            depTravelTime = depTravelTime + int.Parse(dtDepartFlight.Rows[k]["FlightTime"].ToString());
                         }
 
                         if (depTravelTime > 0)
@@ -349,8 +349,8 @@ public class GetSpecialJourneyFare
                         if (chdcount != "0") adtTotalFareWithMarkup = adtTotalFareWithMarkup + (chdMarkup * int.Parse(chdcount));
                         if (infcount != "0") adtTotalFareWithMarkup = adtTotalFareWithMarkup + (infMarkup * int.Parse(infcount));
 
-                        string markupAmt = (decimal.Parse(dtAirPricingSolution.Rows[no]["TotalPrice"].ToString()) + adtTotalFareWithMarkup).ToString();
-                        string totEachAmount = (decimal.Parse(dtAirPricingSolution.Rows[no]["TotalPrice"].ToString()) + adtTotalFareWithMarkup).ToString();
+                        string markupAmt = (decimal.Parse(dtAirPricingSolution.Rows[i]["TotalPrice"].ToString()) + adtTotalFareWithMarkup).ToString();
+                        string totEachAmount = (decimal.Parse(dtAirPricingSolution.Rows[i]["TotalPrice"].ToString()) + adtTotalFareWithMarkup).ToString();
 
                         EnumerableRowCollection<DataRow> query = from myRow in dtofflineDBfare.AsEnumerable()
                                                                  where myRow.Field<string>("Airline Code") == depAirlineCode &&
@@ -383,7 +383,7 @@ public class GetSpecialJourneyFare
                                 infBaseFare = decimal.Parse(firstDataRow[7].ToString());
                                 totalAmt = totalAmt + (infBaseFare * int.Parse(infcount));
                             }
-                            indexId = "dbso_" + no.ToString();
+                            indexId = "dbso_" + i.ToString();
 
                             textWritter.WriteStartElement("ItineraryDetails");
                             textWritter.WriteAttributeString("index", indexId);
@@ -397,13 +397,13 @@ public class GetSpecialJourneyFare
                                 textWritter.WriteString(adtcount);
                                 textWritter.WriteEndElement();
                                 textWritter.WriteStartElement("AdtBaseFare");
-                                textWritter.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                textWritter.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3));
                                 textWritter.WriteEndElement();
                                 textWritter.WriteStartElement("RowAdtBaseFare");
-                                textWritter.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                textWritter.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3));
                                 textWritter.WriteEndElement();
                                 textWritter.WriteStartElement("AdtTaxFees");
-                                textWritter.WriteString(dtNewAirPrice.Rows[0]["Taxes"].ToString().Remove(0, 3).ToString());
+                                textWritter.WriteString(dtNewAirPrice.Rows[0]["Taxes"].ToString().Remove(0, 3));
                                 textWritter.WriteEndElement();
                                 textWritter.WriteStartElement("AdtMiscFees");
                                 textWritter.WriteString(adtMarkup.ToString());
@@ -414,13 +414,13 @@ public class GetSpecialJourneyFare
                                     textWritter.WriteString(chdcount);
                                     textWritter.WriteEndElement();
                                     textWritter.WriteStartElement("ChdBaseFare");
-                                    textWritter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                    textWritter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                     textWritter.WriteEndElement();
                                     textWritter.WriteStartElement("RowChdBaseFare");
-                                    textWritter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                    textWritter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                     textWritter.WriteEndElement();
                                     textWritter.WriteStartElement("ChdTaxFees");
-                                    textWritter.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3).ToString());
+                                    textWritter.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3));
                                     textWritter.WriteEndElement();
                                     textWritter.WriteStartElement("ChdMiscFees");
                                     textWritter.WriteString(chdMarkup.ToString());
@@ -445,25 +445,25 @@ public class GetSpecialJourneyFare
                                     if (chdcount != "0")
                                     {
                                         textWritter.WriteStartElement("InfBaseFare");
-                                        textWritter.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                        textWritter.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3));
                                         textWritter.WriteEndElement();
                                         textWritter.WriteStartElement("RowInfBaseFare");
-                                        textWritter.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                        textWritter.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3));
                                         textWritter.WriteEndElement();
                                         textWritter.WriteStartElement("InfTaxFees");
-                                        textWritter.WriteString(dtNewAirPrice.Rows[2]["Taxes"].ToString().Remove(0, 3).ToString());
+                                        textWritter.WriteString(dtNewAirPrice.Rows[2]["Taxes"].ToString().Remove(0, 3));
                                         textWritter.WriteEndElement();
                                     }
                                     else
                                     {
                                         textWritter.WriteStartElement("InfBaseFare");
-                                        textWritter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                        textWritter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                         textWritter.WriteEndElement();
                                         textWritter.WriteStartElement("RowInfBaseFare");
-                                        textWritter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                        textWritter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                         textWritter.WriteEndElement();
                                         textWritter.WriteStartElement("InfTaxFees");
-                                        textWritter.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3).ToString());
+                                        textWritter.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3));
                                         textWritter.WriteEndElement();
                                     }
                                     textWritter.WriteStartElement("InfMiscFees");
@@ -485,13 +485,13 @@ public class GetSpecialJourneyFare
                                 textWritter.WriteString(totEachAmount);
                                 textWritter.WriteEndElement();
                                 textWritter.WriteStartElement("RowTotAmount");
-                                textWritter.WriteString(dtAirPricingSolution.Rows[no]["TotalPrice"].ToString());
+                                textWritter.WriteString(dtAirPricingSolution.Rows[i]["TotalPrice"].ToString());
                                 textWritter.WriteEndElement();
                                 textWritter.WriteStartElement("TotAmountMarkup");
                                 textWritter.WriteString(totEachAmount);
                                 textWritter.WriteEndElement();
                                 textWritter.WriteStartElement("markupAmt");
-                                textWritter.WriteString((decimal.Parse(totEachAmount) - decimal.Parse(dtAirPricingSolution.Rows[no]["TotalPrice"].ToString())).ToString());
+                                textWritter.WriteString((decimal.Parse(totEachAmount) - decimal.Parse(dtAirPricingSolution.Rows[i]["TotalPrice"].ToString())).ToString());
                                 textWritter.WriteEndElement();
                             }
                             else
@@ -1159,7 +1159,7 @@ public class GetSpecialJourneyFare
         feeStr = getFeesString(momondoTotAmt);
         encryptUrlStr = encrypt.Encrypt_QueryString(landingWebsiteId + "&userHit=" + userHitStr + "&indexId=" + indexId + "&cabinClass=" + cabinClassStr + "&desCode=" + arrivalCode);
         landingUrlStr = landingUrl + encryptUrlStr;
-        if (marketingMediaXmlfunc.ToString() == "IM")
+        if (marketingMediaXmlfunc == "IM")
         {
             momondoMasterXmlStr = momondoMasterXmlStr + "<flight>" +
             "<img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img>" +
@@ -1200,15 +1200,15 @@ public class GetSpecialJourneyFare
         foreach (string s in feeStr1)
         {
 
-            string[] chardDetail = s.Split('-');
-            string str11 = Math.Round((decimal.Parse(chardDetail[1].ToString()) / 100) * decimal.Parse(momondoTotAmt.ToString()), 2).ToString();
-            if (decimal.Parse(str11) <= decimal.Parse(ConfigurationManager.AppSettings["cardMaxCharge"].ToString()))
+            string[] cardDetails = s.Split('-');
+            string cardCharge = Math.Round((decimal.Parse(cardDetails[1]) / 100) * decimal.Parse(momondoTotAmt), 2).ToString();
+            if (decimal.Parse(cardCharge) <= decimal.Parse(ConfigurationManager.AppSettings["cardMaxCharge"].ToString()))
             {
-                feeStr = feeStr + "<fee>" + "<paymentName>" + chardDetail[0].ToString() + "</paymentName>" + "<amount>" + str11 + "</amount>" + "</fee>";
+                feeStr = feeStr + "<fee>" + "<paymentName>" + cardDetails[0] + "</paymentName>" + "<amount>" + cardCharge + "</amount>" + "</fee>";
             }
             else
             {
-                feeStr = feeStr + "<fee>" + "<paymentName>" + chardDetail[0].ToString() + "</paymentName>" + "<amount>" + ConfigurationManager.AppSettings["cardMaxCharge"].ToString() + "</amount>" + "</fee>";
+                feeStr = feeStr + "<fee>" + "<paymentName>" + cardDetails[0] + "</paymentName>" + "<amount>" + ConfigurationManager.AppSettings["cardMaxCharge"].ToString() + "</amount>" + "</fee>";
             }
 
         }
@@ -1260,7 +1260,7 @@ public class GetSpecialJourneyFare
         feeStr = getFeesString(momondoTotAmt);
         encryptUrlStr = encrypt.Encrypt_QueryString(landingWebsiteId + "&userHit=" + userHitStr + "&indexId=" + indexId + "&cabinClass=" + cabinClassStr + "&desCode=" + arrivalCode);
         landingUrlStr = landingUrl + encryptUrlStr;
-        if (marketingMediaXmlfunc.ToString() == "IM")
+        if (marketingMediaXmlfunc == "IM")
         {
             momondoMasterXmlStr = momondoMasterXmlStr + "<variant>" +
             "<img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img>" +

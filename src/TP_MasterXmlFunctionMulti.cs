@@ -115,7 +115,7 @@ public class TP_MasterXmlFunctionMulti
         var culture = new CultureInfo("en-GB");
         Thread.CurrentThread.CurrentCulture = culture;
         Thread.CurrentThread.CurrentUICulture = culture;
-        tpConnection.Uri = new Uri(tpUri.ToString());
+        tpConnection.Uri = new Uri(tpUri);
     }
 
     public string GetMaster_tp(string DepartDate, string ReturnDate, string DepartCode, string ArrivalCode,
@@ -124,7 +124,7 @@ public class TP_MasterXmlFunctionMulti
     {
         departCode = DepartCode;
         arrivalCode = ArrivalCode;
-        websiteId = accountNo.ToString();
+        websiteId = accountNo;
         departDt = DepartDate;
         adtCount = AdtCount;
         chdCount = ChdCount;
@@ -132,7 +132,7 @@ public class TP_MasterXmlFunctionMulti
         returnDt = ReturnDate;
         cabinClassCode = cabinClass;
         landingUrl = System.Configuration.ConfigurationManager.AppSettings["landingUrl"].ToString();
-        landingWebsiteId = "websiteId=" + accountNo.ToString();
+        landingWebsiteId = "websiteId=" + accountNo;
         userHitStr = userHit;
         currencyCode = currency;
 
@@ -223,8 +223,7 @@ public class TP_MasterXmlFunctionMulti
                             responseDoc.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                             try
                             {
-                                string marketingMediaTP = marketingMedia.ToString();
-                                if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMediaTP, accountNo))
+                                if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia, accountNo))
                                 {
                                     if (momondoFinalMaster != "")
                                     {
@@ -254,8 +253,7 @@ public class TP_MasterXmlFunctionMulti
         }
         if (file_Exists)
         {
-            string marketingMediaTP = marketingMedia.ToString();
-            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMediaTP, accountNo))
+            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia, accountNo))
             {
                 if (momondoFinalMaster != "")
                 {
@@ -368,8 +366,8 @@ public class TP_MasterXmlFunctionMulti
                         try
                         {
                             string passType = dtNewAirPrice.Rows[k]["PassengerType"].ToString();
-                            decimal basePrice = decimal.Parse(dtNewAirPrice.Rows[k]["BasePrice"].ToString().Remove(0, 3).ToString());
-                            decimal taxPrice = decimal.Parse(dtNewAirPrice.Rows[k]["Taxes"].ToString().Remove(0, 3).ToString());
+                            decimal basePrice = decimal.Parse(dtNewAirPrice.Rows[k]["BasePrice"].ToString().Remove(0, 3));
+                            decimal taxPrice = decimal.Parse(dtNewAirPrice.Rows[k]["Taxes"].ToString().Remove(0, 3));
 
                             if (passType == "ADT")
                             {
@@ -496,13 +494,13 @@ public class TP_MasterXmlFunctionMulti
                         xw.WriteString(Adt);
                         xw.WriteEndElement();
                         xw.WriteStartElement("AdtBaseFare");
-                        xw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3).ToString());
+                        xw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3));
                         xw.WriteEndElement();
                         xw.WriteStartElement("RowAdtBaseFare");
-                        xw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3).ToString());
+                        xw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3));
                         xw.WriteEndElement();
                         xw.WriteStartElement("AdtTaxFees");
-                        xw.WriteString(dtNewAirPrice.Rows[0]["Taxes"].ToString().Remove(0, 3).ToString());
+                        xw.WriteString(dtNewAirPrice.Rows[0]["Taxes"].ToString().Remove(0, 3));
                         xw.WriteEndElement();
                         xw.WriteStartElement("AdtMiscFees");
                         xw.WriteString(adtMarkup.ToString());
@@ -513,13 +511,13 @@ public class TP_MasterXmlFunctionMulti
                             xw.WriteString(Chd);
                             xw.WriteEndElement();
                             xw.WriteStartElement("ChdBaseFare");
-                            xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                            xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                             xw.WriteEndElement();
                             xw.WriteStartElement("RowChdBaseFare");
-                            xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                            xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                             xw.WriteEndElement();
                             xw.WriteStartElement("ChdTaxFees");
-                            xw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3).ToString());
+                            xw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3));
                             xw.WriteEndElement();
                             xw.WriteStartElement("ChdMiscFees");
                             xw.WriteString(chdMarkup.ToString());
@@ -544,25 +542,25 @@ public class TP_MasterXmlFunctionMulti
                             if (Chd != "0")
                             {
                                 xw.WriteStartElement("InfBaseFare");
-                                xw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                                 xw.WriteStartElement("RowInfBaseFare");
-                                xw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                                 xw.WriteStartElement("InfTaxFees");
-                                xw.WriteString(dtNewAirPrice.Rows[2]["Taxes"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[2]["Taxes"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                             }
                             else
                             {
                                 xw.WriteStartElement("InfBaseFare");
-                                xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                                 xw.WriteStartElement("RowInfBaseFare");
-                                xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                                 xw.WriteStartElement("InfTaxFees");
-                                xw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3).ToString());
+                                xw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3));
                                 xw.WriteEndElement();
                             }
                             xw.WriteStartElement("InfMiscFees");
@@ -925,8 +923,7 @@ public class TP_MasterXmlFunctionMulti
 
                     if (Convert.ToDecimal(momondoTotAmt) > 80)
                     {
-                        String marketingMediaTPMasterXml = marketingMediaMasterXmlGet;
-                        createJetRadarMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMediaTPMasterXml, arrivalCode);
+                        createJetRadarMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMediaMasterXmlGet, arrivalCode);
                     }
 
                 }
@@ -1197,7 +1194,7 @@ public class TP_MasterXmlFunctionMulti
         encryptUrlStr = encrypt.Encrypt_QueryString(landingWebsiteId + "&userHit=" + userHitStr + "&indexId=" + indexId + "&cabinClass=" + cabinCode + "&desCode=" + arrivalCode);
         landingUrlStr = landingUrl + encryptUrlStr;
 
-        if (marketingMediaXmlfunc.ToString() == "IM")
+        if (marketingMediaXmlfunc == "IM")
         {
             momondoMasterXmlStr = momondoMasterXmlStr + "<variant>"
                         + "<img>" + System.Configuration.ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img>"
@@ -1232,14 +1229,14 @@ public class TP_MasterXmlFunctionMulti
         foreach (string masterDepFeeType in System.Configuration.ConfigurationManager.AppSettings["cardType"].ToString().Split(','))
         {
             string[] depfeeArr = masterDepFeeType.Split('-');
-            string feeAmtChck = Math.Round(((decimal.Parse(depfeeArr[1].ToString()) / 100) * (decimal.Parse(momondoTotAmt.ToString()))), 2).ToString();
+            string feeAmtChck = Math.Round(((decimal.Parse(depfeeArr[1]) / 100) * (decimal.Parse(momondoTotAmt))), 2).ToString();
             if (decimal.Parse(feeAmtChck) <= decimal.Parse(System.Configuration.ConfigurationManager.AppSettings["cardMaxCharge"].ToString()))
             {
-                feeStr = feeStr + "<fee><paymentName>" + depfeeArr[0].ToString() + "</paymentName><amount>" + feeAmtChck + "</amount></fee>";
+                feeStr = feeStr + "<fee><paymentName>" + depfeeArr[0] + "</paymentName><amount>" + feeAmtChck + "</amount></fee>";
             }
             else
             {
-                feeStr = feeStr + "<fee><paymentName>" + depfeeArr[0].ToString() + "</paymentName><amount>" + System.Configuration.ConfigurationManager.AppSettings["cardMaxCharge"].ToString() + "</amount></fee>";
+                feeStr = feeStr + "<fee><paymentName>" + depfeeArr[0] + "</paymentName><amount>" + System.Configuration.ConfigurationManager.AppSettings["cardMaxCharge"].ToString() + "</amount></fee>";
             }
         }
         return feeStr;

@@ -64,13 +64,13 @@ public class PC_MasterXmlFunction
     {
         departCode = DepartCode;
         arrivalCode = ArrivalCode;
-        websiteId = accountNo.ToString(); ;
+        websiteId = accountNo;
         departDt = DepartDate;
         adtCount = AdtCount; chdCount = ChdCount; infCount = Infcount;
         returnDt = ReturnDate;
         jType = journeyType; cabinClassCode = cabinClass;
         landingUrl = ConfigurationManager.AppSettings["landingUrl"].ToString();
-        landingWebsiteId = "websiteId=" + accountNo.ToString();
+        landingWebsiteId = "websiteId=" + accountNo;
         userHitStr = userHit;
         currencyCode = ConfigurationManager.AppSettings["currencyCode"].ToString();
 
@@ -123,7 +123,7 @@ public class PC_MasterXmlFunction
             {
                 if (response.Contains("error"))
                 {
-                    File.WriteAllText((xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml"), response.ToString());
+                    File.WriteAllText((xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml"), response);
 
                     XmlDocument temp_xml = new XmlDocument();
                     temp_xml.Load(xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_res"+ xmlNameSuffix  + ".xml");         
@@ -133,14 +133,12 @@ public class PC_MasterXmlFunction
                 }
                 else
                 {
-                    File.WriteAllText((xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml"), response.ToString());                   
+                    File.WriteAllText((xmlPath.ToString() + "/01_PC_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml"), response);                   
                     
 
                     try
                     {
-                        string marketingMediaMasterXmlGet = marketingMedia.ToString();                      
-
-                        if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMediaMasterXmlGet, accountNo))
+                        if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia, accountNo))
                         {
                             if (momondoFinalMaster != "")
                             {
@@ -887,9 +885,8 @@ public class PC_MasterXmlFunction
                     Xtr.WriteEndElement();
                     if (Convert.ToDecimal(momondoTotAmt) > 80)
                     {
-                        string marketingMedia = marketingMediaMasterXmlGet;
                         /*create Momondo xml file*/
-                        createMomondoMasterXml(momondoDepSegmentStrXml, momondoRetSegmentStrXml, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMedia, arrivalCode);
+                        createMomondoMasterXml(momondoDepSegmentStrXml, momondoRetSegmentStrXml, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMediaMasterXmlGet, arrivalCode);
 
                     }
 
@@ -1009,7 +1006,7 @@ public class PC_MasterXmlFunction
         encryptUrlStr = encrypt.Encrypt_QueryString(landingWebsiteId + "&userHit=" + userHitStr + "&indexId=" + indexId + "&cabinClass=" + cabinClassStr+"&desCode="+arrivalCode);
         landingUrlStr = landingUrl + encryptUrlStr;
 
-        if (marketingMediaXmlfunc.ToString() == "IM")
+        if (marketingMediaXmlfunc == "IM")
         {
             momondoMasterXmlStr = momondoMasterXmlStr + "<flight><img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img>"
                     + "<price>" + momondoTotAmt + "</price>" +
@@ -1049,14 +1046,14 @@ public class PC_MasterXmlFunction
         foreach (string str in cardArr)
         {
             string[] cardTypeArr = str.Split('-');
-            string sinCardCharge = (Math.Round((decimal.Parse(cardTypeArr[1].ToString()) / 100) * decimal.Parse(momondoTotAmt.ToString()), 2)).ToString();
+            string sinCardCharge = (Math.Round((decimal.Parse(cardTypeArr[1]) / 100) * decimal.Parse(momondoTotAmt), 2)).ToString();
             if (decimal.Parse(sinCardCharge) <= decimal.Parse(ConfigurationManager.AppSettings["cardMaxCharge"].ToString()))
             {
-                feeStr = feeStr + "<fee><paymentName>" + cardTypeArr[0].ToString() + "</paymentName><amount>" + sinCardCharge + "</amount></fee>";
+                feeStr = feeStr + "<fee><paymentName>" + cardTypeArr[0] + "</paymentName><amount>" + sinCardCharge + "</amount></fee>";
             }
             else
             {
-                feeStr = feeStr + "<fee><paymentName>" + cardTypeArr[0].ToString() + "</paymentName><amount>" + ConfigurationManager.AppSettings["cardMaxCharge"].ToString() + "</amount></fee>";
+                feeStr = feeStr + "<fee><paymentName>" + cardTypeArr[0] + "</paymentName><amount>" + ConfigurationManager.AppSettings["cardMaxCharge"].ToString() + "</amount></fee>";
             }
 
         }

@@ -145,7 +145,7 @@ public class TP_MasterXmlFunctionMeta
     {
         departCode = DepartCode;
         arrivalCode = ArrivalCode;
-        websiteId = accountNo.ToString();
+        websiteId = accountNo;
         departDt = DepartDate;
         adtCount = AdtCount;
         chdCount = ChdCount;
@@ -162,7 +162,7 @@ public class TP_MasterXmlFunctionMeta
         }
         cabinClassCode = cabinClass;
         landingUrl = ConfigurationManager.AppSettings["landingUrl"].ToString();
-        landingWebsiteId = "websiteId=" + accountNo.ToString();
+        landingWebsiteId = "websiteId=" + accountNo;
         userHitStr = userHit;
         currencyCode = ConfigurationManager.AppSettings["currencyCode"].ToString();
         if (cabinClassCode == "BIZ")
@@ -205,11 +205,11 @@ public class TP_MasterXmlFunctionMeta
         lstOfficeId = offlineToOnline.FindListOfAirlinesCode(accountNo, null, null);
 
 
-        string aCodegetSessionId = "~/SiteConfig/" + accountNo.ToString(); ;
-        if (System.IO.File.Exists(HttpContext.Current.Server.MapPath(aCodegetSessionId.ToString() + "/siteConfig.xml")))
+        string filePath = "~/SiteConfig/" + accountNo;
+        if (System.IO.File.Exists(HttpContext.Current.Server.MapPath(filePath + "/siteConfig.xml")))
         {
             DataSet dsConfig = new DataSet();
-            dsConfig.ReadXml(HttpContext.Current.Server.MapPath(aCodegetSessionId.ToString() + "/siteConfig.xml"));
+            dsConfig.ReadXml(HttpContext.Current.Server.MapPath(filePath + "/siteConfig.xml"));
             if (!Object.Equals(dsConfig, null) && dsConfig.Tables[0].Rows.Count > 0)
             {
                 try
@@ -264,7 +264,7 @@ public class TP_MasterXmlFunctionMeta
                     }
                     else
                     {
-                       tpConnection.Uri = new Uri(tpUri.ToString());
+                       tpConnection.Uri = new Uri(tpUri);
                     }
                     XmlDocument resDoc = tpConnection.SendRequest(reqDoc);
                     if (Object.Equals(resDoc, null))
@@ -296,8 +296,7 @@ public class TP_MasterXmlFunctionMeta
                         resDoc.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         try
                         {
-                            string aCodegetSessionIdStr = marketingMedia.ToString();
-                            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, aCodegetSessionIdStr, accountNo))
+                            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia, accountNo))
                             {
                                 if (momondoFinalMaster != "")
                                 {
@@ -331,8 +330,7 @@ public class TP_MasterXmlFunctionMeta
 
         if (isFileExists)
         {
-            string aCodegetSessionIdStr = marketingMedia.ToString();
-            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, aCodegetSessionIdStr, accountNo))
+            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia, accountNo))
             {
                 if (momondoFinalMaster != "")
                 {
@@ -477,8 +475,8 @@ public class TP_MasterXmlFunctionMeta
                             try
                             {
                                 string passengerType = dtNewAirPrice.Rows[p]["PassengerType"].ToString();
-                                decimal basefareStr = decimal.Parse(dtNewAirPrice.Rows[p]["BasePrice"].ToString().Remove(0, 3).ToString());
-                                decimal taxfareStr = decimal.Parse(dtNewAirPrice.Rows[p]["Taxes"].ToString().Remove(0, 3).ToString());
+                                decimal basefareStr = decimal.Parse(dtNewAirPrice.Rows[p]["BasePrice"].ToString().Remove(0, 3));
+                                decimal taxfareStr = decimal.Parse(dtNewAirPrice.Rows[p]["Taxes"].ToString().Remove(0, 3));
                                 if (passengerType == "ADT")
                                 {
                                     adtTotFare = (basefareStr + taxfareStr);
@@ -594,13 +592,13 @@ public class TP_MasterXmlFunctionMeta
                             xmlWriter.WriteString(Adt);
                             xmlWriter.WriteEndElement();
                             xmlWriter.WriteStartElement("AdtBaseFare");
-                            xmlWriter.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3).ToString());
+                            xmlWriter.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3));
                             xmlWriter.WriteEndElement();
                             xmlWriter.WriteStartElement("RowAdtBaseFare");
-                            xmlWriter.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3).ToString());
+                            xmlWriter.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3));
                             xmlWriter.WriteEndElement();
                             xmlWriter.WriteStartElement("AdtTaxFees");
-                            xmlWriter.WriteString(dtNewAirPrice.Rows[0]["Taxes"].ToString().Remove(0, 3).ToString());
+                            xmlWriter.WriteString(dtNewAirPrice.Rows[0]["Taxes"].ToString().Remove(0, 3));
                             xmlWriter.WriteEndElement();
                             xmlWriter.WriteStartElement("AdtMiscFees");
                             xmlWriter.WriteString(adtMarkup.ToString());
@@ -615,13 +613,13 @@ public class TP_MasterXmlFunctionMeta
                                 xmlWriter.WriteString(Chd);
                                 xmlWriter.WriteEndElement();
                                 xmlWriter.WriteStartElement("ChdBaseFare");
-                                xmlWriter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                xmlWriter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                 xmlWriter.WriteEndElement();
                                 xmlWriter.WriteStartElement("RowChdBaseFare");
-                                xmlWriter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                xmlWriter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                 xmlWriter.WriteEndElement();
                                 xmlWriter.WriteStartElement("ChdTaxFees");
-                                xmlWriter.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3).ToString());
+                                xmlWriter.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3));
                                 xmlWriter.WriteEndElement();
                                 xmlWriter.WriteStartElement("ChdMiscFees");
                                 xmlWriter.WriteString(chdMarkup.ToString());
@@ -649,26 +647,26 @@ public class TP_MasterXmlFunctionMeta
                                 if (Chd != "0")
                                 {
                                     xmlWriter.WriteStartElement("InfBaseFare");
-                                    xmlWriter.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                    xmlWriter.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3));
                                     xmlWriter.WriteEndElement();
                                     xmlWriter.WriteStartElement("RowInfBaseFare");
-                                    xmlWriter.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                    xmlWriter.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3));
                                     xmlWriter.WriteEndElement();
                                     xmlWriter.WriteStartElement("InfTaxFees");
-                                    xmlWriter.WriteString(dtNewAirPrice.Rows[2]["Taxes"].ToString().Remove(0, 3).ToString());
+                                    xmlWriter.WriteString(dtNewAirPrice.Rows[2]["Taxes"].ToString().Remove(0, 3));
                                     xmlWriter.WriteEndElement();
 
                                 }
                                 else
                                 {
                                     xmlWriter.WriteStartElement("InfBaseFare");
-                                    xmlWriter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                    xmlWriter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                     xmlWriter.WriteEndElement();
                                     xmlWriter.WriteStartElement("RowInfBaseFare");
-                                    xmlWriter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString());
+                                    xmlWriter.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3));
                                     xmlWriter.WriteEndElement();
                                     xmlWriter.WriteStartElement("InfTaxFees");
-                                    xmlWriter.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3).ToString());
+                                    xmlWriter.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3));
                                     xmlWriter.WriteEndElement();
                                 }
                                 xmlWriter.WriteStartElement("InfMiscFees");

@@ -52,7 +52,7 @@ public class TravelPortCompressResult
         writer.Formatting = System.Xml.Formatting.Indented;
         writer.WriteStartDocument();
         writer.WriteStartElement("LowFareSearchReq");
-        writer.WriteAttributeString("TargetBranch", targetBranch.ToString());
+        writer.WriteAttributeString("TargetBranch", targetBranch);
         writer.WriteAttributeString("SolutionResult", "true");
         writer.WriteAttributeString("xmlns", "http://www.travelport.com/schema/air_v50_0");
         writer.WriteStartElement("BillingPointOfSaleInfo");
@@ -190,7 +190,7 @@ public class TravelPortCompressResult
 
         writer.WriteStartElement("PreferredProviders");
         writer.WriteStartElement("Provider");
-        writer.WriteAttributeString("Code", gdsProvider.ToString());
+        writer.WriteAttributeString("Code", gdsProvider);
         writer.WriteAttributeString("xmlns", "http://www.travelport.com/schema/common_v50_0");
         writer.WriteEndElement();
         writer.WriteEndElement();
@@ -233,14 +233,14 @@ public class TravelPortCompressResult
                 writer.WriteAttributeString("xmlns", "http://www.travelport.com/schema/common_v50_0");
                 writer.WriteEndElement();
 
-                if (preferedAirlineCode != null && preferedAirlineCode[0].ToString() != "")
+                if (preferedAirlineCode != null && preferedAirlineCode[0] != "")
                 {
                     for (int i = 0; i < preferedAirlineCode.Length; i++)
                     {
                         if (preferedAirlineCode[i].Trim() != "")
                         {
                             writer.WriteStartElement("Carrier");
-                            writer.WriteAttributeString("Code", preferedAirlineCode[i].ToString());
+                            writer.WriteAttributeString("Code", preferedAirlineCode[i]);
                             writer.WriteAttributeString("xmlns", "http://www.travelport.com/schema/common_v50_0");
                             writer.WriteEndElement();
                         }
@@ -251,7 +251,7 @@ public class TravelPortCompressResult
         }
         else
         {
-            if (airlineBlockList[0].ToString() != "")
+            if (airlineBlockList[0] != "")
             {
                 writer.WriteStartElement("ProhibitedCarriers");
                 for (int i = 0; i < airlineBlockList.Length; i++)
@@ -267,17 +267,17 @@ public class TravelPortCompressResult
                 writer.WriteEndElement();
             }
 
-            if (!object.Equals(preferedAirlineCode, null) && preferedAirlineCode[0].ToString() != "")
+            if (!object.Equals(preferedAirlineCode, null) && preferedAirlineCode[0] != "")
             {
                 writer.WriteStartElement("PermittedCarriers");
-                if (preferedAirlineCode != null && preferedAirlineCode[0].ToString() != "")
+                if (preferedAirlineCode != null && preferedAirlineCode[0] != "")
                 {
                     for (int i = 0; i < preferedAirlineCode.Length; i++)
                     {
                         if (preferedAirlineCode[i].Trim() != "")
                         {
                             writer.WriteStartElement("Carrier");
-                            writer.WriteAttributeString("Code", preferedAirlineCode[i].ToString());
+                            writer.WriteAttributeString("Code", preferedAirlineCode[i]);
                             writer.WriteAttributeString("xmlns", "http://www.travelport.com/schema/common_v50_0");
                             writer.WriteEndElement();
                         }
@@ -343,7 +343,7 @@ public class TravelPortCompressResult
         writer.Formatting = System.Xml.Formatting.Indented;
         writer.WriteStartDocument();
         writer.WriteStartElement("LowFareSearchReq");
-        writer.WriteAttributeString("TargetBranch", targetBranch.ToString());        
+        writer.WriteAttributeString("TargetBranch", targetBranch);        
         writer.WriteAttributeString("ReturnUpsellFare", "true");
         writer.WriteAttributeString("SolutionResult", "true");
         writer.WriteAttributeString("xmlns", "http://www.travelport.com/schema/air_v50_0");
@@ -468,7 +468,7 @@ public class TravelPortCompressResult
         writer.WriteAttributeString("MaxSolutions", ConfigurationManager.AppSettings["MaxSolutions"].ToString());
         writer.WriteStartElement("PreferredProviders");
         writer.WriteStartElement("Provider");
-        writer.WriteAttributeString("Code", gdsProvider.ToString());
+        writer.WriteAttributeString("Code", gdsProvider);
         writer.WriteAttributeString("xmlns", "http://www.travelport.com/schema/common_v50_0");
         writer.WriteEndElement();
         writer.WriteEndElement();

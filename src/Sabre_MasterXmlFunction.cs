@@ -23,7 +23,7 @@ public class Sabre_MasterXmlFunction
     int pricingInfoCount, itineraryCount, rowCount;
     string searchStrType = "", totalAmt = "";
     SabreDecompressResult sabreDecompressResult = new SabreDecompressResult(null);
-    ExceptionHandler exceptionHander = new ExceptionHandler();
+    ExceptionHandler exceptionHandler = new ExceptionHandler();
     DataSet dsSessionRQ = new DataSet(), dsAirAvail = new DataSet(), dsAdtPricingInfo = new DataSet(), dsChdPricingInfo = new DataSet(),
         dsInfPricingInfo = new DataSet(), dsDepartItinerary = new DataSet(), dsReturnItinerary = new DataSet();
 
@@ -69,20 +69,20 @@ public class Sabre_MasterXmlFunction
         }
         try
         {
-            string FaiureDateTime = "";
+            string failureDateTime = "";
             if (File.Exists(HttpContext.Current.Server.MapPath(@"~/xmlfiles/sbreResponseCheck.xml")))
             {
                 XmlDocument myChildXmlDoc = new XmlDocument();
                 myChildXmlDoc.Load(HttpContext.Current.Server.MapPath(@"~/xmlfiles/sbreResponseCheck.xml"));
-                FaiureDateTime = myChildXmlDoc.SelectSingleNode("//responsefailedTime").InnerText;
+                failureDateTime = myChildXmlDoc.SelectSingleNode("//responsefailedTime").InnerText;
             }
-            if (FaiureDateTime == "")
+            if (failureDateTime == "")
             {
                 DateTime previousDateTime = DateTime.Now;
                 previousDateTime = previousDateTime.AddDays(-1);
-                FaiureDateTime = previousDateTime.ToString();
+                failureDateTime = previousDateTime.ToString();
             }
-            if (DateTime.Now > Convert.ToDateTime(FaiureDateTime))
+            if (DateTime.Now > Convert.ToDateTime(failureDateTime))
             {
                 searchStrType = searchStr;
                 SabreApi.Connection.CSharp.Connection con1 = new SabreApi.Connection.CSharp.Connection();
@@ -90,7 +90,7 @@ public class Sabre_MasterXmlFunction
                 XmlDocument myXmlDoc = new XmlDocument();
                 myXmlDoc.Load(xmlPath + @"/createSessionRQ_Req.xml");
                 string createSessionStr = con1.SendRequest(myXmlDoc);
-                if (createSessionStr.ToString().Contains("Approved"))
+                if (createSessionStr.Contains("Approved"))
                 {
                     XmlDocument createSessionXmlDocRes = new XmlDocument();
                     createSessionXmlDocRes.LoadXml(createSessionStr);
@@ -147,7 +147,7 @@ public class Sabre_MasterXmlFunction
         }
         catch (Exception err)
         {
-            exceptionHander.WriteApplicationError(err.StackTrace);
+            exceptionHandler.WriteApplicationError(err.StackTrace);
             return flightBookingRes;
         }
 
@@ -989,15 +989,15 @@ public class Sabre_MasterXmlFunction
                         xml.WriteComment("PricingInfo Details");
                         if (!Object.Equals(dsAdtPricingInfo, null))
                         {
-                            for (int faerBasisAdtRow = 0; faerBasisAdtRow < dsAdtPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; faerBasisAdtRow++)
+                            for (int fareBasisAdtRow = 0; fareBasisAdtRow < dsAdtPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; fareBasisAdtRow++)
                             {
                                 xml.WriteStartElement("AdtPriceInfo");
-                                xml.WriteAttributeString("Id", (faerBasisAdtRow).ToString());
+                                xml.WriteAttributeString("Id", (fareBasisAdtRow).ToString());
                                 xml.WriteStartElement("FareBasis");
-                                xml.WriteString(dsAdtPricingInfo.Tables["FareBasis"].Rows[faerBasisAdtRow]["Code"].ToString());
+                                xml.WriteString(dsAdtPricingInfo.Tables["FareBasis"].Rows[fareBasisAdtRow]["Code"].ToString());
                                 xml.WriteEndElement();
                                 xml.WriteStartElement("GlobalInd");
-                                xml.WriteString(dsAdtPricingInfo.Tables["FareBasis"].Rows[faerBasisAdtRow]["GlobalInd"].ToString());
+                                xml.WriteString(dsAdtPricingInfo.Tables["FareBasis"].Rows[fareBasisAdtRow]["GlobalInd"].ToString());
                                 xml.WriteEndElement();
                                 xml.WriteStartElement("FareCalculation");
                                 xml.WriteString(dsAdtPricingInfo.Tables["FareCalculation"].Rows[0]["Text"].ToString());
@@ -1007,15 +1007,15 @@ public class Sabre_MasterXmlFunction
                         }
                         if (chd != "0" && !Object.Equals(dsChdPricingInfo, null))
                         {
-                            for (int faerBasisChdRow = 0; faerBasisChdRow < dsChdPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; faerBasisChdRow++)
+                            for (int fareBasisChdRow = 0; fareBasisChdRow < dsChdPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; fareBasisChdRow++)
                             {
                                 xml.WriteStartElement("ChdPriceInfo");
-                                xml.WriteAttributeString("Id", (faerBasisChdRow).ToString());
+                                xml.WriteAttributeString("Id", (fareBasisChdRow).ToString());
                                 xml.WriteStartElement("FareBasis");
-                                xml.WriteString(dsChdPricingInfo.Tables["FareBasis"].Rows[faerBasisChdRow]["Code"].ToString());
+                                xml.WriteString(dsChdPricingInfo.Tables["FareBasis"].Rows[fareBasisChdRow]["Code"].ToString());
                                 xml.WriteEndElement();
                                 xml.WriteStartElement("GlobalInd");
-                                xml.WriteString(dsChdPricingInfo.Tables["FareBasis"].Rows[faerBasisChdRow]["GlobalInd"].ToString());
+                                xml.WriteString(dsChdPricingInfo.Tables["FareBasis"].Rows[fareBasisChdRow]["GlobalInd"].ToString());
                                 xml.WriteEndElement();
                                 xml.WriteStartElement("FareCalculation");
                                 xml.WriteString(dsChdPricingInfo.Tables["FareCalculation"].Rows[0]["Text"].ToString());
@@ -1026,15 +1026,15 @@ public class Sabre_MasterXmlFunction
 
                         if (inf != "0" && !Object.Equals(dsInfPricingInfo, null))
                         {
-                            for (int faerBasisInfRow = 0; faerBasisInfRow < dsInfPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; faerBasisInfRow++)
+                            for (int fareBasisInfRow = 0; fareBasisInfRow < dsInfPricingInfo.Tables["PTC_FareBreakdown"].Rows.Count; fareBasisInfRow++)
                             {
                                 xml.WriteStartElement("InfPriceInfo");
-                                xml.WriteAttributeString("Id", (faerBasisInfRow).ToString());
+                                xml.WriteAttributeString("Id", (fareBasisInfRow).ToString());
                                 xml.WriteStartElement("FareBasis");
-                                xml.WriteString(dsInfPricingInfo.Tables["FareBasis"].Rows[faerBasisInfRow]["Code"].ToString());
+                                xml.WriteString(dsInfPricingInfo.Tables["FareBasis"].Rows[fareBasisInfRow]["Code"].ToString());
                                 xml.WriteEndElement();
                                 xml.WriteStartElement("GlobalInd");
-                                xml.WriteString(dsInfPricingInfo.Tables["FareBasis"].Rows[faerBasisInfRow]["GlobalInd"].ToString());
+                                xml.WriteString(dsInfPricingInfo.Tables["FareBasis"].Rows[fareBasisInfRow]["GlobalInd"].ToString());
                                 xml.WriteEndElement();
                                 xml.WriteStartElement("FareCalculation");
                                 xml.WriteString(dsInfPricingInfo.Tables["FareCalculation"].Rows[0]["Text"].ToString());
@@ -1069,7 +1069,7 @@ public class Sabre_MasterXmlFunction
             {
                 xml.Close();
             }
-            exceptionHander.WriteApplicationError(err.Source);
+            exceptionHandler.WriteApplicationError(err.Source);
             momondoFinalMaster = "";
             return false;
         }
@@ -1087,7 +1087,7 @@ public class Sabre_MasterXmlFunction
             pricingInfoCount = 0;
             itineraryCount = 0;
             totalAmt = "";
-            totalAmt = lowFareStr.Attributes["TotalAmount"].Value.ToString();
+            totalAmt = lowFareStr.Attributes["TotalAmount"].Value;
             foreach (XmlNode arrItinerary in lowFareStr)
             {
                 if (arrItinerary.LocalName == "AirItineraryPricingInfo")
@@ -1136,7 +1136,7 @@ public class Sabre_MasterXmlFunction
         }
         catch (Exception ex)
         {
-            exceptionHander.WriteApplicationError(ex.StackTrace);
+            exceptionHandler.WriteApplicationError(ex.StackTrace);
             return false;
         }
     }
@@ -1149,7 +1149,7 @@ public class Sabre_MasterXmlFunction
         feeStr = getFeesString(momondoTotAmt);
         encryptUrlStr = encrypt.Encrypt_QueryString(landingWebsiteId + "&userHit=" + userHitStr + "&indexId=" + indexId + "&cabinClass=" + cabinClassStr);
         landingUrlStr = landingUrl + encryptUrlStr;
-        if (marketingMediaMasterXmlFunc.ToString() == "IM")
+        if (marketingMediaMasterXmlFunc == "IM")
         {
             momondoMasterXmlStr += "<flight><img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><class>" + cabinClassCode + "</class><fees>" + feeStr + "</fees><url>" + landingUrlStr + "</url><marketingAirline>" + momondoAirlineCode + "</marketingAirline><segment>" + momondoDepSegmentStr + "</segment>";
         }
@@ -1173,14 +1173,14 @@ public class Sabre_MasterXmlFunction
         foreach (string cardType in ConfigurationManager.AppSettings["cardType"].ToString().Split(','))
         {
             string[] cardTypeRates = cardType.Split('-');
-            string cardRate = Math.Round((decimal.Parse(cardTypeRates[1].ToString()) / 100) * decimal.Parse(momondoTotAmt.ToString()), 2).ToString();
+            string cardRate = Math.Round((decimal.Parse(cardTypeRates[1]) / 100) * decimal.Parse(momondoTotAmt), 2).ToString();
             if (decimal.Parse(cardRate) <= decimal.Parse(ConfigurationManager.AppSettings["cardMaxCharge"].ToString()))
             {
-                feeStr += "<fee><paymentName>" + cardTypeRates[0].ToString() + "</paymentName><amount>" + cardRate + "</amount></fee>";
+                feeStr += "<fee><paymentName>" + cardTypeRates[0] + "</paymentName><amount>" + cardRate + "</amount></fee>";
             }
             else
             {
-                feeStr += "<fee><paymentName>" + cardTypeRates[0].ToString() + "</paymentName><amount>" + ConfigurationManager.AppSettings["cardMaxCharge"].ToString() + "</amount></fee>";
+                feeStr += "<fee><paymentName>" + cardTypeRates[0] + "</paymentName><amount>" + ConfigurationManager.AppSettings["cardMaxCharge"].ToString() + "</amount></fee>";
             }
         }
         return feeStr;

@@ -103,14 +103,14 @@ public class TP_MasterXmlFunction
         tpUri = ConfigurationManager.AppSettings["tpUrl"].ToString();
         gdsProvider = ConfigurationManager.AppSettings["tpGdsProvider"].ToString();
         targetBranch = ConfigurationManager.AppSettings["tpTargetBranch"].ToString();
-        tpConnection.Uri = new Uri(tpUri.ToString());
+        tpConnection.Uri = new Uri(tpUri);
 
     }
 
     public string GetMaster_tp(string DepartDate, string ReturnDate, string DepartCode, string ArrivalCode, string cabinClass, int AdtCount, int ChdCount, int Infcount, string journeyType, string xmlPath, string userHit, string marketingMedia, string accountNo, bool? isonlyPermittedCarrier = null)
     {
 
-        departCode = DepartCode; arrivalCode = ArrivalCode; websiteId = accountNo.ToString();
+        departCode = DepartCode; arrivalCode = ArrivalCode; websiteId = accountNo;
         departDt = DepartDate;
         adtCount = AdtCount; chdCount = ChdCount; infCount = Infcount;
 
@@ -128,7 +128,7 @@ public class TP_MasterXmlFunction
         cabinClassCode = cabinClass;
 
         landingUrl = ConfigurationManager.AppSettings["landingUrl"].ToString();
-        landingWebsiteId = "websiteId=" + accountNo.ToString();
+        landingWebsiteId = "websiteId=" + accountNo;
         userHitStr = userHit;
         currencyCode = ConfigurationManager.AppSettings["currencyCode"].ToString();
 
@@ -193,17 +193,17 @@ public class TP_MasterXmlFunction
                     TravelCompress.SearchLowFareSearch(DepartDate, ReturnDate, DepartCode, ArrivalCode, cabinClassStr, AdtCount, ChdCount, Infcount, journeyType, xmlPath, DepartType: DepartType, ReturnType: ReturnType, DBOfferPermittedAirlineList: airline, prohibitedAirlineCodeList: airlineOffline, xmlNameSuffix: xmlNameSuffix, accountNo: accountNo);
                     XmlDocument xDoc = new XmlDocument();
                     xDoc.Load(xmlPath + "/01_1P_LowFareSearchReq_" + journeyType + "W_Rq" + xmlNameSuffix + ".xml");
-                    XmlDocument abc = tpConnection.SendRequest(xDoc);
-                    if (object.Equals(abc, null))
+                    XmlDocument responseDoc = tpConnection.SendRequest(xDoc);
+                    if (object.Equals(responseDoc, null))
                     {
                         flightBookingRes = "<MasterDetails><faultError>Server error!!</faultError></MasterDetails>";
                         if (i == 0)
                             continue;
                         break;
                     }
-                    if (abc.InnerXml.ToString().Contains("<faultcode>"))
+                    if (responseDoc.InnerXml.Contains("<faultcode>"))
                     {
-                        abc.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
+                        responseDoc.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         XmlDocument xmlDoc = new XmlDocument();
                         xmlDoc.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         XmlNode faultErrorNode = xmlDoc.SelectSingleNode("//faultstring");
@@ -213,11 +213,10 @@ public class TP_MasterXmlFunction
                     }
                     else
                     {
-                        abc.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
+                        responseDoc.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                         try
                         {
-                            string marketingMediaMasterXmlGet = marketingMedia.ToString();
-                            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMediaMasterXmlGet, accountNo))
+                            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia, accountNo))
                             {
                                 if (momondoFinalMaster != "")
                                 {
@@ -246,8 +245,7 @@ public class TP_MasterXmlFunction
         }
         if (isresExist == true)
         {
-            string marketingMediaMasterXmlGet = marketingMedia.ToString();
-            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMediaMasterXmlGet, accountNo))
+            if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia, accountNo))
             {
                 if (momondoFinalMaster != "")
                 {
@@ -381,8 +379,8 @@ public class TP_MasterXmlFunction
                             try
                             {
                                 string passengerType = dtNewAirPrice.Rows[ap]["PassengerType"].ToString();
-                                decimal basePrice = decimal.Parse(dtNewAirPrice.Rows[ap]["BasePrice"].ToString().Remove(0, 3).ToString());
-                                decimal taxPrice = decimal.Parse(dtNewAirPrice.Rows[ap]["Taxes"].ToString().Remove(0, 3).ToString());
+                                decimal basePrice = decimal.Parse(dtNewAirPrice.Rows[ap]["BasePrice"].ToString().Remove(0, 3));
+                                decimal taxPrice = decimal.Parse(dtNewAirPrice.Rows[ap]["Taxes"].ToString().Remove(0, 3));
                                 if (passengerType == "ADT")
                                 {
                                     adtTotFare = basePrice + taxPrice;
@@ -477,17 +475,17 @@ public class TP_MasterXmlFunction
                         if (isOnlineFare)
                         {
                             xtw.WriteStartElement("AdtCount"); xtw.WriteString(Adt); xtw.WriteEndElement();
-                            xtw.WriteStartElement("AdtBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
-                            xtw.WriteStartElement("RowAdtBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
-                            xtw.WriteStartElement("AdtTaxFees"); xtw.WriteString(dtNewAirPrice.Rows[0]["Taxes"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
+                            xtw.WriteStartElement("AdtBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3)); xtw.WriteEndElement();
+                            xtw.WriteStartElement("RowAdtBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[0]["BasePrice"].ToString().Remove(0, 3)); xtw.WriteEndElement();
+                            xtw.WriteStartElement("AdtTaxFees"); xtw.WriteString(dtNewAirPrice.Rows[0]["Taxes"].ToString().Remove(0, 3)); xtw.WriteEndElement();
                             xtw.WriteStartElement("AdtMiscFees"); xtw.WriteString(adtMarkup.ToString()); xtw.WriteEndElement();
 
                             if (Chd != "0")
                             {
                                 xtw.WriteStartElement("ChdCount"); xtw.WriteString(Chd); xtw.WriteEndElement();
-                                xtw.WriteStartElement("ChdBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
-                                xtw.WriteStartElement("RowChdBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
-                                xtw.WriteStartElement("ChdTaxFees"); xtw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
+                                xtw.WriteStartElement("ChdBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3)); xtw.WriteEndElement();
+                                xtw.WriteStartElement("RowChdBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3)); xtw.WriteEndElement();
+                                xtw.WriteStartElement("ChdTaxFees"); xtw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3)); xtw.WriteEndElement();
                                 xtw.WriteStartElement("ChdMiscFees"); xtw.WriteString(chdMarkup.ToString()); xtw.WriteEndElement();
                             }
                             else
@@ -502,15 +500,15 @@ public class TP_MasterXmlFunction
                                 xtw.WriteStartElement("InfCount"); xtw.WriteString(Inf); xtw.WriteEndElement();
                                 if (Chd != "0")
                                 {
-                                    xtw.WriteStartElement("InfBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
-                                    xtw.WriteStartElement("RowInfBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
-                                    xtw.WriteStartElement("InfTaxFees"); xtw.WriteString(dtNewAirPrice.Rows[2]["Taxes"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
+                                    xtw.WriteStartElement("InfBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3)); xtw.WriteEndElement();
+                                    xtw.WriteStartElement("RowInfBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[2]["BasePrice"].ToString().Remove(0, 3)); xtw.WriteEndElement();
+                                    xtw.WriteStartElement("InfTaxFees"); xtw.WriteString(dtNewAirPrice.Rows[2]["Taxes"].ToString().Remove(0, 3)); xtw.WriteEndElement();
                                 }
                                 else
                                 {
-                                    xtw.WriteStartElement("InfBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
-                                    xtw.WriteStartElement("RowInfBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
-                                    xtw.WriteStartElement("InfTaxFees"); xtw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3).ToString()); xtw.WriteEndElement();
+                                    xtw.WriteStartElement("InfBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3)); xtw.WriteEndElement();
+                                    xtw.WriteStartElement("RowInfBaseFare"); xtw.WriteString(dtNewAirPrice.Rows[1]["BasePrice"].ToString().Remove(0, 3)); xtw.WriteEndElement();
+                                    xtw.WriteStartElement("InfTaxFees"); xtw.WriteString(dtNewAirPrice.Rows[1]["Taxes"].ToString().Remove(0, 3)); xtw.WriteEndElement();
                                 }
                                 xtw.WriteStartElement("InfMiscFees"); xtw.WriteString(infMarkup.ToString()); xtw.WriteEndElement();
                             }
@@ -787,8 +785,7 @@ public class TP_MasterXmlFunction
 
                         if (Convert.ToDecimal(momondoTotAmt) > 80)
                         {
-                            string marketingMediaXml = marketingMediaMasterXmlGet;
-                            createMomondoMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMediaXml, arrivalCode);
+                            createMomondoMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMediaMasterXmlGet, arrivalCode);
                         }
                     }
                 }
@@ -1233,7 +1230,7 @@ public class TP_MasterXmlFunction
         encryptUrlStr = encrypt.Encrypt_QueryString(landingWebsiteId + "&userHit=" + userHitStr + "&indexId=" + indexId + "&cabinClass=" + cabinClassStr + "&desCode=" + arrivalCode);
         landingUrlStr = landingUrl + encryptUrlStr;
 
-        if (marketingMediaXmlfunc.ToString() == "IM")
+        if (marketingMediaXmlfunc == "IM")
         {
             momondoMasterXmlStr = momondoMasterXmlStr + "<flight><img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><class>" + cabinClassCode + "</class><fees>" + feeStr + "</fees><url>" + landingUrlStr + "</url><marketingAirline>" + momondoAirlineCode + "</marketingAirline><segment>" + momondoDepSegmentStr + "</segment>";
         }
@@ -1257,7 +1254,7 @@ public class TP_MasterXmlFunction
         foreach (string strCardArr in cardArr)
         {
             String[] strCardCharge = strCardArr.Split('-');
-            string cardCharge = Math.Round(((decimal.Parse(strCardCharge[1].ToString()) / 100) * decimal.Parse(momondoTotAmt.ToString())), 2).ToString();
+            string cardCharge = Math.Round(((decimal.Parse(strCardCharge[1].ToString()) / 100) * decimal.Parse(momondoTotAmt)), 2).ToString();
             if (decimal.Parse(cardCharge) <= decimal.Parse(ConfigurationManager.AppSettings["cardMaxCharge"].ToString()))
                 feeStr = feeStr + "<fee><paymentName>" + strCardCharge[0].ToString() + "</paymentName><amount>" + cardCharge + "</amount></fee>";
             else
@@ -1268,7 +1265,7 @@ public class TP_MasterXmlFunction
     public string GetAirlineResponse(string DepartCode, string ArrivalCode, string DepartDate, string returndate, string cabinCode, int adtcount, int chdcount, int infcount, string marketingMediaTPMasterXml, string journeyType, string xmlpath, string AccountNo, string userHit = null)
     {
         landingUrl = ConfigurationManager.AppSettings["landingUrl"].ToString();
-        landingWebsiteId = "websiteId=" + AccountNo.ToString();
+        landingWebsiteId = "websiteId=" + AccountNo;
         momondoMasterXmlStr = "";
         userHitStr = userHit;
         currencyCode = ConfigurationManager.AppSettings["currencyCode"].ToString();

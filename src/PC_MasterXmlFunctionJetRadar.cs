@@ -119,7 +119,7 @@ public class PC_MasterXmlFunctionJetRadar
     {
         departCode = DepartCode;
         arrivalCode = ArrivalCode;
-        websiteId = accountNo.ToString();
+        websiteId = accountNo;
         departDt = DepartDate;
         adtCount = AdtCount;
         chdCount = ChdCount;
@@ -128,7 +128,7 @@ public class PC_MasterXmlFunctionJetRadar
         jType = journeyType;
         cabinClassCode = cabinClass;
         landingUrl = System.Configuration.ConfigurationManager.AppSettings["landingUrl"].ToString();
-        landingWebsiteId = "websiteId=" + accountNo.ToString();
+        landingWebsiteId = "websiteId=" + accountNo;
         userHitStr = userHit;
         currencyCode = System.Configuration.ConfigurationManager.AppSettings["currencyCode"].ToString();
         if (cabinClassCode == "C")
@@ -194,8 +194,7 @@ public class PC_MasterXmlFunctionJetRadar
                 //Final master
                 try
                 {
-                    string marketingMediaMasterXmlGet = marketingMedia.ToString();
-                    if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMediaMasterXmlGet, accountNo))
+                    if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMedia, accountNo))
                     {
                         if (momondoFinalMaster != "")
                         {
@@ -954,8 +953,7 @@ public class PC_MasterXmlFunctionJetRadar
                     xWriter.WriteEndElement();
                     xWriter.WriteEndElement();
 
-                    string marketingMediaXmlfunc = marketingMediaMasterXmlGet;
-                    createJetRadarMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMediaXmlfunc, arrivalCode);
+                    createJetRadarMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMediaMasterXmlGet, arrivalCode);
                 }
                 xWriter.WriteEndElement();
                 xWriter.WriteEndDocument();
@@ -1040,7 +1038,7 @@ public class PC_MasterXmlFunctionJetRadar
         encryptUrlStr = encrypt.Encrypt_QueryString(landingWebsiteId + "&userHit=" + userHitStr + "&indexId=" + indexId + "&cabinClass=" + cabinCode + "&desCode=" + arrivalCode);
         landingUrlStr = landingUrl + encryptUrlStr;
 
-        if (marketingMediaXmlfunc.ToString() == "IM")
+        if (marketingMediaXmlfunc == "IM")
         {
             momondoMasterXmlStr = momondoMasterXmlStr + "<variant><img>" + System.Configuration.ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><url>" + landingUrlStr + "</url><seats></seats><isCharter>false</isCharter><commission>0</commission><segment>" + momondoDepSegmentStr + "</segment>";
         }
@@ -1069,16 +1067,16 @@ public class PC_MasterXmlFunctionJetRadar
         foreach (string cardType in cardTypeArray)
         {
             string[] cardArray = cardType.Split('-');
-            string feeAmnt = Math.Round((((decimal.Parse(cardArray[1].ToString())) / 100) * (decimal.Parse(momondoTotAmt.ToString()))), 2).ToString();
+            string feeAmnt = Math.Round((((decimal.Parse(cardArray[1])) / 100) * (decimal.Parse(momondoTotAmt))), 2).ToString();
             if (decimal.Parse(feeAmnt) <= decimal.Parse(System.Configuration.ConfigurationManager.AppSettings["cardMaxCharge"].ToString()))
             {
-                feeStr = feeStr + "<fee><paymentName>" + cardArray[0].ToString()
+                feeStr = feeStr + "<fee><paymentName>" + cardArray[0]
                          + "</paymentName><amount>" + feeAmnt
                          + "</amount></fee>";
             }
             else
             {
-                feeStr = feeStr + "<fee><paymentName>" + cardArray[0].ToString()
+                feeStr = feeStr + "<fee><paymentName>" + cardArray[0]
                 + "</paymentName><amount>" + System.Configuration.ConfigurationManager.AppSettings["cardMaxCharge"].ToString()
                 + "</amount></fee>";
             }
