@@ -102,14 +102,14 @@ public class Vibe_MasterXmlFunction
         //Search Function start
         postData.SearchLowFareSearch(DepartDate, ReturnDate, DepartCode, ArrivalCode, cabinCode, AdtCount, ChdCount, Infcount, journeyType, xmlPath, accountNo);
         //Search Function end
-        XmlDocument postxmldoc = new XmlDocument();
-        postxmldoc.Load(xmlPath + "/01_VB_LowFareSearchReq_" + journeyType + "W_Rq.xml");
-        string XMLResultres = postData.postXMLData("search/flight", postxmldoc.OuterXml);
-        if (!XMLResultres.ToString().Contains("<faultstring>") && XMLResultres != "")
+        XmlDocument requestDoc = new XmlDocument();
+        requestDoc.Load(xmlPath + "/01_VB_LowFareSearchReq_" + journeyType + "W_Rq.xml");
+        string responseXml = postData.postXMLData("search/flight", requestDoc.OuterXml);
+        if (!responseXml.Contains("<faultstring>") && responseXml != "")
         {
-            XmlDocument XmlDo = new XmlDocument();
-            XmlDo.LoadXml(XMLResultres);
-            XmlDo.Save(xmlPath + "/01_VB_LowFareSearchReq_" + journeyType + "W_res.xml");
+            XmlDocument responseDoc = new XmlDocument();
+            responseDoc.LoadXml(responseXml);
+            responseDoc.Save(xmlPath + "/01_VB_LowFareSearchReq_" + journeyType + "W_res.xml");
 
             if (getMasterAirDetails(AdtCount.ToString(), ChdCount.ToString(), Infcount.ToString(), journeyType, xmlPath, out momondoFinalMaster, marketingMediaMasterXml, accountNo))
             {
@@ -418,27 +418,27 @@ public class Vibe_MasterXmlFunction
 
                     try
                     {
-                        string flatTypeDurationSec;
+                        string remainingMinutes;
                         if (depLayOverMinutes >= 60)
                         {
-                            double valDurationSec = depLayOverMinutes / 60d;
-                            decimal dayDurationSec = decimal.Parse((Math.Truncate(valDurationSec)).ToString());
-                            flatTypeDurationSec = Math.Round((decimal.Parse(valDurationSec.ToString()) - dayDurationSec) * 60).ToString();
-                            depLayOverTime = (int)dayDurationSec + depLayOverTime;
+                            double totalHours = depLayOverMinutes / 60d;
+                            decimal wholeHours = decimal.Parse((Math.Truncate(totalHours)).ToString());
+                            remainingMinutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60).ToString();
+                            depLayOverTime = (int)wholeHours + depLayOverTime;
                         }
                         else
                         {
-                            flatTypeDurationSec = depLayOverMinutes.ToString();
+                            remainingMinutes = depLayOverMinutes.ToString();
                         }
 
                         if (depLayOverTime != 0)
                         {
-                            decimal durTimeSeconds = decimal.Parse(depLayOverTime.ToString() + "." + flatTypeDurationSec.ToString());
-                            if (durTimeSeconds <= decimal.Parse("4"))
+                            decimal hoursAndMinutes = decimal.Parse(depLayOverTime.ToString() + "." + remainingMinutes);
+                            if (hoursAndMinutes <= decimal.Parse("4"))
                             {
                                 departlayoverimage = "1";
                             }
-                            else if (durTimeSeconds > decimal.Parse("4") && durTimeSeconds <= decimal.Parse("8"))
+                            else if (hoursAndMinutes > decimal.Parse("4") && hoursAndMinutes <= decimal.Parse("8"))
                             {
                                 departlayoverimage = "2";
                             }
@@ -490,22 +490,22 @@ public class Vibe_MasterXmlFunction
                     minutes = final.Minutes;
                     depLayOverMinutes = minutes;
 
-                    string flattypedurationSec;
+                    string durationMinutes;
 
                     if (depLayOverMinutes >= 60)
                     {
-                        double valdurationSec = depLayOverMinutes / 60d;
-                        decimal daydurationSec = decimal.Parse((Math.Truncate(valdurationSec)).ToString());
-                        flattypedurationSec = Math.Round((decimal.Parse(valdurationSec.ToString()) - daydurationSec) * 60).ToString();
-                        departhours = (int)daydurationSec + depLayOverTime;
+                        double durationHours = depLayOverMinutes / 60d;
+                        decimal durationWholeHours = decimal.Parse((Math.Truncate(durationHours)).ToString());
+                        durationMinutes = Math.Round((decimal.Parse(durationHours.ToString()) - durationWholeHours) * 60).ToString();
+                        departhours = (int)durationWholeHours + depLayOverTime;
                     }
                     else
                     {
-                        flattypedurationSec = depLayOverMinutes.ToString();
+                        durationMinutes = depLayOverMinutes.ToString();
                     }
 
                     xmlMaster.WriteStartElement("DepartDuration");
-                    xmlMaster.WriteString(departhours.ToString() + "h " + flattypedurationSec.ToString() + "m");
+                    xmlMaster.WriteString(departhours.ToString() + "h " + durationMinutes + "m");
                     xmlMaster.WriteEndElement();
 
                     depTravelTime = 0;
@@ -619,27 +619,27 @@ public class Vibe_MasterXmlFunction
 
                         try
                         {
-                            string flatTypeDurationSec;
+                            string remainingMinutes;
                             if (depLayOverMinutes >= 60)
                             {
-                                double valDurationSec = depLayOverMinutes / 60d;
-                                decimal dayDurationSec = decimal.Parse((Math.Truncate(valDurationSec)).ToString());
-                                flatTypeDurationSec = Math.Round((decimal.Parse(valDurationSec.ToString()) - dayDurationSec) * 60).ToString();
-                                depLayOverTime = (int)dayDurationSec + depLayOverTime;
+                                double totalHours = depLayOverMinutes / 60d;
+                                decimal wholeHours = decimal.Parse((Math.Truncate(totalHours)).ToString());
+                                remainingMinutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60).ToString();
+                                depLayOverTime = (int)wholeHours + depLayOverTime;
                             }
                             else
                             {
-                                flatTypeDurationSec = depLayOverMinutes.ToString();
+                                remainingMinutes = depLayOverMinutes.ToString();
                             }
 
                             if (depLayOverTime != 0)
                             {
-                                decimal durTimeSeconds = decimal.Parse(depLayOverTime.ToString() + "." + flatTypeDurationSec.ToString());
-                                if (durTimeSeconds <= decimal.Parse("4"))
+                                decimal hoursAndMinutes = decimal.Parse(depLayOverTime.ToString() + "." + remainingMinutes);
+                                if (hoursAndMinutes <= decimal.Parse("4"))
                                 {
                                     departlayoverimage = "1";
                                 }
-                                else if (durTimeSeconds > decimal.Parse("4") && durTimeSeconds <= decimal.Parse("8"))
+                                else if (hoursAndMinutes > decimal.Parse("4") && hoursAndMinutes <= decimal.Parse("8"))
                                 {
                                     departlayoverimage = "2";
                                 }
@@ -675,7 +675,7 @@ public class Vibe_MasterXmlFunction
                         //Layover End
 
                         departhours = 0;
-                        flattypedurationSec = "";
+                        durationMinutes = "";
                         depLayOverMinutes = 0;
                         DateTimeOffset retDateTime = DateTimeOffset.Parse(dtReturnFlight.Rows[0]["DepartureDate"].ToString() + "T" + dtReturnFlight.Rows[0]["DepartureTime"].ToString());
                         DateTimeOffset retarrDateTime = DateTimeOffset.Parse(dtReturnFlight.Rows[(dtReturnFlight.Rows.Count - 1)]["ArrivalDate"].ToString() + "T" + dtReturnFlight.Rows[(dtReturnFlight.Rows.Count - 1)]["ArrivalTime"].ToString());
@@ -698,18 +698,18 @@ public class Vibe_MasterXmlFunction
 
                         if (depLayOverMinutes >= 60)
                         {
-                            double valdurationSec = depLayOverMinutes / 60d;
-                            decimal daydurationSec = decimal.Parse((Math.Truncate(valdurationSec)).ToString());
-                            flattypedurationSec = Math.Round((decimal.Parse(valdurationSec.ToString()) - daydurationSec) * 60).ToString();
-                            departhours = (int)daydurationSec + depLayOverTime;
+                            double durationHours = depLayOverMinutes / 60d;
+                            decimal durationWholeHours = decimal.Parse((Math.Truncate(durationHours)).ToString());
+                            durationMinutes = Math.Round((decimal.Parse(durationHours.ToString()) - durationWholeHours) * 60).ToString();
+                            departhours = (int)durationWholeHours + depLayOverTime;
                         }
                         else
                         {
-                            flattypedurationSec = depLayOverMinutes.ToString();
+                            durationMinutes = depLayOverMinutes.ToString();
                         }
 
                         xmlMaster.WriteStartElement("ReturnDuration");
-                        xmlMaster.WriteString(departhours.ToString() + "h " + flattypedurationSec.ToString() + "m");
+                        xmlMaster.WriteString(departhours.ToString() + "h " + durationMinutes + "m");
                         xmlMaster.WriteEndElement();
 
                     }

@@ -132,17 +132,17 @@ public class CabinetAPI
 
     public string GetBookPrice(string ErpXmlPath, string xmlPath, string Index)
     {
-        DataSet Airpricdds = new DataSet();
-        Airpricdds.ReadXml(xmlPath + "/01_CB_AirPrice_Res.xml");
-        if (!object.Equals(Airpricdds, null))
+        DataSet dsAirPrice = new DataSet();
+        dsAirPrice.ReadXml(xmlPath + "/01_CB_AirPrice_Res.xml");
+        if (!object.Equals(dsAirPrice, null))
         {
             DataSet dsBooking = new DataSet();
             dsBooking.ReadXml(ErpXmlPath);
 
             var application = new Application();
-            application.fareId = Airpricdds.Tables["fare"].Rows[0]["fareId"].ToString();
+            application.fareId = dsAirPrice.Tables["fare"].Rows[0]["fareId"].ToString();
             var bookingOptions = new BookingOptions();
-            bookingOptions.instantTicketOrder = Airpricdds.Tables["fare"].Rows[0]["instantPurchaseRequired"].ToString() == "true" ? true : false;
+            bookingOptions.instantTicketOrder = dsAirPrice.Tables["fare"].Rows[0]["instantPurchaseRequired"].ToString() == "true" ? true : false;
             application.bookingOptions = bookingOptions;
             var passengerList = new List<PassengerList>();
             for (int i = 0; i < dsBooking.Tables["Imp_BookingTripPassenger"].Rows.Count; i++)
@@ -190,9 +190,9 @@ public class CabinetAPI
 
                 _PassengerList.operationalContactData.emailAddressRefused = false;
                 _PassengerList.operationalContactData.phoneNumberRefused = false;
-                if (Airpricdds.Tables.Contains("ruleSet"))
+                if (dsAirPrice.Tables.Contains("ruleSet"))
                 {
-                    if (Airpricdds.Tables["ruleSet"].Rows.Count > 0)
+                    if (dsAirPrice.Tables["ruleSet"].Rows.Count > 0)
                     {
                         TravelDocument travelDocument = new TravelDocument();
                         travelDocument.number = "UA12345678";
@@ -308,9 +308,7 @@ public class CabinetAPI
 
     public static String ConvertJsonToXml(string result)
     {
-        XmlDocument xd = JsonConvert.DeserializeXmlNode(result, "Root");
-        string Xmldata = xd.OuterXml;
-        return Xmldata;
+        return JsonConvert.DeserializeXmlNode(result, "Root").OuterXml;
     }
     public string GetTypeList(string prefixText)
     {

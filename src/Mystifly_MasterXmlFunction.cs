@@ -508,27 +508,27 @@ public class Mystifly_MasterXmlFunction
 
                     try
                     {
-                        string minute_;
+                        string remainingMinutes;
                         if (depLayOverMinutes >= 60)
                         {
-                            double i_ = depLayOverMinutes / 60.0;
-                            decimal i__ = decimal.Parse(Math.Truncate(i_).ToString());
-                            minute_ = Math.Round((decimal.Parse(i_.ToString()) - i__) * 60).ToString();
-                            depLayOverTime = int.Parse(i__.ToString()) + depLayOverTime;
+                            double totalHours = depLayOverMinutes / 60.0;
+                            decimal wholeHours = decimal.Parse(Math.Truncate(totalHours).ToString());
+                            remainingMinutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60).ToString();
+                            depLayOverTime = int.Parse(wholeHours.ToString()) + depLayOverTime;
                         }
                         else
                         {
-                            minute_ = depLayOverMinutes.ToString();
+                            remainingMinutes = depLayOverMinutes.ToString();
                         }
 
                         if (depLayOverTime != 0)
                         {
-                            var l = decimal.Parse(depLayOverTime.ToString() + "." + minute_.ToString());
-                            if (l <= decimal.Parse("4"))
+                            var hoursAndMinutes = decimal.Parse(depLayOverTime.ToString() + "." + remainingMinutes);
+                            if (hoursAndMinutes <= decimal.Parse("4"))
                             {
                                 depStopDurationFlag = "1";
                             }
-                            else if (l > decimal.Parse("4") && l <= decimal.Parse("8"))
+                            else if (hoursAndMinutes > decimal.Parse("4") && hoursAndMinutes <= decimal.Parse("8"))
                             {
                                 depStopDurationFlag = "2";
                             }
@@ -559,11 +559,11 @@ public class Mystifly_MasterXmlFunction
 
                     if (depTravelTime > 0)
                     {
-                        double d_ = depTravelTime / 60.0;
-                        decimal d__ = decimal.Parse(Math.Truncate(d_).ToString());
-                        decimal min_ = Math.Round((decimal.Parse(d_.ToString()) - d__) * 60);
+                        double totalHours = depTravelTime / 60.0;
+                        decimal wholeHours = decimal.Parse(Math.Truncate(totalHours).ToString());
+                        decimal remainingMinutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60);
                         Results_TW.WriteStartElement("DepartDuration");
-                        Results_TW.WriteString(d__.ToString() + "h " + min_.ToString() + "m");
+                        Results_TW.WriteString(wholeHours.ToString() + "h " + remainingMinutes.ToString() + "m");
                         Results_TW.WriteEndElement();
                     }
                     else
@@ -719,27 +719,27 @@ public class Mystifly_MasterXmlFunction
 
                         try
                         {
-                            string minute_;
+                            string remainingMinutes;
                             if (depLayOverMinutes >= 60)
                             {
-                                double i_ = depLayOverMinutes / 60.0;
-                                decimal i__ = decimal.Parse(Math.Truncate(i_).ToString());
-                                minute_ = Math.Round((decimal.Parse(i_.ToString()) - i__) * 60).ToString();
-                                depLayOverTime = int.Parse(i__.ToString()) + depLayOverTime;
+                                double totalHours = depLayOverMinutes / 60.0;
+                                decimal wholeHours = decimal.Parse(Math.Truncate(totalHours).ToString());
+                                remainingMinutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60).ToString();
+                                depLayOverTime = int.Parse(wholeHours.ToString()) + depLayOverTime;
                             }
                             else
                             {
-                                minute_ = depLayOverMinutes.ToString();
+                                remainingMinutes = depLayOverMinutes.ToString();
                             }
 
                             if (depLayOverTime != 0)
                             {
-                                var l = decimal.Parse(depLayOverTime.ToString() + "." + minute_.ToString());
-                                if (l <= decimal.Parse("4"))
+                                var hoursAndMinutes = decimal.Parse(depLayOverTime.ToString() + "." + remainingMinutes);
+                                if (hoursAndMinutes <= decimal.Parse("4"))
                                 {
                                     depStopDurationFlag = "1";
                                 }
-                                else if (l > decimal.Parse("4") && l <= decimal.Parse("8"))
+                                else if (hoursAndMinutes > decimal.Parse("4") && hoursAndMinutes <= decimal.Parse("8"))
                                 {
                                     depStopDurationFlag = "2";
                                 }
@@ -770,11 +770,11 @@ public class Mystifly_MasterXmlFunction
 
                         if (depTravelTime > 0)
                         {
-                            double d_ = depTravelTime / 60.0;
-                            decimal d__ = decimal.Parse(Math.Truncate(d_).ToString());
-                            decimal min_ = Math.Round((decimal.Parse(d_.ToString()) - d__) * 60);
+                            double totalHours = depTravelTime / 60.0;
+                            decimal wholeHours = decimal.Parse(Math.Truncate(totalHours).ToString());
+                            decimal remainingMinutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60);
                             Results_TW.WriteStartElement("ReturnDuration");
-                            Results_TW.WriteString(d__.ToString() + "h " + min_.ToString() + "m");
+                            Results_TW.WriteString(wholeHours.ToString() + "h " + remainingMinutes.ToString() + "m");
                             Results_TW.WriteEndElement();
                         }
                         else

@@ -106,9 +106,8 @@ public class Vibe_DecompressResult
         request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
         request.ContentType = "text/xml; charset=utf-8";
         request.Method = "POST";
-        string strReq = requestXml;
         XmlDocument reqDoc = new XmlDocument();
-        reqDoc.LoadXml(strReq);
+        reqDoc.LoadXml(requestXml);
         using (Stream stream = request.GetRequestStream())
         {
             reqDoc.Save(stream);
@@ -118,7 +117,7 @@ public class Vibe_DecompressResult
         try
         {
             HttpWebResponse httpResponse = (HttpWebResponse)request.GetResponse();
-            Stream respStream = ((WebResponse)httpResponse).GetResponseStream();
+            Stream respStream = httpResponse.GetResponseStream();
             StreamReader reader = new StreamReader(respStream);
             string result = reader.ReadToEnd();
             reader.Close();
@@ -130,21 +129,21 @@ public class Vibe_DecompressResult
             if (resp != null)
             {
                 Stream respStream = resp.GetResponseStream();
-                var reader = new StreamReader(respStream).ReadToEnd();
+                var result = new StreamReader(respStream).ReadToEnd();
                 resp.Close();
-                return reader;
+                return result;
             }
         }
         return doc.OuterXml;
     }
-    private string GetXMLStringShop(string xiStrFile)
+    private string GetXMLStringShop(string filePath)
     {
-        XmlDocument xiDoc = new XmlDocument();
-        try { xiDoc.Load(xiStrFile); }
+        XmlDocument doc = new XmlDocument();
+        try { doc.Load(filePath); }
         catch (XmlException e) { Console.WriteLine(e.Message); }
         StringWriter sw = new StringWriter();
         XmlTextWriter xw = new XmlTextWriter(sw);
-        xiDoc.WriteTo(xw);
+        doc.WriteTo(xw);
         return sw.ToString();
     }
 }
