@@ -154,12 +154,12 @@ namespace zenvoTo {
                                     CommonFilter filter = new CommonFilter();
                                     filter.GetCommonFilter(this.DepartCode, this.ArrivalCode, this.DepartDate, this.ReturnDate, this.CabinCode, this.AdtCount, this.ChdCount, this.Infcount, this.apiTypeStr, this.xmlPath, this.userHit, this.accountNo);
                                     CheckOffline_OnlineFare checkOnlineOffline = new CheckOffline_OnlineFare();
-                                    System.Collections.Generic.List<string> l = null;
-                                    l = checkOnlineOffline.FindListOfAirlines(this.DepartCode, this.ArrivalCode, this.DepartDate, this.CabinCode, this.accountNo);
+                                    System.Collections.Generic.List<string> airlineString = null;
+                                    airlineString = checkOnlineOffline.FindListOfAirlines(this.DepartCode, this.ArrivalCode, this.DepartDate, this.CabinCode, this.accountNo);
                                     Hashtable lstOnlineOfflineAir = new Hashtable();
-                                    if ((object.Equals(l, null) == false)) {
-                                        for (int i = 0; i < l.Count(); i++) {
-                                            lstOnlineOfflineAir.Add(i, l[i]);
+                                    if ((object.Equals(airlineString, null) == false)) {
+                                        for (int i = 0; i < airlineString.Count(); i++) {
+                                            lstOnlineOfflineAir.Add(i, airlineString[i]);
                                         }
                                         HttpContext.Current.Session["airine"] = lstOnlineOfflineAir;
                                     }
@@ -437,16 +437,16 @@ namespace zenvoTo {
             catch (Exception e) {
                 this.exceptionHandler.WriteApplicationError(e.StackTrace);
             }
-            string resonseResult = "";
+            string MasterXml = "";
             if (File.Exists((this.xmlPath + "/MasterAirDetails_TP.xml"))) {
                 XmlDocument tpMasterResponse = new XmlDocument();
                 tpMasterResponse.Load((this.xmlPath + "/MasterAirDetails_TP.xml"));
-                resonseResult = tpMasterResponse.FirstChild.NextSibling.InnerXml;
+                MasterXml = tpMasterResponse.FirstChild.NextSibling.InnerXml;
             }
             if (File.Exists((this.xmlPath + "/MasterAirDetails_DB_OFF.xml"))) {
                 XmlDocument offlineResponse = new XmlDocument();
                 offlineResponse.Load((this.xmlPath + "/MasterAirDetails_DB_OFF.xml"));
-                resonseResult = (resonseResult + offlineResponse.FirstChild.NextSibling.InnerXml);
+                MasterXml = (MasterXml + offlineResponse.FirstChild.NextSibling.InnerXml);
             }
             if (File.Exists((this.xmlPath + "/MasterAirDetails_TP.xml"))) {
                 File.Delete((this.xmlPath + "/MasterAirDetails_TP.xml"));
@@ -454,21 +454,21 @@ namespace zenvoTo {
             if (File.Exists((this.xmlPath + "/MasterAirDetails_SB.xml"))) {
                 XmlDocument sabreMasterResponse = new XmlDocument();
                 sabreMasterResponse.Load((this.xmlPath + "/MasterAirDetails_SB.xml"));
-                resonseResult = (resonseResult + sabreMasterResponse.FirstChild.NextSibling.InnerXml);
+                MasterXml = (MasterXml + sabreMasterResponse.FirstChild.NextSibling.InnerXml);
             }
             if (File.Exists((this.xmlPath + "/MasterAirDetails_TPZ.xml"))) {
                 XmlDocument tpZMasterResponse = new XmlDocument();
                 tpZMasterResponse.Load((this.xmlPath + "/MasterAirDetails_TPZ.xml"));
-                resonseResult = (resonseResult + tpZMasterResponse.FirstChild.NextSibling.InnerXml);
+                MasterXml = (MasterXml + tpZMasterResponse.FirstChild.NextSibling.InnerXml);
             }
             if (File.Exists((this.xmlPath + "/MasterAirDetails_VB.xml"))) {
                 XmlDocument vibeMasterResponse = new XmlDocument();
                 vibeMasterResponse.Load((this.xmlPath + "/MasterAirDetails_VB.xml"));
-                resonseResult = (resonseResult + vibeMasterResponse.FirstChild.NextSibling.InnerXml);
+                MasterXml = (MasterXml + vibeMasterResponse.FirstChild.NextSibling.InnerXml);
             }
             XmlDocument tpMasterResponseResult = new XmlDocument();
             tpMasterResponseResult.LoadXml(("<MasterAirDetails>" 
-                            + (resonseResult + "</MasterAirDetails>")));
+                            + (MasterXml + "</MasterAirDetails>")));
             tpMasterResponseResult.Save((this.xmlPath + "/MasterAirDetails_TP.xml"));
             tpMasterResponseResult.Save((this.xmlPath + "/MasterAirDetails.xml"));
         }

@@ -176,7 +176,7 @@ namespace zenvoTo
                                     }
 
                                     Vibe_MasterXmlFunction vibe_MasterXmlFunction = new Vibe_MasterXmlFunction();
-                                    string vibe = vibe_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                    string vibeResult = vibe_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
 
                                     CommonFilter commonFilter = new CommonFilter();
                                     commonFilter.GetCommonFilter(DepartCode, ArrivalCode, DepartDate, ReturnDate, CabinCode, AdtCount, ChdCount, Infcount, apiTypeStr, xmlPath, userHit, accountNo);
@@ -191,8 +191,8 @@ namespace zenvoTo
                                     }
 
                                     BrightsunAPI_MasterXmlFunction brightsunAPI_MasterXmlFunction = new BrightsunAPI_MasterXmlFunction();
-                                    string br = brightsunAPI_MasterXmlFunction.GetMaster_BR(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
-                                    if (!br.Contains("faultError"))
+                                    string brightsunResult = brightsunAPI_MasterXmlFunction.GetMaster_BR(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                    if (!brightsunResult.Contains("faultError"))
                                     {
                                         CommonFilter commonFilter = new CommonFilter();
                                         commonFilter.GetCommonFilter(DepartCode, ArrivalCode, DepartDate, ReturnDate, CabinCode, AdtCount, ChdCount, Infcount, apiTypeStr, xmlPath, userHit, accountNo);
@@ -208,8 +208,8 @@ namespace zenvoTo
                                     }
 
                                     CabinetAPI_MasterXmlFunction cabinetAPI_MasterXmlFunction = new CabinetAPI_MasterXmlFunction();
-                                    string cb = cabinetAPI_MasterXmlFunction.GetMaster_CB(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
-                                    if (!cb.Contains("faultError"))
+                                    string cabinetResult = cabinetAPI_MasterXmlFunction.GetMaster_CB(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                    if (!cabinetResult.Contains("faultError"))
                                     {
                                         CommonFilter commonFilter = new CommonFilter();
                                         commonFilter.GetCommonFilter(DepartCode, ArrivalCode, DepartDate, ReturnDate, CabinCode, AdtCount, ChdCount, Infcount, apiTypeStr, xmlPath, userHit, accountNo);
@@ -225,9 +225,9 @@ namespace zenvoTo
                                     }
 
                                     Mystifly_MasterXmlFunction mystifly_MasterXmlFunction = new Mystifly_MasterXmlFunction();
-                                    string my = mystifly_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                    string mystiflyResult = mystifly_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
 
-                                    if (!my.Contains("faultError"))
+                                    if (!mystiflyResult.Contains("faultError"))
                                     {
                                         CommonFilter commonFilter = new CommonFilter();
                                         commonFilter.GetCommonFilter(DepartCode, ArrivalCode, DepartDate, ReturnDate, CabinCode, AdtCount, ChdCount, Infcount, apiTypeStr, xmlPath, userHit, accountNo);
@@ -498,16 +498,16 @@ namespace zenvoTo
 
             if (!String.IsNullOrEmpty(flightBookingRes) && !String.IsNullOrEmpty(flightBookingRes2) && !String.IsNullOrEmpty(sabreFlightBookingRes))
             {
-                string s = "<FlightResult>" + sabreFlightBookingRes + "</FlightResult>";
-                string m = "<FlightResult>" + flightBookingRes + "</FlightResult>";
-                string dm = "<FlightResult>" + flightBookingRes2 + "</FlightResult>";
+                string sabreResStr = "<FlightResult>" + sabreFlightBookingRes + "</FlightResult>";
+                string tpResStr1 = "<FlightResult>" + flightBookingRes + "</FlightResult>";
+                string tpResStr2 = "<FlightResult>" + flightBookingRes2 + "</FlightResult>";
 
-                XDocument doc = XDocument.Parse(m);
-                XDocument DA = XDocument.Parse(s);
-                XDocument doc2 = XDocument.Parse(dm);
+                XDocument docTp1 = XDocument.Parse(tpResStr1);
+                XDocument docSb = XDocument.Parse(sabreResStr);
+                XDocument docTp2 = XDocument.Parse(tpResStr2);
                 StringBuilder sw = new StringBuilder();
 
-                foreach (var element in DA.Root.Elements().Union(doc.Root.Elements(), new MyComparer()).Union(doc2.Root.Elements(), new MyComparer()))
+                foreach (var element in docSb.Root.Elements().Union(docTp1.Root.Elements(), new MyComparer()).Union(docTp2.Root.Elements(), new MyComparer()))
                 {
                     sw.Append(element);
                 }
@@ -515,14 +515,14 @@ namespace zenvoTo
             }
             else if (!String.IsNullOrEmpty(flightBookingRes) && !String.IsNullOrEmpty(flightBookingRes2) && String.IsNullOrEmpty(sabreFlightBookingRes))
             {
-                string m = "<FlightResult>" + flightBookingRes + "</FlightResult>";
-                string dm = "<FlightResult>" + flightBookingRes2 + "</FlightResult>";
+                string tpResStr1 = "<FlightResult>" + flightBookingRes + "</FlightResult>";
+                string tpResStr2 = "<FlightResult>" + flightBookingRes2 + "</FlightResult>";
 
-                XDocument doc = XDocument.Parse(m);
-                XDocument doc2 = XDocument.Parse(dm);
+                XDocument docTp1 = XDocument.Parse(tpResStr1);
+                XDocument docTp2 = XDocument.Parse(tpResStr2);
                 StringBuilder sw = new StringBuilder();
 
-                foreach (var element in doc2.Root.Elements().Union(doc.Root.Elements(), new MyComparer()))
+                foreach (var element in docTp2.Root.Elements().Union(docTp1.Root.Elements(), new MyComparer()))
                 {
                     sw.Append(element);
                 }
@@ -530,13 +530,13 @@ namespace zenvoTo
             }
             else if (!String.IsNullOrEmpty(flightBookingRes) && String.IsNullOrEmpty(flightBookingRes2) && !String.IsNullOrEmpty(sabreFlightBookingRes))
             {
-                string s = "<FlightResult>" + sabreFlightBookingRes + "</FlightResult>";
+                string sabreResStr = "<FlightResult>" + sabreFlightBookingRes + "</FlightResult>";
 
-                XDocument DA = XDocument.Parse("<FlightResult>" + flightBookingRes + "</FlightResult>");
-                XDocument doc = XDocument.Parse(s);
+                XDocument docTp1 = XDocument.Parse("<FlightResult>" + flightBookingRes + "</FlightResult>");
+                XDocument docSb = XDocument.Parse(sabreResStr);
                 StringBuilder sw = new StringBuilder();
 
-                foreach (var element in doc.Root.Elements().Union(DA.Root.Elements(), new MyComparer()))
+                foreach (var element in docSb.Root.Elements().Union(docTp1.Root.Elements(), new MyComparer()))
                 {
                     sw.Append(element);
                 }
@@ -675,20 +675,20 @@ namespace zenvoTo
 
             #region Concat And Create MasterAirDetails_TP Xml
 
-            string szResxml = "";
+            string MasterXml = "";
 
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_TP.xml"))
             {
                 XmlDocument xdocResTp = new XmlDocument();
                 xdocResTp.Load(xmlPath + "/MasterAirDetails_TP.xml");
-                szResxml = xdocResTp.FirstChild.NextSibling.InnerXml;
+                MasterXml = xdocResTp.FirstChild.NextSibling.InnerXml;
             }
 
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_DB_OFF.xml"))
             {
                 XmlDocument xdocResTp = new XmlDocument();
                 xdocResTp.Load(xmlPath + "/MasterAirDetails_DB_OFF.xml");
-                szResxml += xdocResTp.FirstChild.NextSibling.InnerXml;
+                MasterXml += xdocResTp.FirstChild.NextSibling.InnerXml;
             }
 
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_TP.xml")) { System.IO.File.Delete(xmlPath + "/MasterAirDetails_TP.xml"); }
@@ -697,42 +697,42 @@ namespace zenvoTo
             {
                 XmlDocument xdocResSb = new XmlDocument();
                 xdocResSb.Load(xmlPath + "/MasterAirDetails_SB.xml");
-                szResxml += xdocResSb.FirstChild.NextSibling.InnerXml;
+                MasterXml += xdocResSb.FirstChild.NextSibling.InnerXml;
             }
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_TPZ.xml"))
             {
                 XmlDocument xdocResTpZ = new XmlDocument();
                 xdocResTpZ.Load(xmlPath + "/MasterAirDetails_TPZ.xml");
-                szResxml += xdocResTpZ.FirstChild.NextSibling.InnerXml;
+                MasterXml += xdocResTpZ.FirstChild.NextSibling.InnerXml;
             }
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_VB.xml"))
             {
                 XmlDocument xdocResVb = new XmlDocument();
                 xdocResVb.Load(xmlPath + "/MasterAirDetails_VB.xml");
-                szResxml += xdocResVb.FirstChild.NextSibling.InnerXml;
+                MasterXml += xdocResVb.FirstChild.NextSibling.InnerXml;
             }
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_BR.xml"))
             {
-                XmlDocument xdocResbr = new XmlDocument();
-                xdocResbr.Load(xmlPath + "/MasterAirDetails_BR.xml");
-                szResxml += xdocResbr.FirstChild.NextSibling.InnerXml;
+                XmlDocument xdocResBr = new XmlDocument();
+                xdocResBr.Load(xmlPath + "/MasterAirDetails_BR.xml");
+                MasterXml += xdocResBr.FirstChild.NextSibling.InnerXml;
             }
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_CB.xml"))
             {
-                XmlDocument xdocRescb = new XmlDocument();
-                xdocRescb.Load(xmlPath + "/MasterAirDetails_CB.xml");
-                szResxml += xdocRescb.FirstChild.NextSibling.InnerXml;
+                XmlDocument xdocResCb = new XmlDocument();
+                xdocResCb.Load(xmlPath + "/MasterAirDetails_CB.xml");
+                MasterXml += xdocResCb.FirstChild.NextSibling.InnerXml;
             }
 
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_MY.xml"))
             {
                 XmlDocument xdocResMy = new XmlDocument();
                 xdocResMy.Load(xmlPath + "/MasterAirDetails_MY.xml");
-                szResxml += xdocResMy.FirstChild.NextSibling.InnerXml;
+                MasterXml += xdocResMy.FirstChild.NextSibling.InnerXml;
             }
 
             XmlDocument xdocTpUpdate = new XmlDocument();
-            xdocTpUpdate.LoadXml("<MasterAirDetails>" + szResxml + "</MasterAirDetails>");
+            xdocTpUpdate.LoadXml("<MasterAirDetails>" + MasterXml + "</MasterAirDetails>");
             xdocTpUpdate.Save(xmlPath + "/MasterAirDetails_TP.xml");
             xdocTpUpdate.Save(xmlPath + "/MasterAirDetails.xml");
 

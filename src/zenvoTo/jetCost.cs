@@ -178,7 +178,7 @@ namespace zenvoTo
                                 }
 
                                 Vibe_MasterXmlFunction vibe_MasterXmlFunction = new Vibe_MasterXmlFunction();
-                                string vibeJourneyType = vibe_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                string vibeResult = vibe_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
                                 CommonFilter commonFilter = new CommonFilter();
                                 commonFilter.GetCommonFilter(DepartCode, ArrivalCode, DepartDate, ReturnDate, CabinCode, AdtCount, ChdCount, Infcount, apiTypeStr, xmlPath, userHit, accountNo);
 
@@ -193,8 +193,8 @@ namespace zenvoTo
                                 }
 
                                 Mystifly_MasterXmlFunction mystifly_MasterXmlFunction = new Mystifly_MasterXmlFunction();
-                                string mystiflyJourneyType = mystifly_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
-                                if (!mystiflyJourneyType.Contains("faultError"))
+                                string mystiflyResult = mystifly_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                if (!mystiflyResult.Contains("faultError"))
                                 {
                                     CommonFilter commonFilter = new CommonFilter();
                                     commonFilter.GetCommonFilter(DepartCode, ArrivalCode, DepartDate, ReturnDate, CabinCode, AdtCount, ChdCount, Infcount, apiTypeStr, xmlPath, userHit, accountNo);
@@ -209,9 +209,9 @@ namespace zenvoTo
                                     ReturnDate = DateTime.Parse(hashSearchDetails["retDate"].ToString()).ToString("yyyy-MM-dd");
                                 }
 
-                                BrightsunAPI_MasterXmlFunction brAPIMasterXmlFunction = new BrightsunAPI_MasterXmlFunction();
-                                string brightsunJourneyType = brAPIMasterXmlFunction.GetMaster_BR(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
-                                if (!brightsunJourneyType.Contains("faultError"))
+                                BrightsunAPI_MasterXmlFunction brightsunAPI_MasterXmlFunction = new BrightsunAPI_MasterXmlFunction();
+                                string brightsunResult = brightsunAPI_MasterXmlFunction.GetMaster_BR(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                if (!brightsunResult.Contains("faultError"))
                                 {
                                     CommonFilter commonFilter = new CommonFilter();
                                     commonFilter.GetCommonFilter(DepartCode, ArrivalCode, DepartDate, ReturnDate, CabinCode, AdtCount, ChdCount, Infcount, apiTypeStr, xmlPath, userHit, accountNo);
@@ -226,9 +226,9 @@ namespace zenvoTo
                                     ReturnDate = DateTime.Parse(hashSearchDetails["retDate"].ToString()).ToString("yyyy-MM-dd");
                                 }
 
-                                CabinetAPI_MasterXmlFunction cabinetAPIMasterXmlFunction = new CabinetAPI_MasterXmlFunction();
-                                string cabinetJourneyType = cabinetAPIMasterXmlFunction.GetMaster_CB(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
-                                if (!cabinetJourneyType.Contains("faultError"))
+                                CabinetAPI_MasterXmlFunction cabinetAPI_MasterXmlFunction = new CabinetAPI_MasterXmlFunction();
+                                string cabinetResult = cabinetAPI_MasterXmlFunction.GetMaster_CB(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                if (!cabinetResult.Contains("faultError"))
                                 {
                                     CommonFilter commonFilter = new CommonFilter();
                                     commonFilter.GetCommonFilter(DepartCode, ArrivalCode, DepartDate, ReturnDate, CabinCode, AdtCount, ChdCount, Infcount, apiTypeStr, xmlPath, userHit, accountNo);
@@ -768,10 +768,10 @@ namespace zenvoTo
                 doc1.Load(xmlPath + "/MasterAirDetails_MY.xml");
                 temp = temp + doc1.FirstChild.NextSibling.InnerXml;
             }
-            XmlDocument doc11 = new XmlDocument();
-            doc11.LoadXml("<MasterAirDetails>" + temp + "</MasterAirDetails>");
-            doc11.Save(xmlPath + "/MasterAirDetails_TP.xml");
-            doc11.Save(xmlPath + "/MasterAirDetails.xml");
+            XmlDocument masterDoc = new XmlDocument();
+            masterDoc.LoadXml("<MasterAirDetails>" + temp + "</MasterAirDetails>");
+            masterDoc.Save(xmlPath + "/MasterAirDetails_TP.xml");
+            masterDoc.Save(xmlPath + "/MasterAirDetails.xml");
         }
 
         private void MergeTpMasterXml(string xmlPath)

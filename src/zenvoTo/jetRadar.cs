@@ -501,64 +501,64 @@ namespace zenvoTo
         {
             if (!string.IsNullOrEmpty(flightBookingRes) && !string.IsNullOrEmpty(flightBookingRes2) && !string.IsNullOrEmpty(sabreFlightBookingRes))
             {
-                string arcResBody = "<FlightResult>" + sabreFlightBookingRes + "</FlightResult>", arcResBody1 = "<FlightResult>" + flightBookingRes + "</FlightResult>", lowResBody = "<FlightResult>" + flightBookingRes2 + "</FlightResult>";
+                string sabreResStr = "<FlightResult>" + sabreFlightBookingRes + "</FlightResult>", tpResStr1 = "<FlightResult>" + flightBookingRes + "</FlightResult>", tpResStr2 = "<FlightResult>" + flightBookingRes2 + "</FlightResult>";
 
-                var xmlFile = XDocument.Parse(arcResBody1);
-                var xmlFile1 = XDocument.Parse(arcResBody);
-                var xmlFile2 = XDocument.Parse(lowResBody);
-                var finalResponse = new System.Text.StringBuilder();
+                var docTp1 = XDocument.Parse(tpResStr1);
+                var docSb = XDocument.Parse(sabreResStr);
+                var docTp2 = XDocument.Parse(tpResStr2);
+                var sb = new System.Text.StringBuilder();
 
-                foreach (var itin in xmlFile1.Root.Elements().Union(xmlFile.Root.Elements(), new MyComparer()).Union(xmlFile2.Root.Elements(), new MyComparer()))
+                foreach (var element in docSb.Root.Elements().Union(docTp1.Root.Elements(), new MyComparer()).Union(docTp2.Root.Elements(), new MyComparer()))
                 {
-                    finalResponse.Append(itin);
+                    sb.Append(element);
                 }
 
-                flightBookingFinalRes = finalResponse.ToString();
+                flightBookingFinalRes = sb.ToString();
             }
             else if (!string.IsNullOrEmpty(flightBookingRes) && !string.IsNullOrEmpty(flightBookingRes2) && string.IsNullOrEmpty(sabreFlightBookingRes))
             {
-                string xmlFile = "<FlightResult>" + flightBookingRes + "</FlightResult>";
-                string xmlFile1 = "<FlightResult>" + flightBookingRes2 + "</FlightResult>";
+                string tpResStr1 = "<FlightResult>" + flightBookingRes + "</FlightResult>";
+                string tpResStr2 = "<FlightResult>" + flightBookingRes2 + "</FlightResult>";
 
-                var xmlDocument = System.Xml.Linq.XDocument.Parse(xmlFile);
-                var xmlDocumentStr = System.Xml.Linq.XDocument.Parse(xmlFile1);
+                var docTp1 = System.Xml.Linq.XDocument.Parse(tpResStr1);
+                var docTp2 = System.Xml.Linq.XDocument.Parse(tpResStr2);
 
-                System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+                System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
-                foreach (var itin in xmlDocumentStr.Root.Elements().Union(xmlDocument.Root.Elements(), new MyComparer()))
+                foreach (var element in docTp2.Root.Elements().Union(docTp1.Root.Elements(), new MyComparer()))
                 {
-                    stringBuilder.Append(itin);
+                    sb.Append(element);
                 }
-                flightBookingFinalRes = stringBuilder.ToString();
+                flightBookingFinalRes = sb.ToString();
             }
             else if (!string.IsNullOrEmpty(flightBookingRes) && string.IsNullOrEmpty(flightBookingRes2) && !string.IsNullOrEmpty(sabreFlightBookingRes))
             {
-                string xmlFile = "<FlightResult>" + sabreFlightBookingRes + "</FlightResult>";
+                string sabreResStr = "<FlightResult>" + sabreFlightBookingRes + "</FlightResult>";
 
-                var xmlDocument = System.Xml.Linq.XDocument.Parse("<FlightResult>" + flightBookingRes + "</FlightResult>");
-                var xmlDocumentStr = System.Xml.Linq.XDocument.Parse(xmlFile);
+                var docTp1 = System.Xml.Linq.XDocument.Parse("<FlightResult>" + flightBookingRes + "</FlightResult>");
+                var docSb = System.Xml.Linq.XDocument.Parse(sabreResStr);
 
-                System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+                System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
-                foreach (var itin in xmlDocumentStr.Root.Elements().Union(xmlDocument.Root.Elements(), new MyComparer()))
+                foreach (var element in docSb.Root.Elements().Union(docTp1.Root.Elements(), new MyComparer()))
                 {
-                    stringBuilder.Append(itin);
+                    sb.Append(element);
                 }
-                flightBookingFinalRes = stringBuilder.ToString();
+                flightBookingFinalRes = sb.ToString();
             }
             else if (string.IsNullOrEmpty(flightBookingRes) && !string.IsNullOrEmpty(flightBookingRes2) && !string.IsNullOrEmpty(sabreFlightBookingRes))
             {
-                string arcResBody = "<FlightResult>" + sabreFlightBookingRes + "</FlightResult>", lowResBody = "<FlightResult>" + flightBookingRes2 + "</FlightResult>";
+                string sabreResStr = "<FlightResult>" + sabreFlightBookingRes + "</FlightResult>", tpResStr2 = "<FlightResult>" + flightBookingRes2 + "</FlightResult>";
 
-                var xmlFile = System.Xml.Linq.XDocument.Parse(arcResBody);
+                var docSb = System.Xml.Linq.XDocument.Parse(sabreResStr);
 
-                var xmlFile1 = System.Xml.Linq.XDocument.Parse(lowResBody);
-                System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
-                foreach (var itin in xmlFile.Root.Elements().Union(xmlFile1.Root.Elements(), new MyComparer()))
+                var docTp2 = System.Xml.Linq.XDocument.Parse(tpResStr2);
+                System.Text.StringBuilder sb = new System.Text.StringBuilder();
+                foreach (var element in docSb.Root.Elements().Union(docTp2.Root.Elements(), new MyComparer()))
                 {
-                    stringBuilder.Append(itin);
+                    sb.Append(element);
                 }
-                flightBookingFinalRes = stringBuilder.ToString();
+                flightBookingFinalRes = sb.ToString();
             }
             else if (!string.IsNullOrEmpty(flightBookingRes) && string.IsNullOrEmpty(flightBookingRes2) && string.IsNullOrEmpty(sabreFlightBookingRes))
             {
@@ -692,12 +692,12 @@ namespace zenvoTo
             {
                 exceptionHandler.WriteApplicationError(ex.StackTrace);
             }
-            string itn = "";
+            string MasterXml = "";
             if (File.Exists(xmlPath + "/MasterAirDetails_TP.xml"))
             {
                 XmlDocument docTp = new XmlDocument();
                 docTp.Load(xmlPath + "/MasterAirDetails_TP.xml");
-                itn = docTp.FirstChild.NextSibling.InnerXml;
+                MasterXml = docTp.FirstChild.NextSibling.InnerXml;
             }
 
 
@@ -705,7 +705,7 @@ namespace zenvoTo
             {
                 XmlDocument docDbAir = new XmlDocument();
                 docDbAir.Load(xmlPath + "/MasterAirDetails_DB_OFF.xml");
-                itn += docDbAir.FirstChild.NextSibling.InnerXml;
+                MasterXml += docDbAir.FirstChild.NextSibling.InnerXml;
             }
 
             if (File.Exists(xmlPath + "/MasterAirDetails_TP.xml"))
@@ -717,31 +717,31 @@ namespace zenvoTo
             {
                 XmlDocument docTp = new XmlDocument();
                 docTp.Load(xmlPath + "/MasterAirDetails_SB.xml");
-                itn += docTp.FirstChild.NextSibling.InnerXml;
+                MasterXml += docTp.FirstChild.NextSibling.InnerXml;
             }
             if (File.Exists(xmlPath + "/MasterAirDetails_TPZ.xml"))
             {
                 XmlDocument docTpz = new XmlDocument();
                 docTpz.Load(xmlPath + "/MasterAirDetails_TPZ.xml");
-                itn += docTpz.FirstChild.NextSibling.InnerXml;
+                MasterXml += docTpz.FirstChild.NextSibling.InnerXml;
             }
 
             if (File.Exists(xmlPath + "/MasterAirDetails_VB.xml"))
             {
                 XmlDocument docVb = new XmlDocument();
                 docVb.Load(xmlPath + "/MasterAirDetails_VB.xml");
-                itn += docVb.FirstChild.NextSibling.InnerXml;
+                MasterXml += docVb.FirstChild.NextSibling.InnerXml;
             }
 
             if (File.Exists(xmlPath + "/MasterAirDetails_MY.xml"))
             {
                 XmlDocument docMy = new XmlDocument();
                 docMy.Load(xmlPath + "/MasterAirDetails_MY.xml");
-                itn += docMy.FirstChild.NextSibling.InnerXml;
+                MasterXml += docMy.FirstChild.NextSibling.InnerXml;
             }
 
             XmlDocument docFinal = new XmlDocument();
-            docFinal.LoadXml("<MasterAirDetails>" + itn + "</MasterAirDetails>");
+            docFinal.LoadXml("<MasterAirDetails>" + MasterXml + "</MasterAirDetails>");
             docFinal.Save(xmlPath + "/MasterAirDetails_TP.xml");
             docFinal.Save(xmlPath + "/MasterAirDetails.xml");
         }

@@ -190,14 +190,14 @@ namespace zenvoTo
                                 {
                                     journeyType = "R";
                                     ReturnDate = DateTime.Parse(hashSearchDetails["retDate"].ToString()).ToString("dd/MM/yyyy");
-                                    PC_MasterXmlFunction objPC_Master_tp = new PC_MasterXmlFunction();
-                                    pcFlightBookingRes = objPC_Master_tp.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo, true);
+                                    PC_MasterXmlFunction pc_MasterXmlFunction = new PC_MasterXmlFunction();
+                                    pcFlightBookingRes = pc_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo, true);
                                 }
                                 else
                                 {
                                     journeyType = "O";
-                                    PC_MasterXmlFunction objPC_Master_tp = new PC_MasterXmlFunction();
-                                    pcFlightBookingRes = objPC_Master_tp.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo, true);
+                                    PC_MasterXmlFunction pc_MasterXmlFunction = new PC_MasterXmlFunction();
+                                    pcFlightBookingRes = pc_MasterXmlFunction.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo, true);
                                 }
 
                             }
@@ -210,17 +210,17 @@ namespace zenvoTo
                                     ReturnDate = DateTime.Parse(hashSearchDetails["retDate"].ToString()).ToString("yyyy-MM-dd");
                                 }
 
-                                Sabre_MasterXmlFunction objSabre_BFM_Master = new Sabre_MasterXmlFunction();
-                                sabreFlightBookingRes = objSabre_BFM_Master.getSabreMasterXmlFunction(userHit, "SB", DepartCode, ArrivalCode, DepartDate, ReturnDate, AdtCount, ChdCount, Infcount, CabinCode, journeyType, xmlPath, marketingMedia);
+                                Sabre_MasterXmlFunction sabre_MasterXmlFunction = new Sabre_MasterXmlFunction();
+                                sabreFlightBookingRes = sabre_MasterXmlFunction.getSabreMasterXmlFunction(userHit, "SB", DepartCode, ArrivalCode, DepartDate, ReturnDate, AdtCount, ChdCount, Infcount, CabinCode, journeyType, xmlPath, marketingMedia);
                             }
                             ConcatXmlString();
 
                             zenvoTo.function.metaProvider.MetaFormatter formatResponse = new zenvoTo.function.metaProvider.MetaFormatter();
-                            string WP = string.Empty;
+                            string sup = string.Empty;
                             if (searchStr.Contains("sup"))/// to format user multiple itineraries
                             {
-                                WP = hashSearchDetails["sup"].ToString();
-                                if (WP == "OpenApi")
+                                sup = hashSearchDetails["sup"].ToString();
+                                if (sup == "OpenApi")
                                 {
                                     XmlDocument doc = new XmlDocument();
                                     doc.Load(xmlPath + "/MasterAirDetails_TP.xml");
@@ -231,10 +231,10 @@ namespace zenvoTo
                                 }
                                 else
                                 {
-                                    flightBookingFinalRes = formatResponse.GetProviderFormatString(WP, accountNo, userHit, CabinCode);
+                                    flightBookingFinalRes = formatResponse.GetProviderFormatString(sup, accountNo, userHit, CabinCode);
                                 }
                             }
-                            if (string.IsNullOrEmpty(WP))
+                            if (string.IsNullOrEmpty(sup))
                             {
                                 flightBookingFinalRes = xmlPath;
                             }
@@ -484,12 +484,12 @@ namespace zenvoTo
                     DateTime retDate = DateTime.Parse(hashSearchDetails["retDate"].ToString());
                     ReturnDate = retDate.ToString("yyyy-MM-dd");
                 }
-                string CSharpString = tp_MasterXmlFunction.GetAirlineResponse(DepartCode, ArrivalCode, DepartDate, ReturnDate, cabinChar, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), marketingMedia, journeyType, xmlPath, accountNo);
-                if (!(String.IsNullOrEmpty(CSharpString)))
+                string airlineResponse = tp_MasterXmlFunction.GetAirlineResponse(DepartCode, ArrivalCode, DepartDate, ReturnDate, cabinChar, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), marketingMedia, journeyType, xmlPath, accountNo);
+                if (!(String.IsNullOrEmpty(airlineResponse)))
                 {
-                    foreach (XElement statics in XDocument.Parse(CSharpString).Root.Elements())
+                    foreach (XElement element in XDocument.Parse(airlineResponse).Root.Elements())
                     {
-                        flightResXML.Append(statics);
+                        flightResXML.Append(element);
                     }
                     flightBookingFinalRes = flightResXML.ToString();
                 }
@@ -541,15 +541,15 @@ namespace zenvoTo
             string MasterXml = "";
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_TP.xml"))
             {
-                XmlDocument xdocum_T = new XmlDocument();
-                xdocum_T.Load(xmlPath + "/MasterAirDetails_TP.xml");
-                MasterXml = xdocum_T.FirstChild.NextSibling.InnerXml;
+                XmlDocument xdocResTp = new XmlDocument();
+                xdocResTp.Load(xmlPath + "/MasterAirDetails_TP.xml");
+                MasterXml = xdocResTp.FirstChild.NextSibling.InnerXml;
             }
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_DB_OFF.xml"))
             {
-                XmlDocument xdocum_T = new XmlDocument();
-                xdocum_T.Load(xmlPath + ("/MasterAirDetails_DB_OFF.xml"));
-                MasterXml += xdocum_T.FirstChild.NextSibling.InnerXml;
+                XmlDocument xdocResTp = new XmlDocument();
+                xdocResTp.Load(xmlPath + ("/MasterAirDetails_DB_OFF.xml"));
+                MasterXml += xdocResTp.FirstChild.NextSibling.InnerXml;
             }
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_TP.xml"))
             {
@@ -557,20 +557,20 @@ namespace zenvoTo
             }
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_SB.xml"))
             {
-                XmlDocument xdocum_SB = new XmlDocument();
-                xdocum_SB.Load(xmlPath + ("/MasterAirDetails_SB.xml"));
-                MasterXml += xdocum_SB.FirstChild.NextSibling.InnerXml;
+                XmlDocument xdocResSb = new XmlDocument();
+                xdocResSb.Load(xmlPath + ("/MasterAirDetails_SB.xml"));
+                MasterXml += xdocResSb.FirstChild.NextSibling.InnerXml;
             }
             if (System.IO.File.Exists(xmlPath + "/MasterAirDetails_TPZ.xml"))
             {
-                XmlDocument xdocum_TPZ = new XmlDocument();
-                xdocum_TPZ.Load(xmlPath + ("/MasterAirDetails_TPZ.xml"));
-                MasterXml += xdocum_TPZ.FirstChild.NextSibling.InnerXml;
+                XmlDocument xdocResTpZ = new XmlDocument();
+                xdocResTpZ.Load(xmlPath + ("/MasterAirDetails_TPZ.xml"));
+                MasterXml += xdocResTpZ.FirstChild.NextSibling.InnerXml;
             }
-            XmlDocument xdocum_TP = new XmlDocument();
-            xdocum_TP.LoadXml("<MasterAirDetails>" + MasterXml + "</MasterAirDetails>");
-            xdocum_TP.Save(xmlPath + "/MasterAirDetails_TP.xml");
-            xdocum_TP.Save(xmlPath + "/MasterAirDetails.xml");
+            XmlDocument xdocTpUpdate = new XmlDocument();
+            xdocTpUpdate.LoadXml("<MasterAirDetails>" + MasterXml + "</MasterAirDetails>");
+            xdocTpUpdate.Save(xmlPath + "/MasterAirDetails_TP.xml");
+            xdocTpUpdate.Save(xmlPath + "/MasterAirDetails.xml");
         }
 
         private void MergeTpMasterXml(string xmlPath)
@@ -818,17 +818,17 @@ namespace zenvoTo
                                     xw1.WriteStartElement("URl");
                                     xw1.WriteString(sitedt.Rows[i]["APIUrl"].ToString());
                                     xw1.WriteEndElement();
-                                    string test = "";
+                                    string testMode = "";
                                     if (sitedt.Rows[i]["APIStatus"].ToString() == "Live")
                                     {
-                                        test = "false";
+                                        testMode = "false";
                                     }
                                     else
                                     {
-                                        test = "true";
+                                        testMode = "true";
                                     }
                                     xw1.WriteStartElement("TestMode");
-                                    xw1.WriteString(test);
+                                    xw1.WriteString(testMode);
                                     xw1.WriteEndElement();
                                     xw1.WriteStartElement("APICode");
                                     xw1.WriteString(sitedt.Rows[i]["APICode"].ToString());
