@@ -85,11 +85,11 @@ public class Sabre_MasterXmlFunction
             if (DateTime.Now > Convert.ToDateTime(failureDateTime))
             {
                 searchStrType = searchStr;
-                SabreApi.Connection.CSharp.Connection con1 = new SabreApi.Connection.CSharp.Connection();
+                SabreApi.Connection.CSharp.Connection connection = new SabreApi.Connection.CSharp.Connection();
                 sabreDecompressResult.CreateSessionRQ(userHit, websiteId);
-                XmlDocument myXmlDoc = new XmlDocument();
-                myXmlDoc.Load(xmlPath + @"/createSessionRQ_Req.xml");
-                string createSessionStr = con1.SendRequest(myXmlDoc);
+                XmlDocument sessionRequestDoc = new XmlDocument();
+                sessionRequestDoc.Load(xmlPath + @"/createSessionRQ_Req.xml");
+                string createSessionStr = connection.SendRequest(sessionRequestDoc);
                 if (createSessionStr.Contains("Approved"))
                 {
                     XmlDocument createSessionXmlDocRes = new XmlDocument();
@@ -101,16 +101,15 @@ public class Sabre_MasterXmlFunction
                         securityToken = dsSessionRQ.Tables["BinarySecurityToken"].Rows[0]["BinarySecurityToken_Text"].ToString();
                         HttpContext.Current.Session["securityToken"] = securityToken;
                         sabreDecompressResult.Create_OTA_AirLowFareSearchLLSRQ(userHit, securityToken, depCityCode, arrCityCode, jType, depDate, retDate, cabinCode, adt, chd, inf, websiteId, xmlPath);
-                        XmlDocument myXmlDoc1 = new XmlDocument();
-                        myXmlDoc1.Load(xmlPath + @"/OTA_AirLowFareSearchLLSRQ_Req.xml");
-                        string airLowFareSearch = con1.SendRequest(myXmlDoc1);
+                        XmlDocument searchRequestDoc = new XmlDocument();
+                        searchRequestDoc.Load(xmlPath + @"/OTA_AirLowFareSearchLLSRQ_Req.xml");
+                        string airLowFareSearch = connection.SendRequest(searchRequestDoc);
                         if (airLowFareSearch.Contains("Complete"))
                         {
                             XmlDocument airLowFareSearchXmlDoc = new XmlDocument();
                             airLowFareSearchXmlDoc.LoadXml(airLowFareSearch);
                             airLowFareSearchXmlDoc.Save(xmlPath + @"/OTA_AirLowFareSearchLLSRQ_Res.xml");
-                            string marketingMediaMaster = marketingMediaMasterXml;
-                            if (getMasterXml(airLowFareSearch, adt, chd, inf, jType, cabinCode, xmlPath, out momondoFinalMaster, marketingMediaMaster))
+                            if (getMasterXml(airLowFareSearch, adt, chd, inf, jType, cabinCode, xmlPath, out momondoFinalMaster, marketingMediaMasterXml))
                             {
                                 if (!string.IsNullOrEmpty(momondoFinalMaster))
                                 {
@@ -406,7 +405,7 @@ public class Sabre_MasterXmlFunction
                                 xml.WriteStartElement("DepartStopCount");
                                 xml.WriteString(((dsDepartItinerary.Tables["FlightSegment"].Rows.Count) - 1).ToString());
                                 xml.WriteEndElement();
-                                int departmentMin = 0;
+                                int departMin = 0;
                                 for (int departpaxrow = 0; departpaxrow < (dsDepartItinerary.Tables["FlightSegment"].Rows.Count); departpaxrow++)
                                 {
                                     xml.WriteStartElement("DepartPaxRow");
@@ -477,16 +476,16 @@ public class Sabre_MasterXmlFunction
                                         xml.WriteEndElement();
                                     }
                                     xml.WriteEndElement();
-                                    departmentMin = departmentMin + int.Parse(dsDepartItinerary.Tables["FlightSegment"].Rows[departpaxrow]["ElapsedTime"].ToString());
+                                    departMin = departMin + int.Parse(dsDepartItinerary.Tables["FlightSegment"].Rows[departpaxrow]["ElapsedTime"].ToString());
                                     momondoDepSegmentStr += "<leg><operatingAirline>" + dsDepartItinerary.Tables["OperatingAirline"].Rows[departpaxrow]["code"].ToString() + "</operatingAirline><flightNumber>" + dsDepartItinerary.Tables["FlightSegment"].Rows[departpaxrow]["FlightNumber"].ToString() + "</flightNumber><origin>" + dsDepartItinerary.Tables["OriginLocation"].Rows[departpaxrow]["LocationCode"].ToString() + "</origin><departureDate>" + departDepDateTimeOffset.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + departDepDateTimeOffset.ToString("HH:mm") + "</departureTime><destination>" + dsDepartItinerary.Tables["DestinationLocation"].Rows[departpaxrow]["LocationCode"].ToString() + "</destination><arrivalDate>" + departArrDateTimeOffset.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + departArrDateTimeOffset.ToString("HH:mm") + "</arrivalTime><equipment>" + dsDepartItinerary.Tables["Equipment"].Rows[departpaxrow]["AirEquipType"].ToString() + "</equipment><cabin>" + cabinClassStr + "</cabin></leg>";
                                 }
                                 try
                                 {
-                                    if (departmentMin > 0)
+                                    if (departMin > 0)
                                     {
-                                        double fhour = Convert.ToDouble(departmentMin) / 60;
-                                        decimal totalhour = decimal.Parse(Math.Truncate(fhour).ToString());
-                                        decimal totalmin = Math.Round((decimal.Parse(fhour.ToString()) - totalhour) * 60);
+                                        double departHours = Convert.ToDouble(departMin) / 60;
+                                        decimal totalhour = decimal.Parse(Math.Truncate(departHours).ToString());
+                                        decimal totalmin = Math.Round((decimal.Parse(departHours.ToString()) - totalhour) * 60);
                                         xml.WriteStartElement("DepartDuration");
                                         xml.WriteString(totalhour.ToString() + "h " + totalmin.ToString() + "m");
                                         xml.WriteEndElement();
@@ -607,9 +606,9 @@ public class Sabre_MasterXmlFunction
                                     {
                                         if (retMin > 0)
                                         {
-                                            double whour = Convert.ToDouble(retMin) / 60;
-                                            decimal totalhour = decimal.Parse(Math.Truncate(whour).ToString());
-                                            decimal totalmin = Math.Round((decimal.Parse(whour.ToString()) - totalhour) * 60);
+                                            double returnHours = Convert.ToDouble(retMin) / 60;
+                                            decimal totalhour = decimal.Parse(Math.Truncate(returnHours).ToString());
+                                            decimal totalmin = Math.Round((decimal.Parse(returnHours.ToString()) - totalhour) * 60);
                                             xml.WriteStartElement("ReturnDuration");
                                             xml.WriteString(totalhour.ToString() + "h " + totalmin.ToString() + "m");
                                             xml.WriteEndElement();
@@ -1048,8 +1047,7 @@ public class Sabre_MasterXmlFunction
                         xml.WriteEndElement();
                         if (Convert.ToDecimal(momondoTotAmt) > 200)
                         {
-                            string marketingMediaMaster = marketingMediaSBXmlFuction;
-                            createMomondoMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMediaMaster);
+                            createMomondoMasterXml(momondoDepSegmentStr, momondoRetSegmentStr, momondoTotAmt, momondoAirlineCode, indexIdStr, marketingMediaSBXmlFuction);
                         }
                         rowCount++;
                     

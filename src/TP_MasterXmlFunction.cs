@@ -1535,8 +1535,7 @@ public class TP_MasterXmlFunction
                 {
                     depDayCount1 = int.Parse(dtofflineDBfare_Itinerary.Rows[i]["d_dayCount_1"].ToString());
                 }
-                DateTime departDate4 = depDate2;
-                DateTime depDate5 = departDate4.AddDays(depDayCount1);
+                DateTime depDate5 = depDate2.AddDays(depDayCount1);
 
                 xtw.WriteStartElement("DepartPaxRow");
                 xtw.WriteAttributeString("Id", "1");
@@ -1545,7 +1544,7 @@ public class TP_MasterXmlFunction
                 xtw.WriteStartElement("DepartDepCityName"); xtw.WriteString(dtofflineDBfare_Itinerary.Rows[i]["d_origin_1"].ToString()); xtw.WriteEndElement();
                 xtw.WriteStartElement("DepartDepCityCode"); xtw.WriteString(dtofflineDBfare_Itinerary.Rows[i]["d_origin_1"].ToString()); xtw.WriteEndElement();
                 xtw.WriteStartElement("DepartDepTime"); xtw.WriteString(dtofflineDBfare_Itinerary.Rows[i]["d_departTime_1"].ToString()); xtw.WriteEndElement();
-                xtw.WriteStartElement("DepartDepDate"); xtw.WriteString(string.Format("{0:ddd,dd MMM yyyy}", Convert.ToDateTime(departDate4))); xtw.WriteEndElement();
+                xtw.WriteStartElement("DepartDepDate"); xtw.WriteString(string.Format("{0:ddd,dd MMM yyyy}", Convert.ToDateTime(depDate2))); xtw.WriteEndElement();
                 xtw.WriteStartElement("DepartDepFlightno");
                 xtw.WriteString(dtofflineDBfare_Itinerary.Rows[i]["d_flightNumber_1"].ToString());
                 xtw.WriteEndElement();
@@ -1597,13 +1596,12 @@ public class TP_MasterXmlFunction
                 if ((!string.IsNullOrEmpty(dtofflineDBfare_Itinerary.Rows[i]["a_airline_1"].ToString())))
                 {
                     int retDayCount1 = 0;
-                    DateTime retDate_1 = retDate1;
 
                     if (dtofflineDBfare_Itinerary.Rows[i]["a_dayCount_1"].ToString() != "")
                     {
                         retDayCount1 = int.Parse(dtofflineDBfare_Itinerary.Rows[i]["a_dayCount_1"].ToString());
                     }
-                    DateTime retDate1_1 = retDate_1.AddDays(retDayCount1);
+                    DateTime retDate1_1 = retDate1.AddDays(retDayCount1);
 
                     xtw.WriteStartElement("ReturnPaxRow");
                     xtw.WriteAttributeString("Id", "1");
@@ -1612,7 +1610,7 @@ public class TP_MasterXmlFunction
                     xtw.WriteStartElement("ReturnDepCityName"); xtw.WriteString(dtofflineDBfare_Itinerary.Rows[i]["a_origin_1"].ToString()); xtw.WriteEndElement();
                     xtw.WriteStartElement("ReturnDepCityCode"); xtw.WriteString(dtofflineDBfare_Itinerary.Rows[i]["a_origin_1"].ToString()); xtw.WriteEndElement();
                     xtw.WriteStartElement("ReturnDepTime"); xtw.WriteString(dtofflineDBfare_Itinerary.Rows[i]["a_departTime_1"].ToString()); xtw.WriteEndElement();
-                    xtw.WriteStartElement("ReturnDepDate"); xtw.WriteString(string.Format("{0:ddd,dd MMM yyyy}", Convert.ToDateTime(retDate_1))); xtw.WriteEndElement();
+                    xtw.WriteStartElement("ReturnDepDate"); xtw.WriteString(string.Format("{0:ddd,dd MMM yyyy}", Convert.ToDateTime(retDate1))); xtw.WriteEndElement();
                     xtw.WriteStartElement("ReturnDepFlightno");
                     xtw.WriteString(dtofflineDBfare_Itinerary.Rows[i]["a_flightNumber_1"].ToString());
                     xtw.WriteEndElement();
