@@ -409,16 +409,16 @@ public class TP_MasterXmlFunction
                         }
                         if (depTravelTime > 0)
                         {
-                            double depTravelTimeTemp = (int.Parse(depTravelTime.ToString()) / double.Parse("60"));
+                            double depTravelTimeTemp = (depTravelTime / 60d);
                             depTravelHr = decimal.Parse(Math.Truncate(depTravelTimeTemp).ToString());
-                            depTravelMin = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - depTravelHr) * decimal.Parse("60"));
+                            depTravelMin = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - depTravelHr) * 60m);
                         }
                         depTravelTime = 0;
                         if (retTravelTime > 0)
                         {
-                            double depTravelTimeTemp = (int.Parse(retTravelTime.ToString()) / double.Parse("60"));
+                            double depTravelTimeTemp = (retTravelTime / 60d);
                             returnTravelHr = decimal.Parse(Math.Truncate(depTravelTimeTemp).ToString());
-                            returnTravelMin = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - returnTravelHr) * decimal.Parse("60"));
+                            returnTravelMin = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - returnTravelHr) * 60m);
                         }
                         retTravelTime = 0;
                         depTravelTimeStr = Convert.ToDecimal(depTravelHr.ToString() + "." + depTravelMin.ToString("00"));
@@ -638,9 +638,9 @@ public class TP_MasterXmlFunction
                         }
                         if (depTravelTime > 0)
                         {
-                            double depTravelTimeTemp = (int.Parse(depTravelTime.ToString()) / double.Parse("60"));
+                            double depTravelTimeTemp = (depTravelTime / 60d);
                             decimal hr = decimal.Parse(Math.Truncate(depTravelTimeTemp).ToString());
-                            decimal min = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - hr) * decimal.Parse("60"));
+                            decimal min = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - hr) * 60m);
                             xtw.WriteStartElement("DepartDuration"); xtw.WriteString(hr.ToString() + "h " + min.ToString() + "m"); xtw.WriteEndElement();
                         }
                         else
@@ -708,9 +708,9 @@ public class TP_MasterXmlFunction
                             xtw.WriteStartElement("ReturnBookingCode"); xtw.WriteString(dtReturnFlight.Rows[0]["BookingCode"].ToString()); xtw.WriteEndElement();
                             if (retTravelTime > 0)
                             {
-                                double retTravelTimeTemp = (int.Parse(retTravelTime.ToString()) / double.Parse("60"));
+                                double retTravelTimeTemp = (retTravelTime / 60d);
                                 decimal retHr = decimal.Parse(Math.Truncate(retTravelTimeTemp).ToString());
-                                decimal retMin = Math.Round((decimal.Parse(retTravelTimeTemp.ToString()) - retHr) * decimal.Parse("60"));
+                                decimal retMin = Math.Round((decimal.Parse(retTravelTimeTemp.ToString()) - retHr) * 60m);
                                 xtw.WriteStartElement("ReturnDuration"); xtw.WriteString(retHr.ToString() + "h " + retMin.ToString() + "m"); xtw.WriteEndElement();
                             }
                             else

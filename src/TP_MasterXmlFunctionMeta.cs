@@ -514,7 +514,7 @@ public class TP_MasterXmlFunctionMeta
                         {
                             double days = depTravelTime / 60d;
                             depHours = decimal.Parse(Math.Truncate(days).ToString());
-                            minutes1 = Math.Round((decimal.Parse(days.ToString()) - depHours) * decimal.Parse("60"));
+                            minutes1 = Math.Round((decimal.Parse(days.ToString()) - depHours) * 60m);
 
                         }
                         depTravelTime = 0;
@@ -522,7 +522,7 @@ public class TP_MasterXmlFunctionMeta
                         {
                             double days = retTravelTime / 60d;
                             hours2 = decimal.Parse(Math.Truncate(days).ToString());
-                            minutes2 = Math.Round((decimal.Parse(days.ToString()) - hours2) * decimal.Parse("60"));
+                            minutes2 = Math.Round((decimal.Parse(days.ToString()) - hours2) * 60m);
                         }
                         retTravelTime = 0;
                         fa = Convert.ToDecimal(depHours.ToString() + "." + minutes1.ToString("00"));
@@ -995,8 +995,8 @@ public class TP_MasterXmlFunctionMeta
                             {
                                 double days = depLayOverMinutes / 60d;
                                 decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                                xminutes = Math.Round((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60")).ToString();
-                                depLayOverTime = int.Parse(hours1.ToString()) + depLayOverTime;
+                                xminutes = Math.Round((decimal.Parse(days.ToString()) - hours1) * 60m).ToString();
+                                depLayOverTime = (int)hours1 + depLayOverTime;
                             }
                             else
                             {
@@ -1006,11 +1006,11 @@ public class TP_MasterXmlFunctionMeta
                             if (depLayOverTime != 0)
                             {
                                 decimal backgroundColor = decimal.Parse(depLayOverTime.ToString() + "." + xminutes.ToString());
-                                if (backgroundColor <= decimal.Parse("4"))
+                                if (backgroundColor <= 4m)
                                 {
                                     colorStr = "1";
                                 }
-                                else if (backgroundColor > decimal.Parse("4") && backgroundColor <= decimal.Parse("8"))
+                                else if (backgroundColor > 4m && backgroundColor <= 8m)
                                 {
                                     colorStr = "2";
                                 }
@@ -1052,7 +1052,7 @@ public class TP_MasterXmlFunctionMeta
                         {
                             double days = depTravelTime / 60d;
                             decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                            decimal minutes = Math.Round((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60"));
+                            decimal minutes = Math.Round((decimal.Parse(days.ToString()) - hours1) * 60m);
                             xmlWriter.WriteStartElement("DepartDuration");
                             xmlWriter.WriteString(hours1.ToString() + "h " + minutes.ToString() + "m");
                             xmlWriter.WriteEndElement();
@@ -1210,8 +1210,8 @@ public class TP_MasterXmlFunctionMeta
                             {
                                 double days = retLayOverMinutes / 60d;
                                 decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                                xminutes = int.Parse(Math.Round((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60")).ToString());
-                                retLayOverTime = int.Parse(hours1.ToString()) + retLayOverTime;
+                                xminutes = int.Parse(Math.Round((decimal.Parse(days.ToString()) - hours1) * 60m).ToString());
+                                retLayOverTime = (int)hours1 + retLayOverTime;
                             }
                             else
                             {
@@ -1221,11 +1221,11 @@ public class TP_MasterXmlFunctionMeta
                             if (retLayOverTime != 0)
                             {
                                 decimal backgroundColor = decimal.Parse(retLayOverTime.ToString() + "." + xminutes.ToString());
-                                if (backgroundColor <= decimal.Parse("4"))
+                                if (backgroundColor <= 4m)
                                 {
                                     colorStr = "1";
                                 }
-                                else if (backgroundColor > decimal.Parse("4") && backgroundColor <= decimal.Parse("8"))
+                                else if (backgroundColor > 4m && backgroundColor <= 8m)
                                 {
                                     colorStr = "2";
                                 }
@@ -1296,7 +1296,7 @@ public class TP_MasterXmlFunctionMeta
                             {
                                 double days = retTravelTime / 60d;
                                 decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                                decimal minutes = Math.Round((decimal.Parse(days.ToString()) - decimal.Parse(hours1.ToString())) * decimal.Parse("60"));
+                                decimal minutes = Math.Round((decimal.Parse(days.ToString()) - hours1) * 60m);
                                 xmlWriter.WriteStartElement("ReturnDuration");
                                 xmlWriter.WriteString(hours1.ToString() + "h " + minutes.ToString() + "m");
                                 xmlWriter.WriteEndElement();

@@ -355,7 +355,7 @@ public class TP_MasterXmlFunctionMulti
                     {
                         string conn1 = "", conn2 = "0";
                         CheckOffline_OnlineFare offlineToOnline = new CheckOffline_OnlineFare();
-                        isOnlineFare = offlineToOnline.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode, airlineCode, int.Parse(stopCount.ToString()), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, conn1, int.Parse(conn2.ToString()), accountNo, xmlPath: xmlPath);
+                        isOnlineFare = offlineToOnline.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode, airlineCode, stopCount, ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, conn1, int.Parse(conn2.ToString()), accountNo, xmlPath: xmlPath);
                     }
 
                     dtNewFareRuleKeyInfo = dtNewFareRuleKeyInfo.DefaultView.ToTable(true, "FareRuleKey_Text", "FareInfoRef", "FareType");
