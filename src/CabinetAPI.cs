@@ -67,7 +67,7 @@ public class CabinetAPI
         objModel.searchOptions = new searchOptions();
         objModel.searchOptions.cabinClassList = new List<string>();
         objModel.searchOptions.cabinClassList.Add(CabinClass.ToUpper());
-        objModel.searchOptions.maxFares = Int32.Parse("350");
+        objModel.searchOptions.maxFares = 350;
         objModel.searchOptions.needBaggage = false;
         objModel.searchOptions.maxNumberOfStops = IsDirectFlight ? 0 : 2;
         var closedUserGroupTypeList = new List<ClosedUserGroupTypeList>();

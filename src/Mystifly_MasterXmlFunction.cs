@@ -86,7 +86,6 @@ public class Mystifly_MasterXmlFunction
     public Mystifly_MasterXmlFunction()
     {
 
-        System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
         CultureInfo MyCultureInfo = new CultureInfo("en-GB");
         System.Threading.Thread.CurrentThread.CurrentCulture = MyCultureInfo;
         System.Threading.Thread.CurrentThread.CurrentUICulture = MyCultureInfo;
@@ -100,7 +99,7 @@ public class Mystifly_MasterXmlFunction
     {
         departCode = DepartCode;
         arrivalCode = ArrivalCode;
-        websiteId = accountNo.ToString();
+        websiteId = accountNo;
         departDt = DepartDate;
         adtCount = AdtCount;
         chdCount = ChdCount;
@@ -108,7 +107,7 @@ public class Mystifly_MasterXmlFunction
         returnDt = ReturnDate;
         cabinClassCode = cabinClass;
         landingUrl = ConfigurationManager.AppSettings["landingUrl"].ToString();
-        landingWebsiteId = "websiteId=" + accountNo.ToString();
+        landingWebsiteId = "websiteId=" + accountNo;
         userHitStr = userHit;
         jType = journeyType;
         currencyCode = ConfigurationManager.AppSettings["currencyCode"].ToString();
@@ -162,7 +161,7 @@ public class Mystifly_MasterXmlFunction
         result = mystiflyCall.GetLowFareSearchRes(DepartDate, ReturnDate, DepartCode, ArrivalCode, cabinCode, AdtCount, ChdCount, Infcount, journeyType, xmlPath, DepartType, ReturnType, ValidatingCarrier, operatingCarrierCode, xmlNameSuffix, null, false, accountNo, null);
 
 
-        if (!string.IsNullOrEmpty(result) && result.ToString().Contains("<Success>true"))
+        if (!string.IsNullOrEmpty(result) && result.Contains("<Success>true"))
         {
 
             XmlDocument xdoc = new XmlDocument();
@@ -514,7 +513,7 @@ public class Mystifly_MasterXmlFunction
                             double totalHours = depLayOverMinutes / 60.0;
                             decimal wholeHours = decimal.Parse(Math.Truncate(totalHours).ToString());
                             remainingMinutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60).ToString();
-                            depLayOverTime = int.Parse(wholeHours.ToString()) + depLayOverTime;
+                            depLayOverTime = (int)wholeHours + depLayOverTime;
                         }
                         else
                         {
@@ -524,11 +523,11 @@ public class Mystifly_MasterXmlFunction
                         if (depLayOverTime != 0)
                         {
                             var hoursAndMinutes = decimal.Parse(depLayOverTime.ToString() + "." + remainingMinutes);
-                            if (hoursAndMinutes <= decimal.Parse("4"))
+                            if (hoursAndMinutes <= 4m)
                             {
                                 depStopDurationFlag = "1";
                             }
-                            else if (hoursAndMinutes > decimal.Parse("4") && hoursAndMinutes <= decimal.Parse("8"))
+                            else if (hoursAndMinutes > 4m && hoursAndMinutes <= 8m)
                             {
                                 depStopDurationFlag = "2";
                             }
@@ -725,7 +724,7 @@ public class Mystifly_MasterXmlFunction
                                 double totalHours = depLayOverMinutes / 60.0;
                                 decimal wholeHours = decimal.Parse(Math.Truncate(totalHours).ToString());
                                 remainingMinutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60).ToString();
-                                depLayOverTime = int.Parse(wholeHours.ToString()) + depLayOverTime;
+                                depLayOverTime = (int)wholeHours + depLayOverTime;
                             }
                             else
                             {
@@ -735,11 +734,11 @@ public class Mystifly_MasterXmlFunction
                             if (depLayOverTime != 0)
                             {
                                 var hoursAndMinutes = decimal.Parse(depLayOverTime.ToString() + "." + remainingMinutes);
-                                if (hoursAndMinutes <= decimal.Parse("4"))
+                                if (hoursAndMinutes <= 4m)
                                 {
                                     depStopDurationFlag = "1";
                                 }
-                                else if (hoursAndMinutes > decimal.Parse("4") && hoursAndMinutes <= decimal.Parse("8"))
+                                else if (hoursAndMinutes > 4m && hoursAndMinutes <= 8m)
                                 {
                                     depStopDurationFlag = "2";
                                 }

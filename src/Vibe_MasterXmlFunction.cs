@@ -57,7 +57,6 @@ public class Vibe_MasterXmlFunction
 
     public Vibe_MasterXmlFunction()
     {
-        Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
         CultureInfo culture = new CultureInfo("en-GB");
         Thread.CurrentThread.CurrentCulture = culture;
         Thread.CurrentThread.CurrentUICulture = culture;
@@ -67,7 +66,7 @@ public class Vibe_MasterXmlFunction
     {
         departCode = DepartCode;
         arrivalCode = ArrivalCode;
-        websiteId = accountNo.ToString();
+        websiteId = accountNo;
 
         departDt = DepartDate;
         adtCount = AdtCount;
@@ -76,7 +75,7 @@ public class Vibe_MasterXmlFunction
         returnDt = ReturnDate;
         cabinClassCode = cabinClass;
         landingUrl = ConfigurationManager.AppSettings["landingUrl"].ToString();
-        landingWebsiteId = "websiteId=" + accountNo.ToString();
+        landingWebsiteId = "websiteId=" + accountNo;
         userHitStr = userHit;
         jType = journeyType;
         currencyCode = ConfigurationManager.AppSettings["currencyCode"].ToString();
@@ -434,11 +433,11 @@ public class Vibe_MasterXmlFunction
                         if (depLayOverTime != 0)
                         {
                             decimal hoursAndMinutes = decimal.Parse(depLayOverTime.ToString() + "." + remainingMinutes);
-                            if (hoursAndMinutes <= decimal.Parse("4"))
+                            if (hoursAndMinutes <= 4m)
                             {
                                 departlayoverimage = "1";
                             }
-                            else if (hoursAndMinutes > decimal.Parse("4") && hoursAndMinutes <= decimal.Parse("8"))
+                            else if (hoursAndMinutes > 4m && hoursAndMinutes <= 8m)
                             {
                                 departlayoverimage = "2";
                             }
@@ -635,11 +634,11 @@ public class Vibe_MasterXmlFunction
                             if (depLayOverTime != 0)
                             {
                                 decimal hoursAndMinutes = decimal.Parse(depLayOverTime.ToString() + "." + remainingMinutes);
-                                if (hoursAndMinutes <= decimal.Parse("4"))
+                                if (hoursAndMinutes <= 4m)
                                 {
                                     departlayoverimage = "1";
                                 }
-                                else if (hoursAndMinutes > decimal.Parse("4") && hoursAndMinutes <= decimal.Parse("8"))
+                                else if (hoursAndMinutes > 4m && hoursAndMinutes <= 8m)
                                 {
                                     departlayoverimage = "2";
                                 }
