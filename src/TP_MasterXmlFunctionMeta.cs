@@ -498,12 +498,12 @@ public class TP_MasterXmlFunctionMeta
 
 
 
-                        decimal fa = 0;
-                        decimal fb = 0;
-                        decimal depHours = 0;
-                        decimal minutes1 = 0;
-                        decimal hours2 = 0;
-                        decimal minutes2 = 0;
+                        decimal depTravelTimeStr = 0;
+                        decimal retTravelTimeStr = 0;
+                        decimal depTravelHr = 0;
+                        decimal depTravelMin = 0;
+                        decimal returnTravelHr = 0;
+                        decimal returnTravelMin = 0;
                         depTravelTime = 0;
                         for (int d = 0; d < dtDepartFlight.Rows.Count; d++)
                         {
@@ -512,26 +512,26 @@ public class TP_MasterXmlFunctionMeta
 
                         if (depTravelTime > 0)
                         {
-                            double days = depTravelTime / 60d;
-                            depHours = decimal.Parse(Math.Truncate(days).ToString());
-                            minutes1 = Math.Round((decimal.Parse(days.ToString()) - depHours) * 60m);
+                            double depTravelTimeTemp = depTravelTime / 60d;
+                            depTravelHr = decimal.Parse(Math.Truncate(depTravelTimeTemp).ToString());
+                            depTravelMin = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - depTravelHr) * 60m);
 
                         }
                         depTravelTime = 0;
                         if (retTravelTime > 0)
                         {
-                            double days = retTravelTime / 60d;
-                            hours2 = decimal.Parse(Math.Truncate(days).ToString());
-                            minutes2 = Math.Round((decimal.Parse(days.ToString()) - hours2) * 60m);
+                            double depTravelTimeTemp = retTravelTime / 60d;
+                            returnTravelHr = decimal.Parse(Math.Truncate(depTravelTimeTemp).ToString());
+                            returnTravelMin = Math.Round((decimal.Parse(depTravelTimeTemp.ToString()) - returnTravelHr) * 60m);
                         }
                         retTravelTime = 0;
-                        fa = Convert.ToDecimal(depHours.ToString() + "." + minutes1.ToString("00"));
-                        fb = Convert.ToDecimal(hours2.ToString() + "." + minutes2.ToString("00"));
+                        depTravelTimeStr = Convert.ToDecimal(depTravelHr.ToString() + "." + depTravelMin.ToString("00"));
+                        retTravelTimeStr = Convert.ToDecimal(returnTravelHr.ToString() + "." + returnTravelMin.ToString("00"));
                         int departFlights = dtDepartFlight.Rows.Count - 1;
                         int retFlights = dtReturnFlight.Rows.Count - 1;
                         totalMarkup = markup_function.getTotalMarkupWithMarkupType(departCode, arrivalCode, airLineCodeStr,
                             cabinCode, adtCount, chdCount, infCount, departDt, returnDt,
-                            fa, fb, ref adtMarkup, ref chdMarkup, ref infMarkup, websiteId, dtNewFareRuleKeyInfo.Rows[0]["fareType"].ToString(),
+                            depTravelTimeStr, retTravelTimeStr, ref adtMarkup, ref chdMarkup, ref infMarkup, websiteId, dtNewFareRuleKeyInfo.Rows[0]["fareType"].ToString(),
                             countryStr, adtTotFare, chdTotFare, infTotFare, departFlights, retFlights, departFareBasis, returnFareBasis,
                              null, null, null);
 
@@ -990,27 +990,27 @@ public class TP_MasterXmlFunctionMeta
                         }
                         try
                         {
-                            string xminutes;
+                            string remainingMinutes;
                             if (depLayOverMinutes >= 60)
                             {
-                                double days = depLayOverMinutes / 60d;
-                                decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                                xminutes = Math.Round((decimal.Parse(days.ToString()) - hours1) * 60m).ToString();
-                                depLayOverTime = (int)hours1 + depLayOverTime;
+                                double totalHours = depLayOverMinutes / 60d;
+                                decimal wholeHours = decimal.Parse(Math.Truncate(totalHours).ToString());
+                                remainingMinutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60m).ToString();
+                                depLayOverTime = (int)wholeHours + depLayOverTime;
                             }
                             else
                             {
-                                xminutes = depLayOverMinutes.ToString();
+                                remainingMinutes = depLayOverMinutes.ToString();
                             }
 
                             if (depLayOverTime != 0)
                             {
-                                decimal backgroundColor = decimal.Parse(depLayOverTime.ToString() + "." + xminutes.ToString());
-                                if (backgroundColor <= 4m)
+                                decimal hoursAndMinutes = decimal.Parse(depLayOverTime.ToString() + "." + remainingMinutes);
+                                if (hoursAndMinutes <= 4m)
                                 {
                                     colorStr = "1";
                                 }
-                                else if (backgroundColor > 4m && backgroundColor <= 8m)
+                                else if (hoursAndMinutes > 4m && hoursAndMinutes <= 8m)
                                 {
                                     colorStr = "2";
                                 }
@@ -1050,11 +1050,11 @@ public class TP_MasterXmlFunctionMeta
 
                         if (depTravelTime > 0)
                         {
-                            double days = depTravelTime / 60d;
-                            decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                            decimal minutes = Math.Round((decimal.Parse(days.ToString()) - hours1) * 60m);
+                            double totalHours = depTravelTime / 60d;
+                            decimal wholeHours = decimal.Parse(Math.Truncate(totalHours).ToString());
+                            decimal minutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60m);
                             xmlWriter.WriteStartElement("DepartDuration");
-                            xmlWriter.WriteString(hours1.ToString() + "h " + minutes.ToString() + "m");
+                            xmlWriter.WriteString(wholeHours.ToString() + "h " + minutes.ToString() + "m");
                             xmlWriter.WriteEndElement();
                         }
                         else
@@ -1205,27 +1205,27 @@ public class TP_MasterXmlFunctionMeta
                         }
                         try
                         {
-                            int xminutes;
+                            int remainingMinutes;
                             if (retLayOverMinutes >= 60)
                             {
-                                double days = retLayOverMinutes / 60d;
-                                decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                                xminutes = int.Parse(Math.Round((decimal.Parse(days.ToString()) - hours1) * 60m).ToString());
-                                retLayOverTime = (int)hours1 + retLayOverTime;
+                                double totalHours = retLayOverMinutes / 60d;
+                                decimal wholeHours = decimal.Parse(Math.Truncate(totalHours).ToString());
+                                remainingMinutes = int.Parse(Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60m).ToString());
+                                retLayOverTime = (int)wholeHours + retLayOverTime;
                             }
                             else
                             {
-                                xminutes = retLayOverMinutes;
+                                remainingMinutes = retLayOverMinutes;
                             }
 
                             if (retLayOverTime != 0)
                             {
-                                decimal backgroundColor = decimal.Parse(retLayOverTime.ToString() + "." + xminutes.ToString());
-                                if (backgroundColor <= 4m)
+                                decimal hoursAndMinutes = decimal.Parse(retLayOverTime.ToString() + "." + remainingMinutes);
+                                if (hoursAndMinutes <= 4m)
                                 {
                                     colorStr = "1";
                                 }
-                                else if (backgroundColor > 4m && backgroundColor <= 8m)
+                                else if (hoursAndMinutes > 4m && hoursAndMinutes <= 8m)
                                 {
                                     colorStr = "2";
                                 }
@@ -1294,11 +1294,11 @@ public class TP_MasterXmlFunctionMeta
 
                             if (retTravelTime > 0)
                             {
-                                double days = retTravelTime / 60d;
-                                decimal hours1 = decimal.Parse(Math.Truncate(days).ToString());
-                                decimal minutes = Math.Round((decimal.Parse(days.ToString()) - hours1) * 60m);
+                                double totalHours = retTravelTime / 60d;
+                                decimal wholeHours = decimal.Parse(Math.Truncate(totalHours).ToString());
+                                decimal minutes = Math.Round((decimal.Parse(totalHours.ToString()) - wholeHours) * 60m);
                                 xmlWriter.WriteStartElement("ReturnDuration");
-                                xmlWriter.WriteString(hours1.ToString() + "h " + minutes.ToString() + "m");
+                                xmlWriter.WriteString(wholeHours.ToString() + "h " + minutes.ToString() + "m");
                                 xmlWriter.WriteEndElement();
                             }
                             else
