@@ -88,8 +88,7 @@ public class MystiflyAPICall
     #region Create Session
     public string GetCreateSession()
     {
-        string requestData = "{\"Password\":\"YOUR_PASSWORD\",\"AccountNumber\":\"YOUR_ACCOUNT_NUMBER\",\"UserName\":\"YOUR_USER_NAME\"}";
-        return requestData;
+        return "{\"Password\":\"YOUR_PASSWORD\",\"AccountNumber\":\"YOUR_ACCOUNT_NUMBER\",\"UserName\":\"YOUR_USER_NAME\"}";
     }
     #endregion
 
@@ -111,7 +110,7 @@ public class MystiflyAPICall
                 stream.Write(requestData);
             }
 
-            using (var stream = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
+            using (var stream = new StreamReader(request.GetResponse().GetResponseStream()))
             {
                 result = JsonConvert.DeserializeXmlNode(stream.ReadToEnd(), "Root").OuterXml;
             }
