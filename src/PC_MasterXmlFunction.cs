@@ -1154,13 +1154,12 @@ public class PC_MasterXmlFunction
                                     }
 
                                    
-                                    DateTime Depart1 = DepartDateTime;
-                                    DateTime DepartDateTime1 = Depart1.AddDays(departDaysCount1);
+                                    DateTime DepartDateTime1 = DepartDateTime.AddDays(departDaysCount1);
                                     /*############################# First Leg Stop 1 ##################################*/
                                     departLegMomondoFormat = departLegMomondoFormat + "<leg><operatingAirline>" + dt.Rows[i]["d_airline_1"].ToString() + "</operatingAirline>" +
                                            "<flightNumber>" + dt.Rows[i]["d_flightNumber_1"].ToString() + "</flightNumber>" +
                                            "<origin>" + dt.Rows[i]["d_origin_1"].ToString() + "</origin>" +
-                                           "<departureDate>" +  Depart1.ToString("yyyy-MM-dd") + "</departureDate>" +
+                                           "<departureDate>" +  DepartDateTime.ToString("yyyy-MM-dd") + "</departureDate>" +
                                            "<departureTime>" + dt.Rows[i]["d_departTime_1"].ToString() + "</departureTime>" +
                                            "<destination>" + dt.Rows[i]["d_destination_1"].ToString() + "</destination>" +
                                            "<arrivalDate>" + DepartDateTime1.ToString("yyyy-MM-dd") + "</arrivalDate>" +
@@ -1201,13 +1200,12 @@ public class PC_MasterXmlFunction
                                         }
 
 
-                                        DateTime Return1 = ReturnDatetime;
-                                        DateTime ReturnDatetime1 = Return1.AddDays(arrivalDaysCount1);
+                                        DateTime ReturnDatetime1 = ReturnDatetime.AddDays(arrivalDaysCount1);
 
                                         returnLegMomondoFormat = returnLegMomondoFormat + "<leg><operatingAirline>" + dt.Rows[i]["a_airline_1"].ToString() + "</operatingAirline>" +
                                                 "<flightNumber>" + dt.Rows[i]["a_flightNumber_1"].ToString() + "</flightNumber>" +
                                                 "<origin>" + dt.Rows[i]["a_origin_1"].ToString() + "</origin>" +
-                                                "<departureDate>" +  Return1.ToString("yyyy-MM-dd") + "</departureDate>" +
+                                                "<departureDate>" +  ReturnDatetime.ToString("yyyy-MM-dd") + "</departureDate>" +
                                                 "<departureTime>" + dt.Rows[i]["a_departTime_1"].ToString().Trim() + "</departureTime>" +
                                                 "<destination>" + dt.Rows[i]["a_destination_1"].ToString() + "</destination>" +
                                                 "<arrivalDate>" + ReturnDatetime1.ToString("yyyy-MM-dd") + "</arrivalDate>" +

@@ -341,24 +341,24 @@ public class PC_MasterXmlFunctionJetRadar
                     }
 
                     decimal depTravelTimeStr = 0, retTravelTimeStr = 0, hrs = 0, mins = 0;
-                    decimal hrsRet1 = 0, minsRet1 = 0;
-                    TimeSpan DepSpan1 = new TimeSpan(0, 4, 02);
+                    decimal hrsRet = 0, minsRet = 0;
+                    TimeSpan depSpan = new TimeSpan(0, 4, 02);
                     for (int flightCntInner = 0; flightCntInner < dtDepartFlight.Rows.Count; flightCntInner++)
                     {
                         if (flightCntInner == 0)
                         {
-                            DepSpan1 = TimeSpan.Parse(dtDepartFlight.Rows[flightCntInner]["ElapsedTime"].ToString());
+                            depSpan = TimeSpan.Parse(dtDepartFlight.Rows[flightCntInner]["ElapsedTime"].ToString());
                         }
                         else
                         {
-                            DepSpan1 += TimeSpan.Parse(dtDepartFlight.Rows[flightCntInner]["ElapsedTime"].ToString());
+                            depSpan += TimeSpan.Parse(dtDepartFlight.Rows[flightCntInner]["ElapsedTime"].ToString());
                         }
                     }
-                    hrs = Math.Floor(decimal.Parse(DepSpan1.TotalHours.ToString()));
-                    mins = Math.Floor(decimal.Parse(DepSpan1.Minutes.ToString()));
+                    hrs = Math.Floor(decimal.Parse(depSpan.TotalHours.ToString()));
+                    mins = Math.Floor(decimal.Parse(depSpan.Minutes.ToString()));
                     depTravelTime = 0;
 
-                    TimeSpan RetSpan1 = new TimeSpan(0, 4, 02);
+                    TimeSpan retSpan = new TimeSpan(0, 4, 02);
                     retTravelTime = 0;
                     if (!object.Equals(dtReturnFlight, null))
                     {
@@ -366,22 +366,22 @@ public class PC_MasterXmlFunctionJetRadar
                         {
                             if (flightCntInner == 0)
                             {
-                                RetSpan1 = TimeSpan.Parse(dtReturnFlight.Rows[flightCntInner]["ElapsedTime"].ToString());
+                                retSpan = TimeSpan.Parse(dtReturnFlight.Rows[flightCntInner]["ElapsedTime"].ToString());
                             }
                             else
                             {
-                                RetSpan1 += TimeSpan.Parse(dtReturnFlight.Rows[flightCntInner]["ElapsedTime"].ToString());
+                                retSpan += TimeSpan.Parse(dtReturnFlight.Rows[flightCntInner]["ElapsedTime"].ToString());
                             }
                         }
                     }
-                    hrsRet1 = Math.Floor(decimal.Parse(RetSpan1.TotalHours.ToString()));
-                    minsRet1 = Math.Floor(decimal.Parse(RetSpan1.Minutes.ToString()));
+                    hrsRet = Math.Floor(decimal.Parse(retSpan.TotalHours.ToString()));
+                    minsRet = Math.Floor(decimal.Parse(retSpan.Minutes.ToString()));
                     retTravelTime = 0;
 
                     //total time for departure
                     depTravelTimeStr = Convert.ToDecimal(hrs.ToString() + "." + mins.ToString("00"));
                     //total time for return
-                    retTravelTimeStr = Convert.ToDecimal(hrsRet1.ToString() + "." + minsRet1.ToString("00"));
+                    retTravelTimeStr = Convert.ToDecimal(hrsRet.ToString() + "." + minsRet.ToString("00"));
 
                     string classRetCodeUp = null;
 
@@ -722,18 +722,18 @@ public class PC_MasterXmlFunctionJetRadar
 
                         if (pCnt == 0)
                         {
-                            DepSpan1 = TimeSpan.Parse(dtDepartFlight.Rows[pCnt]["ElapsedTime"].ToString());
+                            depSpan = TimeSpan.Parse(dtDepartFlight.Rows[pCnt]["ElapsedTime"].ToString());
                         }
                         else
                         {
-                            DepSpan1 += TimeSpan.Parse(dtDepartFlight.Rows[pCnt]["ElapsedTime"].ToString());
+                            depSpan += TimeSpan.Parse(dtDepartFlight.Rows[pCnt]["ElapsedTime"].ToString());
                         }
 
                         momondoDepSegmentStr += "<flight><operatingCarrier>" + dtDepartFlight.Rows[pCnt]["AirV"].ToString() + "</operatingCarrier><marketingCarrier>" + dtDepartFlight.Rows[pCnt]["AirV"].ToString() + "</marketingCarrier><number>" + dtDepartFlight.Rows[pCnt]["FltNum"].ToString() + "</number><departure>" + dtDepDepartSector.Rows[pCnt]["AirpCode"].ToString() + "</departure><departureDate>" + depDateStr.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtDepDepartSector.Rows[pCnt]["Time"].ToString() + "</departureTime><arrival>" + dtDepArriveSector.Rows[pCnt]["AirpCode"].ToString() + "</arrival><arrivalDate>" + arrDateStr.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtDepArriveSector.Rows[pCnt]["Time"].ToString() + "</arrivalTime><equipment>" + dtDepartFlight.Rows[pCnt]["EquipType"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
                     }
 
                     xWriter.WriteStartElement("DepartDuration");
-                    xWriter.WriteString(Math.Floor(DepSpan1.TotalHours).ToString() + "h " + DepSpan1.Minutes.ToString() + "m");
+                    xWriter.WriteString(Math.Floor(depSpan.TotalHours).ToString() + "h " + depSpan.Minutes.ToString() + "m");
                     xWriter.WriteEndElement();
 
                     string momondoRetSegmentStr = "";
@@ -814,11 +814,11 @@ public class PC_MasterXmlFunctionJetRadar
 
                         if (pCnt == 0)
                         {
-                            RetSpan1 = TimeSpan.Parse(dtReturnFlight.Rows[pCnt]["ElapsedTime"].ToString());
+                            retSpan = TimeSpan.Parse(dtReturnFlight.Rows[pCnt]["ElapsedTime"].ToString());
                         }
                         else
                         {
-                            RetSpan1 += TimeSpan.Parse(dtReturnFlight.Rows[pCnt]["ElapsedTime"].ToString());
+                            retSpan += TimeSpan.Parse(dtReturnFlight.Rows[pCnt]["ElapsedTime"].ToString());
                         }
                         momondoRetSegmentStr += "<flight><operatingCarrier>" + dtReturnFlight.Rows[pCnt]["AirV"].ToString() + "</operatingCarrier><marketingCarrier>" + dtReturnFlight.Rows[pCnt]["AirV"].ToString() + "</marketingCarrier><number>" + dtReturnFlight.Rows[pCnt]["FltNum"].ToString() + "</number><departure>" + dtRetDepartSector.Rows[pCnt]["AirpCode"].ToString() + "</departure><departureDate>" + depDateStr.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtRetDepartSector.Rows[pCnt]["Time"].ToString() + "</departureTime><arrival>" + dtRetArriveSector.Rows[pCnt]["AirpCode"].ToString() + "</arrival><arrivalDate>" + arrDateStr.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtRetArriveSector.Rows[pCnt]["Time"].ToString() + "</arrivalTime><equipment>" + dtReturnFlight.Rows[pCnt]["EquipType"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
                     }
@@ -826,7 +826,7 @@ public class PC_MasterXmlFunctionJetRadar
                     if (dtReturnFlight.Rows.Count > 0)
                     {
                         xWriter.WriteStartElement("ReturnDuration");
-                        xWriter.WriteString(Math.Floor(RetSpan1.TotalHours).ToString() + "h " + RetSpan1.Minutes.ToString() + "m");
+                        xWriter.WriteString(Math.Floor(retSpan.TotalHours).ToString() + "h " + retSpan.Minutes.ToString() + "m");
                         xWriter.WriteEndElement();
                     }
                     int totSegCount = dtReturnFlight.Rows.Count;
