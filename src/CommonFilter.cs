@@ -76,7 +76,7 @@ public class CommonFilter
                 objXmlWriterCb.WriteStartElement("MasterDetails");
                 for (int i = 0; i <= dsMasterXml.Tables["ItineraryDetails"].Rows.Count - 1; i++)
                 {
-                    string bCode = null;
+                    string retBookingCode = null;
 
                     decimal dDuration = 0, rDuration = 0, dMin = 0, rMin = 0, departTime = 0, returnTime = 0;
                     isFareVisible = true;
@@ -87,7 +87,7 @@ public class CommonFilter
                     {
                         dtReturnFlight = dsMasterXml.Tables["ReturnPaxRow"].AsEnumerable().Where(x => x.Field<int>("ItineraryDetails_Id") == i).CopyToDataTable();
                         jType = "R";
-                        bCode = dtReturnFlight.Rows[0]["BookingCode"].ToString();
+                        retBookingCode = dtReturnFlight.Rows[0]["BookingCode"].ToString();
                         rDuration = decimal.Parse(dtItineraryDetails.Rows[0]["ReturnDuration"].ToString().Split(' ')[0].Split('h')[0]);
                         rMin = decimal.Parse(dtItineraryDetails.Rows[0]["ReturnDuration"].ToString().Split(' ')[1].Split('m')[0]);
                     }
@@ -168,10 +168,10 @@ public class CommonFilter
                         {
                             dtReturnMiscDetails = dsMasterXml.Tables["ReturnMiscDetails"].AsEnumerable().Where(x => x.Field<int>("MiscDetails_Id") == i).CopyToDataTable();
                         }
-                        string sCount, sAirName, sBookingCode;
-                        sCount = (dtDepartFlight.Rows.Count - 1).ToString();
-                        sAirName = dtDepartFlight.Rows[0]["DepartAirlineCode"].ToString();
-                        sBookingCode = dtDepartFlight.Rows[0]["BookingCode"].ToString();
+                        string depStopCount, depAirlineCode, depBookingCode;
+                        depStopCount = (dtDepartFlight.Rows.Count - 1).ToString();
+                        depAirlineCode = dtDepartFlight.Rows[0]["DepartAirlineCode"].ToString();
+                        depBookingCode = dtDepartFlight.Rows[0]["BookingCode"].ToString();
 
                         dDuration = decimal.Parse(dtItineraryDetails.Rows[0]["DepartDuration"].ToString().Split(' ')[0].Split('h')[0]);
                         dMin = decimal.Parse(dtItineraryDetails.Rows[0]["DepartDuration"].ToString().Split(' ')[1].Split('m')[0]);
@@ -180,14 +180,14 @@ public class CommonFilter
                         if (bool.Parse(ConfigurationManager.AppSettings["ShowOfflineFare"].ToString()) == true)
                         {
                             string returnAirlineCode = "";
-                            string remCount = "0";
+                            string retStopCount = "0";
                             if (jType == "R")
                             {
                                 returnAirlineCode = dtReturnFlight.Rows[0]["ReturnAirlineCode"].ToString();
-                                remCount = (dtReturnFlight.Rows.Count - 1).ToString();
+                                retStopCount = (dtReturnFlight.Rows.Count - 1).ToString();
                             }
                             CheckOffline_OnlineFare objCheckOnlineOffline = new CheckOffline_OnlineFare();
-                            isOnlineFare = objCheckOnlineOffline.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode, sAirName, int.Parse(sCount), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, returnAirlineCode, int.Parse(remCount), accountNo, sBookingCode, bCode, returnDt, xmlPath);
+                            isOnlineFare = objCheckOnlineOffline.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode, depAirlineCode, int.Parse(depStopCount), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, returnAirlineCode, int.Parse(retStopCount), accountNo, depBookingCode, retBookingCode, returnDt, xmlPath);
                         }
 
                         if (dtItineraryDetails.Rows[0]["AdtCount"].ToString() != "0")
@@ -212,7 +212,7 @@ public class CommonFilter
                         {
                             AdtPaxType = dtItineraryDetails.Rows[0]["AdtPaxType"].ToString().ToLower();
                         }
-                        totalMarkup = markup_function.getTotalMarkupWithMarkupType(departCode, arrivalCode, sAirName, cabinCode, int.Parse(Adt), int.Parse(Chd), int.Parse(Inf), departDt, returnDt, departTime, returnTime, ref adtMarkup, ref chdMarkup, ref infMarkup, accountNo, "", countryStr, adtTotFare, chdTotFare, infTotFare, OrigDepartSector, OrigArrivalSector, sBookingCode, bCode, null, null, AdtPaxType);
+                        totalMarkup = markup_function.getTotalMarkupWithMarkupType(departCode, arrivalCode, depAirlineCode, cabinCode, int.Parse(Adt), int.Parse(Chd), int.Parse(Inf), departDt, returnDt, departTime, returnTime, ref adtMarkup, ref chdMarkup, ref infMarkup, accountNo, "", countryStr, adtTotFare, chdTotFare, infTotFare, OrigDepartSector, OrigArrivalSector, depBookingCode, retBookingCode, null, null, AdtPaxType);
 
 
 

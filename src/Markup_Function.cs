@@ -617,10 +617,9 @@ public class Markup_Function
                                                                 else if (markupType == "P")
                                                                 {
 
-                                                                    decimal tcFare, percentMarkup;
-                                                                    tcFare = adtFare;
+                                                                    decimal percentMarkup;
                                                                     percentMarkup = decimal.Parse(dtMarkupDetails.Rows[z]["Markup"].ToString());
-                                                                    adtMarkup = Math.Round((tcFare * percentMarkup) / 100, 2);
+                                                                    adtMarkup = Math.Round((adtFare * percentMarkup) / 100, 2);
                                                                 }
                                                             }
                                                         }
@@ -809,10 +808,9 @@ public class Markup_Function
                                                                     }
                                                                     else if (markupType == "P")
                                                                     {
-                                                                        decimal tcFare, percentMarkup;
-                                                                        tcFare = chdFare;
+                                                                        decimal percentMarkup;
                                                                         percentMarkup = decimal.Parse(dtMarkupDetails.Rows[z]["Markup"].ToString());
-                                                                        chdMarkup = Math.Round((tcFare * percentMarkup) / 100, 2);
+                                                                        chdMarkup = Math.Round((chdFare * percentMarkup) / 100, 2);
                                                                     }
                                                                 }
                                                             }
@@ -997,10 +995,9 @@ public class Markup_Function
                                                                     else if (markupType == "P")
                                                                     {
 
-                                                                        decimal tcFare, percentMarkup;
-                                                                        tcFare = infFare;
+                                                                        decimal percentMarkup;
                                                                         percentMarkup = decimal.Parse(dtMarkupDetails.Rows[z]["Markup"].ToString());
-                                                                        infMarkup = Math.Round((tcFare * percentMarkup) / 100, 2);
+                                                                        infMarkup = Math.Round((infFare * percentMarkup) / 100, 2);
                                                                     }
                                                                 }
                                                             }
@@ -1244,10 +1241,9 @@ public class Markup_Function
                                                                     else if (markupType == "P")
                                                                     {
 
-                                                                        decimal tcFare, percentMarkup;
-                                                                        tcFare = adtFare;
+                                                                        decimal percentMarkup;
                                                                         percentMarkup = decimal.Parse(dtMarkupDetailsTemp.Rows[z]["Markup"].ToString());
-                                                                        adtMarkup1 = Math.Round((tcFare * percentMarkup) / 100, 2);
+                                                                        adtMarkup1 = Math.Round((adtFare * percentMarkup) / 100, 2);
                                                                     }
                                                                 }
                                                             }
@@ -1438,10 +1434,9 @@ public class Markup_Function
                                                                         }
                                                                         else if (markupType == "P")
                                                                         {
-                                                                            decimal tcFare, percentMarkup;
-                                                                            tcFare = chdFare;
+                                                                            decimal percentMarkup;
                                                                             percentMarkup = decimal.Parse(dtMarkupDetailsTemp.Rows[z]["Markup"].ToString());
-                                                                            chdMarkup1 = Math.Round((tcFare * percentMarkup) / 100, 2);
+                                                                            chdMarkup1 = Math.Round((chdFare * percentMarkup) / 100, 2);
                                                                         }
                                                                     }
                                                                 }
@@ -1626,10 +1621,9 @@ public class Markup_Function
                                                                         else if (markupType == "P")
                                                                         {
 
-                                                                            decimal tcFare, percentMarkup;
-                                                                            tcFare = infFare;
+                                                                            decimal percentMarkup;
                                                                             percentMarkup = decimal.Parse(dtMarkupDetailsTemp.Rows[z]["Markup"].ToString());
-                                                                            infMarkup1 = Math.Round((tcFare * percentMarkup) / 100, 2);
+                                                                            infMarkup1 = Math.Round((infFare * percentMarkup) / 100, 2);
                                                                         }
                                                                     }
                                                                 }
